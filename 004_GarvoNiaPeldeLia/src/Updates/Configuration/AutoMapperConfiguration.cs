@@ -1,0 +1,20 @@
+using GarvoNia.Updates.Objects;
+
+namespace GarvoNia.PeldeLia.Updates.Configuration
+{
+    public class AutoMapperConfiguration
+    {
+        public static void Configure()
+        {
+            AutoMapper.Mapper.CreateMap<ProductUpdateDetail, Update>()
+                .ForMember(dest => dest.ProductName, src => src.MapFrom(p => p.Product))
+                .ForMember(dest => dest.ReleaseName, src => src.MapFrom(p => p.ReleaseName))
+                .ForMember(dest => dest.ReleaseNote, src => src.MapFrom(p => p.ReleaseNote))
+                .ForMember(dest => dest.UpdateHash, src => src.MapFrom(p => p.PackageHash))
+                .ForMember(dest => dest.UpdateUri, src => src.MapFrom(p => p.PackageUri))
+                ;
+
+            AutoMapper.Mapper.AssertConfigurationIsValid();
+        }
+    }
+}

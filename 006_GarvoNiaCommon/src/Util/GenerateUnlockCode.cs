@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace GarvoNia.Common.Util
+{
+    public partial class GenerateUnlockCode : Form
+    {
+        public GenerateUnlockCode()
+        {
+            InitializeComponent();
+        }
+    }
+}
