@@ -69,14 +69,14 @@ namespace GarvoNia.PeldeLia
                 AutoMapperConfiguration.Configure();
 
                 // Launch updated main window
-                this.StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+                this.StartupUri = new Uri("src/MainWindow.xaml", UriKind.Relative);
             }
             catch (FileLoadException ex)
             {
                 _log.Debug("AutoMapper tried to load {0} and failed.", ex.FileName);
                 // A failed assembly load during startup switches to the update notification window
                 // instead of the main window.
-                this.StartupUri = new Uri("PeldeLiaUpdateNotification.xaml", UriKind.Relative);
+                this.StartupUri = new Uri("src/PeldeLiaUpdateNotification.xaml", UriKind.Relative);
             }
             catch (ConfigurationErrorsException ex)
             {

@@ -15,6 +15,7 @@ using System.Security.Cryptography;
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraPrinting;
 using Humanizer;
+using Resources = GarvoNia.PeldeLia.Properties;
 
 namespace GarvoNia.PeldeLia
 {

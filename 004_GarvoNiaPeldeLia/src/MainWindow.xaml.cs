@@ -320,8 +320,8 @@ namespace GarvoNia.PeldeLia {
                     "PeldeLia",
                     System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Information);
-                // The chassis is passed as the parameter, but CommandFirmwareUpdate_Executed works
-                // on _chassis, which is not set on this path.
+                // CommandFirmwareUpdate_Executed works on _chassis, so the gauge is set there first.
+                _chassis = args.Chassis;
                 PeldeLiaCommands.FirmwareUpdate.Execute(args.Chassis, this);
             } else {
                 ConnectToChassis(args.Chassis);
