@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using GarvoNia.Common.Win32;
+using static GarvoNia.Common.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace GarvoNia.Chassis

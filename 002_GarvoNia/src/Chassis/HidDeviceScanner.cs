@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using GarvoNia.Common.Win32;
+using static GarvoNia.Common.Win32;
 
 namespace GarvoNia.Chassis
 {

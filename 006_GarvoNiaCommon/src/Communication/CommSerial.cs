@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Threading;
 using NLog;
 using GarvoNia.Common.Util;
-using GarvoNia.Common.Extensions;
 
 
 namespace GarvoNia.Common.Communication

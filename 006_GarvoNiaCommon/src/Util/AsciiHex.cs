@@ -9,7 +9,7 @@ namespace GarvoNia.Common.Util
     /// Converts between ASCII hex text and numbers; conversion errors are traced and the converters
     /// return 0 instead of throwing.
     /// </summary>
-    public class AsciiHex
+    public static class AsciiHex
     {
         #region Member Vars and some core functions ======================================================
         /// <summary>
@@ -19,7 +19,7 @@ namespace GarvoNia.Common.Util
         internal static bool BigEndian = true;  // "Byte order describes whether the most-significant byte comes before the least-significant byte
                                                 //    in a multi-byte value such as a 32-bit integer". Yes I just stole that from wikipedia!
 
-        public static byte[] ToBytesBigEndian(string val)
+        public static byte[] ToBytesBigEndian(this string val)
         {
             // An odd trailing character is dropped from the count, so "ABC" gives one byte.
             byte[] result = new byte[val.Length / 2];
@@ -164,6 +164,11 @@ namespace GarvoNia.Common.Util
             return result;
         }
 
+        public static string AsASCIIHex(byte[] bytes)
+        {
+            return AsASCIIHex(bytes, false);
+        }
+
         /// <summary>
         /// bigEndian reverses the BitConverter bytes. On a little-endian host, 0x1234 as a short
         /// gives "1234" when true and "3412" when false.
@@ -207,7 +212,7 @@ namespace GarvoNia.Common.Util
             return AsASCIIHex(BitConverter.GetBytes(value), bigEndian);
         }
 
-        public static string AsASCIIHex(float value, bool bigEndian)
+        public static string AsASCIIHex(this float value, bool bigEndian)
         {
             return AsASCIIHex(BitConverter.GetBytes(value), bigEndian);
         }

@@ -23,7 +23,7 @@ namespace GarvoNia.Common.Util
 			
 			uint res3 = (val & 0x7FFFFF);
 
-			return BitConverter.GetBytes(res1 | res2 | res3).Reverse().ToArray();
+			return Enumerable.Reverse(BitConverter.GetBytes(res1 | res2 | res3)).ToArray();
 		}
 
 		public static float GetIEEEFloat(byte[] picBytes)

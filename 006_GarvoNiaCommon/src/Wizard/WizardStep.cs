@@ -90,7 +90,7 @@ namespace GarvoNia.Common.Wizard
 
         public virtual bool IsFinishEnabled
         {
-            get { return false; }
+            get { return IsFinishStep; }
         }
 
         public virtual void StepValidating(CancelEventArgs e)

@@ -1,8 +1,6 @@
 using System;
 using GarvoNia.Common.Communication;
 using GarvoNia.Common.XMODEMComm.XMLDefs;
-using GarvoNia.Common.RegEx;
-using GarvoNia.Common.RS485Comm;
 using GarvoNia.Common.XMODEMComm;
 
 namespace GarvoNia.Common.XMODEMComm.XMLDefs
