@@ -6,7 +6,7 @@ using GarvoNia.Common;
 using GarvoNia.Modules.nVisionModules;
 using GarvoNia.Common.Util;
 using GarvoNia.PeldeLia.nVisionConfig.Properties;
-using GarvoNia.CrystalCommon.Wizard;
+using GarvoNia.LanroVio.Wizard;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalibration;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalibration;
 
