@@ -10,7 +10,6 @@ using System.Net.NetworkInformation;
 using GarvoNia.Common.Util;
 using GarvoNia.Chassis.Common;
 using System.Collections;
-using GarvoNia.Common.RestDTO;
 using System.Collections.ObjectModel;
 using GarvoNia.PeldeLia.Properties;
 using System.Diagnostics;
@@ -63,10 +62,10 @@ namespace GarvoNia.PeldeLia
 
             // create a mapping for the products we're interested in
             _htProductIDMap.Add("CC", ProductIDs.PeldeLia);
-            _htProductIDMap.Add("NV", ProductIDs.NanoVNA_H);
-            _htProductIDMap.Add("PM", ProductIDs.PowerMeter);
-            _htProductIDMap.Add("RTD100", ProductIDs.RTD100);
-            _htProductIDMap.Add("MA20", ProductIDs.MA20);
+            _htProductIDMap.Add("NV", ProductIDs.nVChassis);
+            _htProductIDMap.Add("PM", ProductIDs.PMModule);
+            _htProductIDMap.Add("RTD100", ProductIDs.RTDModule);
+            _htProductIDMap.Add("MA20", ProductIDs.MA20Module);
 
             firmwareManager.FirmwareChanged += new FirmwareManager.FirmwareEventHandler(firmwareManager_FirmwareChanged);
             Settings.Default.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Default_PropertyChanged);
@@ -176,7 +175,7 @@ namespace GarvoNia.PeldeLia
         void firmwareManager_FirmwareChanged(object sender, FirmwareManager.FirmwareEventArgs e)
         {
             // look for updates when the user plugs in one of his devices and there's products we should check for updates for
-            if (e.Event == FirmwareManager.FirmwareEventArgs.FirmwareEvent.Added)
+            if (e.Event == FirmwareManager.FirmwareEventArgs.FirmwareEvent.FileAdded)
             {
                 if ((GarvoNia.PeldeLia.Properties.Settings.Default.AutoCheckForUpdates == true) && _products.Count > 0)
                 {
@@ -241,11 +240,10 @@ namespace GarvoNia.PeldeLia
                                     ProductIDs productID = (ProductIDs)_htProductIDMap[node.Attributes["Model"].Value];
                                     switch (productID)
                                     {
-                                        case ProductIDs.NanoVNA_H:
-                                        case ProductIDs.PowerMeter:
-                                        case ProductIDs.RTD100:
-                                        case ProductIDs.Micronix_4Axis:
-                                        case ProductIDs.MA20:
+                                        case ProductIDs.nVChassis:
+                                        case ProductIDs.PMModule:
+                                        case ProductIDs.RTDModule:
+                                        case ProductIDs.MA20Module:
                                             {
                                                 // collect firmware release data
                                                 int major = Convert.ToInt32(node.Attributes["MajorVersion"].Value);

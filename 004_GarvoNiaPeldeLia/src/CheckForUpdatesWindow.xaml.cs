@@ -74,16 +74,16 @@ namespace GarvoNia.PeldeLia
                     {
                         switch (module.ProductID)
                         {
-                            case ProductIDs.BAROMETRIC:
+                            case ProductIDs.BAROModule:
                                 _backgroundUpdateCheck.Add("BARO");
                                 break;
-                            case ProductIDs.MA20:
+                            case ProductIDs.MA20Module:
                                 _backgroundUpdateCheck.Add("MA20");
                                 break;
-                            case ProductIDs.POWERMETER:
+                            case ProductIDs.PMModule:
                                 _backgroundUpdateCheck.Add("PM");
                                 break;
-                            case ProductIDs.RTD100:
+                            case ProductIDs.RTDModule:
                                 _backgroundUpdateCheck.Add("RTD100");
                                 break;
                         }
@@ -189,7 +189,7 @@ namespace GarvoNia.PeldeLia
 
                 foreach (BackgroundUpdateCheck.UpdateInfo info in _backgroundUpdateCheck.SoftwareUpdateList)
                 {
-                    if (info.productID != ProductIDs.COMMUNICATIONS)
+                    if (info.productID != ProductIDs.PeldeLia)
                     {
                         continue;
                     }
@@ -208,19 +208,19 @@ namespace GarvoNia.PeldeLia
                     string strTemp = string.Empty;
                     switch (info.productID)
                     {
-                        case ProductIDs.NVISION:
+                        case ProductIDs.nVChassis:
                             strTemp = string.Format("nVision Chassis Firmware - {0}", info.ReleaseName);
                             break;
-                        case ProductIDs.POWERMETER:
+                        case ProductIDs.PMModule:
                             strTemp = string.Format("Pressure Module Firmware - {0}", info.ReleaseName);
                             break;
-                        case ProductIDs.RTD100:
+                        case ProductIDs.RTDModule:
                             strTemp = string.Format("RTD100 Module Firmware - {0}", info.ReleaseName);
                             break;
-                        case ProductIDs.MA20:
+                        case ProductIDs.MA20Module:
                             strTemp = string.Format("MA20 Module Firmware - {0}", info.ReleaseName);
                             break;
-                        case ProductIDs.BAROMETRIC:
+                        case ProductIDs.BAROModule:
                             strTemp = string.Format("BARO Module Firmware - {0}", info.ReleaseName);
                             break;
                         default:
@@ -287,7 +287,7 @@ namespace GarvoNia.PeldeLia
             _pbDownload.Visibility = Visibility.Hidden;
             _pbDownload.Value = _pbDownload.Minimum;
             if (_backgroundUpdateCheck.SoftwareUpdateList.Count > 0 &&
-                _backgroundUpdateCheck.SoftwareUpdateList[0].productID == ProductIDs.COMMUNICATIONS &&
+                _backgroundUpdateCheck.SoftwareUpdateList[0].productID == ProductIDs.PeldeLia &&
                 _backgroundUpdateCheck.SoftwareUpdateList[0].LocalFileName != null &&
                _bAskToLaunchInstaller)
             {

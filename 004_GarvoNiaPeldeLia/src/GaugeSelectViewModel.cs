@@ -1,5 +1,4 @@
 using GarvoNia.Chassis;
-using GarvoNia.Updates.Gauges;
 using Humanizer;
 using System.Windows.Media.Imaging;
 

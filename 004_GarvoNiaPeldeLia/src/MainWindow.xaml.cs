@@ -20,7 +20,6 @@ namespace GarvoNia.PeldeLia {
     using System.Windows.Media;
     using System.Windows.Interop;
     using System.IO.Ports;
-    using GarvoNia.Chassis.Common.SerialCommunication;
     using System.Text;
     using Microsoft.Win32;
     using System.Runtime.InteropServices;
@@ -362,7 +361,7 @@ namespace GarvoNia.PeldeLia {
         /// and going are left to the select screen.
         /// </summary>
         private void _chassisManager_ChassisEvent(object sender, ChassisManager.ChassisEventArgs e) {
-            if (e.Event == ChassisManager.ChassisEventArgs.ChassisEvent.Removed) {
+            if (e.Event == ChassisManager.ChassisEventArgs.ChassisEvent.ChassisRemoved) {
                 if (_chassis != null && e.Chassis.Equals(_chassis)) {
                     // Somehow, the currently connected chassis was removed.
                     //  ie. HPC, the remote module card was removed, or the unit turned off
@@ -518,7 +517,7 @@ namespace GarvoNia.PeldeLia {
 
                 // Pending firmware changes on a corrupted gauge block leaving, since leaving would
                 // strand the gauge with unusable firmware.
-                if (_chassis.HasFirmwareUpdateChanges() && _chassis.State == ChassisBase.ChassisState.Corrupted) {
+                if (_chassis.HasFirmwareUpdateChanges() && _chassis.State == ChassisBase.ChassisState.ProgramCorrupt) {
                     _log.Debug("Chassis has firmware changes, but the firmware is corrupt. Don't allow disconnect or close.");
                     canClose = false;
                 }
@@ -767,7 +766,7 @@ namespace GarvoNia.PeldeLia {
             bool canClose = true;
 
             if (_chassis != null) {
-                canClose = (_chassis.State == ChassisBase.ChassisState.Corrupted || _chassis.State == ChassisBase.ChassisState.Connected) && this.AppMode == AppMode.FirmwareUpdate;
+                canClose = (_chassis.State == ChassisBase.ChassisState.ProgramCorrupt || _chassis.State == ChassisBase.ChassisState.Operational) && this.AppMode == AppMode.FirmwareUpdate;
             }
 
             e.CanExecute = (this.AppMode == AppMode.ConfigChassis) || canClose;
@@ -892,7 +891,7 @@ namespace GarvoNia.PeldeLia {
         /// while a gauge is Corrupted or in Error.
         /// </summary>
         private void CommandUpdateGauge_CanExecute(object sender, CanExecuteRoutedEventArgs e) {
-            e.CanExecute = (_chassis != null && _chassis.HasChanges && _chassis.State == ChassisBase.ChassisState.Connected);
+            e.CanExecute = (_chassis != null && _chassis.HasChanges && _chassis.State == ChassisBase.ChassisState.Operational);
         }
 
         /// <summary>

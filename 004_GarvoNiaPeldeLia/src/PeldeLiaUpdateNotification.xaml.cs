@@ -8,9 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Windows.Media.Animation;
 using System.Net.Http;
-using GarvoNia.Utilities;
-using GarvoNia.UpdateClient;
-using GarvoNia.UpdateCommon;
 
 namespace GarvoNia.PeldeLia
 {

@@ -65,7 +65,7 @@ namespace GarvoNia.PeldeLia
 
             switch (chassisEventArgs.Event)
             {
-                case ChassisManager.ChassisEventArgs.ChassisEvent.Added:
+                case ChassisManager.ChassisEventArgs.ChassisEvent.ChassisAdded:
                     // create a viewmodel to pass to the select gauge control. This way the select gauge control
                     // is not tightly bound to the chassis, which would introduce additional complexity and
                     // testing requirements.
@@ -81,13 +81,13 @@ namespace GarvoNia.PeldeLia
                     // This default instance is always replaced by one of the branches below.
                     var selectGaugeControl = new SelectGaugeControl();
                     if (chassisEventArgs.Chassis is ChassisnVision
-                        && chassisEventArgs.Chassis.State == ChassisBase.ChassisState.Good)
+                        && chassisEventArgs.Chassis.State == ChassisBase.ChassisState.Operational)
                     {
                         selectGaugeControl = new NvisionSelectGaugeControl(viewModel);
                     }
 
                     else if (chassisEventArgs.Chassis is ChassisnVision
-                             && chassisEventArgs.Chassis.State == ChassisBase.ChassisState.Corrupt)
+                             && chassisEventArgs.Chassis.State == ChassisBase.ChassisState.ProgramCorrupt)
                     {
                         // A corrupt nVision gets a tile built from the chassis itself, not from
                         // the view model.
@@ -105,7 +105,7 @@ namespace GarvoNia.PeldeLia
                     GaugeSelectPanel.Children.Add(selectGaugeControl);
                     break;
 
-                case ChassisManager.ChassisEventArgs.ChassisEvent.Removed:
+                case ChassisManager.ChassisEventArgs.ChassisEvent.ChassisRemoved:
                     // The Cast throws if the panel holds any child that is not a
                     // SelectGaugeControl.
                     var chassisToRemoveFromViewModels =
@@ -132,7 +132,7 @@ namespace GarvoNia.PeldeLia
 
             switch (scanEventArgs.Status)
             {
-                case ChassisManager.ScanStatus.Started:
+                case ChassisManager.ScanStatus.ScanStarted:
                     _log.Debug("ChassisManager scan started");
                     GaugeScanStarted?.Invoke(this, new EventArgs());
                     // The children are copied to a list first because removing from the panel
@@ -149,7 +149,7 @@ namespace GarvoNia.PeldeLia
 
                     break;
 
-                case ChassisManager.ScanStatus.Finished:
+                case ChassisManager.ScanStatus.ScanFinished:
                     {
                         _log.Debug("ChassisManager scan finished");
 

@@ -118,7 +118,7 @@ namespace GarvoNia.nVision
         /// </summary>
         private void Default_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (_chassis != null && _chassis.State != ChassisBase.ChassisState.Updating)
+            if (_chassis != null && _chassis.State != ChassisBase.ChassisState.UpdatingFirmware)
             {
                 if (e.PropertyName == "AllowAllFirmwareUpdates")
                 {
@@ -264,7 +264,7 @@ namespace GarvoNia.nVision
 
                     // Empty slots show only the position and model, with no serial number or
                     // version.
-                    if (module.Type != ModuleTypes.Empty)
+                    if (module.Type != ModuleBase.ModuleTypes.Empty)
                     {
                         lblDescription.Text = string.Format("{0}\n{1}\nSN: {2}\n{3}", posString, module.Model,
                                                             module.SerialNumber, module.FirmwareVersion);
@@ -925,7 +925,7 @@ namespace GarvoNia.nVision
                 var ckFirmware = (CheckBox)GetPanelControl(panel, "checkbox", typeof(CheckBox));
                 var cbFirmware = (ComboBox)GetPanelControl(panel, "firmware", typeof(ComboBox));
                 var lblStatus  = (Label)GetPanelControl(panel, "status", typeof(Label));
-                var             productId    = ProductIDs.Reserved;
+                var             productId    = ProductIDs.Invalid;
                 var              versionMajor = 0;
                 var              versionMinor = 0;
                 var              moduleState  = ModuleBase.ModuleFirmwareState.Operational;
@@ -939,7 +939,7 @@ namespace GarvoNia.nVision
                     productId    = chassis.ProductID;
 
                     // A corrupted chassis is handled like a module whose firmware must be updated.
-                    if (chassis.State == ChassisBase.ChassisState.Corrupted)
+                    if (chassis.State == ChassisBase.ChassisState.ProgramCorrupt)
                     {
                         moduleState = ModuleBase.ModuleFirmwareState.RequiresUpdate;
                     }
@@ -1089,7 +1089,7 @@ namespace GarvoNia.nVision
         {
             // Note: Cannot reference _mainWindow due to race condition issues after
             // disconnecting from the current chassis
-            if (_chassis != null && _chassis.State == ChassisBase.ChassisState.Updating)
+            if (_chassis != null && _chassis.State == ChassisBase.ChassisState.UpdatingFirmware)
             {
                 // An update in progress lets validation pass.
                 e.Cancel = false;
@@ -1126,7 +1126,7 @@ namespace GarvoNia.nVision
                 _timerChassisPing.IsEnabled = false;
 
                 // No pings are sent while firmware is being written.
-                if (_chassis.State != ChassisBase.ChassisState.Updating)
+                if (_chassis.State != ChassisBase.ChassisState.UpdatingFirmware)
                 {
                     _chassis.Ping();
                 }

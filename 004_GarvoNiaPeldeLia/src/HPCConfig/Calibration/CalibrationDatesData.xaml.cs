@@ -32,10 +32,10 @@ namespace GarvoNia.PeldeLia.HPCConfig.Calibration
         /// </summary>
         public Dictionary<ChassisHPC.WarningDisplayOption, String> DisplayWarningTypes = new Dictionary<ChassisHPC.WarningDisplayOption, string>()
         {
-            {ChassisHPC.WarningDisplayOption.Off,           "Disabled"},
-            {ChassisHPC.WarningDisplayOption.Alternating,   "Alternate with Readings"},
+            {ChassisHPC.WarningDisplayOption.Hidden,           "Disabled"},
+            {ChassisHPC.WarningDisplayOption.AlternateWithReadings,   "Alternate with Readings"},
             {ChassisHPC.WarningDisplayOption.Always,        "Always"},
-            {ChassisHPC.WarningDisplayOption.Startup,       "On Startup"},
+            {ChassisHPC.WarningDisplayOption.GaugeStartup,       "On Startup"},
         };
 
         DateTime? _currentCalOn;

@@ -1,5 +1,4 @@
 using GarvoNia.Chassis.Common.RemoteModules;
-using GarvoNia.Chassis.Common.RemoteModules.DTO;
 using GarvoNia.Common;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules;

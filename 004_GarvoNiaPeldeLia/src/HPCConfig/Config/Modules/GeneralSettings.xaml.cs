@@ -46,7 +46,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
             // is still false, so the module is not written back on load.
             MaximumResolutionComboBox.SelectedValue = hpcModule.MaximumDisplayResolution;
 
-            if (hpcModule.Type == ModuleBase.ModuleTypes.PressureModule)
+            if (hpcModule.Type == ModuleBase.ModuleTypes.Pressure)
             {
                 SetupPressureSettings(_module.FilterTime, _module.ZeroLimit, _module.BaseUnit, _module.OverPressureCount);
             }
