@@ -183,7 +183,7 @@ namespace GarvoNia.PeldeLia
                     // This uses 230400 baud here; Erase uses 115200. If the connect fails nothing
                     // is programmed, but the archive is still finished and the window still
                     // closes.
-                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.StreamDL3, 230400)))
+                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.LPC2468, 230400)))
                     {
                         var hexFile = App.FirmwarePath + "DL2_Diagnostic.hex";
                         var userData = new object();
@@ -195,7 +195,7 @@ namespace GarvoNia.PeldeLia
                         // The handler is detached before Reset, and 100% is then reported by hand
                         // so the bar ends full.
                         fm.ProgressChanged -= _fm_ProgressChanged;
-                        fm.Reset(FlashMagic.ResetType.BlankChecking, (uint)startAddress);
+                        fm.Reset(FlashMagic.ResetType.FM_EXECUTE, (uint)startAddress);
 
                         _fm_ProgressChanged(this, new ProgressChangedEventArgs(100, null));
                         fm.Disconnect();
@@ -296,7 +296,7 @@ namespace GarvoNia.PeldeLia
 
                     var fm = new FlashMagic();
 
-                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.StreamDL3, 230400)))
+                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.LPC2468, 230400)))
                     {
                         var hexFile = App.FirmwarePath + "DL2_Diagnostic.hex";
                         var userData = new object();
@@ -305,7 +305,7 @@ namespace GarvoNia.PeldeLia
                         fm.Program(hexFile, userData, false);
                         var startAddress = fm.StartAddress >= 0 ? fm.StartAddress : 0x40000200;
                         fm.ProgressChanged -= _fm_ProgressChanged;
-                        fm.Reset(FlashMagic.ResetType.BlankChecking, (uint)startAddress);
+                        fm.Reset(FlashMagic.ResetType.FM_EXECUTE, (uint)startAddress);
 
                         _fm_ProgressChanged(this, new ProgressChangedEventArgs(100, null));
                         fm.Disconnect();
@@ -380,7 +380,7 @@ namespace GarvoNia.PeldeLia
                     var portName = _chassis.PortName;
                     _chassis.Disconnect();
 
-                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.StreamDL3, 115200)))
+                    if (FlashMagic.Succeeded(fm.Connect(portName, FlashMagic.Device.LPC2468, 115200)))
                     {
                         var hexFile = App.FirmwarePath + "DL2_Diagnostic.hex";
                         var userData = new object();
@@ -393,7 +393,7 @@ namespace GarvoNia.PeldeLia
                         var startAddress = fm.StartAddress >= 0 ? fm.StartAddress : 0x40000200;
                         fm.ProgressChanged -= _fm_ProgressChanged;
 
-                        fm.Reset(FlashMagic.ResetType.BlankChecking, (uint)startAddress);
+                        fm.Reset(FlashMagic.ResetType.FM_EXECUTE, (uint)startAddress);
                         fm.Disconnect();
 
                         // Only serial ports (a "COM" prefix in any case) get the post-reset
@@ -516,31 +516,28 @@ namespace GarvoNia.PeldeLia
 
             switch (e.Status)
             {
-                case ChassisnVision.ImageEventArgs.ImageEventType.ERASE_FLASH:
+                case ChassisnVision.ImageEventArgs.ImageEventType.EraseFlash:
                     _lblStatus.Content = string.Format("Erasing Flash\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.READ_CHASSIS_INFO:
+                case ChassisnVision.ImageEventArgs.ImageEventType.ReadDiagInfo:
                     _lblStatus.Content = string.Format("Reading Chassis\nInformation {0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.READ_EE:
+                case ChassisnVision.ImageEventArgs.ImageEventType.ReadEE:
                     _lblStatus.Content = string.Format("Reading EEPROM\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.READ_FLASH:
+                case ChassisnVision.ImageEventArgs.ImageEventType.ReadFlash:
                     _lblStatus.Content = string.Format("Reading Flash\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.READ_NVRAM:
+                case ChassisnVision.ImageEventArgs.ImageEventType.ReadNVRAM:
                     _lblStatus.Content = string.Format("Reading NVRAM\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.WFT:
-                    _lblStatus.Content = string.Format("WFT\n{0} of {1}", e.Value, e.Limit);
-                    break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.WRITE_EE:
+                case ChassisnVision.ImageEventArgs.ImageEventType.WriteEE:
                     _lblStatus.Content = string.Format("Write EEPROM\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.WRITE_FLASH:
+                case ChassisnVision.ImageEventArgs.ImageEventType.WriteFlash:
                     _lblStatus.Content = string.Format("Write Flash\n{0} of {1}", e.Value, e.Limit);
                     break;
-                case ChassisnVision.ImageEventArgs.ImageEventType.WRITE_NVRAM:
+                case ChassisnVision.ImageEventArgs.ImageEventType.WriteNVRAM:
                     _lblStatus.Content = string.Format("Write NVRAM\n{0} of {1}", e.Value, e.Limit);
                     break;
             }

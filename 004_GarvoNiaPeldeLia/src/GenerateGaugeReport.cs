@@ -130,9 +130,9 @@ namespace GarvoNia.PeldeLia
             foreach (PropBase p in propBag.Props.Where(p => p is PropBag))
             {
                 PropBag pb = (PropBag)p;
-                // A child bag with no module type stays as Base. Base is not listed in the switch
+                // A child bag with no module type stays as Unknown. Unknown is not listed in the switch
                 // below, so that bag adds no section.
-                Modules.ModuleBase.ModuleTypes type = Modules.ModuleBase.ModuleTypes.Base;
+                Modules.ModuleBase.ModuleTypes type = Modules.ModuleBase.ModuleTypes.Unknown;
                 if (pb.Contains("PROPKEY_MODULETYPE"))
                 {
                     type = (Modules.ModuleBase.ModuleTypes)pb.GetCurrentValue("PROPKEY_MODULETYPE");
@@ -141,11 +141,9 @@ namespace GarvoNia.PeldeLia
                 // the report.
                 switch (type)
                 {
-                    case Modules.ModuleBase.ModuleTypes.Thermocouple:
-                    case Modules.ModuleBase.ModuleTypes.Accel:
-                    case Modules.ModuleBase.ModuleTypes.AnalogIo:
-                    case Modules.ModuleBase.ModuleTypes.Rtd:
-                    case Modules.ModuleBase.ModuleTypes.Asg31x:
+                    case Modules.ModuleBase.ModuleTypes.AnalogModule:
+                    case Modules.ModuleBase.ModuleTypes.RTD100:
+                    case Modules.ModuleBase.ModuleTypes.BARO:
                         xdoc.Root.Add(GetModuleDiv(identityTemplate, detailsTemplate, pb, type));
                         break;
                 }
@@ -406,9 +404,9 @@ namespace GarvoNia.PeldeLia
                             alValue = ((float)p.LastWrittenValue).ToString("0.000");
                             break;
                         case "PROPKEY_MODULE_ENABLED":
-                            // This setting is reported only for Asg31x modules; any other module
+                            // This setting is reported only for BARO modules; any other module
                             // type writes no row for it.
-                            if (type != Modules.ModuleBase.ModuleTypes.Asg31x) continue;
+                            if (type != Modules.ModuleBase.ModuleTypes.BARO) continue;
                             Description = Resources.ar_al_report.DescAbsoluteModeEnabled;
                             arValue = ((bool)p.InitialValue) ? Resources.ar_al_report.Enabled : Resources.ar_al_report.Disabled;
                             alValue = ((bool)p.LastWrittenValue) ? Resources.ar_al_report.Enabled : Resources.ar_al_report.Disabled;
@@ -439,7 +437,7 @@ namespace GarvoNia.PeldeLia
                     // decimal, e.g. 1.000001 and 1.000002 under "0.00000", count as unchanged.
                     alValue = (retVal == true) ? String.Format("<{0}>{1}</{0}>", HTML_BOLD, alValue) : alValue;
                     // Shading follows the position in moduleProps, so skipped keys such as
-                    // PROPKEY_MODULE_ENABLED on a non-Asg31x module break the alternation.
+                    // PROPKEY_MODULE_ENABLED on a non-BARO module break the alternation.
                     AddRow(detailsTable, Description, arValue, alValue, ((i % 2) == 0));
                 }
             }

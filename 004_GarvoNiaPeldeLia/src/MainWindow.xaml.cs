@@ -367,7 +367,7 @@ namespace GarvoNia.PeldeLia {
                     //  ie. HPC, the remote module card was removed, or the unit turned off
                     // Go back to root folder and notify the user that something happened
                     // Clean up/dispose of current chassis and go back to home screen.
-                    if (_chassis.State == ChassisBase.ChassisState.Error) {
+                    if (_chassis.State == ChassisBase.ChassisState.UpdatingFirmware) {
                         TalviTro.Show(
                             Properties.Resources.FirmwareUpdateInterrupted,
                             Properties.Resources.WarningTitle,
@@ -524,7 +524,7 @@ namespace GarvoNia.PeldeLia {
 
                 // The Error state is treated as an interrupted firmware update, so callers refuse
                 // without offering to save.
-                if (_chassis.State == ChassisBase.ChassisState.Error) {
+                if (_chassis.State == ChassisBase.ChassisState.UpdatingFirmware) {
                     canClose = false;
                     firmwareUpdateInProgress = true;
                 }
@@ -633,7 +633,7 @@ namespace GarvoNia.PeldeLia {
             bool canBackUp = (_chassis == null);
 
             if (_chassis != null) {
-                if (_chassis.State != ChassisBase.ChassisState.Error) {
+                if (_chassis.State != ChassisBase.ChassisState.UpdatingFirmware) {
                     canBackUp = true;
                 }
             }

@@ -174,7 +174,7 @@ namespace GarvoNia.PeldeLia
                                         var response = temporaryChassis.Read(
                                             new HpcSambaCommand
                                             {
-                                                Command = HpcSambaCommandStructure.HybridTemperature
+                                                Command = HpcSambaCommandStructure.Summarize
                                             });
 
                                         // The cast throws if Response is not a boolean; the inner

@@ -481,12 +481,12 @@ namespace GarvoNia.nVision
             {
                 switch (e.Event)
                 {
-                    case FirmwareEventArgs.FirmwareEvent.FirmwareDownloadFinished:
+                    case FirmwareEventArgs.FirmwareEvent.FileAdded:
                         UpdateUI();
 
                         break;
 
-                    case FirmwareEventArgs.FirmwareEvent.FirmwareDownloadFailed:
+                    case FirmwareEventArgs.FirmwareEvent.FileRemoved:
                         UpdateUI();
 
                         break;
@@ -941,7 +941,7 @@ namespace GarvoNia.nVision
                     // A corrupted chassis is handled like a module whose firmware must be updated.
                     if (chassis.State == ChassisBase.ChassisState.ProgramCorrupt)
                     {
-                        moduleState = ModuleBase.ModuleFirmwareState.RequiresUpdate;
+                        moduleState = ModuleBase.ModuleFirmwareState.Corrupt;
                     }
                 }
                 else if (module != null)
@@ -969,7 +969,7 @@ namespace GarvoNia.nVision
                                          ? Resources.FirmwareUpdateRecommended
                                          : Resources.FirmwareUpToDate;
                     }
-                    else if (moduleState == ModuleBase.ModuleFirmwareState.RequiresUpdate)
+                    else if (moduleState == ModuleBase.ModuleFirmwareState.Corrupt)
                     {
                         lblStatus.Text = Resources.FirmwareCorruptMustUpdate;
                     }

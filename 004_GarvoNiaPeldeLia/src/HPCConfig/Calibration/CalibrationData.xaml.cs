@@ -77,9 +77,9 @@ namespace GarvoNia.PeldeLia.HPCConfig.Calibration
                 // conversion.
                 double o = _moduleHPC.UserOffset;
 
-                // nVision and VacuumPro keep their offset in psig, so it is converted to the
+                // Pressure modules keep their offset in psig, so it is converted to the
                 // module's base unit for display.
-                if (_moduleHPC.Type == ModuleBase.ModuleTypes.nVision || _moduleHPC.Type == ModuleBase.ModuleTypes.VacuumPro)
+                if (_moduleHPC.Type == ModuleBase.ModuleTypes.Pressure)
                 {
                     Unit.Units convTo = Unit.FromString(_moduleHPC.BaseUnit);
                     o = Unit.Convert(_moduleHPC.UserOffset, Unit.Units.psig, convTo);
@@ -126,7 +126,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Calibration
 
             if (_moduleHPC != null)
             {
-                bool isPressureValue = _moduleHPC.Type == ModuleBase.ModuleTypes.nVision || _moduleHPC.Type == ModuleBase.ModuleTypes.VacuumPro;
+                bool isPressureValue = _moduleHPC.Type == ModuleBase.ModuleTypes.Pressure;
 
                 _moduleHPC.UserSpan = userSpan;
                 // Non-pressure HPC types get the typed offset unchanged, mirroring the display
@@ -167,7 +167,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Calibration
             _btnCancel.Visibility = showTextboxesWhenEdit;
 
             // Meta: Hide Stuff for MVS
-            if (_moduleHPC?.Type.Equals(ModuleBase.ModuleTypes.VacuumPro) == true ||
+            if (_moduleHPC?.Type.Equals(ModuleBase.ModuleTypes.Pressure) == true ||
                 _remoteMod is RemoteModuleAPMi)
             {
                 // Collapsed instead of Hidden so the offset row takes no space; this runs last and

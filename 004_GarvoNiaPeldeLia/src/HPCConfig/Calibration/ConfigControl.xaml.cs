@@ -54,8 +54,8 @@ namespace GarvoNia.PeldeLia.HPCConfig.Calibration
                         moduleConfig.GeneralSettings.Children.Add(new GeneralSettings(_chassis, moduleHPC));
 
                         var calibration = new CalibrationData(moduleHPC);
-                        // The enabled-units panel is added only for VacuumPro modules.
-                        if (moduleHPC.Type.Equals(ModuleBase.ModuleTypes.VacuumPro))
+                        // The enabled-units panel is added only for pressure modules.
+                        if (moduleHPC.Type.Equals(ModuleBase.ModuleTypes.Pressure))
                         {
                             moduleConfig.EnabledUnitsPanel.Children.Add(new EnabledUnits(moduleHPC));
                         }

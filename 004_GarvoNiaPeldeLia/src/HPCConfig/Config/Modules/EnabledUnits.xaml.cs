@@ -51,9 +51,9 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
             // exponent notation.
             _cbResolution.Items.Add(0.00001.ToString("f5", System.Globalization.CultureInfo.CurrentCulture));
 
-            // Only HPC_Backup modules list units in the fixed order and show user-unit values.
+            // Only pressure modules list units in the fixed order and show user-unit values.
             // Other module types list their available units as given.
-            if (module.Type == ModuleBase.ModuleTypes.HPC_Backup)
+            if (module.Type == ModuleBase.ModuleTypes.Pressure)
             {
                 foreach (var orderedPressureUnit in _orderedPressureUnits)
                 {

@@ -15,7 +15,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
         {
             InitializeComponent();
 
-            if (module.Type == ModuleBase.ModuleTypes.Barometer)
+            if (module.Type == ModuleBase.ModuleTypes.BARO)
             {
                 _lblModuleLabel.Visibility = Visibility.Hidden;
                 _lblModel.Visibility = Visibility.Hidden;
