@@ -96,8 +96,10 @@ namespace GarvoNia.Common.Util
             long position = stream.Position;
             try
             {
-                // Oversize or unreadable streams are logged and reported as not binary.
-                if (stream.Length > (2 * 1024 * 1024)) // a 2MB file is the current limit on .bin files
+                // Oversize or unreadable streams are logged and reported as not binary. A zip entry's
+                // stream has no length (SharpZipLib throws on Length), so only seekable streams are
+                // measured; the check reads 256 bytes at most either way.
+                if (stream.CanSeek && stream.Length > (2 * 1024 * 1024)) // a 2MB file is the current limit on .bin files
                 { throw new Exception("2MB Flash size is the current limit on .bin files"); }
                 if (stream.CanSeek) { stream.Seek(0, SeekOrigin.Begin); }
                 bBin = false;
