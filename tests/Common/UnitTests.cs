@@ -98,3 +98,19 @@ namespace PeldeLia.Tests.Common
         }
     }
 }
+
+namespace PeldeLia.Tests.Common
+{
+    public class DataTimeFormatTests
+    {
+        [Fact]
+        public void EachFormatShowsItsOwnLabelFromTheResources()
+        {
+            var labels = System.Enum.GetValues(typeof(GarvoNia.Common.Util.DataTimeFormat.DataFormat))
+                .Cast<GarvoNia.Common.Util.DataTimeFormat.DataFormat>()
+                .Select(f => new GarvoNia.Common.Util.DataTimeFormat(f).ToString()).ToList();
+            Assert.Equal("DD/MM/YY hh:mm:ss", labels[0]);
+            Assert.Equal(labels.Count, labels.Distinct().Count());
+        }
+    }
+}
