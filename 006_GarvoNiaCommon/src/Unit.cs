@@ -139,7 +139,8 @@ namespace GarvoNia.Common
         }
 
         /// <summary>
-        /// Unit-mask bits of the RTD100 and the psi bit of a pressure module.
+        /// Unit-mask bits of the RTD100, one bit each in the order the module lists its units, and
+        /// the psi bit of a pressure module (1, as ModulePressure gives it).
         /// </summary>
         public enum Bitmask : uint
         {
