@@ -48,16 +48,24 @@ namespace DevExpress.Pdf
 			var signature = options?.Signature;
 			if (signature != null)
 			{
-				DigitalSignatureHandler.ForDocument(_document, new NamedSigner(signature), new DigitalSignatureOptions
-				{
-					ContactInfo = signature.ContactInfo,
-					Location = signature.Location,
-					Reason = signature.Reason,
-					Rectangle = new XRect(0, 0, 0, 0),
-					PageIndex = 0
-				});
+				var signatureOptions = new DigitalSignatureOptions();
+				SetOption(signatureOptions, nameof(DigitalSignatureOptions.ContactInfo), signature.ContactInfo);
+				SetOption(signatureOptions, nameof(DigitalSignatureOptions.Location), signature.Location);
+				SetOption(signatureOptions, nameof(DigitalSignatureOptions.Reason), signature.Reason);
+				SetOption(signatureOptions, nameof(DigitalSignatureOptions.Rectangle), new XRect(0, 0, 0, 0));
+				SetOption(signatureOptions, nameof(DigitalSignatureOptions.PageIndex), 0);
+				DigitalSignatureHandler.ForDocument(_document, new NamedSigner(signature), signatureOptions);
 			}
 			_document.Save(path);
+		}
+
+		/// <summary>
+		/// PDFsharp's builds for .NET 6 and later declare the options init-only, which is another method than the setter
+		/// of the .NET Standard build this is compiled against; setting them by reflection works with either.
+		/// </summary>
+		private static void SetOption(DigitalSignatureOptions options, string name, object value)
+		{
+			typeof(DigitalSignatureOptions).GetProperty(name).SetValue(options, value);
 		}
 
 		/// <summary>PDFsharp's signer, under the signer name the signature gives (the certificate's own name otherwise).</summary>

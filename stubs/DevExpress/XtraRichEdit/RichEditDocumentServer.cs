@@ -45,7 +45,7 @@ namespace DevExpress.XtraRichEdit
 			var lines = new List<string>();
 			foreach (string raw in WebUtility.HtmlDecode(html).Split('\n'))
 			{
-				string line = raw.Trim();
+				string line = raw.Trim(' ', '\t', '\r');
 				if (line.Length == 0 && (lines.Count == 0 || lines[lines.Count - 1].Length == 0 || lines[lines.Count - 1] == PageBreak))
 					continue;
 				lines.Add(line);
