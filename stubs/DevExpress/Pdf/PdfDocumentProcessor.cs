@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Signatures;
 
@@ -34,10 +35,15 @@ namespace DevExpress.Pdf
 			_document = PdfReader.Open(copy, PdfDocumentOpenMode.Modify);
 		}
 
-		/// <summary>Embeds a file in the document (listed in its EmbeddedFiles name tree).</summary>
+		/// <summary>Embeds a file in the document (listed in its EmbeddedFiles name tree), with its description if it has one.</summary>
 		public void AttachFile(PdfFileAttachment attachment)
 		{
 			_document.AddEmbeddedFile(attachment.FileName, new MemoryStream(attachment.Data));
+			if (string.IsNullOrEmpty(attachment.Description))
+				return;
+			var names = _document.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles")?.Elements.GetArray("/Names");
+			if (names != null && names.Elements.Count >= 2 && names.Elements.GetReference(names.Elements.Count - 1)?.Value is PdfDictionary fileSpecification)
+				fileSpecification.Elements["/Desc"] = new PdfString(attachment.Description);
 		}
 
 		/// <summary>Saves the document, signed when the options carry a signature.</summary>
