@@ -66,8 +66,8 @@ namespace DevExpress.Pdf
 		}
 
 		/// <summary>
-		/// PDFsharp's builds for .NET 6 and later declare the options init-only, which is another method than the setter
-		/// of the .NET Standard build this is compiled against; setting them by reflection works with either.
+		/// PDFsharp's .NET Standard build (which this is compiled against) declares the options init-only, its .NET 6+
+		/// builds as plain setters: another method signature. Setting them by reflection works with whichever is loaded.
 		/// </summary>
 		private static void SetOption(DigitalSignatureOptions options, string name, object value)
 		{
