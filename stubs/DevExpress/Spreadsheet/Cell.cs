@@ -83,7 +83,6 @@ namespace DevExpress.Spreadsheet
 
 		public string NumberFormat
 		{
-			get => XLCell.Style.NumberFormat.Format;
 			set => XLCell.Style.NumberFormat.Format = value;
 		}
 

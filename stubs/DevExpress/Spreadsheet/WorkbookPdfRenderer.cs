@@ -159,7 +159,7 @@ namespace DevExpress.Spreadsheet
 			}
 			foreach (var shape in sheet.Shapes)
 			{
-				string text = shape.ShapeText.Characters().Text;
+				string text = shape.PlainText;
 				items.Add(new Item { Rect = SheetGeometry.AnchorRect(ws, shape.Anchor), Draw = (g, r, s) => DrawLines(g, text, r, 11 * s) });
 			}
 			for (int i = 0; i < sheet.Charts.Count; i++)

@@ -73,7 +73,7 @@ namespace DevExpress.Spreadsheet.Charts
 				_element.AddChild(unit);
 		}
 
-		public ChartTitle Title => new ChartTitle(_element, _chart);
+		public ChartTitle Title => new ChartTitle(_element);
 
 		public ChartGridlines MajorGridlines => new ChartGridlines(_element);
 
@@ -177,12 +177,10 @@ namespace DevExpress.Spreadsheet.Charts
 	public class ChartTitle
 	{
 		private readonly OpenXmlCompositeElement _owner;
-		private readonly Chart _chart;
 
-		internal ChartTitle(OpenXmlCompositeElement owner, Chart chart)
+		internal ChartTitle(OpenXmlCompositeElement owner)
 		{
 			_owner = owner;
-			_chart = chart;
 		}
 
 		internal C.Title Element
@@ -330,12 +328,11 @@ namespace DevExpress.Spreadsheet.Charts
 
 		public bool Visible
 		{
-			get => _axis.GetFirstChild<C.MajorGridlines>() != null;
 			set
 			{
 				if (!value)
 					_axis.RemoveAllChildren<C.MajorGridlines>();
-				else if (!Visible)
+				else if (_axis.GetFirstChild<C.MajorGridlines>() == null)
 					_axis.AddChild(new C.MajorGridlines());
 			}
 		}

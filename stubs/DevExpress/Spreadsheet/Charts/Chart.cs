@@ -85,7 +85,7 @@ namespace DevExpress.Spreadsheet.Charts
 
 		internal C.PlotArea PlotArea => ChartElement.PlotArea;
 
-		public ChartTitle Title => new ChartTitle(ChartElement, this);
+		public ChartTitle Title => new ChartTitle(ChartElement);
 
 		public SeriesCollection Series => new SeriesCollection(this);
 

@@ -64,6 +64,10 @@ namespace DevExpress.Spreadsheet.Drawings
 		{
 			Deleted = true;
 		}
+
+		/// <summary>The shape's text, one line per paragraph.</summary>
+		internal string PlainText => string.Join("\n", (Element.TextBody?.Elements<A.Paragraph>() ?? Enumerable.Empty<A.Paragraph>())
+														  .Select(p => string.Concat(p.Descendants<A.Text>().Select(t => t.Text))));
 	}
 
 	public class ShapeText
@@ -91,14 +95,9 @@ namespace DevExpress.Spreadsheet.Drawings
 			_shape = shape;
 		}
 
-		/// <summary>
-		/// The text, one line per paragraph. Setting it writes one paragraph per line, each in the look of the shape's
-		/// first run.
-		/// </summary>
+		/// <summary>Writes the text as one paragraph per line, each in the look of the shape's first run.</summary>
 		public string Text
 		{
-			get => string.Join("\n", (_shape.Element.TextBody?.Elements<A.Paragraph>() ?? Enumerable.Empty<A.Paragraph>())
-											.Select(p => string.Concat(p.Descendants<A.Text>().Select(t => t.Text))));
 			set
 			{
 				var element = _shape.Element;
