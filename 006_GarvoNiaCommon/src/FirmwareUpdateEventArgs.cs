@@ -11,8 +11,8 @@ namespace GarvoNia.Common
         public enum FirmwareUpdateOperation
         {
             Erase,
-            SavingData,
-            Program,
+            Save,
+            Update,
             Verify,
             Reset,
             Disconnect
@@ -23,11 +23,13 @@ namespace GarvoNia.Common
         /// </summary>
         public enum FirmwareUpdateState
         {
-            StartUpdateProcess,
+            Starting,
             Start,
-            Progress,
+            InProcess,
+            InProcessRequiresReset,
+            NeedsReset,
             Finish,
-            FinishUpdateProcess,
+            Success,
             Failed,
             FailedInvokeBSL,
             FailedResetBSL,
@@ -66,6 +68,18 @@ namespace GarvoNia.Common
             _moduleNumber = moduleNumber;
             _firmwareVersion = firmwareVersion;
             _message = msg;
+        }
+
+        public FirmwareUpdateEventArgs(object sender, float percentComplete, int moduleNumber,
+        FirmwareUpdateState state, FirmwareUpdateOperation operation, string firmwareVersion)
+            : this(sender, percentComplete, moduleNumber, state, operation, firmwareVersion, string.Empty)
+        {
+        }
+
+        public FirmwareUpdateEventArgs(object sender, float percentComplete, int moduleNumber,
+        FirmwareUpdateState state, FirmwareUpdateOperation operation)
+            : this(sender, percentComplete, moduleNumber, state, operation, string.Empty, string.Empty)
+        {
         }
     }
 }

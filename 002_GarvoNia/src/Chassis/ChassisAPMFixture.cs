@@ -1174,12 +1174,12 @@ namespace GarvoNia.Chassis
                     State = ChassisState.UpdatingFirmware;
 
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.NotStarted,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.Starting,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                         string.Empty));
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.0f, 0,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                         string.Empty, "Starting Update..."));
 
                     if (this._firmwareList.ContainsKey(0))
@@ -1188,8 +1188,8 @@ namespace GarvoNia.Chassis
                         if (fileInfo.ProductID == ProductIDs.APMFixture)
                         {
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0,
-                                FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                 string.Empty, "Validating Firmware Files..."));
                             var strTempHexFile = string.Empty;
                             string strHexFile = string.Empty;
@@ -1248,8 +1248,8 @@ namespace GarvoNia.Chassis
                                         }
 
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 2.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Starting..."));
                                         // A bare terminator and repeated flushes with pauses clear
                                         // any partial command and stale output. This gives the
@@ -1294,8 +1294,8 @@ namespace GarvoNia.Chassis
                                         }
 
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 3.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Erasing..."));
                                         _comm.Flush();
                                         // Erases both bootloader and application. The bootloader
@@ -1328,8 +1328,8 @@ namespace GarvoNia.Chassis
 
                                         _comm.ReadTimeout = prevTimeout;
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 5.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Programming..."));
 
                                         for (int address = hexReader.BaseAddress; address < hexReader.MaxAddress && !_abortUpdate;)
@@ -1367,8 +1367,8 @@ namespace GarvoNia.Chassis
                                             }
                                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this,
                                             Math.Max(5, (programmedSize * 98) / scanSize), 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, string.Empty));
                                         }
 
@@ -1408,8 +1408,8 @@ namespace GarvoNia.Chassis
                                                 if (0 <= result)
                                                 {
                                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 98f, 0,
-                                                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                                         string.Empty, string.Empty));
                                                     isSucceeded = true;
                                                     break;
@@ -1443,8 +1443,8 @@ namespace GarvoNia.Chassis
                                             else if (kBL_PROGRAM_ACK == strResponse)
                                             {
                                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 99f, 0,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                                                             string.Empty, string.Empty));
                                                 isSucceeded = true;
                                                 sLogger.Info("Programming successful for chassis");
@@ -1484,8 +1484,8 @@ namespace GarvoNia.Chassis
                                 isSucceeded = false;
                                 
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, fileInfo.ToString(),
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fileInfo.ToString(),
                                     ex.Message));
                             }
                             finally
@@ -1550,8 +1550,8 @@ namespace GarvoNia.Chassis
 
                                 _comm.Write("*RST\r");
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                                     string.Empty, string.Empty));
                                 // The reset is sent even after a failure, so that the fixture
                                 // leaves its bootloader. State follows whether it answers "<EXIT>"
@@ -1612,15 +1612,15 @@ namespace GarvoNia.Chassis
                                 {
                                     modFwSucceed = false;
                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Skipped,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty, string.Empty));
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.FailedResetBSL,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
                                 }
                                 catch (InvokeBSLException)
                                 {
                                     modFwSucceed = false;
                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Skipped,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty, string.Empty));
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.FailedInvokeBSL,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
                                 }
 
 
@@ -1643,8 +1643,8 @@ namespace GarvoNia.Chassis
                                 _comm.Flush();
                                 _comm.Write("*RST\r");
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                                     string.Empty, string.Empty));
                                 State = WaitForReboot(_comm);
                                 if (State == ChassisState.Operational)
@@ -1670,12 +1670,12 @@ namespace GarvoNia.Chassis
                         {
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
                                 FirmwareUpdateEventArgs.FirmwareUpdateState.Success,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                 string.Empty));
 
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                FirmwareUpdateEventArgs.FirmwareUpdateState.Started,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                FirmwareUpdateEventArgs.FirmwareUpdateState.Start,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                 string.Empty));
 
                             _firmwareList.Clear();
@@ -1709,8 +1709,8 @@ namespace GarvoNia.Chassis
             else
             {
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                 ""));
             }
         }
@@ -1994,8 +1994,8 @@ namespace GarvoNia.Chassis
                     if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Normal)
                     {
                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 1,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                             "Programming..."));
                         var text = "";
                         var swEnforceExitPassThru = LANMEREXStopwatch.StartNew();
@@ -2040,8 +2040,8 @@ namespace GarvoNia.Chassis
                     else if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Corrupt)
                     {
                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 1,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                             "Programming..."));
                         //we are in bootloader mode.
                         EnableByPassMode();
@@ -2154,8 +2154,8 @@ namespace GarvoNia.Chassis
 
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f,
                         fwInfo.ModuleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.Completed,
-                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                         fwInfo.ToString(),
                         string.Empty));
                     if (!ResetBSL(fwInfo.ModuleNumber))
@@ -2193,8 +2193,8 @@ namespace GarvoNia.Chassis
             {
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f,
                         fwInfo.ModuleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                         fwInfo.ToString(),
                         "HexRead Error"));
             }
@@ -2856,7 +2856,7 @@ namespace GarvoNia.Chassis
                 _fwProgressCounter++;
                 // Each erased segment adds about 0.159% progress.
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, XPm_BL_START))
@@ -2865,7 +2865,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, 0xFA00))
@@ -2874,7 +2874,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, 0xFC00))
@@ -2883,7 +2883,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 
@@ -2898,7 +2898,7 @@ namespace GarvoNia.Chassis
                     }
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
                 }
@@ -2909,7 +2909,7 @@ namespace GarvoNia.Chassis
                 {
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
                     if(!EraseCheck(moduleNumber, XPm_FLASH_START_ADDRESS, 0xff) )
@@ -2918,7 +2918,7 @@ namespace GarvoNia.Chassis
                     }
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
 
@@ -3055,8 +3055,8 @@ namespace GarvoNia.Chassis
                     _fwProgressCounter++;
                     // Progress is 20% plus 80% of the bytes sent relative to LoadedBytes.
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 20.0f+(size * 80.0f / hexReader.LoadedBytes), moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, firmwareVersion,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, firmwareVersion,
                         String.Empty));
 
                     // Skips the calibration area. Setting i to 0xF800 and then continuing adds 64,

@@ -18,7 +18,6 @@ using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using GarvoNia.Chassis.Common.Util;
 using GarvoNia.Common;
 using GarvoNia.Common.Communication;
-using GarvoNia.Common.NumericFormatting;
 using NLog;
 
 namespace GarvoNia.Chassis
@@ -222,7 +221,7 @@ namespace GarvoNia.Chassis
         {
             Thread thread = null;
             if (!FirmwareUpdateAllowed()) throw new InvalidOperationException("Firmware updating is not allowed");
-            else FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Starting, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Sending, string.Empty, string.Empty));
+            else FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Starting, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
 
             if (ChassisState.Operational == State)
             {
@@ -279,13 +278,13 @@ namespace GarvoNia.Chassis
                         if (!Comm.Open())
                         {
                             State = ChassisState.ProgramCorrupt;
-                            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Disconnected, string.Empty, "Please disconnect and reconnect the USB Cable to the ASC-400."));
+                            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Disconnect, string.Empty, "Please disconnect and reconnect the USB Cable to the ASC-400."));
                         }
                         else
                             thread = base.UpdateFirmware();
                     }
                     else
-                        FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Running, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Close, string.Empty, "Please disconnect and reconnect the USB Cable to the ASC-400."));
+                        FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.NeedsReset, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Disconnect, string.Empty, "Please disconnect and reconnect the USB Cable to the ASC-400."));
                 }
             }
             else
@@ -307,7 +306,7 @@ namespace GarvoNia.Chassis
                     if (_comm != null && _comm.IsOpen)
                         _comm.Close();
                     _comm = null;
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Complete, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Rebooting, string.Empty, "Firmware update successful"));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Success, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, string.Empty, "Firmware update successful"));
                 }
             });
         }

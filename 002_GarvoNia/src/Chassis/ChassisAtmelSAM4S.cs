@@ -555,7 +555,7 @@ namespace GarvoNia.Chassis
 		// Calls lowlevelinit applet to initialize the board using the external crystal source.
 		public void SAMBALowLevelInit()
 		{
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty,
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.0f, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
 				"Initializing hardware..."));
 			SAMBADownloadApplet(SAMBAApplet.LOW_LEVEL_INIT);
 			AppletStatus status = SAMBAAppletExecuteCommand(AppletCommands.APPLET_CMD_INIT, new uint[3]);
@@ -838,7 +838,7 @@ namespace GarvoNia.Chassis
 			uint pageBuffAddress = response[1];
 			uint pageBuffSizeInBytes = response[2];
 
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, -1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.erase, string.Empty, "Erasing firmware"));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, -1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, string.Empty, "Erasing firmware"));
 			var eraseTimer = LANMEREXStopwatch.StartNew();
 
 			int defReadTimeout = Comm.ReadTimeout;
@@ -853,7 +853,7 @@ namespace GarvoNia.Chassis
 			eraseTimer.Stop();
 			Comm.ReadTimeout = defReadTimeout;
 
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.erase, string.Empty, "Erasing firmware complete"));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, string.Empty, "Erasing firmware complete"));
 
 			uint ramAddress = pageBuffAddress;
 			/// We are now loading the firmware image in flash. The way we do this is to first read a block from
@@ -923,13 +923,13 @@ namespace GarvoNia.Chassis
 
 				// Progress is reported before the offset advances, so the last report is below
 				// 1.0. For a 100000-byte image in 32 KB blocks, the final report is 98304/100000.
-				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)writeAddress / FirmwareStream.Length, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Updating firmware..."));
+				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)writeAddress / FirmwareStream.Length, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Updating firmware..."));
 				writeAddress = writeAddress + numBytesRead;
 			}
 		}
 		public void SAMBAVerifyFlash()
 		{
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Verifying firmware..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Verifying firmware..."));
 			SAMBADownloadApplet(SAMBAApplet.FLASH);
 
 			// Flash Applet: Flash Init. Dev# 0
@@ -975,7 +975,7 @@ namespace GarvoNia.Chassis
 					throw new Exception("Verify failed");
 				}
 
-				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)writeAddress / FirmwareStream.Length, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Verifying firmware..."));
+				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)writeAddress / FirmwareStream.Length, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Verifying firmware..."));
 				writeAddress = writeAddress + numBytesRead;
 			}
 		}
@@ -993,7 +993,7 @@ namespace GarvoNia.Chassis
 		}
 		public void SAMBASetBootFromFlash()
 		{
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Finishing up..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Finishing up..."));
 
 			SAMBADownloadApplet(SAMBAApplet.FLASH);
 
@@ -1004,11 +1004,11 @@ namespace GarvoNia.Chassis
 				throw new Exception("Flash Init Failed");
 			}
 
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Finishing up..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Finishing up..."));
 		}
 		public void SAMBASetBootFromSAMBA()
 		{
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Finishing up..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Finishing up..."));
 
 			SAMBADownloadApplet(SAMBAApplet.FLASH);
 
@@ -1019,7 +1019,7 @@ namespace GarvoNia.Chassis
 				throw new Exception("Flash Init Failed");
 			}
 
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Finishing up..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Finishing up..."));
 		}
 
 		private void SAMBADownloadApplet(SAMBAApplet applet)
@@ -1098,12 +1098,12 @@ namespace GarvoNia.Chassis
 				{
 					State = ChassisBase.ChassisState.UpdatingFirmware;
 
-					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.starting, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, string.Empty));
+					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Starting, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
 
-					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Initializing bootloader"));
+					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Initializing bootloader"));
 					SAMBASetNormalMode();
 
-					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, "Identifying hardware..."));
+					FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, "Identifying hardware..."));
 					SAMBAIdentifyChip();
 
 					// The order matters. The board is initialised first, then flash is erased and
@@ -1133,7 +1133,7 @@ namespace GarvoNia.Chassis
 
 				// Only I/O failures raise an error progress event. Other exceptions are traced
 				// without notifying listeners.
-				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.error, FirmwareUpdateEventArgs.FirmwareUpdateOperation.program, string.Empty, ex.Message));
+				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, ex.Message));
 			}
 			catch (Exception ex)
 			{
@@ -1219,7 +1219,7 @@ namespace GarvoNia.Chassis
 
 		public void SAMBAResetDevice()
 		{
-			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, -1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.inProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.reset, string.Empty, "Resetting device..."));
+			FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, -1, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, string.Empty, "Resetting device..."));
 
 			resetEvent = new System.Threading.ManualResetEvent(false);
 

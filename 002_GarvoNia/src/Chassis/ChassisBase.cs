@@ -10,16 +10,12 @@ using System.Reflection;
 using System.Diagnostics;
 
 using GarvoNia.Chassis.Common;
-using GarvoNia.Chassis.Common.File;
 using GarvoNia.Chassis.Common.Settings;
 using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using GarvoNia.Chassis.Common.Util;
-using GarvoNia.Chassis.Common.Util.FirmwareManager;
+using static GarvoNia.Chassis.Common.Util.FirmwareManager;
 using GarvoNia.Common;
-using GarvoNia.Common.Exceptions;
 using GarvoNia.Common.Communication;
-using GarvoNia.Common.File;
-using GarvoNia.Common.Utilities;
 
 using GarvoNia.Modules;
 

@@ -4,8 +4,7 @@ using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.Util;
 using GarvoNia.Common;
 using GarvoNia.Common.Communication;
-using GarvoNia.Common.Unit;
-using GarvoNia.Chassis.PLM;
+using static GarvoNia.Common.Unit;
 using GarvoNia.Modules;
 
 namespace GarvoNia.Chassis

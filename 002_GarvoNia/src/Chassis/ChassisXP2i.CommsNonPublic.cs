@@ -6,7 +6,7 @@ using GarvoNia.Common.Communication;
 using System.IO.Ports;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.Util;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Reflection;

@@ -7,7 +7,7 @@ using System.IO.Ports;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.Util;
 using System.Drawing;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using GarvoNia.Chassis;
 #endregion
 namespace GarvoNia.Chassis

@@ -38,7 +38,7 @@ namespace GarvoNia.Chassis
                     _firmwareUpdateStartState = State;
                     State = ChassisState.UpdatingFirmware;
 
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,   FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, String.Empty, string.Empty));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,   FirmwareUpdateEventArgs.FirmwareUpdateState.Starting, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, String.Empty, string.Empty));
 
                     // Key 0 holds the chassis controller image; the module images are stored under
                     // their slot numbers and handled further down.
@@ -115,7 +115,7 @@ namespace GarvoNia.Chassis
                                 }
 
                                 // Notify the UI that this module is complete
-                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Complete, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, fwInfo.ToString(), string.Empty));
+                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcessRequiresReset, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), string.Empty));
 
                                 _fm.Disconnect();
 
@@ -134,7 +134,7 @@ namespace GarvoNia.Chassis
                                 State = WaitForReboot(_comm);
                                 _comm.Close();
 
-                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Completed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.LOAD_INFO, fwInfo.ToString(), string.Empty));
+                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, fwInfo.ToString(), string.Empty));
 
                                 // WaitForReboot overwrote State, so it is set back because module
                                 // updates still follow under the same lock.
@@ -144,7 +144,7 @@ namespace GarvoNia.Chassis
                             {
                                 Logger.Error("An exception was thrown while updating the nVision firmware");
                                 Logger.Error(ex);
-                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Error, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, fwInfo.ToString(), ex.Message));
+                                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), ex.Message));
                             }
                             finally
                             {
@@ -217,7 +217,7 @@ namespace GarvoNia.Chassis
                                         }
                                     }
                                     UpdateModuleFirmware(module, fwInfo);
-                                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Completed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, fwInfo.ToString(), string.Empty));
+                                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), string.Empty));
                                     updatedModules = true;
                                     break;
                                 default:
@@ -227,7 +227,7 @@ namespace GarvoNia.Chassis
                     }
                     if (updatedModules)
                     {
-                        FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Complete, FirmwareUpdateEventArgs.FirmwareUpdateOperation.LOAD_INFO, string.Empty, string.Empty));
+                        FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.NeedsReset, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, string.Empty, string.Empty));
                         // Controllers with major version 3 or lower are restarted through the
                         // bootloader reset; newer ones through their own Reset command.
                         if (FirmwareVersionMajor <= 3)
@@ -245,7 +245,7 @@ namespace GarvoNia.Chassis
                             Reset();
                         }
                     }
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Completed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.LOAD_INFO, string.Empty, string.Empty));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, string.Empty, string.Empty));
 
 
                     // Both lines are driven low before polling so the controller is not held in
@@ -261,7 +261,7 @@ namespace GarvoNia.Chassis
                         _dtSummaryRead = DateTime.MinValue;
                         ReadSummary();
                     }
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,  FirmwareUpdateEventArgs.FirmwareUpdateState.Finished , FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, String.Empty, string.Empty));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,  FirmwareUpdateEventArgs.FirmwareUpdateState.Success , FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, String.Empty, string.Empty));
                 }
                 _firmwareList.Clear();
                 OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.HasFirmwareUpdate, false));
@@ -271,7 +271,7 @@ namespace GarvoNia.Chassis
                 success = false;
                 Trace.TraceError(ex.StackTrace);
                 Trace.TraceError(ex.Message);
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Error, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, string.Empty, ex.Message));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, ex.Message));
             }
             catch (Exception ex)
             {
@@ -580,14 +580,14 @@ namespace GarvoNia.Chassis
                     // bootloader block reads and writes.
                     FixModuleEE(fwInfo);
 
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Complete, FirmwareUpdateEventArgs.FirmwareUpdateOperation.LOAD_INFO, fwInfo.ToString(), string.Empty));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.NeedsReset, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, fwInfo.ToString(), string.Empty));
 
                     // Leaves the bootloader so the module restarts into the new application.
                     if (!ResetBSL(fwInfo.ModuleNumber))
                     {
                         throw new InvalidOperationException("ResetBSL failed");
                     }
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Completed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.LOAD_INFO, fwInfo.ToString(), string.Empty));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, fwInfo.ToString(), string.Empty));
                 }
                 catch (System.InvalidOperationException ex)
                 {
@@ -610,7 +610,7 @@ namespace GarvoNia.Chassis
             }
             else
             {
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Error, FirmwareUpdateEventArgs.FirmwareUpdateOperation.APP_CODE, fwInfo.ToString(), "HexRead Error"));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), "HexRead Error"));
             }
             return success;
         }

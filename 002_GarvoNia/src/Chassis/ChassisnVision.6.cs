@@ -144,8 +144,8 @@ namespace GarvoNia.Chassis
                     // example, with 8000 loaded bytes and 4000 written, progress is 20 +
                     // 4000*80/8000 = 60. Skipped frames add no bytes, so progress can end below
                     // 100 before the COMPLETED event.
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 20 + (float)(framesWritten * 80) / hexReader.LoadedBytes, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.WRITE, firmwareVersion));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 20 + (float)(framesWritten * 80) / hexReader.LoadedBytes, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, firmwareVersion));
                     // Jumping to 0xF800 and then taking the loop step means writing resumes at
                     // 0xF840. No frame from 0xF400 through 0xF83F is ever written.
                     if (address >= 0xF400 && address < 0xF800)   // skip between F400 and F83F 
@@ -190,8 +190,8 @@ namespace GarvoNia.Chassis
                 ok = false;
             }
 
-            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.COMPLETED,
-                FirmwareUpdateEventArgs.FirmwareUpdateOperation.WRITE));
+            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update));
 
             return ok;
         }
@@ -282,26 +282,26 @@ namespace GarvoNia.Chassis
                 // Erase progress is counter / 6.3 and uses the shared _fwProgressCounter. After
                 // the four upper segments a fresh counter gives 4 / 6.3, about 0.63; after all 117
                 // segments it is about 18.6. This stays under the 20 at which writing starts.
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
 
                 if (!EraseSegment(moduleNumber, 0xF800))
                     throw new InvalidOperationException();
                 _fwProgressCounter++;
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
 
                 if (!EraseSegment(moduleNumber, 0xFA00))
                     throw new InvalidOperationException();
                 _fwProgressCounter++;
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
 
                 if (!EraseSegment(moduleNumber, 0xFC00))
                     throw new InvalidOperationException();
                 _fwProgressCounter++;
-                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
 
                 // The bound 0xF400 keeps the loop clear of the range that ProgramAppCode never
                 // writes.
@@ -310,8 +310,8 @@ namespace GarvoNia.Chassis
                     if (!EraseSegment(moduleNumber, i))
                         throw new InvalidOperationException();
                     _fwProgressCounter++;
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
                 }
 
                 // Old S4 modules have issues with erasing 0x1100 sector,
@@ -321,15 +321,15 @@ namespace GarvoNia.Chassis
                     // The counter only advances on the fallback path. A successful erase of 0x1100
                     // adds no progress step.
                     _fwProgressCounter++;
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
                     // Passes when the 0xFF bytes at 0x1100 check out as blank, so a segment that
                     // refused to erase but is already empty still counts.
                     if (!EraseCheck(moduleNumber, 0x1100, 0xFF))
                         throw new InvalidOperationException();
                     _fwProgressCounter++;
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ERASE));
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, (float)(1.0 / 6.30) * _fwProgressCounter, moduleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase));
                 }
             }
             catch (IOException e)
@@ -611,7 +611,7 @@ namespace GarvoNia.Chassis
         void _fm_ProgressChanged(object sender, CEProgressChangedEventArgs e)
         {
             GarvoNia.Chassis.Common.Util.FirmwareManager.FirmwareFileInfo info = (GarvoNia.Chassis.Common.Util.FirmwareManager.FirmwareFileInfo)e.UserState;
-            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(sender, 100 - e.ProgressPercentage, info.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.INPROGRESS, FirmwareUpdateEventArgs.FirmwareUpdateOperation.WRITE, info.ToString()));
+            FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(sender, 100 - e.ProgressPercentage, info.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, info.ToString()));
         }
 
         #region FirmwareUpdate

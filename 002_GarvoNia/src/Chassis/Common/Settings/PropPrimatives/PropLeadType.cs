@@ -1,4 +1,4 @@
-using GarvoNia.Modules.nVisionModules.ModuleRTD100;
+using static GarvoNia.Modules.nVisionModules.ModuleRTD100;
 using System;
 
 namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
