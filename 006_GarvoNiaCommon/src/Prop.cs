@@ -1,8 +1,8 @@
 namespace GarvoNia.Common
 {
     /// <summary>
-    /// Values are explicit and contiguous from 0 to 82. Any is 0, so a default Prop means Any. A
-    /// new member needs an unused value, e.g. 83.
+    /// Values are explicit and contiguous from 0 to 85. Any is 0, so a default Prop means Any. A
+    /// new member needs an unused value, e.g. 86.
     /// </summary>
     public enum Prop
     {
@@ -93,5 +93,8 @@ namespace GarvoNia.Common
         MfgSerialNumber = 80,
         MfgPartNumber = 81,
         CoeffXML = 82,
+        FirmwareVersion = 83,
+        Port = 84,
+        HAS_CHANGES = 85,
     }
 }

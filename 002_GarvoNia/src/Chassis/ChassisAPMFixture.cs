@@ -262,7 +262,7 @@ namespace GarvoNia.Chassis
             if ((DateTime.Now - _dtSummaryRead).TotalSeconds > 5)
             {
                 bSuccess = false;
-                if (this.State == ChassisState.Operational || this.State == ChassisState.None)
+                if (this.State == ChassisState.Operational || this.State == ChassisState.Unknown)
                 {
                     if (_comm != null && _comm.BeginTransaction())
                     {
@@ -404,6 +404,29 @@ namespace GarvoNia.Chassis
         public override string Model
         {
             get { return kModelNumber; }
+            internal set { throw new NotSupportedException(); }
+        }
+
+        public override string QuickSummary
+        {
+            get
+            {
+                string strSummary = string.Empty;
+                strSummary += string.Format("On: {0}\n", _comm.PortName);
+                strSummary += string.Format("SN: {0}\n", SerialNumber);
+                // The fixture holds one module, in bay 1.
+                if (Modules.Count > 0)
+                {
+                    strSummary += string.Format("\n{0}", Modules[0].Model);
+                }
+                return strSummary;
+            }
+        }
+
+        public override string MessageStore
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
         }
 
         public override bool WriteChanges()
@@ -434,6 +457,11 @@ namespace GarvoNia.Chassis
         public string ReadFirmwareVersionChassis()
         {
             return FirmwareVersion;
+        }
+
+        public override string ReadFirmwareVersion()
+        {
+            return ReadFirmwareVersionChassis();
         }
 
         public string ReadFirmwareVersionModule()
@@ -930,6 +958,10 @@ namespace GarvoNia.Chassis
             }
             return value;
         }
+        public override bool ReadString(string strMessage, string strDefaultValue, out int responseCode, out string responseData)
+        {
+            return VerifyResponse(ReadString(strMessage, strDefaultValue), out responseCode, out responseData);
+        }
         public override bool WriteString(string strWrite)
         {
             return WriteString(strWrite, false);
@@ -1138,6 +1170,16 @@ namespace GarvoNia.Chassis
         {
             get { return ProductIDs.APMFixture; }
         }
+
+        internal override void SensorToPC(int moduleNumber)
+        {
+            throw new NotImplementedException();
+        }
+
+        internal override void SensorToChassis(int moduleNumber)
+        {
+            throw new NotImplementedException();
+        }
         #endregion
         #region Firmware
         public override Thread UpdateFirmware()
@@ -1150,6 +1192,11 @@ namespace GarvoNia.Chassis
             }
 
             return t;
+        }
+
+        public override bool FirmwareUpdateAllowed()
+        {
+            throw new NotImplementedException();
         }
 
         public void AbortUpdate()
@@ -1680,7 +1727,7 @@ namespace GarvoNia.Chassis
 
                             _firmwareList.Clear();
                             _abortUpdate = false;
-                            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.HasFirmwareUpdate, false));
+                            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Firmware, false));
                         }
                     }
                 }
@@ -1991,7 +2038,7 @@ namespace GarvoNia.Chassis
                 {
                     var initStart = DateTime.Now;
                     _fwProgressCounter = 0;
-                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Normal)
+                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 1,
                                             FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
@@ -2049,7 +2096,7 @@ namespace GarvoNia.Chassis
 
                     byte[] pwd = new byte[32];
 
-                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Normal)
+                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         result = false;
                         for (int i = 0; !result && i < 10; i++)

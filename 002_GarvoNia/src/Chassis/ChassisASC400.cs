@@ -60,8 +60,8 @@ namespace GarvoNia.Chassis
             comm.NewLine = "\r";
             comm.ReadTimeout = 1000;
             ClearChanges();
-            // Prop.Invalid with a null value tells listeners to refresh every property.
-            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Invalid, null));
+            // Prop.Any with a null value tells listeners to refresh every property.
+            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Any, null));
         }
         #endregion
 

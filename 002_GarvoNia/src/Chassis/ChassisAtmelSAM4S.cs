@@ -1204,7 +1204,7 @@ namespace GarvoNia.Chassis
 
 			foreach (ManagementObject queryObj in searcher.Get())
 			{
-				if (ChassisASC400.RegCyrivik_ASC400_VIDPID.IsMatch((string)queryObj["PNPDeviceID"]))
+				if (ChassisASC400.RegAmetek_ASC400_VIDPID.IsMatch((string)queryObj["PNPDeviceID"]))
 				{
 					// The one-second pause gives the new port time to become usable before it is
 					// opened.

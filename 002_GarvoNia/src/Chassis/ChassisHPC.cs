@@ -48,7 +48,7 @@ namespace GarvoNia.Chassis
         {
             {"P1", ModuleBase.ModuleTypes.Pressure},
             {"P2", ModuleBase.ModuleTypes.Pressure},
-            {"BARO", ModuleBase.ModuleTypes.Barometric},
+            {"BARO", ModuleBase.ModuleTypes.BARO},
             {"Voltage", ModuleBase.ModuleTypes.Electrical},
             {"VoltSense", ModuleBase.ModuleTypes.Electrical},
             {"CurrentSense", ModuleBase.ModuleTypes.Electrical},
@@ -189,7 +189,7 @@ namespace GarvoNia.Chassis
                     value = value.Substring(0, kMessageStoreLength - 1);
                 }
                 _messageStore = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MESSAGE_STORE, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MessageStore, value));
             }
         }
         public override String Model { get; internal set; }

@@ -13,7 +13,7 @@ namespace GarvoNia.Chassis
     {
         public ChassisHPC40(FileSystemInfo fileSystemInfo) : base(fileSystemInfo)
         {
-            _moduleTypeLookup.Add("RTD", ModuleBase.ModuleTypes.RTD);
+            _moduleTypeLookup.Add("RTD", ModuleBase.ModuleTypes.RTD100);
             _moduleDisplayLookup.Add("RTD", "RTD");
         }
 

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO.Ports;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Common.Communication;
 
@@ -225,6 +226,80 @@ namespace GarvoNia.Chassis
         //Config
         public override bool WriteChanges() { return false; }
 
+        //Text commands: one reply line per query, "N,0" for a command the gauge does not know
+        public override bool WriteString(string strWrite) { return WriteString(strWrite, false); }
+        public override bool WriteString(string strWrite, bool waitForResponse)
+        {
+            bool bRetVal = false;
+            if (BeginTransaction())
+            {
+                try
+                {
+                    _comm.Flush();
+                    _comm.Write(strWrite);
+                    bRetVal = !waitForResponse || _comm.Read().Trim() == "A,0";
+                }
+                catch (Exception e)
+                {
+                    Trace.TraceError(e.Message);
+                }
+                finally
+                {
+                    EndTransaction();
+                }
+            }
+            return bRetVal;
+        }
+        public override string ReadString(string strMessage, string strDefaultValue)
+        {
+            string value = strDefaultValue;
+            if (BeginTransaction())
+            {
+                try
+                {
+                    _comm.Flush();
+                    _comm.Write(strMessage);
+                    value = _comm.Read();
+                }
+                catch (Exception e)
+                {
+                    Trace.TraceError(e.Message);
+                }
+                finally
+                {
+                    EndTransaction();
+                }
+            }
+            return value;
+        }
+        public override bool ReadString(string strMessage, string strDefaultValue, out int responseCode, out string responseData)
+        {
+            return VerifyResponse(ReadString(strMessage, strDefaultValue), out responseCode, out responseData);
+        }
+        public override string[] ReadStrings(string[] aCommands) { return Array.ConvertAll(aCommands, command => ReadString(command, string.Empty)); }
+        public override bool VerifyResponse(string responseText, out int responseCode, out string responseData)
+        {
+            bool bRetVal = responseText != null && responseText.Trim().Length > 0 && responseText.Trim() != "N,0";
+            responseCode = bRetVal ? 0 : -1;
+            responseData = bRetVal ? responseText.Trim() : string.Empty;
+            return bRetVal;
+        }
+        public override string ReadSerialNumber() { return ReadSN(); }
+        public override string ReadModel() { return ReadString(kModQuery, string.Empty).Trim(); }
+        public override string ReadFirmwareVersion() { return ReadString(kVerQuery, string.Empty).Trim(); }
+        public override void SyncTime() { throw new NotSupportedException(); }
+
+        #endregion
+        #region Firmware and modules (the M1 has neither)
+        public override bool FirmwareUpdateAllowed() { return false; }
+        public override Thread UpdateFirmware() { throw new NotSupportedException(); }
+        internal override void SensorToPC(int moduleNumber) { throw new NotSupportedException(); }
+        internal override void SensorToChassis(int moduleNumber) { throw new NotSupportedException(); }
+        internal override bool InvokeBSL(int moduleNumber) { throw new NotSupportedException(); }
+        internal override bool ResetBSL(int moduleNumber) { throw new NotSupportedException(); }
+        internal override bool SetPassword(int moduleNumber, byte[] password) { throw new NotSupportedException(); }
+        internal override bool RxDataBlock(int moduleNumber, int address, byte[] aBytes) { throw new NotSupportedException(); }
+        internal override bool TxDataBlock(int moduleNumber, int address, ref byte[] receiveBuf) { throw new NotSupportedException(); }
         #endregion
         #region IChassisProductInfo
 

@@ -231,9 +231,9 @@ namespace GarvoNia.Chassis
                     {
                         // The offset is parsed as a byte, so it always falls inside the 256-byte
                         // arrays.
-                        int ofs = Convert.ToByte(parts[0], 16);
+                        int ofs = System.Convert.ToByte(parts[0], 16);
 
-                        byte val = Convert.ToByte(parts[1], 16);
+                        byte val = System.Convert.ToByte(parts[1], 16);
                         _eeGauge[ofs] = val;
                         _eeChanged[ofs] = val;
                     }

@@ -10,7 +10,7 @@ namespace GarvoNia.Chassis
     /// Chassis in bootloader mode on a serial port; every Read or Write reinitialises the chip
     /// before issuing its command.
     /// </summary>
-    public class HpcSambaChassis : IChassis
+    public class HpcSambaChassis : IChassis, IDisposable
     {
         private CommBase _comm;
         private readonly string _modelType;
@@ -69,14 +69,14 @@ namespace GarvoNia.Chassis
 				case HpcSambaCommandStructure.ReadId:
 					var result = chassis.SAMBAReadUniqueId();
 					return new HpcSambaResponse { Response = result.ToString() };
-				case HpcSambaCommandStructure.CheckForValidDevice:
+				case HpcSambaCommandStructure.Summarize:
 					var checkValidResult = chassis.ReadSummary();
 					return new HpcSambaResponse { Response = checkValidResult };
 				default:
 					break;
 			}
 
-			// Commands other than ReadId and CheckForValidDevice yield null.
+			// Commands other than ReadId and Summarize yield null.
 			return null;
 		}
 

@@ -64,7 +64,7 @@ namespace GarvoNia.Modules
 			internal set
 			{
 				_lotNumber = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_LOTNUMBER, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.LotNumber, value));
 			}
 		}
 
@@ -93,7 +93,7 @@ namespace GarvoNia.Modules
 			internal set
 			{
 				_mfgPartNumber = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_MFG_PARTNUMBER, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MfgPartNumber, value));
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace GarvoNia.Modules
 			internal set
 			{
 				_mfgSerialNumber = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_MFG_SERIALNUMBER, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MfgSerialNumber, value));
 			}
 		}
 
@@ -253,7 +253,7 @@ namespace GarvoNia.Modules
 			set
 			{
 				_enabled = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_ENABLED, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.ModuleEnabled, value));
 			}
 		}
 
@@ -303,7 +303,7 @@ namespace GarvoNia.Modules
 			set
 			{
 				_maxPressure = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_MAXPRESSURE, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MaxPressure, value));
 			}
 		}
 
@@ -334,7 +334,7 @@ namespace GarvoNia.Modules
 			set
 			{
 				_minPressure = value;
-				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MODULE_PROP_MINPRESSURE, value));
+				OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.MinPressure, value));
 			}
 		}
 

@@ -32,6 +32,7 @@ namespace GarvoNia.Modules
             MA20Plus = 5,
             MSA = 6,
             AnalogModule = 7,
+            Electrical = 8,
             Measurement = 64,
             Unknown = 127
         }
@@ -288,7 +289,7 @@ namespace GarvoNia.Modules
             set
             {
                 _calDate = value;
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.CalibrationDate, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.CalDate, value));
 
             }
         }
@@ -318,7 +319,7 @@ namespace GarvoNia.Modules
             set
             {
                 _calDueDate = value;
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.CalibrationDueDate, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.CalDueDate, value));
             }
         }
 
@@ -447,7 +448,7 @@ namespace GarvoNia.Modules
             set
             {
                 _userSpan = value;
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserSlope, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserSpan, value));
 
             }
         }

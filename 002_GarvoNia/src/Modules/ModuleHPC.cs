@@ -93,7 +93,7 @@ namespace GarvoNia.Modules
                 // UserUnit appears to be replaced as a whole rather than modified in place; each
                 // setter copies every other field from the current value.
                 UserUnit = new GarvoNia.Common.UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit, value, UserUnit.Offset, UserUnit.Resolution, UserUnit.Absolute);
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitSlope, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Slope, value));
             }
         }
 
@@ -106,7 +106,7 @@ namespace GarvoNia.Modules
             set
             {
                 UserUnit = UserUnit = new GarvoNia.Common.UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit, UserUnit.Slope, value, UserUnit.Resolution, UserUnit.Absolute);
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitOffset, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Offset, value));
             }
         }
 
@@ -119,7 +119,7 @@ namespace GarvoNia.Modules
             set
             {
                 UserUnit = new GarvoNia.Common.UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit, UserUnit.Slope, UserUnit.Offset, value, UserUnit.Absolute);
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitResolution, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Resolution, value));
             }
         }
 
@@ -132,7 +132,7 @@ namespace GarvoNia.Modules
             set
             {
                 UserUnit = new GarvoNia.Common.UserUnit(UserUnit.BitmaskValue, value, UserUnit.BaseUnit, UserUnit.Slope, UserUnit.Offset, UserUnit.Resolution, UserUnit.Absolute);
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitName, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Name, value));
             }
         }
 

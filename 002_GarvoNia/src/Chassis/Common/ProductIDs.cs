@@ -22,6 +22,7 @@ namespace GarvoNia.Chassis.Common
         MA20Module,
         BAROModule,
         APMFixture,
+        Atmel_EmbeddedInASC,
         HPC40Series,
         HPC50Series,
         APMZalmerioFixture = 997,
