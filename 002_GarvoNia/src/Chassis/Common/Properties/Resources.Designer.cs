@@ -555,7 +555,7 @@ namespace GarvoNia.Chassis.Common.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Measurement / {0}.
+        ///   Looks up a localized string similar to {0} / {1}.
         /// </summary>
         public static string StrScreenNameFormat {
             get {
