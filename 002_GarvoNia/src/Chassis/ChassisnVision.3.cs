@@ -319,12 +319,12 @@ namespace GarvoNia.Chassis
 					_comm.Close();
 				}
 
-				FlashMagic.SResults iRet = _fm.Connect(_comm.PortName, FlashMagic.Device.NV_Chassis);
+				FlashMagic.SResults iRet = _fm.Connect(_comm.PortName, FlashMagic.Device.LPC2468);
 				if (FlashMagic.Succeeded(iRet))
 				{
 					stillConnected = true;
 				}
-				else if (FlashMagic.SResults.Results.E_Connect_SioOpen == iRet.result || FlashMagic.SResults.Results.E_Fm_NvDacMode == iRet.result)
+				else if (FlashMagic.Result.ERROR_PORT == iRet.result || FlashMagic.Result.ERROR_CONNECT == iRet.result)
 				{
 					State = ChassisState.Locked;
 				}
@@ -499,7 +499,7 @@ namespace GarvoNia.Chassis
 				{
 					_comm.Close();
 				}
-				if (FlashMagic.Succeeded(_fm.Connect(_comm.PortName, FlashMagic.Device.NV_Chassis)))
+				if (FlashMagic.Succeeded(_fm.Connect(_comm.PortName, FlashMagic.Device.LPC2468)))
 				{
 					success = true;
 					_fm.Disconnect();

@@ -200,11 +200,11 @@ namespace GarvoNia.Chassis
                             FirmwareManager.FirmwareFileInfo fwInfo = _firmwareList[moduleFWOrder[moduleOrderIndex]] as FirmwareManager.FirmwareFileInfo;
                             switch (fwInfo.ProductID)
                             {
-                                case ProductIDs.OLControlModule:
+                                case ProductIDs.RTDModule:
                                 case ProductIDs.PMModule:
 
-                                case ProductIDs.RefModule:
-                                case ProductIDs.SCModule:
+                                case ProductIDs.MA20Module:
+                                case ProductIDs.BAROModule:
                                     // Stays null if no module reports the slot number given in the
                                     // firmware entry.
                                     ModuleBase module = null;
@@ -264,7 +264,7 @@ namespace GarvoNia.Chassis
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,  FirmwareUpdateEventArgs.FirmwareUpdateState.Success , FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, String.Empty, string.Empty));
                 }
                 _firmwareList.Clear();
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.HasFirmwareUpdate, false));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Firmware, false));
             }
             catch (System.IO.IOException ex)
             {
