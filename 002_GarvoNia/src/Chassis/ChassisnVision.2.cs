@@ -121,7 +121,7 @@ namespace GarvoNia.Chassis
 							// certain to reach the list.
 							ChassisnVision.Module value = runHeader.modules[l];
 							value.numPoints = (int)header.numPoints;
-							value.sampleInterval = (double)header.sampleInterval;
+							value.sampleInterval = header.sampleInterval;
 							value.serialNumber = moduleHeader.szSN;
 							value.messageStore = moduleHeader.szMessageStore;
 							value.firmwareVersion = moduleHeader.szFirmwareVersion;
@@ -241,7 +241,7 @@ namespace GarvoNia.Chassis
 							handle.Free();
 							ChassisnVision.Module item = new ChassisnVision.Module();
 							item.numPoints = (int)header.numPoints;
-							item.sampleInterval = (double)header.sampleInterval;
+							item.sampleInterval = header.sampleInterval;
 							item.serialNumber = moduleHeader.szSN;
 							item.messageStore = moduleHeader.szMessageStore;
 							item.firmwareVersion = moduleHeader.szFirmwareVersion;

@@ -9,7 +9,7 @@ using GarvoNia.Chassis.Common.Properties;
 using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using GarvoNia.Common;
 using GarvoNia.Common.Util;
-using GarvoNia.Common.Util.FlashMagic;
+using static GarvoNia.Common.Util.FlashMagic;
 using GarvoNia.Modules;
 using NLog;
 using System.Diagnostics;

@@ -1,9 +1,6 @@
-using GarvoNia.Chassis.Common.DevComm;
-using GarvoNia.Chassis.Common.PowerMan;
 using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using GarvoNia.Common;
-using GarvoNia.Common.Rec.Metadata;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules;
 using GarvoNia.Modules.nVisionModules;

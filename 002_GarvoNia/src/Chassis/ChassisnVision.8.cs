@@ -4,14 +4,11 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using GarvoNia.Common.Communication;
 using GarvoNia.Chassis.Common;
-using GarvoNia.Chassis.NVision;
 
 
 using System.Reflection;
-using GarvoNia.Chassis.PLM;
 using GarvoNia.Chassis.Common.Util;
-using GarvoNia.RTIDownload;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using GarvoNia.Common;
 using GarvoNia.Modules;
 using NLog;
@@ -326,9 +323,29 @@ namespace GarvoNia.Chassis
             WID_SingleNumPointsMeasurementUpper = 33,
 
             /// <summary>
-            /// Count of screen IDs, one past the last valid ID; not a screen itself.
+            /// Count of the WID_* screen IDs, one past the last of them; not a screen itself.
             /// </summary>
-            WID_MAX = 34
+            WID_MAX = 34,
+
+            // Screens of the newer screen list (firmware 12 on), numbered after the WID_* set.
+            MainScreen = 35,
+            CurrentConditionsScreen = 36,
+            KalmanGainScreenLower = 37,
+            KalmanGainScreenUpper = 38,
+            MemoryScreen = 39,
+            BatteryScreen = 40,
+            InstantaneousRateScreen = 41,
+            AveragingRateMathChNoScreen = 42,
+            AveragingRateMathChAupperScreen = 43,
+            AveragingRateMathChBlowerScreen = 44,
+            AveragingRateMathChCexternalScreen = 45,
+            AveragingRateMathChDcalculatedScreen = 46,
+            LoggingProgressScreen = 47,
+            PressureAveragingMathChannelsScreen = 48,
+            CalibrationDueScreen = 49,
+            KalmanGainMonitoringMainScreen = 50,
+            KalmanGainMonitoringSecondaryScreen = 51,
+            PLL = 52
         }
         #endregion
         #region sensor

@@ -12,10 +12,8 @@ using ICSharpCode.SharpZipLib.Zip;
 
 using GarvoNia.Common;
 using GarvoNia.Common.Communication;
-using GarvoNia.Devices;
 using GarvoNia.Modules;
 
-using GarvoNia.Common.UploadStrategies;
 using GarvoNia.Common.Util;
 
 using System.IO.Ports;

@@ -12,7 +12,6 @@ using GarvoNia.Common;
 using GarvoNia.Common.Util;
 using System.Diagnostics;
 using System.Reflection;
-using GarvoNia.Common.Messages.Response.ReadDetails;
 using GarvoNia.Modules.nVisionModules.Settings;
 
 namespace GarvoNia.Modules.nVisionModules

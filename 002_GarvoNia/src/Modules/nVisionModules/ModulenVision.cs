@@ -53,6 +53,9 @@ namespace GarvoNia.Modules.nVisionModules
         protected const string kstrReadModuleSerialNumberFormat = "SN? {0}";
         protected const string kstrWriteModuleSerialNumberFormat = "SN! {0} {1}";
 
+        // Reading of the module in its current reading unit (see UNIT!): "<float as 8 hex digits>,<unit code as 2 hex digits>".
+        protected const string kstrReadReadingFormatHEX = "READING? {0} HEX";
+
         protected const string kstrReadEnabledFormat = "E? {0}";
         protected const string kstrWriteEnabledFormat = "E! {0} {1}";
 
@@ -765,6 +768,27 @@ namespace GarvoNia.Modules.nVisionModules
                 } catch ( Exception) {
                 }
             }
+        }
+
+        /// <summary>
+        /// Reads the module's present value and the unit it is in. False, with NaN, when the module
+        /// does not answer.
+        /// </summary>
+        public bool GetReading(out double reading, out Unit.Units unit) {
+            bool success = false;
+            reading = double.NaN;
+            unit = Unit.Units.UNKNOWN;
+            int icode;
+            string data;
+            if (be.ReadString(kstrModuleCommand + string.Format(kstrReadReadingFormatHEX, SlotNumber), string.Empty, out icode, out data) && (icode >= 0)) {
+                string[] parts = data.Split(',');
+                if (parts.Length == 2) {
+                    reading = AsciiHex.ToFloat(parts[0], true);
+                    unit = (Unit.Units)Convert.ToByte(parts[1], 16);
+                    success = true;
+                }
+            }
+            return success;
         }
 
         public double GetReading(Unit.Units requestedUnit) {
