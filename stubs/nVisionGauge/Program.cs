@@ -1,0 +1,25 @@
+// Stand-in for an nVision gauge: starts the Gauge TCP server (see Gauge.cs) on 127.0.0.1, port 3210
+// unless another is given ("nVisionGauge [port]"), and runs until Enter or Ctrl+C.
+using System;
+using System.Threading;
+
+namespace NVisionGauge
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int port = args.Length > 0 ? int.Parse(args[0]) : 3210;
+            using (Gauge gauge = new Gauge(port))
+            {
+                gauge.Start();
+                Console.WriteLine("nVision gauge stand-in {0} (SN {1}) listening on 127.0.0.1:{2}", gauge.FirmwareVersion, gauge.SerialNumber, gauge.Port);
+                ManualResetEvent stop = new ManualResetEvent(false);
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                new Thread(() => { try { if (Console.ReadLine() != null) stop.Set(); } catch { } }) { IsBackground = true }.Start();
+                stop.WaitOne();
+            }
+            return 0;
+        }
+    }
+}
