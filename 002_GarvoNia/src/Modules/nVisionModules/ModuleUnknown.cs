@@ -3,6 +3,7 @@ using System.Drawing;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.Settings;
+using GarvoNia.Common;
 using NLog;
 
 namespace GarvoNia.Modules.nVisionModules
@@ -335,7 +336,7 @@ namespace GarvoNia.Modules.nVisionModules
                 if (value == ModuleTypes.Empty)
                 {
                     _Model = "Empty";
-                    _image = Chassis.Common.Properties.Resources.EmptyModule_48;
+                    _image = GarvoNia.Chassis.Common.Properties.Resources.EmptyModule_48;
                 }
 
             }
