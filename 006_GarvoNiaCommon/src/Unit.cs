@@ -544,13 +544,13 @@ namespace GarvoNia.Common
             Absolute = absolute;
         }
 
-        public string Name { get; private set; }
+        public string Name { get; set; }
 
         public Units BaseUnit { get; private set; }
 
-        public float Slope { get; private set; }
+        public float Slope { get; set; }
 
-        public float Offset { get; private set; }
+        public float Offset { get; set; }
 
         public byte Resolution { get; set; }
 

@@ -261,7 +261,7 @@ namespace GarvoNia.Chassis
                 {
                     try
                     {
-                        var percentErase = Convert.ToUInt32(erasePercent);
+                        var percentErase = System.Convert.ToUInt32(erasePercent);
                         if (percentErase >= 100)
                             erased = true;
                     }
@@ -1091,7 +1091,7 @@ namespace GarvoNia.Chassis
 
                 _runTags = value;
 
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.RunTags, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.RunTagList, value));
             }
 
         }

@@ -130,7 +130,7 @@ namespace GarvoNia.Modules.nVisionModules
             {
 
                 _enabled = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.iMODULE_ENABLED, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.ModuleEnabled, value));
 
             }
         }

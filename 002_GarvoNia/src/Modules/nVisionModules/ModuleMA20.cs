@@ -423,7 +423,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _mAUserspan = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fMA20MA_USERSPAN, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.mAUserspan, value));
             }
         }
 
@@ -452,7 +452,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _mAOffset = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fMA20MA_OFFSET, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.mAOffset, value));
             }
         }
 
@@ -481,7 +481,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _VDCUserspan = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fVDCUSERSPAN, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.VDCUserspan, value));
             }
         }
 
@@ -512,7 +512,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _VDCOffset = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fVDCOFFSET, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.VDCOffset, value));
             }
         }
         public const string PROPKEY_SWITCH_USERSPAN = "PROPKEY_SWITCH_USERSPAN";
@@ -565,7 +565,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _SwitchUserspan = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fSWITCHUSERSPAN, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.SwitchUserspan, value));
             }
         }
         public const string PROPKEY_SWITCH_OFFSET = "PROPKEY_SWITCH_OFFSET";
@@ -600,7 +600,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _SwitchOffset = value;
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.fSWITCHOFFSET, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.SwitchOffset, value));
             }
         }
 

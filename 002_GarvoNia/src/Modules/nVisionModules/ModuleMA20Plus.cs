@@ -38,7 +38,7 @@ namespace GarvoNia.Modules.nVisionModules
        
 
         public ModuleMA20Plus(Byte slotNumber, ChassisBase chassis)
-           : base(slotNumber, ModuleTypes.MA20_PLUS, chassis)
+           : base(slotNumber, ModuleTypes.MA20Plus, chassis)
         {
             // Add Vdc4
 

@@ -469,7 +469,7 @@ namespace GarvoNia.Modules.nVisionModules
 				UserUnit = new UserUnit(UserUnit.BitmaskValue,UserUnit.Name, UserUnit.BaseUnit
                     , value,UserUnit.Offset
                     , UserUnit.Resolution, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitSlope, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Slope, value));
 			}
 			
 		}
@@ -487,7 +487,7 @@ namespace GarvoNia.Modules.nVisionModules
                 UserUnit = UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, value, UserUnit.Resolution
                         , UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitOffset, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Offset, value));
 			}
 			
 		}
@@ -502,7 +502,7 @@ namespace GarvoNia.Modules.nVisionModules
 			{
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, UserUnit.Offset, value, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitResolution, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Resolution, value));
 			}
 		}
 
@@ -516,7 +516,7 @@ namespace GarvoNia.Modules.nVisionModules
             {
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, UserUnit.Offset, UserUnit.Resolution,value);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitAbsolute, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Absolute, value));
             }
         }
 		
@@ -529,7 +529,7 @@ namespace GarvoNia.Modules.nVisionModules
 			set
 			{
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, value, UserUnit.BaseUnit, UserUnit.Slope, UserUnit.Offset, UserUnit.Resolution, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitName, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Name, value));
 			}
 		}
 

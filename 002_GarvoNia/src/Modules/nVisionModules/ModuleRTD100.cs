@@ -292,7 +292,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _RTDCoeffA = value;
-                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTD_AlphaCoef, value));
+                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTDCoeffA, value));
             }
         }
 
@@ -319,7 +319,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _RTDCoeffB = value;
-                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTD_DeltaCoef, value));
+                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTDCoeffB, value));
             }
         }
 
@@ -346,7 +346,7 @@ namespace GarvoNia.Modules.nVisionModules
             set
             {
                 _RTDCoeffC = value;
-                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTD_BetaCoef, value));
+                OnPropertyChanged(new GarvoNia.Common.LANMEREX_PropChangedEventArgs(this, Prop.RTDCoeffC, value));
             }
         }
 
@@ -487,7 +487,7 @@ namespace GarvoNia.Modules.nVisionModules
                         case PROPKEY_RTDICEPOINT:
                             // A failure on one property is caught and logged per item, so the rest
                             // of the loop still runs.
-                            if (WriteString(string.Format(kstrWriteIcepointFormatHEX, SlotNumber, RTDIcepoint.AsASCIIHex<float>(true))))
+                            if (WriteString(string.Format(kstrWriteIcepointFormatHEX, SlotNumber, AsciiHex.AsASCIIHex(RTDIcepoint, true))))
                             {
                                 PropBag.SetLastWrittenToCurrent(PROPKEY_RTDICEPOINT);
                             }
@@ -626,7 +626,7 @@ namespace GarvoNia.Modules.nVisionModules
                         // out negative.
                         rCounts = (Int32)bitmasks;
                         tCounts = Convert.ToInt32(tokens[2]);
-                        byte[] systemVoltages = tokens[3].ToBytesBigEndian();
+                        byte[] systemVoltages = AsciiHex.ToBytesBigEndian(tokens[3]);
                         // ToSingle reads the first four bytes in machine byte order after the
                         // big-endian hex conversion.
                         ohms = BitConverter.ToSingle(systemVoltages, 0);

@@ -815,7 +815,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual bool Enabled {
             get { return _enabled;}
             set { _enabled = value;
-                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.Enabled, value));
+                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.ModuleEnabled, value));
               }
         }
 
@@ -865,7 +865,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual double MaxPressure {
             get { return _maxPressure;}
             set { _maxPressure = value;
-                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MaximumPressure, value));
+                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MaxPressure, value));
                 }
         }
         protected double _minPressure {
@@ -880,7 +880,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual double MinPressure {
             get { return _minPressure;}
             set { _minPressure = value;
-                OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MinimumPressure, value));
+                OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MinPressure, value));
             }
         }
 
