@@ -746,6 +746,7 @@ namespace NVisionGauge
                     // Releasing reset with the parity set even (the entry sequence) starts the
                     // module's bootloader; with parity none (the reset sequence) its program.
                     if (m == null) return Nak(ErrOutOfRange);
+                    if (m.InBootloader && !m.ParityEven) StartProgram(m);
                     m.InBootloader = m.ParityEven;
                     if (!m.InBootloader) m.BslUnlocked = false;
                     return Ack();
@@ -757,6 +758,22 @@ namespace NVisionGauge
                     return Ack();
                 default: return Nak(ErrUnknownCommand);
             }
+        }
+
+        /// <summary>
+        /// The module leaves its bootloader and runs the program in its flash: the version it then
+        /// reports is the version string built into that program, and its bootloader password is
+        /// the program's interrupt vector table (0xFFE0-0xFFFF), as on an MSP430.
+        /// </summary>
+        private static void StartProgram(GaugeModule m)
+        {
+            if (m.Flash.Count == 0) return;
+            byte[] image = new byte[0x10000];
+            for (int i = 0; i < image.Length; i++) image[i] = 0xFF;
+            foreach (KeyValuePair<int, byte> b in m.Flash) if (b.Key >= 0 && b.Key < image.Length) image[b.Key] = b.Value;
+            System.Text.RegularExpressions.Match version = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(image), @"R\d{6}\.\d{2}");
+            if (version.Success) m.FirmwareVersion = version.Value;
+            Array.Copy(image, 0xFFE0, m.Password, 0, 32);
         }
 
         /// <summary>Bytes sent through XSCD:PASSX to a module: its text commands, or BSL frames.</summary>
@@ -818,7 +835,8 @@ namespace NVisionGauge
                     if (!m.BslUnlocked) return new[] { nak };
                     foreach (int a in m.Flash.Keys.Where(a => f[1] == 0x18 || (a >= (address & ~0x1FF) && a < (address & ~0x1FF) + 0x200)).ToList()) m.Flash.Remove(a);
                     return new[] { ack };
-                case 0x1C:   // erase check
+                case 0x1C:   // erase check: bytes 6-7 hold the count + 4, high byte first
+                    length = ((f[6] << 8) | f[7]) - 4;
                     for (int a = address; a < address + length; a++) if (m.Flash.ContainsKey(a) && m.Flash[a] != 0xFF) return new[] { nak };
                     return new[] { ack };
                 case 0x12:   // write block

@@ -458,7 +458,7 @@ namespace GarvoNia.Chassis
 
                     // A running module must first answer a version query through the direct link;
                     // the query is repeated for up to 10 s with no delay between tries.
-                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Running)
+                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         success = false;
                         Stopwatch timer = new Stopwatch();
@@ -481,7 +481,7 @@ namespace GarvoNia.Chassis
                     // The bootloader password is read from the running application; the array is
                     // replaced before use on both paths.
                     byte[] newPassword = new byte[32];
-                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Running)
+                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         success = false;
                         for (int retryCount = 0; !success && retryCount < 10; retryCount++)
