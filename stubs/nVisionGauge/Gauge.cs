@@ -655,6 +655,23 @@ namespace NVisionGauge
             }
         }
 
+        /// <summary>The gauge's own record key: starts a run (unless recording or memory is full).</summary>
+        public bool PressRecord(string tag)
+        {
+            lock (_lock)
+            {
+                if (Recording || MemoryFull) return false;
+                StartRun(tag ?? string.Empty);
+                return true;
+            }
+        }
+
+        /// <summary>The gauge's own stop key.</summary>
+        public void PressStop()
+        {
+            lock (_lock) { Recording = false; }
+        }
+
         private void StartRun(string tag)
         {
             GaugeRun run = new GaugeRun { Start = Now, Tag = tag, IntervalMs = LoggingIntervalMs };
