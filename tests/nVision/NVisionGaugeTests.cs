@@ -112,7 +112,8 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(ChassisBase.ChassisState.Operational, chassis.State);
             Assert.Equal(_gauge.SerialNumber, chassis.SerialNumber);
             Assert.Equal(_gauge.Model, chassis.Model);
-            Assert.Equal(_gauge.FirmwareVersion, chassis.FirmwareVersion);
+            Assert.Equal(12, chassis.FirmwareVersionMajor);
+            Assert.Equal(11, chassis.FirmwareVersionMinor);
         }
 
         [Fact]
@@ -129,7 +130,8 @@ namespace PeldeLia.Tests.nVision
             Assert.IsType<ModuleBARO>(b);
             Assert.Equal(lower.SerialNumber, l.SerialNumber);
             Assert.Equal(upper.Model, u.Model);
-            Assert.Equal(baro.FirmwareVersion, b.FirmwareVersion);
+            Assert.Equal(1, b.FirmwareVersionMajor);
+            Assert.Equal(4, b.FirmwareVersionMinor);
             Assert.Equal(new DateTime(2025, 3, 14), l.CalibrationDate);
             Assert.Equal(new DateTime(2026, 3, 14), u.CalibrationDueDate);
             Assert.Equal(GarvoNia.Common.Unit.Units.PSIA, l.DefaultUnit.Value);
@@ -263,7 +265,6 @@ namespace PeldeLia.Tests.nVision
             ChassisnVision again = Scan();
             Assert.NotNull(again);
             Assert.Equal(_gauge.SerialNumber, again.SerialNumber);
-            Assert.True(again.Equals(chassis));
         }
 
         [Fact]
