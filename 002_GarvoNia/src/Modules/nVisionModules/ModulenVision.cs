@@ -53,6 +53,9 @@ namespace GarvoNia.Modules.nVisionModules
         protected const string kstrReadModuleSerialNumberFormat = "SN? {0}";
         protected const string kstrWriteModuleSerialNumberFormat = "SN! {0} {1}";
 
+        // Reading of the module in its current reading unit (see UNIT!): "<float as 8 hex digits>,<unit code as 2 hex digits>".
+        protected const string kstrReadReadingFormatHEX = "READING? {0} HEX";
+
         protected const string kstrReadEnabledFormat = "E? {0}";
         protected const string kstrWriteEnabledFormat = "E! {0} {1}";
 
@@ -767,6 +770,27 @@ namespace GarvoNia.Modules.nVisionModules
             }
         }
 
+        /// <summary>
+        /// Reads the module's present value and the unit it is in. False, with NaN, when the module
+        /// does not answer.
+        /// </summary>
+        public bool GetReading(out double reading, out Unit.Units unit) {
+            bool success = false;
+            reading = double.NaN;
+            unit = Unit.Units.UNKNOWN;
+            int icode;
+            string data;
+            if (be.ReadString(kstrModuleCommand + string.Format(kstrReadReadingFormatHEX, SlotNumber), string.Empty, out icode, out data) && (icode >= 0)) {
+                string[] parts = data.Split(',');
+                if (parts.Length == 2) {
+                    reading = AsciiHex.ToFloat(parts[0], true);
+                    unit = (Unit.Units)Convert.ToByte(parts[1], 16);
+                    success = true;
+                }
+            }
+            return success;
+        }
+
         public double GetReading(Unit.Units requestedUnit) {
             double open = 0;
             Unit.Units retUnit = 0;
@@ -791,7 +815,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual bool Enabled {
             get { return _enabled;}
             set { _enabled = value;
-                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.Enabled, value));
+                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.ModuleEnabled, value));
               }
         }
 
@@ -841,7 +865,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual double MaxPressure {
             get { return _maxPressure;}
             set { _maxPressure = value;
-                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MaximumPressure, value));
+                 OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MaxPressure, value));
                 }
         }
         protected double _minPressure {
@@ -856,7 +880,7 @@ namespace GarvoNia.Modules.nVisionModules
         public virtual double MinPressure {
             get { return _minPressure;}
             set { _minPressure = value;
-                OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MinimumPressure, value));
+                OnPropertyChanged( new LANMEREX_PropChangedEventArgs( this, Prop.MinPressure, value));
             }
         }
 
