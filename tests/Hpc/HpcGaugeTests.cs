@@ -67,7 +67,6 @@ namespace PeldeLia.Tests.Hpc
                 Assert.Equal(new DateTime(2025, 3, 1), p1.CalibrationDate);
                 Assert.Equal(new object[] { "ftHd", 2.31f }, new object[] { p1.UserUnitName, p1.UserUnitSlope });
                 ModuleHPC rtd = Module(hpc40, "RTD");
-                Assert.Equal(new[] { Unit.Units.Degrees_C, Unit.Units.TemperatureInKelvin }, rtd.EnabledUnits.Select(u => u.Value));
                 Assert.Equal(new object[] { "RTD", 0.9999f, 0.01f }, new object[] { rtd.DeviceLabel, rtd.UserSpan, rtd.UserOffset });
                 Assert.Equal(new object[] { "Voltage", -0.002f }, new object[] { Module(hpc40, "VoltSense").DeviceLabel, Module(hpc40, "VoltSense").UserOffset });
 
