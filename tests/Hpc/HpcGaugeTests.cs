@@ -149,15 +149,17 @@ namespace PeldeLia.Tests.Hpc
                 apmi.Offset = -0.004;
                 apmi.CalDate = new DateTime(2026, 11, 2);
                 apmi.FilterTime = 2.5;
+                RemoteModuleBase atmi = hpc50.ConnectedRemoteModules.Single(m => m.Position == 2);
+                atmi.Span = 0.9993;
 
                 Assert.True(hpc50.WriteChanges());
-                Assert.Matches(@"^\w{8}\.\w{3}\.xml 1 ok$", Assert.Single(Taken(drive, 0x3EC)));
+                Assert.Equal(new[] { " 1 ok", " 2 ok" }, Taken(drive, 0x3EC).Select(t => t.Substring(t.IndexOf(' '))));
 
                 ChassisHPC50 fresh = (ChassisHPC50)Connect(drive);
                 Assert.Equal(new DateTime(2027, 6, 30), fresh.CalibrationDueDate);
                 apmi = (RemoteModuleAPMi)fresh.ConnectedRemoteModules.Single(m => m.Position == 1);
                 Assert.Equal(new object[] { 1.0011, -0.004, new DateTime(2026, 11, 2), 2.5, "510042" }, new object[] { apmi.Span, apmi.Offset, apmi.CalDate, apmi.FilterTime, apmi.SerialNumber });
-                Assert.Equal(2, fresh.ConnectedRemoteModules.Count);
+                Assert.Equal(0.9993, fresh.ConnectedRemoteModules.Single(m => m.Position == 2).Span);
             }
         }
 

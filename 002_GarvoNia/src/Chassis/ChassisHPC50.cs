@@ -134,9 +134,8 @@ namespace GarvoNia.Chassis
         public bool HasChassisOnlyChanges => base.HasChanges;
 
         /// <summary>
-        /// Writes the first changed module it meets and returns that device response; later modules
-        /// are not visited in the same call. Returns false when there are no modules, and true when
-        /// none has changes.
+        /// Writes every changed module and stops at the first one the device refuses. Returns false
+        /// when there are no modules or a write is refused, and true otherwise.
         /// </summary>
         public bool WriteRemoteModuleChanges(HpcConfigurationManager writer)
         {
@@ -171,7 +170,8 @@ namespace GarvoNia.Chassis
                         Data = $"{newHpcRemoteModuleFile} {remoteModule.Position}"
                     };
 
-                    return (bool)HpcHidChassis.Read(cmd).Response;
+                    if (!(success = (bool)HpcHidChassis.Read(cmd).Response))
+                        return false;
                 }
                 else
                 {
