@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using GarvoNia.Chassis;
 using GarvoNia.Modules;
 using GarvoNia.PeldeLia.FormPlugin;
-using GarvoNia.Chassis.Plugin;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
 using GarvoNia.Modules.nVisionModules;
@@ -89,20 +88,20 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
                         case ModuleBase.ModuleTypes.Pressure:
                             configForm = new ConfigPressureForm();
                             break;
-                        case ModuleBase.ModuleTypes.Temperature:
+                        case ModuleBase.ModuleTypes.RTD100:
                             configForm = new ConfigRTDForm();
                             break;
                         // Velocity falls through to DifferentialPressure, so both types use
                         // ConfigMA20Form.
-                        case ModuleBase.ModuleTypes.Velocity:
+                        case ModuleBase.ModuleTypes.MA20Plus:
 
-                        case ModuleBase.ModuleTypes.DifferentialPressure:
+                        case ModuleBase.ModuleTypes.MA20:
                             configForm = new ConfigMA20Form();
                             break;
-                        case ModuleBase.ModuleTypes.Barometric:
+                        case ModuleBase.ModuleTypes.BARO:
                             configForm = new ConfigBAROForm();
                             break;
-                        case ModuleBase.ModuleTypes.BrokenModule:
+                        case ModuleBase.ModuleTypes.Unknown:
                             configForm = new ConfigBrokenModuleForm();
                             break;
                         // Module types not listed get no form and no button.
@@ -125,7 +124,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
                         ctlConfig.Style = _btnPlatform.Style;
                         ctlConfig.Tag = configForm;
 
-                        // Buttons are grouped by slot. Retrofit and Barometer both go to the BARO
+                        // Buttons are grouped by slot. The BARO position goes to the BARO
                         // panel. A position not listed here gets a form that is still
                         // deinitialized later, but it has no button.
                         switch ( kModulenV.Position )
@@ -136,8 +135,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
                             case ModulenVision.ModulePosition.Lower:
                                 _spLower.Children.Add( ctlConfig );
                                 break;
-                            case ModulenVision.ModulePosition.Retrofit:
-                            case ModulenVision.ModulePosition.Barometer:
+                            case ModulenVision.ModulePosition.BARO:
                                 _spBARO.Children.Add( ctlConfig );
                                 break;
                         } // switch ( kModulenV.Position )

@@ -64,16 +64,16 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 
 				switch ( _module.ProductID )
 				{
-				case ProductIDs.RTD100:
+				case ProductIDs.RTDModule:
 					_panelImage.BackgroundImage = Properties.Resources.RTD100Transparent_200_Broken;
 					break;
-				case ProductIDs.PR20:
+				case ProductIDs.PMModule:
 					_panelImage.BackgroundImage = Properties.Resources.PressureTransparent_200_Broken;
 					break;
-				case ProductIDs.MA20:
+				case ProductIDs.MA20Module:
 					_panelImage.BackgroundImage = Properties.Resources.MA20Transparent_200_Broken;
 					break;
-				case ProductIDs.BARO:
+				case ProductIDs.BAROModule:
 					_panelImage.BackgroundImage = Properties.Resources.BAROTransparent_200_Broken;
 					break;
 				}

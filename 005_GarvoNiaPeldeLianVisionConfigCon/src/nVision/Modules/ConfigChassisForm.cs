@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using GarvoNia.Common.Util;
 using GarvoNia.PeldeLia.FormPlugin;
 using GarvoNia.PeldeLia.nVisionConfig.Properties;
-using GarvoNia.Crystal;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common.Util;
 

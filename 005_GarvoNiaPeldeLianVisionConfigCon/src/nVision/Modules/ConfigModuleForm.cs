@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using GarvoNia.Common.Util;
-using GarvoNia.Crystal;
 using GarvoNia.PeldeLia.FormPlugin;
 using GarvoNia.PeldeLia.nVisionConfig.Properties;
 using GarvoNia.Chassis.Common.Util;

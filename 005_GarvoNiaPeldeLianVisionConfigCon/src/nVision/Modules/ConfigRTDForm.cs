@@ -123,9 +123,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
         _cbNumWires.Items.Clear();
         // These LeadType objects replace the string items the designer added, so SelectedItem can
         // be cast to LeadType.
-        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead.TwoWire));
-        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead.ThreeWire));
-        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead.FourWire));
+        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead._2Wire));
+        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead._3Wire));
+        _cbNumWires.Items.Add(new ModuleRTD100.LeadType(ModuleRTD100.LeadType.Lead._4Wire));
         for (int i = 0; i < _cbNumWires.Items.Count; ++i)
         {
           if (_module.Lead.Equals(_cbNumWires.Items[i]))

@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules.nVisionModules;
-using GarvoNia.Modules.Diagnostics.Messages;
-using GarvoNia.Communication.ModuleCommunication;
 using GarvoNia.PeldeLia.nVisionConfig.Properties;
 
 namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules

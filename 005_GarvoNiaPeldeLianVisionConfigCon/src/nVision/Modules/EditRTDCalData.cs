@@ -2,9 +2,7 @@ using System;
 using System.Resources;
 using System.Windows.Forms;
 using GarvoNia.Common.Util;
-using GarvoNia.Modules.Diagnostics.Messages;
 using GarvoNia.Modules.nVisionModules;
-using GarvoNia.Communication.ModuleCommunication;
 using GarvoNia.PeldeLia.nVisionConfig.Properties;
 
 namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules

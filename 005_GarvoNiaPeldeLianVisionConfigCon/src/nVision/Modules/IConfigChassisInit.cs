@@ -1,5 +1,4 @@
 using GarvoNia.Chassis;
-using GarvoNia.Chassis.Common.Status;
 
 namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 {

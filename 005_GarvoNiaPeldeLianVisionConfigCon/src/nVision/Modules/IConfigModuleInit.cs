@@ -1,7 +1,6 @@
 using GarvoNia.Modules.nVisionModules;
 
 using GarvoNia.Chassis;
-using GarvoNia.Chassis.Common.Status;
 using GarvoNia.Chassis.Common.Util;
 
 namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules {
