@@ -114,14 +114,22 @@ namespace GarvoNia.Common.Util
                 {
                     return;
                 }
+                _tbUnlockCode.Text = UnlockCode(serialNumber);
+            }
+        }
+
+        /// <summary>
+        /// The 4-digit unlock code the factory issues for a 6-digit serial number.
+        /// </summary>
+        public static string UnlockCode(int serialNumber)
+        {
                 System.Random random = new System.Random(serialNumber);
                 int Offset = (int)(serialNumber % 100);
                 for (int i = 0; i < Offset; i++)
                 {
                     random.Next();
                 }
-                _tbUnlockCode.Text = random.Next(9999).ToString("D4");
-            }
+                return random.Next(9999).ToString("D4");
         }
 
         private void _tbUnlockCode_TextChanged(object sender, System.EventArgs e)
