@@ -29,6 +29,8 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 		public override void StepInitialize()
 		{
 			ModuleBARO module = WizardProps["Module"] as ModuleBARO;
+			// The module keeps its offset in PSIG; the wizard works in mmHg, like its data points.
+			float moduleOffset = (float)Unit.Convert(module.UserOffset, Unit.Units.PSIG, Unit.Units.MillimetersMercury);
 			WizardBAROChooseMethod.BAROCalMode calMode = (WizardBAROChooseMethod.BAROCalMode)WizardProps["BAROCalMode"];
 			SortedList<double, WizardPressureCalibrationSetPoint.SetPoint> dataPoints =
 				WizardProps["DataPoints"] as SortedList<double, WizardPressureCalibrationSetPoint.SetPoint>;
@@ -39,7 +41,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 					
 					// The new offset is the old offset plus the error at the first data point,
 					// rounded to 5 places. For example, 0.02 + (760.00 - 759.95) gives 0.07.
-					float newOffset = (float)Math.Round(module.UserOffset + (dataPoints[dataPoints.Keys[0]].actual - dataPoints[dataPoints.Keys[0]].displayed), 5);
+					float newOffset = (float)Math.Round(moduleOffset + (dataPoints[dataPoints.Keys[0]].actual - dataPoints[dataPoints.Keys[0]].displayed), 5);
 					// Offsets beyond ±0.1 are rejected and Finish stays disabled, so nothing is
 					// written back.
 					if (Math.Abs(newOffset) > .1f)
@@ -50,7 +52,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 					else
 					{
 						_isFinishEnabled = true;
-						if (newOffset == module.UserOffset)
+						if (newOffset == moduleOffset)
 						{
 							_lblResults.Text = $"Calibration successful, no changes required.\n\nOffset value of {newOffset:f5} is unchanged.";
 						}
@@ -59,7 +61,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 							_lblResults.Text = string.Format(Resources.BAROWizardOnePointSuccessful, newOffset.ToString("f5"));
 							// This is only stored when the value changes, so an unchanged offset
 							// leaves WizardProps["UserOffset"] unset.
-							WizardProps["UserOffset"] = newOffset;
+							WizardProps["UserOffset"] = (float)Unit.Convert(newOffset, Unit.Units.MillimetersMercury, Unit.Units.PSIG);
 						}
 					}
 					break;
@@ -69,8 +71,8 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 					double actual2 = dataPoints[dataPoints.Keys[1]].actual;
 					// Displayed readings have the current offset and span removed, so the new span
 					// and offset are fitted against raw readings rather than corrected ones.
-					double displayed1 = (dataPoints[dataPoints.Keys[0]].displayed - module.UserOffset) / module.UserSpan;
-					double displayed2 = (dataPoints[dataPoints.Keys[1]].displayed - module.UserOffset) / module.UserSpan;
+					double displayed1 = (dataPoints[dataPoints.Keys[0]].displayed - moduleOffset) / module.UserSpan;
+					double displayed2 = (dataPoints[dataPoints.Keys[1]].displayed - moduleOffset) / module.UserSpan;
 
 					// Equal applied or displayed values would make the span division below divide
 					// by zero, so the step stops here.
@@ -140,7 +142,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 						else
 						{
 							_isFinishEnabled = true;
-							if (newUserspanRounded == module.UserSpan && newOffsetVal == module.UserOffset)
+							if (newUserspanRounded == module.UserSpan && newOffsetVal == moduleOffset)
 							{
 								_lblResults.Text = string.Format("Calibration successful no changes required.\n\nUserspan {0:f5} unchanged.\nOffset {1} {2} unchanged.", newUserspanRounded, newOffsetVal.ToString(precLocal), selectedUnit.ShortName);
 							}
@@ -149,9 +151,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
 								string precLocal2 = "f" + Math.Max(0, significantDigits - newUserspanRounded.ToString("f0").Length);
 								_lblResults.Text = string.Format(Resources.BAROWizardTwoPointSuccessful, newUserspanRounded.ToString(precLocal2), newOffsetValRounded.ToString(precLocal), selectedUnit.ShortName);
 								// The stored span is the rounded value, while the stored offset is
-								// unrounded and in mmHg.
+								// unrounded and converted to PSIG.
 								WizardProps["Userspan"] = (float)newUserspanRounded;
-								WizardProps["UserOffset"] = (float)newOffsetVal;
+								WizardProps["UserOffset"] = (float)Unit.Convert(newOffsetVal, Unit.Units.MillimetersMercury, Unit.Units.PSIG);
 							}
 						}
 					}

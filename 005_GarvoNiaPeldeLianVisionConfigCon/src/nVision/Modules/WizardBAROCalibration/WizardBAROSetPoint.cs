@@ -13,10 +13,10 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalib
         WizardBAROChooseMethod.BAROCalMode _calMode = WizardBAROChooseMethod.BAROCalMode.TwoPoint;
 
         /// <summary>
-        /// The recommended value is passed to the base, which treats it as Torr.
+        /// The recommended value is given in PSI and passed to the base in Torr, the unit it works in.
         /// </summary>
         internal WizardBAROSetPoint(string title, string instructions, float recommendedSetPointPSI, Units defaultUnit, WizardBAROChooseMethod.BAROCalMode calMode)
-            : base(title, instructions, recommendedSetPointPSI, defaultUnit)
+            : base(title, instructions, Unit.Convert(recommendedSetPointPSI, Units.PSIA, Units.Torr), defaultUnit)
         {
             _calMode = calMode;
             InitializeComponent();
