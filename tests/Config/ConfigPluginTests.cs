@@ -1,6 +1,9 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using GarvoNia.Chassis;
+using GarvoNia.Common.Communication;
 using GarvoNia.Common.Util;
+using GarvoNia.Modules.nVisionModules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
 using Xunit;
 
@@ -82,6 +85,33 @@ namespace PeldeLia.Tests.Config
             int index = (int)CallOnBareForm(typeof(ConfigChassisNVForm), "FindBestMatchIndex", new object[] { entries, TimeSpan.FromMilliseconds(chassisMs) });
 
             Assert.Equal(TimeSpan.FromMilliseconds(entryMs), entries[index]);
+        }
+
+        private static string PageResource(string name)
+        {
+            return (string)typeof(ConfigChassisNVForm).Assembly.GetType("GarvoNia.PeldeLia.nVisionConfig.Properties.Resources")
+                .GetProperty(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>
+        /// The chassis page shows the chassis' recording-time estimate in its own words.
+        /// </summary>
+        [Fact]
+        public void Recording_time_estimate_reads_in_the_page_text()
+        {
+            CommBase comm = null;
+            ChassisnVision chassis = new ChassisnVision(ref comm, ChassisBase.ChassisState.Operational);
+            string format = PageResource("RecordingTime");
+            string notAvailable = PageResource("RecordingNotAvailable");
+            List<ChassisnVision.ScreenID> screens = new List<ChassisnVision.ScreenID> { ChassisnVision.ScreenID.WID_SingleReadingLower };
+
+            Assert.Equal(notAvailable, chassis.CalculateRecordingTime(screens, format, notAvailable));
+
+            ModuleBARO baro = new ModuleBARO(3, chassis);
+            baro.Enabled = true;
+            chassis.Modules.Add(baro);
+            chassis.LoggingInterval = TimeSpan.FromSeconds(1);
+            Assert.Equal(string.Format(format, 11, "days"), chassis.CalculateRecordingTime(screens, format, notAvailable));
         }
 
         [Theory]
