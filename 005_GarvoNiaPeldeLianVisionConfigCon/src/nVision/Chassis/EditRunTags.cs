@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis
 {
     /// <summary>
     /// Edits the predefined run tags. The caller fills RunTags before ShowDialog and reads it back
-    /// after OK; an empty box gives an empty tag.
+    /// after OK.
     /// </summary>
     public class EditRunTags : Form
     {
@@ -32,12 +33,20 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis
             }
         }
 
+        /// <summary>
+        /// The tags of the non-empty boxes, in order, replace RunTags.
+        /// </summary>
         private void _btnOK_Click(object sender, EventArgs e)
         {
+            List<string> runTags = new List<string>();
             for (int i = 0; i < kMaxRunTags; i++)
             {
-                _runTags[i] = _tbRunTags[i].Text.Trim();
+                if (_tbRunTags[i].Text.Trim().Length > 0)
+                {
+                    runTags.Add(_tbRunTags[i].Text.Trim());
+                }
             }
+            _runTags = runTags.ToArray();
             DialogResult = DialogResult.OK;
         }
 
