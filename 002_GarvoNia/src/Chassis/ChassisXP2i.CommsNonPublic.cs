@@ -6,7 +6,7 @@ using GarvoNia.Common.Communication;
 using System.IO.Ports;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.Util;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Reflection;
@@ -231,9 +231,9 @@ namespace GarvoNia.Chassis
                     {
                         // The offset is parsed as a byte, so it always falls inside the 256-byte
                         // arrays.
-                        int ofs = Convert.ToByte(parts[0], 16);
+                        int ofs = System.Convert.ToByte(parts[0], 16);
 
-                        byte val = Convert.ToByte(parts[1], 16);
+                        byte val = System.Convert.ToByte(parts[1], 16);
                         _eeGauge[ofs] = val;
                         _eeChanged[ofs] = val;
                     }
