@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common.Util;
-using GarvoNia.Chassis.Scpi;
 using System.Resources;
 using GarvoNia.Chassis.Common;
 
