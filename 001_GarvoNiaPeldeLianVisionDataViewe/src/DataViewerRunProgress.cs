@@ -453,7 +453,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             {
                 // On close the row removes itself from its parent; the Parent check keeps a row
                 // that is not shown from being removed twice.
-                if (e.Property == ConnectionState.Close && this.Parent != null)
+                if (e.Property == ConnectionState.Disconnected && this.Parent != null)
                 {
                     _chassis.ConnectionChanged -= this._chassis_ConnectionChanged;
 

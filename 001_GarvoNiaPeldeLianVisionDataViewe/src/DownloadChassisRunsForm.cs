@@ -20,7 +20,7 @@ using System.Configuration;
 using System.Windows.Forms.Integration;
 using NLog;
 using System.Drawing;
-using GarvoNia.Common.Util.Helpers;
+using static GarvoNia.Common.Util.Helpers;
 using GarvoNia.PeldeLia.nVisionDataViewer.Export;
 using DevExpress.Spreadsheet;
 using Window = System.Windows.Window;
@@ -51,7 +51,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         private ChassisnVision _chassis;
         private string _nVisionExcelTemplate = string.Empty;
         private string _nVisionExportFolder = string.Empty;
-        private DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.TimeSinceStart);
+        private DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.secondsElapsed);
         private bool _autoGraphNewRun = true;
         private MinMaxPoint _minMaxScratch = new MinMaxPoint();
         private DateTime _dtStartGraph = new DateTime(2009, 1, 9, 0, 0, 0);
@@ -316,8 +316,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         {
             if (_chassis.Connected)
             {
-                if (e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.Started 
-                    || e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.Completed)
+                if (e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.NewRun 
+                    || e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.ClearedRuns)
                 {
                     // When the event already arrives on the UI thread, no poll is triggered.
                     if (_runsPanel.InvokeRequired)
@@ -333,7 +333,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                         catch (InvalidOperationException) { } //nobody cares. Just an invoked event occurring when form is closing
                     }
                 }
-                else if (e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.Dirty)
+                else if (e.Status == ChassisnVision.UploadRunsEvent.UploadStatus.NewPoints)
                 {
                     // _dirtyruns is shared with the tick, so it is always accessed under this
                     // lock.
@@ -367,29 +367,29 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                     {
                         // Relative formats get their labels from XAxis_ScaleFormatEvent. Days mode
                         // reuses the hour and minute units.
-                        case DataTimeFormat.DataFormat.TimeSinceStart:
+                        case DataTimeFormat.DataFormat.secondsElapsed:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Second;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Millisecond;
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartMinutes:
+                        case DataTimeFormat.DataFormat.minutesElapsed:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Minute;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Second;
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartHours:
+                        case DataTimeFormat.DataFormat.hoursElapsed:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Hour;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Minute;
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartDays:
+                        case DataTimeFormat.DataFormat.hhmmssElapsed:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Hour;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Minute;
                             break;
-                        case DataTimeFormat.DataFormat.AbsoluteTime24hr:
+                        case DataTimeFormat.DataFormat.DDMMYYhhmmss:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Day;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Hour;
                             graphPane.XAxis.Scale.FormatAuto = false;
                             graphPane.XAxis.Scale.Format = "dd-MM-yy hh:mm:ss tt";
                             break;
-                        case DataTimeFormat.DataFormat.AbsoluteTimeUSCulture:
+                        case DataTimeFormat.DataFormat.MMDDYYhhmmss:
                             graphPane.XAxis.Scale.MajorUnit = DateUnit.Day;
                             graphPane.XAxis.Scale.MinorUnit = DateUnit.Hour;
                             graphPane.XAxis.Scale.FormatAuto = false;
@@ -911,15 +911,15 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 {
                     GarvoNia.Chassis.ChassisnVision.SensorType module = _chassis.RunModuleType(runNumber, iModule);
                     int position = _chassis.RunModulePosition(runNumber, iModule);
-                    if (module == GarvoNia.Chassis.ChassisnVision.SensorType.NGA162ARMM_Average)
+                    if (module == GarvoNia.Chassis.ChassisnVision.SensorType.AverageMeasurement)
                     {
                         _runGraphTypesList.Add(new GraphModule(GraphModule.Module.Average, _chassis.RunModuleModel(runNumber, position), position, iModule));
                     }
-                    else if (module == GarvoNia.Chassis.ChassisnVision.SensorType.NGA162ARMM_Differential)
+                    else if (module == GarvoNia.Chassis.ChassisnVision.SensorType.DifferentialMeasurment)
                     {
                         _runGraphTypesList.Add(new GraphModule(GraphModule.Module.Differential, _chassis.RunModuleModel(runNumber, position), position, iModule));
                     }
-                    else if (module == GarvoNia.Chassis.ChassisnVision.SensorType.NGA220KPABM)
+                    else if (module == GarvoNia.Chassis.ChassisnVision.SensorType.Barometric)
                     {
                         GraphModule m = new GraphModule(GraphModule.Module.BARO, _chassis.RunModuleModel(runNumber, position), position, iModule);
                         _ckExportBARO.Enabled = true;
@@ -1156,7 +1156,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         /// </summary>
         void ConfigureYAxis(Axis yAxis, GarvoNia.Chassis.ChassisnVision.SensorType sensorType)
         {
-            if (sensorType == ChassisnVision.SensorType.Legacy_DigitalContact)
+            if (sensorType == ChassisnVision.SensorType.SwitchTest)
             {
                 yAxis.MinorTic.IsAllTics = false;
                 yAxis.Scale.BaseTic = 0.0;
@@ -1171,6 +1171,14 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 yAxis.Scale.MajorStepAuto = true;
                 yAxis.Scale.MinorStepAuto = true;
             }
+        }
+        /// <summary>
+        /// Tooltip of a graphed point: its time in the chosen time format, then its value and unit.
+        /// </summary>
+        string zedGraph_PointValueEvent(ZedGraphControl sender, GraphPane pane, CurveItem curve, int iPt)
+        {
+            PointPair point = curve[iPt];
+            return string.Format("{0}\n{1} {2}", FormatRunDataTime(_dataTimeFormat, DateTime.FromOADate(point.X), _dtStartGraph), point.Y, curve.Label.Text);
         }
         string XAxis_ScaleTitleEvent(Axis axis)
         {
@@ -1204,16 +1212,16 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
                     switch (_dataTimeFormat.Format)
                     {
-                        case DataTimeFormat.DataFormat.TimeSinceStart:
+                        case DataTimeFormat.DataFormat.secondsElapsed:
                             retVal = ts.TotalSeconds.ToString("f1");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartMinutes:
+                        case DataTimeFormat.DataFormat.minutesElapsed:
                             retVal = ts.TotalMinutes.ToString("f2");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartHours:
+                        case DataTimeFormat.DataFormat.hoursElapsed:
                             retVal = ts.TotalHours.ToString("f1");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartDays:
+                        case DataTimeFormat.DataFormat.hhmmssElapsed:
                             retVal = string.Empty;
                             int runNumber = (_zedGraph.Tag != null) ? (int)_zedGraph.Tag : -1;
                             if (runNumber != -1)
@@ -1248,9 +1256,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                                 retVal += ts.Seconds.ToString("D2");
                             }
                             break;
-                        case DataTimeFormat.DataFormat.AbsoluteTime24hr:
+                        case DataTimeFormat.DataFormat.DDMMYYhhmmss:
                             break;
-                        case DataTimeFormat.DataFormat.AbsoluteTimeUSCulture:
+                        case DataTimeFormat.DataFormat.MMDDYYhhmmss:
                             break;
                         default:
                             break;
@@ -1408,31 +1416,31 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             string retVal = string.Empty;
             switch (dtFormat.Format)
             {
-                case DataTimeFormat.DataFormat.AbsoluteTime24hr:
+                case DataTimeFormat.DataFormat.DDMMYYhhmmss:
                     // "hh" is the 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print
                     // alike here, unlike the graph axis format, which adds "tt".
                     retVal = dtPoint.ToString("dd-MM-yy hh:mm:ss.f");
                     break;
-                case DataTimeFormat.DataFormat.AbsoluteTimeUSCulture:
+                case DataTimeFormat.DataFormat.MMDDYYhhmmss:
                     retVal = dtPoint.ToString("MM-dd-yy hh:mm:ss.f");
                     break;
-                case DataTimeFormat.DataFormat.TimeSinceStart:
-                case DataTimeFormat.DataFormat.TimeSinceStartMinutes:
-                case DataTimeFormat.DataFormat.TimeSinceStartHours:
-                case DataTimeFormat.DataFormat.TimeSinceStartDays:
+                case DataTimeFormat.DataFormat.secondsElapsed:
+                case DataTimeFormat.DataFormat.minutesElapsed:
+                case DataTimeFormat.DataFormat.hoursElapsed:
+                case DataTimeFormat.DataFormat.hhmmssElapsed:
                     TimeSpan ts = dtPoint - dtStart;
                     switch (dtFormat.Format)
                     {
-                        case DataTimeFormat.DataFormat.TimeSinceStart:
+                        case DataTimeFormat.DataFormat.secondsElapsed:
                             retVal = ts.TotalSeconds.ToString("f1");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartMinutes:
+                        case DataTimeFormat.DataFormat.minutesElapsed:
                             retVal = ts.TotalMinutes.ToString("f3");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartHours:
+                        case DataTimeFormat.DataFormat.hoursElapsed:
                             retVal = ts.TotalHours.ToString("f5");
                             break;
-                        case DataTimeFormat.DataFormat.TimeSinceStartDays:
+                        case DataTimeFormat.DataFormat.hhmmssElapsed:
                             // Milliseconds/100 keeps only tenths of a second, truncated, to match
                             // the one decimal of the other formats.
                             retVal = String.Format("{0} {1:D2}:{2:D2}:{3:D2}.{4:D1}", ts.TotalDays < 1 ? "" : Math.Floor(ts.TotalDays).ToString("f0") + "d", ts.Hours, ts.Minutes, ts.Seconds, ts.Milliseconds/100);
@@ -2261,7 +2269,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         {
             // Contact channels only take the values 0 and 1. A fixed -0.5 to 1.5 band keeps both
             // levels inside the plot whatever the data.
-            if (sensorType == ChassisnVision.SensorType.Legacy_DigitalContact)
+            if (sensorType == ChassisnVision.SensorType.SwitchTest)
             {
                 minMax.Update(-0.5, 1.5);
             }
@@ -2660,20 +2668,20 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 
                 // For a stop request, any status that has none of these flags means the device is
                 // not recording, and the stop is refused.
-                if (requestingStart == false && statusReply.HasFlag(ChassisnVision.RecordRequestResult.AlreadyRecording) == false
-                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.RequestCompleted) == false
-                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseMemoryFull) == false
-                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseLowBattery) == false)
+                if (requestingStart == false && statusReply.HasFlag(ChassisnVision.RecordRequestResult.recording) == false
+                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.ok) == false
+                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.memory_full) == false
+                                             && statusReply.HasFlag(ChassisnVision.RecordRequestResult.replace_batteries) == false)
                 {
                     DisplayRecordingErrorMessage(requestingStart, statusReply);
                     _btnToggleRecord.Enabled = true;
                 }
-                else if (requestingStart && statusReply.HasFlag(ChassisnVision.RecordRequestResult.AlreadyRecording) && statusReply.HasFlag(ChassisnVision.RecordRequestResult.RequestCompleted) == false)
+                else if (requestingStart && statusReply.HasFlag(ChassisnVision.RecordRequestResult.recording) && statusReply.HasFlag(ChassisnVision.RecordRequestResult.ok) == false)
                 {
                     DisplayRecordingErrorMessage(requestingStart, statusReply);
                     _btnToggleRecord.Enabled = true;
                 }
-                else if (_chassis.IsScreenLocked || (statusReply.HasFlag(ChassisnVision.RecordRequestResult.AlreadyRecording) == false && (bool)_chassis.PropBag.GetLastWrittenValue("PROPKEY_RUNTAGS_ENABLED") == true))
+                else if (_chassis.IsScreenLocked || (statusReply.HasFlag(ChassisnVision.RecordRequestResult.recording) == false && (bool)_chassis.PropBag.GetLastWrittenValue("PROPKEY_RUNTAGS_ENABLED") == true))
                 {
                     _recordDialog = new RecordDialog(_chassis);
                     ElementHost.EnableModelessKeyboardInterop(_recordDialog);
@@ -2688,7 +2696,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
                     if (_recordDialog.Reply != null && _recordDialog.Reply.HasValue)
                     {
-                        if (!_recordDialog.Reply.Value.HasFlag(ChassisnVision.RecordRequestResult.RequestCompleted))
+                        if (!_recordDialog.Reply.Value.HasFlag(ChassisnVision.RecordRequestResult.ok))
                         {
                             DisplayRecordingErrorMessage(requestingStart, _recordDialog.Reply.Value);
                             _btnToggleRecord.Enabled = true;
@@ -2708,7 +2716,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                         result = _chassis.StopRecording();
                     }
                     
-                    if (!result.HasFlag(ChassisnVision.RecordRequestResult.RequestCompleted))
+                    if (!result.HasFlag(ChassisnVision.RecordRequestResult.ok))
                     {
                         DisplayRecordingErrorMessage(requestingStart, result);
                         _btnToggleRecord.Enabled = true;
@@ -2739,35 +2747,35 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
             var recordingErrorMessage = actionText + "\n\n";
 
-            if (reply.HasFlag(ChassisnVision.RecordRequestResult.Unknown))
+            if (reply.HasFlag(ChassisnVision.RecordRequestResult.invalid_result))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorMessageUnknown;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.AlreadyRecording) && recordingRequestion)
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.recording) && recordingRequestion)
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorRecording;
             }
-            else if (!reply.HasFlag(ChassisnVision.RecordRequestResult.AlreadyRecording) && !recordingRequestion)
+            else if (!reply.HasFlag(ChassisnVision.RecordRequestResult.recording) && !recordingRequestion)
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorNotRecording;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseErasing))
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.erasing_in_progress))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorErasingInProgress;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseTransferring))
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.complete_operation))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorCompleteOperation;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseTemporaryLock))
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.please_wait))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorPleaseWait;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseMemoryFull))
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.memory_full))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorMemoryFull;
             }
-            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.RejectionBecauseLowBattery))
+            else if (reply.HasFlag(ChassisnVision.RecordRequestResult.replace_batteries))
             {
                 recordingErrorMessage += Properties.Resources.RecordingErrorMessageReplaceBatteries;
             }

@@ -22,7 +22,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 		protected List<RunModuleInfo> _moduleInfoList = new List<RunModuleInfo>();
 		protected DateTime _dtStartGraph = new DateTime(2009, 01, 09);
 		protected Rectangle? _parentSize = null;
-		protected DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.YMD);
+		protected DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.DDMMYYhhmmss);
 
 		protected Unit _leftUnit;
 		protected Unit _rightUnit;

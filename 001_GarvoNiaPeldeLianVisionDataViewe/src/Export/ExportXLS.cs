@@ -172,7 +172,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                                         {
                                             switch (_dataTimeFormat.Format)
                                             {
-                                                case DataTimeFormat.DataFormat.sssssssssssss:
+                                                case DataTimeFormat.DataFormat.secondsElapsed:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "#,##0.0";
                                                     // Relative time is shown in seconds, minutes or
                                                     // hours with 1, 3 or 5 decimals. At a 500 ms
@@ -181,17 +181,17 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = Math.Round(dtSample.TotalSeconds, 1);
                                                     break;
 
-                                                case DataTimeFormat.DataFormat.sssssssssss:
+                                                case DataTimeFormat.DataFormat.minutesElapsed:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "#,##0.000";
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = Math.Round(dtSample.TotalMinutes, 3);
                                                     break;
 
-                                                case DataTimeFormat.DataFormat.yymmddhhmmss:
+                                                case DataTimeFormat.DataFormat.hoursElapsed:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "#,##0.00000";
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = Math.Round(dtSample.TotalHours, 5);
                                                     break;
 
-                                                case DataTimeFormat.DataFormat.hhmmss:
+                                                case DataTimeFormat.DataFormat.hhmmssElapsed:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "[hh]:mm:ss.0";
                                                     // A TimeSpan value is used with an [hh] format, so
                                                     // the hours keep counting past 24 instead of
@@ -199,7 +199,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = dtSample;
                                                     break;
 
-                                                case DataTimeFormat.DataFormat.yymmddhhmmssfff:
+                                                case DataTimeFormat.DataFormat.MMDDYYhhmmss:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "mm-dd-yy h:mm:ss";
                                                     // The two absolute formats add the elapsed time to
                                                     // the run start and differ only in the order of day
@@ -207,7 +207,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = StartGraph + dtSample;
                                                     break;
 
-                                                case DataTimeFormat.DataFormat.ddmmyyhhmmssfff:
+                                                case DataTimeFormat.DataFormat.DDMMYYhhmmss:
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].NumberFormat = "dd-mm-yy h:mm:ss";
                                                     dataSheet.Cells[index, dataStart.ColumnIndex].Value = StartGraph + dtSample;
                                                     break;
@@ -426,7 +426,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                             {
                                 Axis leftaxis = chart.PrimaryAxes.Single(a => a.Position == AxisPosition.Left);
                                 series.Outline.SetSolidFill(LeftColor);
-                                if (_chassis.RunModuleType(_runNumber, moduleInfo.iModuleNumber) == ChassisnVision.SensorType.digital)
+                                if (_chassis.RunModuleType(_runNumber, moduleInfo.iModuleNumber) == ChassisnVision.SensorType.SwitchTest)
                                 {
                                     leftaxis.Scaling.AutoMax = false;
                                     leftaxis.Scaling.AutoMin = false;
@@ -447,7 +447,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                             {
                                 Axis rightaxis = chart.SecondaryAxes.Single(a => a.Position == AxisPosition.Right);
                                 series.Outline.SetSolidFill(RightColor);
-                                if (_chassis.RunModuleType(_runNumber, moduleInfo.iModuleNumber) == ChassisnVision.SensorType.digital)
+                                if (_chassis.RunModuleType(_runNumber, moduleInfo.iModuleNumber) == ChassisnVision.SensorType.SwitchTest)
                                 {
                                     bMakeEqualScales = true;
                                     rightaxis.Scaling.AutoMax = false;
@@ -470,27 +470,27 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                 string numberFormat = "";
                 switch (_dataTimeFormat.Format)
                 {
-                    case DataTimeFormat.DataFormat.ddmmyyhhmmssfff:
+                    case DataTimeFormat.DataFormat.DDMMYYhhmmss:
                         numberFormat = "dd-mm-yy hh:mm:ss";
                         break;
 
-                    case DataTimeFormat.DataFormat.yymmddhhmmssfff:
+                    case DataTimeFormat.DataFormat.MMDDYYhhmmss:
                         numberFormat = "mm-dd-yy hh:mm:ss";
                         break;
 
-                    case DataTimeFormat.DataFormat.sssssssssssss:
+                    case DataTimeFormat.DataFormat.secondsElapsed:
                         numberFormat = "###,###,##0.0";
                         break;
 
-                    case DataTimeFormat.DataFormat.sssssssssss:
+                    case DataTimeFormat.DataFormat.minutesElapsed:
                         numberFormat = "###,##0.00";
                         break;
 
-                    case DataTimeFormat.DataFormat.yymmddhhmmss:
+                    case DataTimeFormat.DataFormat.hoursElapsed:
                         numberFormat = "###,##0.0";
                         break;
 
-                    case DataTimeFormat.DataFormat.hhmmss:
+                    case DataTimeFormat.DataFormat.hhmmssElapsed:
                         numberFormat = "[hh]:mm:ss;@";
                         break;
                 }

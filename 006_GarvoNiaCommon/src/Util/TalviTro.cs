@@ -106,7 +106,7 @@ namespace GarvoNia.Common.Util
 		/// <summary>
 		/// Constructor, typically invoked from the static Show method
 		/// </summary>
-        public TalviTro(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon, Rectangle? parentSize)
+        public TalviTro(string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon, Rectangle? parentSize = null)
         {
             // Any layout failure is swallowed, so the box still opens with whatever was set up
             // before the failure.
