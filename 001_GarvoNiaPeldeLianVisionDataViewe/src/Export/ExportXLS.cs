@@ -274,7 +274,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                                             // The header row above [DataStart] on the "Data" sheet
                                             // is copied to the top of the new sheet. The rows
                                             // written next start at index 1, below this header.
-                                            mainSheet.Range.FromLTRB(dataStart.RowIndex - 1, dataStart.ColumnIndex - 1, dataStart.RowIndex - 1, dataStart.ColumnIndex + 3).CopyFrom(dataSheet.Cells[index, dataStart.ColumnIndex - 1]);
+                                            dataSheet.Cells[index, dataStart.ColumnIndex - 1].CopyFrom(mainSheet.Range.FromLTRB(dataStart.ColumnIndex - 1, dataStart.RowIndex - 1, dataStart.ColumnIndex + 3, dataStart.RowIndex - 1));
                                         }
                                         index++;
                                     }
