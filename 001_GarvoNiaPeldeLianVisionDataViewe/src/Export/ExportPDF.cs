@@ -73,8 +73,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
             var memoryStream = new MemoryStream();
             workbook.ExportToPdf(memoryStream);
 
-            // The memory stream is loaded from its current position after the export. The empty
-            // document created above is replaced.
+            // The memory stream is rewound so the whole exported PDF is loaded. The empty document
+            // created above is replaced.
+            memoryStream.Position = 0;
             _document.LoadDocument(memoryStream);
 
             var excelAttachment = new PdfFileAttachment
