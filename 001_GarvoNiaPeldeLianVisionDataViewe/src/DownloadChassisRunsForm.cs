@@ -1417,12 +1417,12 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             switch (dtFormat.Format)
             {
                 case DataTimeFormat.DataFormat.DDMMYYhhmmss:
-                    // "hh" is the 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print
-                    // alike here, unlike the graph axis format, which adds "tt".
-                    retVal = dtPoint.ToString("dd-MM-yy hh:mm:ss.f");
+                    // "HH" is the 24-hour clock, so 01:00 and 13:00 stay apart without an AM/PM
+                    // marker.
+                    retVal = dtPoint.ToString("dd-MM-yy HH:mm:ss.f");
                     break;
                 case DataTimeFormat.DataFormat.MMDDYYhhmmss:
-                    retVal = dtPoint.ToString("MM-dd-yy hh:mm:ss.f");
+                    retVal = dtPoint.ToString("MM-dd-yy HH:mm:ss.f");
                     break;
                 case DataTimeFormat.DataFormat.secondsElapsed:
                 case DataTimeFormat.DataFormat.minutesElapsed:
