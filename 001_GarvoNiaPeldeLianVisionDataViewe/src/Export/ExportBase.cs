@@ -592,7 +592,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                         // The tare/average choice comes from the module type stored in the run,
                         // not from the graph selection.
                         ChassisnVision.SensorType type = _chassis.RunModuleType(_runNumber, rmi.iModuleNumber);
-                        if (type == ChassisnVision.SensorType.DifferentialPressure)
+                        if (type == ChassisnVision.SensorType.DifferentialMeasurment)
 						{
 							try
 							{
@@ -759,7 +759,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 					{
 						bool bday = true;
 						ChassisnVision.SensorType type = _chassis.RunModuleType(_runNumber, rmi.iModuleNumber);
-						if (type == ChassisnVision.SensorType.DifferentialPressure)
+						if (type == ChassisnVision.SensorType.DifferentialMeasurment)
 						{
 							try
 							{

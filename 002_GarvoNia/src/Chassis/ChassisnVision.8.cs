@@ -147,7 +147,13 @@ namespace GarvoNia.Chassis
             Barometric = 0x06,
             SwitchTest = 0x07,
             AverageMeasurement = 0x40,
-            DifferentialMeasurment = 0x41
+            DifferentialMeasurment = 0x41,
+            // Serial and analog user sensors that the data viewer's exports name (user offset and
+            // user span tags); no nVision run header uses these codes.
+            Cci = -1,
+            Honeywell = -2,
+            UserSerial = -3,
+            UserAnalog = -4
         }
 
         /// <summary>
