@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace PeldeLia.Tests.Viewer
+{
+    /// <summary>
+    /// Mono's System.Windows.Forms creates no control without an X display. When DISPLAY is unset,
+    /// an Xvfb (installed by .ci/run) is started for the test process and named in the native
+    /// environment, where Mono's XOpenDisplay reads it.
+    /// </summary>
+    internal static class XDisplay
+    {
+        [DllImport("libc", SetLastError = true)]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        private static readonly object Sync = new object();
+        private static bool _ready;
+
+        public static void Ensure()
+        {
+            lock (Sync)
+            {
+                if (_ready)
+                {
+                    return;
+                }
+                _ready = true;
+                if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+                {
+                    return;
+                }
+                string display = ":" + (100 + Environment.ProcessId % 800);
+                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1280x1024x24 -nolisten tcp")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                });
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { xvfb.Kill(); } catch { } };
+                string socket = "/tmp/.X11-unix/X" + display.Substring(1);
+                for (int i = 0; i < 50 && !File.Exists(socket); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                setenv("DISPLAY", display, 1);
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+            }
+        }
+    }
+}
