@@ -110,7 +110,7 @@ namespace PeldeLia.Tests.Viewer
             {
                 ChartPart chart = document.WorkbookPart.WorksheetParts.Single(p => p.DrawingsPart != null).DrawingsPart.ChartParts.Single();
                 string[] values = chart.ChartSpace.Descendants<C.YValues>().Select(v => v.Descendants<C.Formula>().Single().Text).ToArray();
-                Assert.Equal(new[] { "Data!$C$43:$C$" + (43 + _run.Points), "Data!$D$43:$D$" + (43 + _run.Points) }, values);
+                Assert.Equal(new[] { "'Data'!$C$43:$C$" + (43 + _run.Points), "'Data'!$D$43:$D$" + (43 + _run.Points) }, values);
             }
         }
 
@@ -265,7 +265,7 @@ namespace PeldeLia.Tests.Viewer
                 using (SpreadsheetDocument document = SpreadsheetDocument.Open(xls.DestinationFullPath, false))
                 {
                     DrawingsPart drawing = document.WorkbookPart.WorksheetParts.Single(p => p.DrawingsPart != null).DrawingsPart;
-                    Assert.Equal(new[] { "Data!$C$43:$C$32042" }, drawing.ChartParts.Single().ChartSpace.Descendants<C.YValues>().Select(v => v.InnerText).ToArray());
+                    Assert.Equal(new[] { "'Data'!$C$43:$C$32042" }, drawing.ChartParts.Single().ChartSpace.Descendants<C.YValues>().Select(v => v.Descendants<C.Formula>().Single().Text).ToArray());
                     Assert.Contains("Chart contains only points from sheet 'Data'", drawing.WorksheetDrawing.InnerText);
                 }
             }
@@ -275,30 +275,29 @@ namespace PeldeLia.Tests.Viewer
                 left.AddRange(saved);
             }
         }
+    }
 
+    /// <summary>The time column of the CSV export (DownloadChassisRunsForm.FormatRunDataTime).</summary>
+    public class ExportTimeTests
+    {
         /// <summary>
-        /// Each time format of the export, 3725.3 s after a run that started on 5 March 2024 at
-        /// 13:00:00 (an afternoon hour, which a 12-hour clock without AM/PM would misprint).
+        /// Each time format of the export, for a point 3725.3 s after a run that started on 5 March
+        /// 2024 at 13:00:00 (an afternoon hour, which a 12-hour clock without AM/PM would misprint),
+        /// and the day count of the elapsed format.
         /// </summary>
         [Theory]
-        [InlineData(DataFormat.secondsElapsed, "3725.3")]
-        [InlineData(DataFormat.minutesElapsed, "62.088")]
-        [InlineData(DataFormat.hoursElapsed, "1.03481")]
-        [InlineData(DataFormat.hhmmssElapsed, " 01:02:05.3")]
-        [InlineData(DataFormat.DDMMYYhhmmss, "05-03-24 14:02:05.3")]
-        [InlineData(DataFormat.MMDDYYhhmmss, "03-05-24 14:02:05.3")]
-        public void ExportTimes_FollowTheChosenFormat(DataFormat format, string expected)
+        [InlineData(DataFormat.secondsElapsed, 3725.3, "3725.3")]
+        [InlineData(DataFormat.minutesElapsed, 3725.3, "62.088")]
+        [InlineData(DataFormat.hoursElapsed, 3725.3, "1.03481")]
+        [InlineData(DataFormat.hhmmssElapsed, 3725.3, " 01:02:05.3")]
+        [InlineData(DataFormat.hhmmssElapsed, 90061.5, "1d 01:01:01.5")]
+        [InlineData(DataFormat.DDMMYYhhmmss, 3725.3, "05-03-24 14:02:05.3")]
+        [InlineData(DataFormat.MMDDYYhhmmss, 3725.3, "03-05-24 14:02:05.3")]
+        public void ExportTimes_FollowTheChosenFormat(DataFormat format, double seconds, string expected)
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             DateTime start = new DateTime(2024, 3, 5, 13, 0, 0);
-            Assert.Equal(expected, FormatRunDataTime(new DataTimeFormat(format), start.AddMilliseconds(3725300), start));
-        }
-
-        [Fact]
-        public void ExportTimes_CountDaysPastTheFirst()
-        {
-            DateTime start = new DateTime(2024, 3, 5, 13, 0, 0);
-            Assert.Equal("1d 01:01:01.5", FormatRunDataTime(new DataTimeFormat(DataFormat.hhmmssElapsed), start.AddSeconds(90061.5), start));
+            Assert.Equal(expected, FormatRunDataTime(new DataTimeFormat(format), start.AddMilliseconds(seconds * 1000), start));
         }
     }
 }
