@@ -41,9 +41,9 @@ namespace PeldeLia.Tests.Viewer
             try { Directory.Delete(_dir, true); } catch { }
         }
 
-        private ExportCSV Csv(string file, bool rightChecked = true)
+        private ExportCSV Csv(string file, bool rightChecked = true, Unit leftUnit = null)
         {
-            ExportCSV csv = new ExportCSV(_run.Run, _run.Chassis, _run.Left, _run.Right, null, _run.LeftUnit, _run.RightUnit, null,
+            ExportCSV csv = new ExportCSV(_run.Run, _run.Chassis, _run.Left, _run.Right, null, leftUnit ?? _run.LeftUnit, _run.RightUnit, null,
                 true, rightChecked, false, new DataTimeFormat(DataFormat.secondsElapsed), _run.Chassis.RunStartTime(_run.Run), null, null);
             csv.DestinationFullPath = Path.Combine(_dir, file);
             return csv;
@@ -86,6 +86,34 @@ namespace PeldeLia.Tests.Viewer
             Assert.Equal(_run.Points, lines.Length - header - 1);
             Assert.Equal(string.Format("2,{0:f1},\"{1}\",\"{2}\"", _run.Chassis.RunSampleFrequency(_run.Run) / 1000.0, Reading(0, _run.LeftUnit, 1), Reading(1, _run.RightUnit, 1)),
                 lines[header + 2]);
+        }
+
+        /// <summary>
+        /// A reading goes out in the unit chosen for its scale, at the precision the gauge gives for
+        /// that unit (3 decimals here): 14.5 psi as psi, kPa (008 holds 6.8948 kPa/psi) and bar.
+        /// </summary>
+        [Theory]
+        [InlineData(Unit.Units.PSIA, "14.500")]
+        [InlineData(Unit.Units.kPa, "99.975")]
+        [InlineData(Unit.Units.BAR, "1.000")]
+        public void Csv_ConvertsReadingsToTheChosenUnitAtItsPrecision(Unit.Units unit, string expected)
+        {
+            List<float> samples = _run.Chassis.RunSamples(_run.Run, _run.Left.ModuleNumber);
+            float saved = samples[0];
+            try
+            {
+                samples[0] = 14.5f;
+                ExportCSV csv = Csv("unit.csv", leftUnit: _run.Chassis.RunAvailableUnits(_run.Run, _run.Left.ModuleNumber).Single(u => u.Value == unit));
+                csv.Export();
+
+                string[] lines = File.ReadAllLines(csv.DestinationFullPath);
+                string first = lines[Array.IndexOf(lines, "Point#,Time,LeftScaleReading,RightScaleReading") + 1];
+                Assert.Equal("\"" + expected + "\"", first.Split(',')[2]);
+            }
+            finally
+            {
+                samples[0] = saved;
+            }
         }
 
         [Fact]
