@@ -1,9 +1,6 @@
-using GarvoNia.Chassis.Common.DevComm;
-using GarvoNia.Chassis.Common.PowerMan;
 using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using GarvoNia.Common;
-using GarvoNia.Common.Rec.Metadata;
-using GarvoNia.Common.Unit;
+using static GarvoNia.Common.Unit;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules;
 using GarvoNia.Modules.nVisionModules;
@@ -264,7 +261,7 @@ namespace GarvoNia.Chassis
                 {
                     try
                     {
-                        var percentErase = Convert.ToUInt32(erasePercent);
+                        var percentErase = System.Convert.ToUInt32(erasePercent);
                         if (percentErase >= 100)
                             erased = true;
                     }
@@ -1094,7 +1091,7 @@ namespace GarvoNia.Chassis
 
                 _runTags = value;
 
-                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.RunTags, value));
+                this.OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.RunTagList, value));
             }
 
         }

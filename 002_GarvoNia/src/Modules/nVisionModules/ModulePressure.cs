@@ -12,7 +12,6 @@ using GarvoNia.Common;
 using GarvoNia.Common.Util;
 using System.Diagnostics;
 using System.Reflection;
-using GarvoNia.Common.Messages.Response.ReadDetails;
 using GarvoNia.Modules.nVisionModules.Settings;
 
 namespace GarvoNia.Modules.nVisionModules
@@ -470,7 +469,7 @@ namespace GarvoNia.Modules.nVisionModules
 				UserUnit = new UserUnit(UserUnit.BitmaskValue,UserUnit.Name, UserUnit.BaseUnit
                     , value,UserUnit.Offset
                     , UserUnit.Resolution, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitSlope, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Slope, value));
 			}
 			
 		}
@@ -488,7 +487,7 @@ namespace GarvoNia.Modules.nVisionModules
                 UserUnit = UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, value, UserUnit.Resolution
                         , UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitOffset, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Offset, value));
 			}
 			
 		}
@@ -503,7 +502,7 @@ namespace GarvoNia.Modules.nVisionModules
 			{
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, UserUnit.Offset, value, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitResolution, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Resolution, value));
 			}
 		}
 
@@ -517,7 +516,7 @@ namespace GarvoNia.Modules.nVisionModules
             {
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, UserUnit.Name, UserUnit.BaseUnit
                         , UserUnit.Slope, UserUnit.Offset, UserUnit.Resolution,value);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitAbsolute, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Absolute, value));
             }
         }
 		
@@ -530,7 +529,7 @@ namespace GarvoNia.Modules.nVisionModules
 			set
 			{
                 UserUnit = new UserUnit(UserUnit.BitmaskValue, value, UserUnit.BaseUnit, UserUnit.Slope, UserUnit.Offset, UserUnit.Resolution, UserUnit.Absolute);
-                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnitName, value));
+                OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.UserUnit1Name, value));
 			}
 		}
 
