@@ -16,7 +16,7 @@ namespace PeldeLia.Tests.Viewer
     /// </summary>
     public sealed class ViewerRun : IDisposable
     {
-        public const string Collection = "nVision stand-in";
+        public const string Collection = "nVision gauge";
 
         private readonly Gauge _gauge = new Gauge(0);
 
