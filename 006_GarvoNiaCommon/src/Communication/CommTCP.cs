@@ -604,6 +604,9 @@ namespace GarvoNia.Common.Communication
                     {
                         lock (_readQ)
                         {
+                            // Bytes already in the queue are unframed data the reader has not
+                            // taken yet; only what arrives from here on is parsed.
+                            int newStart = _readQ.Count;
                             if (_leftover.Any())
                             {
                                 _readQ.AddRange(_leftover);
@@ -618,7 +621,7 @@ namespace GarvoNia.Common.Communication
                                 // loop needs three bytes from IAC onward (IAC, verb, option), so
                                 // an IAC in the last two positions stays in the queue for
                                 // StripTelnetBytes to carry over as leftover.
-                                int indexIAC = _readQ.IndexOf(kIAC);
+                                int indexIAC = _readQ.IndexOf(kIAC, newStart);
                                 while (_readQ.Any() && indexIAC >= 0 & indexIAC < _readQ.Count - 2)
                                 {
                                     byte action = _readQ[indexIAC + 1];
@@ -650,13 +653,13 @@ namespace GarvoNia.Common.Communication
                                     }
                                 }
 
-                                // The whole queue is rebuilt from its stripped form. Partial
-                                // sequences go to _leftover and are put in front of the next
-                                // received chunk.
+                                // The new part of the queue is rebuilt from its stripped form.
+                                // Partial sequences go to _leftover and are put in front of the
+                                // next received chunk.
                                 if (this.MaskTelnet)
                                 {
-                                    actualData = StripTelnetBytes(_readQ.ToArray(), _readQ.Count, ref _leftover);
-                                    _readQ.Clear();
+                                    actualData = StripTelnetBytes(_readQ.GetRange(newStart, _readQ.Count - newStart).ToArray(), _readQ.Count - newStart, ref _leftover);
+                                    _readQ.RemoveRange(newStart, _readQ.Count - newStart);
                                     _readQ.AddRange(actualData);
                                 }
                             }
