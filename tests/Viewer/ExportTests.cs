@@ -195,8 +195,9 @@ namespace PeldeLia.Tests.Viewer
                     .SetValue(pdf, new PdfSignature(Certificate()) { Reason = "Test", Location = "Lab", ContactInfo = "lab@example.com", Name = "Viewer Test" });
             }
 
-            // After saving, ExportPDF asks whether to view the file (TalviTro, modal): the job runs
-            // on its own background thread and the test reads the PDF once it is written.
+            // After saving, ExportPDF hides the wait dialog through its form (which cannot be built
+            // here: its wait dialog is WPF) and then shows a modal TalviTro, so the job runs on a
+            // background thread of its own and the test reads the PDF once it is written.
             Thread worker = new Thread(() =>
             {
                 try
