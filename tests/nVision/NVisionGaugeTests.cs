@@ -314,10 +314,30 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(data, responseData);
         }
 
-        // ReadBinary over CommTCP: "BIN|", 10 10 literal, 10 01 n v run, FF doubled, CR NUL, 10 03 end.
+        // ReadBinary over CommTCP: "BIN|", 10 10 literal, 10 01 n v run, FF doubled, CR NUL, 10 03 end;
+        // the reply is longer than CommTCP's 256-byte receive chunks, with a CR NUL across a boundary.
         [Fact]
         public void BinaryReplyIsUnescapedAndRunLengthDecoded()
         {
+            List<byte> expected = new List<byte>();
+            List<byte> wire = new List<byte>(System.Text.Encoding.ASCII.GetBytes("BIN|"));
+            wire.AddRange(new byte[] { 0x10, 0x01, 0x05, 0x7A, 0x10, 0x10 });
+            expected.AddRange(new byte[] { 0x7A, 0x7A, 0x7A, 0x7A, 0x7A, 0x10 });
+            while (wire.Count < 255) { wire.Add(0x41); expected.Add(0x41); }
+            wire.AddRange(new byte[] { 0x0D, 0x00, 0x00 });           // CR at 255, its NUL at 256, then a 0
+            expected.AddRange(new byte[] { 0x0D, 0x00 });
+            for (int i = 0; i < 600; i++)
+            {
+                byte b = (byte)(i * 37);
+                expected.Add(b);
+                wire.Add(b);
+                if (b == 0xFF) wire.Add(0xFF);
+                else if (b == 0x10) wire.Add(0x10);
+                else if (b == 0x0D) wire.Add(0x00);
+            }
+            wire.AddRange(new byte[] { 0x10, 0x03 });
+            wire.AddRange(System.Text.Encoding.ASCII.GetBytes("|00000000\r\n"));
+
             TcpListener listener = new TcpListener(IPAddress.Loopback, 3210);
             listener.Start();
             Thread server = new Thread(() =>
@@ -326,9 +346,7 @@ namespace PeldeLia.Tests.nVision
                 {
                     byte[] buf = new byte[256];
                     s.Receive(buf);
-                    byte[] reply = new byte[] { (byte)'B', (byte)'I', (byte)'N', (byte)'|', 0x01, 0x10, 0x10, 0x10, 0x01, 0x05, 0x7A, 0xFF, 0xFF, 0x0D, 0x00, 0x00, 0x02, 0x10, 0x03,
-                        (byte)'|', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', 0x0D, 0x0A };
-                    s.Send(reply);
+                    s.Send(wire.ToArray());
                     Thread.Sleep(500);
                 }
             });
@@ -342,7 +360,7 @@ namespace PeldeLia.Tests.nVision
 
                 byte[] data = chassis.ReadBinary("REC:RUNH? 0 BIN");
 
-                Assert.Equal(new byte[] { 0x01, 0x10, 0x7A, 0x7A, 0x7A, 0x7A, 0x7A, 0xFF, 0x0D, 0x00, 0x02 }, data);
+                Assert.Equal(expected.ToArray(), data);
                 comm.Close();
             }
             finally

@@ -604,6 +604,9 @@ namespace GarvoNia.Common.Communication
                     {
                         lock (_readQ)
                         {
+                            // Only the bytes from here on are new; those before were unescaped by an
+                            // earlier chunk and must not be unescaped again.
+                            int start = _readQ.Count;
                             if (_leftover.Any())
                             {
                                 _readQ.AddRange(_leftover);
@@ -618,7 +621,7 @@ namespace GarvoNia.Common.Communication
                                 // loop needs three bytes from IAC onward (IAC, verb, option), so
                                 // an IAC in the last two positions stays in the queue for
                                 // StripTelnetBytes to carry over as leftover.
-                                int indexIAC = _readQ.IndexOf(kIAC);
+                                int indexIAC = _readQ.IndexOf(kIAC, start);
                                 while (_readQ.Any() && indexIAC >= 0 & indexIAC < _readQ.Count - 2)
                                 {
                                     byte action = _readQ[indexIAC + 1];
@@ -650,13 +653,13 @@ namespace GarvoNia.Common.Communication
                                     }
                                 }
 
-                                // The whole queue is rebuilt from its stripped form. Partial
-                                // sequences go to _leftover and are put in front of the next
-                                // received chunk.
+                                // The new part of the queue is replaced by its stripped form.
+                                // Partial sequences go to _leftover and are put in front of the
+                                // next received chunk.
                                 if (this.MaskTelnet)
                                 {
-                                    actualData = StripTelnetBytes(_readQ.ToArray(), _readQ.Count, ref _leftover);
-                                    _readQ.Clear();
+                                    actualData = StripTelnetBytes(_readQ.GetRange(start, _readQ.Count - start).ToArray(), _readQ.Count - start, ref _leftover);
+                                    _readQ.RemoveRange(start, _readQ.Count - start);
                                     _readQ.AddRange(actualData);
                                 }
                             }
@@ -726,6 +729,13 @@ namespace GarvoNia.Common.Communication
                 byte s = readBytes[i];
                 if (readBytes[i] != kIAC)
                 {
+                    // A CR that ends the chunk waits for the next one, which decides whether a NUL
+                    // after it is telnet padding.
+                    if (s == 0x0D && i == readBytes.Length - 1)
+                    {
+                        leftover.Add(s);
+                        continue;
+                    }
                     filteredBytes.Add(s);
 
                     // CR NUL is the telnet form of a bare CR, so the NUL after 0x0D is skipped.
