@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common;
+using GarvoNia.Chassis.Common.Util;
 using GarvoNia.Common.Communication;
 using GarvoNia.Modules;
 using GarvoNia.Modules.nVisionModules;
@@ -252,6 +253,57 @@ namespace PeldeLia.Tests.nVision
             ChassisnVision.RecordRequestResult refused = chassis.StartRecording(null);
             Assert.Equal(ChassisnVision.RecordRequestResult.memory_full, refused);
             Assert.False(_gauge.Recording);
+        }
+
+        // nVisionFirmwareUpdateForm + CommandUpdateGauge: a module image that FirmwareManager lists,
+        // flashed through the module bootloader.
+        [Fact]
+        public void ModuleFirmwareIsUpdatedFromAListedFile()
+        {
+            byte[] image = new byte[128];
+            for (int i = 0; i < image.Length; i++) image[i] = (byte)(i * 7 + 1);
+            System.Text.Encoding.ASCII.GetBytes("Firmware= R090003.05").CopyTo(image, 0);
+            image[20] = 0;
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nvfw-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            string file = System.IO.Path.Combine(folder, "PM_R090003.05.hex");
+            List<string> lines = new List<string>();
+            for (int offset = 0; offset < image.Length; offset += 16)
+            {
+                int address = 0x1100 + offset;
+                List<byte> record = new List<byte> { 16, (byte)(address >> 8), (byte)address, 0 };
+                record.AddRange(image.Skip(offset).Take(16));
+                record.Add((byte)(-record.Sum(b => b)));
+                lines.Add(":" + string.Concat(record.Select(b => b.ToString("X2"))));
+            }
+            lines.Add(":00000001FF");
+            System.IO.File.WriteAllLines(file, lines);
+
+            ChassisnVision chassis = Connected();
+            chassis.MonitorChassis = false;
+            ModulenVision lower = chassis.GetModule(ModulenVision.ModulePosition.Lower);
+            FirmwareManager firmware = new FirmwareManager();
+            firmware.ScanFile(file);
+            FirmwareManager.FirmwareFileInfo listed = Assert.Single(firmware.GetFirmwareList(lower.ProductID));
+            FirmwareManager.FirmwareFileInfo fwInfo = new FirmwareManager.FirmwareFileInfo(listed);
+            fwInfo.ModuleNumber = lower.SlotNumber;
+            fwInfo.ModuleSerialNumber = lower.SerialNumber;
+            Assert.True(chassis.AddFirmware(fwInfo));
+            Assert.True(chassis.HasFirmwareUpdateChanges());
+            List<GarvoNia.Common.FirmwareUpdateEventArgs> progress = new List<GarvoNia.Common.FirmwareUpdateEventArgs>();
+            chassis.FirmwareUpdateProgress += (s, e) => { lock (progress) progress.Add(e); };
+
+            Thread update = chassis.UpdateFirmware();
+            Assert.True(update.Join(TimeSpan.FromSeconds(120)), "update did not end");
+
+            GaugeModule module = _gauge.Module(1);
+            Assert.Equal("R090003.05", module.FirmwareVersion);
+            Assert.Equal(image[40], module.Flash[0x1100 + 40]);
+            Assert.Equal(5, chassis.GetModule(ModulenVision.ModulePosition.Lower).FirmwareVersionMinor);
+            Assert.Equal(ChassisBase.ChassisState.Operational, chassis.State);
+            Assert.False(chassis.HasFirmwareUpdateChanges());
+            Assert.DoesNotContain(progress, e => e.State == GarvoNia.Common.FirmwareUpdateEventArgs.FirmwareUpdateState.Failed);
+            System.IO.Directory.Delete(folder, true);
         }
 
         [Fact]
