@@ -291,7 +291,7 @@ namespace PeldeLia.Tests.nVision
             Assert.True(chassis.AddFirmware(fwInfo));
             Assert.True(chassis.HasFirmwareUpdateChanges());
             List<GarvoNia.Common.FirmwareUpdateEventArgs> progress = new List<GarvoNia.Common.FirmwareUpdateEventArgs>();
-            chassis.FirmwareUpdateProgress += (s, e) => { lock (progress) progress.Add(e); };
+            chassis.FirmwareUpdateProgress += e => { lock (progress) progress.Add(e); };
 
             Thread update = chassis.UpdateFirmware();
             Assert.True(update.Join(TimeSpan.FromSeconds(120)), "update did not end");
