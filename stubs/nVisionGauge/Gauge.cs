@@ -755,7 +755,7 @@ namespace NVisionGauge
                 case "SNSTOPC": if (m != null) m.ToPC = true; return Ack();
                 case "SNSTOCHASSIS": if (m != null) { m.ToPC = false; } return Ack();
                 case "PAREVEN": if (m != null) m.ParityEven = true; return Ack();
-                case "PARNONE": if (m != null) { m.ParityEven = false; m.InBootloader = false; } return Ack();
+                case "PARNONE": if (m != null) m.ParityEven = false; return Ack();
                 case "RSTLOW":
                 case "TCKHIGH":
                 case "TCKLOW": return m == null ? Nak(ErrOutOfRange) : Ack();
