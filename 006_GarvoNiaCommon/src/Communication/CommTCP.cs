@@ -604,9 +604,9 @@ namespace GarvoNia.Common.Communication
                     {
                         lock (_readQ)
                         {
-                            // Only the bytes from here on are new; those before were unescaped by an
-                            // earlier chunk and must not be unescaped again.
-                            int start = _readQ.Count;
+                            // Bytes already in the queue are unframed data the reader has not
+                            // taken yet; only what arrives from here on is parsed.
+                            int newStart = _readQ.Count;
                             if (_leftover.Any())
                             {
                                 _readQ.AddRange(_leftover);
@@ -621,7 +621,7 @@ namespace GarvoNia.Common.Communication
                                 // loop needs three bytes from IAC onward (IAC, verb, option), so
                                 // an IAC in the last two positions stays in the queue for
                                 // StripTelnetBytes to carry over as leftover.
-                                int indexIAC = _readQ.IndexOf(kIAC, start);
+                                int indexIAC = _readQ.IndexOf(kIAC, newStart);
                                 while (_readQ.Any() && indexIAC >= 0 & indexIAC < _readQ.Count - 2)
                                 {
                                     byte action = _readQ[indexIAC + 1];
@@ -653,13 +653,13 @@ namespace GarvoNia.Common.Communication
                                     }
                                 }
 
-                                // The new part of the queue is replaced by its stripped form.
+                                // The new part of the queue is rebuilt from its stripped form.
                                 // Partial sequences go to _leftover and are put in front of the
                                 // next received chunk.
                                 if (this.MaskTelnet)
                                 {
-                                    actualData = StripTelnetBytes(_readQ.GetRange(start, _readQ.Count - start).ToArray(), _readQ.Count - start, ref _leftover);
-                                    _readQ.RemoveRange(start, _readQ.Count - start);
+                                    actualData = StripTelnetBytes(_readQ.GetRange(newStart, _readQ.Count - newStart).ToArray(), _readQ.Count - newStart, ref _leftover);
+                                    _readQ.RemoveRange(newStart, _readQ.Count - newStart);
                                     _readQ.AddRange(actualData);
                                 }
                             }
