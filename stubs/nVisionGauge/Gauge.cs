@@ -721,7 +721,7 @@ namespace NVisionGauge
                 w.Write((ushort)m.Type);
                 w.Write((byte)(m.Type == 4 ? 6 : 1));           // SensorType: Barometric / Pressure
                 w.Write((byte)4);                               // SensorUnit.PSI
-                w.Write((uint)(m.Absolute ? Units.PSIA : Units.PSI));
+                w.Write((uint)Units.PSIA);                     // default unit (absolute or gauge: cStatusBits)
                 w.Write(Convert.ToUInt32(m.Get("AVAILIBLEUNITS"), 16));
                 Text(w, FromHexText(m.Get("MESG") ?? string.Empty), 33);
                 w.Write((byte)m.Slot);

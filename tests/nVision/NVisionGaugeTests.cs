@@ -139,6 +139,9 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(3, l.EnabledUnits.Count);
             Assert.Equal(100f, ((ModulePressure)l).MaxRange);
             Assert.Equal("MOD 1", l.MessageStore);
+            Assert.True(u.GetReading(out double reading, out GarvoNia.Common.Unit.Units unit));
+            Assert.Equal(GarvoNia.Common.Unit.Units.PSI, unit);
+            Assert.InRange(reading, 99, 105);
 
             Assert.True(_gauge.ClockSet);
             Assert.InRange((_gauge.Now - DateTime.Now).TotalSeconds, -5, 5);
