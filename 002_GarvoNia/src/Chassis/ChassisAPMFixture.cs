@@ -262,7 +262,7 @@ namespace GarvoNia.Chassis
             if ((DateTime.Now - _dtSummaryRead).TotalSeconds > 5)
             {
                 bSuccess = false;
-                if (this.State == ChassisState.Operational || this.State == ChassisState.None)
+                if (this.State == ChassisState.Operational || this.State == ChassisState.Unknown)
                 {
                     if (_comm != null && _comm.BeginTransaction())
                     {
@@ -404,6 +404,29 @@ namespace GarvoNia.Chassis
         public override string Model
         {
             get { return kModelNumber; }
+            internal set { throw new NotSupportedException(); }
+        }
+
+        public override string QuickSummary
+        {
+            get
+            {
+                string strSummary = string.Empty;
+                strSummary += string.Format("On: {0}\n", _comm.PortName);
+                strSummary += string.Format("SN: {0}\n", SerialNumber);
+                // The fixture holds one module, in bay 1.
+                if (Modules.Count > 0)
+                {
+                    strSummary += string.Format("\n{0}", Modules[0].Model);
+                }
+                return strSummary;
+            }
+        }
+
+        public override string MessageStore
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
         }
 
         public override bool WriteChanges()
@@ -434,6 +457,11 @@ namespace GarvoNia.Chassis
         public string ReadFirmwareVersionChassis()
         {
             return FirmwareVersion;
+        }
+
+        public override string ReadFirmwareVersion()
+        {
+            return ReadFirmwareVersionChassis();
         }
 
         public string ReadFirmwareVersionModule()
@@ -930,6 +958,10 @@ namespace GarvoNia.Chassis
             }
             return value;
         }
+        public override bool ReadString(string strMessage, string strDefaultValue, out int responseCode, out string responseData)
+        {
+            return VerifyResponse(ReadString(strMessage, strDefaultValue), out responseCode, out responseData);
+        }
         public override bool WriteString(string strWrite)
         {
             return WriteString(strWrite, false);
@@ -1138,6 +1170,16 @@ namespace GarvoNia.Chassis
         {
             get { return ProductIDs.APMFixture; }
         }
+
+        internal override void SensorToPC(int moduleNumber)
+        {
+            throw new NotImplementedException();
+        }
+
+        internal override void SensorToChassis(int moduleNumber)
+        {
+            throw new NotImplementedException();
+        }
         #endregion
         #region Firmware
         public override Thread UpdateFirmware()
@@ -1150,6 +1192,11 @@ namespace GarvoNia.Chassis
             }
 
             return t;
+        }
+
+        public override bool FirmwareUpdateAllowed()
+        {
+            throw new NotImplementedException();
         }
 
         public void AbortUpdate()
@@ -1174,12 +1221,12 @@ namespace GarvoNia.Chassis
                     State = ChassisState.UpdatingFirmware;
 
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.NotStarted,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.Starting,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                         string.Empty));
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.0f, 0,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                         string.Empty, "Starting Update..."));
 
                     if (this._firmwareList.ContainsKey(0))
@@ -1188,8 +1235,8 @@ namespace GarvoNia.Chassis
                         if (fileInfo.ProductID == ProductIDs.APMFixture)
                         {
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 0,
-                                FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                 string.Empty, "Validating Firmware Files..."));
                             var strTempHexFile = string.Empty;
                             string strHexFile = string.Empty;
@@ -1248,8 +1295,8 @@ namespace GarvoNia.Chassis
                                         }
 
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 2.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Starting..."));
                                         // A bare terminator and repeated flushes with pauses clear
                                         // any partial command and stale output. This gives the
@@ -1294,8 +1341,8 @@ namespace GarvoNia.Chassis
                                         }
 
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 3.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Erasing..."));
                                         _comm.Flush();
                                         // Erases both bootloader and application. The bootloader
@@ -1328,8 +1375,8 @@ namespace GarvoNia.Chassis
 
                                         _comm.ReadTimeout = prevTimeout;
                                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 5.0f, 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, "Programming..."));
 
                                         for (int address = hexReader.BaseAddress; address < hexReader.MaxAddress && !_abortUpdate;)
@@ -1367,8 +1414,8 @@ namespace GarvoNia.Chassis
                                             }
                                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this,
                                             Math.Max(5, (programmedSize * 98) / scanSize), 0,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                             string.Empty, string.Empty));
                                         }
 
@@ -1408,8 +1455,8 @@ namespace GarvoNia.Chassis
                                                 if (0 <= result)
                                                 {
                                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 98f, 0,
-                                                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                                         string.Empty, string.Empty));
                                                     isSucceeded = true;
                                                     break;
@@ -1443,8 +1490,8 @@ namespace GarvoNia.Chassis
                                             else if (kBL_PROGRAM_ACK == strResponse)
                                             {
                                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 99f, 0,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                                                                             string.Empty, string.Empty));
                                                 isSucceeded = true;
                                                 sLogger.Info("Programming successful for chassis");
@@ -1484,8 +1531,8 @@ namespace GarvoNia.Chassis
                                 isSucceeded = false;
                                 
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, fileInfo.ToString(),
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fileInfo.ToString(),
                                     ex.Message));
                             }
                             finally
@@ -1550,8 +1597,8 @@ namespace GarvoNia.Chassis
 
                                 _comm.Write("*RST\r");
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                                     string.Empty, string.Empty));
                                 // The reset is sent even after a failure, so that the fixture
                                 // leaves its bootloader. State follows whether it answers "<EXIT>"
@@ -1612,15 +1659,15 @@ namespace GarvoNia.Chassis
                                 {
                                     modFwSucceed = false;
                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Skipped,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty, string.Empty));
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.FailedResetBSL,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
                                 }
                                 catch (InvokeBSLException)
                                 {
                                     modFwSucceed = false;
                                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.Skipped,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty, string.Empty));
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.FailedInvokeBSL,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, string.Empty));
                                 }
 
 
@@ -1643,8 +1690,8 @@ namespace GarvoNia.Chassis
                                 _comm.Flush();
                                 _comm.Write("*RST\r");
                                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                                    FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                                     string.Empty, string.Empty));
                                 State = WaitForReboot(_comm);
                                 if (State == ChassisState.Operational)
@@ -1670,17 +1717,17 @@ namespace GarvoNia.Chassis
                         {
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
                                 FirmwareUpdateEventArgs.FirmwareUpdateState.Success,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                 string.Empty));
 
                             FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 1,
-                                FirmwareUpdateEventArgs.FirmwareUpdateState.Started,
-                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                FirmwareUpdateEventArgs.FirmwareUpdateState.Start,
+                                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                 string.Empty));
 
                             _firmwareList.Clear();
                             _abortUpdate = false;
-                            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.HasFirmwareUpdate, false));
+                            OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Firmware, false));
                         }
                     }
                 }
@@ -1709,8 +1756,8 @@ namespace GarvoNia.Chassis
             else
             {
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f, 0,
-                FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                 ""));
             }
         }
@@ -1991,11 +2038,11 @@ namespace GarvoNia.Chassis
                 {
                     var initStart = DateTime.Now;
                     _fwProgressCounter = 0;
-                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Normal)
+                    if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 1,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                             "Programming..."));
                         var text = "";
                         var swEnforceExitPassThru = LANMEREXStopwatch.StartNew();
@@ -2040,8 +2087,8 @@ namespace GarvoNia.Chassis
                     else if (module.FirmwareState == ModuleBase.ModuleFirmwareState.Corrupt)
                     {
                         FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 1.0f, 1,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, string.Empty,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty,
                                             "Programming..."));
                         //we are in bootloader mode.
                         EnableByPassMode();
@@ -2049,7 +2096,7 @@ namespace GarvoNia.Chassis
 
                     byte[] pwd = new byte[32];
 
-                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Normal)
+                    if (module.Type != ModuleBase.ModuleTypes.Unknown && module.FirmwareState == ModuleBase.ModuleFirmwareState.Operational)
                     {
                         result = false;
                         for (int i = 0; !result && i < 10; i++)
@@ -2154,8 +2201,8 @@ namespace GarvoNia.Chassis
 
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f,
                         fwInfo.ModuleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.Completed,
-                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reboot,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset,
                         fwInfo.ToString(),
                         string.Empty));
                     if (!ResetBSL(fwInfo.ModuleNumber))
@@ -2193,8 +2240,8 @@ namespace GarvoNia.Chassis
             {
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0f,
                         fwInfo.ModuleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.Error,
-                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.Failed,
+                            FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update,
                         fwInfo.ToString(),
                         "HexRead Error"));
             }
@@ -2856,7 +2903,7 @@ namespace GarvoNia.Chassis
                 _fwProgressCounter++;
                 // Each erased segment adds about 0.159% progress.
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, XPm_BL_START))
@@ -2865,7 +2912,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, 0xFA00))
@@ -2874,7 +2921,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 if (!EraseSegment(moduleNumber, 0xFC00))
@@ -2883,7 +2930,7 @@ namespace GarvoNia.Chassis
                 }
                 _fwProgressCounter++;
                 FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                         FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                         String.Empty));
                 
@@ -2898,7 +2945,7 @@ namespace GarvoNia.Chassis
                     }
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
                 }
@@ -2909,7 +2956,7 @@ namespace GarvoNia.Chassis
                 {
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
                     if(!EraseCheck(moduleNumber, XPm_FLASH_START_ADDRESS, 0xff) )
@@ -2918,7 +2965,7 @@ namespace GarvoNia.Chassis
                     }
                     _fwProgressCounter++;
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 0.15873016f * _fwProgressCounter, moduleNumber,
-                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
+                            FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
                             FirmwareUpdateEventArgs.FirmwareUpdateOperation.Erase, String.Empty,
                             String.Empty));
 
@@ -3055,8 +3102,8 @@ namespace GarvoNia.Chassis
                     _fwProgressCounter++;
                     // Progress is 20% plus 80% of the bytes sent relative to LoadedBytes.
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 20.0f+(size * 80.0f / hexReader.LoadedBytes), moduleNumber,
-                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProgress,
-                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.ChassisUpdate, firmwareVersion,
+                        FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess,
+                        FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, firmwareVersion,
                         String.Empty));
 
                     // Skips the calibration area. Setting i to 0xF800 and then continuing adds 64,
