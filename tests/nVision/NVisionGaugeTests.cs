@@ -424,5 +424,42 @@ namespace PeldeLia.Tests.nVision
                 listener.Stop();
             }
         }
+
+        // A gauge that stops in the middle of a binary reply: the read ends at the timeout.
+        [Fact]
+        public void BinaryReplyCutOffEndsAtTheTimeout()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 3210);
+            listener.Start();
+            Thread server = new Thread(() =>
+            {
+                using (Socket s = listener.AcceptSocket())
+                {
+                    byte[] buf = new byte[256];
+                    s.Receive(buf);
+                    s.Send(new byte[] { (byte)'B', (byte)'I', (byte)'N', (byte)'|', 0x05, 0x06, 0x07 });
+                    Thread.Sleep(8000);
+                }
+            });
+            server.Start();
+            try
+            {
+                CommBase comm = new CommTCP(3210);
+                comm.NewLine = ChassisnVision.NewLine;
+                Assert.True(comm.Open());
+                ChassisnVision chassis = new ChassisnVision(ref comm, ChassisBase.ChassisState.Operational);
+
+                System.Threading.Tasks.Task<byte[]> read = System.Threading.Tasks.Task.Run(() => chassis.ReadBinary("REC:RUNDATA? 0 0 0 128 BIN"));
+
+                Assert.True(read.Wait(TimeSpan.FromSeconds(6)), "binary read did not end");
+                Assert.Equal(new byte[] { 0x05, 0x06, 0x07 }, read.Result);
+                comm.Close();
+            }
+            finally
+            {
+                server.Join(10000);
+                listener.Stop();
+            }
+        }
     }
 }

@@ -1088,7 +1088,7 @@ namespace GarvoNia.Common.Communication
         /// <summary>
         /// Decodes escaped binary replies. escape+terminator ends the data; escape 0x01 n v expands
         /// to n copies of v (escape 01 05 7A gives five 0x7A); escape 0x10 gives a literal 0x10;
-        /// any other escaped byte is dropped.
+        /// any other escaped byte is dropped. A read timeout ends the data with what has arrived.
         /// </summary>
         public override byte[] ReadBIN(byte escapeByte, byte terminatorByte)
         {
@@ -1100,14 +1100,14 @@ namespace GarvoNia.Common.Communication
                 {
                     while (!endFound)
                     {
-                        byte b1 = this.ReadByte();
+                        byte b1 = this.ReadByteEx();
                         if (b1 != escapeByte)
                         {
                             readBytes.Add(b1);
                         }
                         else
                         {
-                            byte b2 = this.ReadByte();
+                            byte b2 = this.ReadByteEx();
                             if (b2 == terminatorByte)
                             {
                                 endFound = true;
@@ -1115,8 +1115,8 @@ namespace GarvoNia.Common.Communication
                             else if (b2 == 0x01)
                             {
                                 //got a run length encoding byte
-                                byte rlc = this.ReadByte();
-                                byte val = this.ReadByte();
+                                byte rlc = this.ReadByteEx();
+                                byte val = this.ReadByteEx();
                                 for (int i = 0; i < rlc; i++)
                                 {
                                     readBytes.Add(val);
