@@ -40,9 +40,15 @@ namespace GarvoNia.Chassis
     ///   kReadRunDataFormatBIN returns one count byte n, then n little-endian floats.
     /// * Identity: VER? gives "R08MMMM.mm" (product 08, major, minor), SN? the 6-character serial
     ///   number, MOD? the model ("NV..." or "NL..."), PING? gives "P".
+    /// * "PROTOCOL! n" selects the reply protocol the host speaks; from 4 on binary replies may use
+    ///   the run-length escape. "BAUD! n" / "BAUD?" set and read the serial rate.
     /// * Module commands ("MOD:" subsystem, slot n = 1 lower, 2 upper, 3 BARO) are listed in
-    ///   ModulenVision and its subclasses; XSCD: commands switch a module's serial line to the PC
-    ///   (pass-through for the module bootloader) and back.
+    ///   ModulenVision and its subclasses ("MOD:SN? 1", "MOD:UserS! 2 HEX 3F800000", ...).
+    /// * Module pass-through: "XSCD:SNSTOPC n" / "XSCD:SNSTOChassis n" switch module n's serial line
+    ///   to the host and back; "XSCD:PASSX n len" (answered with an ACK line) is followed by len raw
+    ///   bytes for the module, whose own answer comes back raw: a text line for its commands
+    ///   ("?VEX\r", "?PWD\r", "md..."), or, once "XSCD:PAREVEN/RSTLOW/TCK.../RSTHIGH n" has started its
+    ///   MSP430 bootstrap loader, 0x90 (ACK), 0xA0 (NAK) or a checksummed 0x80 data frame.
     /// </summary>
     public partial class ChassisnVision : ChassisBase
     {
