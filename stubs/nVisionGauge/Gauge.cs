@@ -721,7 +721,7 @@ namespace NVisionGauge
                 w.Write((ushort)m.Type);
                 w.Write((byte)(m.Type == 4 ? 6 : 1));           // SensorType: Barometric / Pressure
                 w.Write((byte)4);                               // SensorUnit.PSI
-                w.Write((uint)(m.Absolute ? Units.PSIA : Units.PSI));
+                w.Write((uint)Units.PSIA);                     // default unit (absolute or gauge: cStatusBits)
                 w.Write(Convert.ToUInt32(m.Get("AVAILIBLEUNITS"), 16));
                 Text(w, FromHexText(m.Get("MESG") ?? string.Empty), 33);
                 w.Write((byte)m.Slot);
@@ -755,7 +755,7 @@ namespace NVisionGauge
                 case "SNSTOPC": if (m != null) m.ToPC = true; return Ack();
                 case "SNSTOCHASSIS": if (m != null) { m.ToPC = false; } return Ack();
                 case "PAREVEN": if (m != null) m.ParityEven = true; return Ack();
-                case "PARNONE": if (m != null) { m.ParityEven = false; m.InBootloader = false; } return Ack();
+                case "PARNONE": if (m != null) m.ParityEven = false; return Ack();
                 case "RSTLOW":
                 case "TCKHIGH":
                 case "TCKLOW": return m == null ? Nak(ErrOutOfRange) : Ack();

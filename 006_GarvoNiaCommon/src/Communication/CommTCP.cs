@@ -729,6 +729,13 @@ namespace GarvoNia.Common.Communication
                 byte s = readBytes[i];
                 if (readBytes[i] != kIAC)
                 {
+                    // A CR that ends the chunk waits for the next one, which decides whether a NUL
+                    // after it is telnet padding.
+                    if (s == 0x0D && i == readBytes.Length - 1)
+                    {
+                        leftover.Add(s);
+                        continue;
+                    }
                     filteredBytes.Add(s);
 
                     // CR NUL is the telnet form of a bare CR, so the NUL after 0x0D is skipped.
@@ -1081,7 +1088,7 @@ namespace GarvoNia.Common.Communication
         /// <summary>
         /// Decodes escaped binary replies. escape+terminator ends the data; escape 0x01 n v expands
         /// to n copies of v (escape 01 05 7A gives five 0x7A); escape 0x10 gives a literal 0x10;
-        /// any other escaped byte is dropped.
+        /// any other escaped byte is dropped. A read timeout ends the data with what has arrived.
         /// </summary>
         public override byte[] ReadBIN(byte escapeByte, byte terminatorByte)
         {
@@ -1093,14 +1100,14 @@ namespace GarvoNia.Common.Communication
                 {
                     while (!endFound)
                     {
-                        byte b1 = this.ReadByte();
+                        byte b1 = this.ReadByteEx();
                         if (b1 != escapeByte)
                         {
                             readBytes.Add(b1);
                         }
                         else
                         {
-                            byte b2 = this.ReadByte();
+                            byte b2 = this.ReadByteEx();
                             if (b2 == terminatorByte)
                             {
                                 endFound = true;
@@ -1108,8 +1115,8 @@ namespace GarvoNia.Common.Communication
                             else if (b2 == 0x01)
                             {
                                 //got a run length encoding byte
-                                byte rlc = this.ReadByte();
-                                byte val = this.ReadByte();
+                                byte rlc = this.ReadByteEx();
+                                byte val = this.ReadByteEx();
                                 for (int i = 0; i < rlc; i++)
                                 {
                                     readBytes.Add(val);
