@@ -22,7 +22,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 		protected List<RunModuleInfo> _moduleInfoList = new List<RunModuleInfo>();
 		protected DateTime _dtStartGraph = new DateTime(2009, 01, 09);
 		protected Rectangle? _parentSize = null;
-		protected DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.YMD);
+		protected DataTimeFormat _dataTimeFormat = new DataTimeFormat(DataTimeFormat.DataFormat.DDMMYYhhmmss);
 
 		protected Unit _leftUnit;
 		protected Unit _rightUnit;
@@ -592,7 +592,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                         // The tare/average choice comes from the module type stored in the run,
                         // not from the graph selection.
                         ChassisnVision.SensorType type = _chassis.RunModuleType(_runNumber, rmi.iModuleNumber);
-                        if (type == ChassisnVision.SensorType.DifferentialPressure)
+                        if (type == ChassisnVision.SensorType.DifferentialMeasurment)
 						{
 							try
 							{
@@ -759,7 +759,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 					{
 						bool bday = true;
 						ChassisnVision.SensorType type = _chassis.RunModuleType(_runNumber, rmi.iModuleNumber);
-						if (type == ChassisnVision.SensorType.DifferentialPressure)
+						if (type == ChassisnVision.SensorType.DifferentialMeasurment)
 						{
 							try
 							{
