@@ -5,6 +5,10 @@ using GarvoNia.Common.Communication;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules.nVisionModules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalibration;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalibration;
+using System.Resources;
 using Xunit;
 
 namespace PeldeLia.Tests.Config
@@ -34,6 +38,30 @@ namespace PeldeLia.Tests.Config
         private static List<TimeSpan> StaticList(string field)
         {
             return (List<TimeSpan>)typeof(ConfigChassisNVForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>
+        /// Each page takes its layout from resources under its own type name (a missing one throws
+        /// in the constructor), and the list items its designer code adds must be there.
+        /// </summary>
+        [Fact]
+        public void Page_layouts_are_embedded_under_the_names_the_forms_read()
+        {
+            Type[] forms =
+            {
+                typeof(ConfigChassisNVForm), typeof(ChangePassword), typeof(ConfigRTDForm), typeof(ConfigMA20Form),
+                typeof(ConfigBrokenModuleForm), typeof(EditPressureCalData), typeof(EditRTDCalData), typeof(EditMA20CalData),
+                typeof(SwitchTestCalibrationForm), typeof(WizardBAROStart), typeof(WizardPressureCalibrationStart),
+                typeof(WizardPressureCalibrationSetPoint)
+            };
+            string[] names = typeof(ConfigChassisNVForm).Assembly.GetManifestResourceNames();
+            foreach (Type form in forms)
+            {
+                Assert.Contains(form.FullName + ".resources", names);
+            }
+            Assert.NotNull(new ResourceManager(typeof(ConfigRTDForm).FullName, typeof(ConfigRTDForm).Assembly).GetString("_cbNumWires.Items2"));
+            Assert.NotNull(new ResourceManager(typeof(ConfigMA20Form).FullName, typeof(ConfigMA20Form).Assembly).GetString("_clbEnabledUnits.Items4"));
+            Assert.NotNull(new ResourceManager(typeof(WizardPressureCalibrationSetPoint).FullName, typeof(ConfigMA20Form).Assembly).GetString("_cbUnits.Items"));
         }
 
         [Fact]
