@@ -30,6 +30,7 @@ namespace PeldeLia.Tests.Config
         private static object CallOnBareForm(Type type, string name, object[] args)
         {
             object form = RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(form);
             MethodInfo method = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
             object result = method.Invoke(form, args);
             return result;
@@ -81,6 +82,86 @@ namespace PeldeLia.Tests.Config
             {
                 Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, otherSerialsCode));
             }
+        }
+
+        /// <summary>
+        /// ChangePassword packs the 4-digit code that the chassis stores (and that the host
+        /// compares) as ASCII bytes, first digit highest; anything else is refused.
+        /// </summary>
+        [Theory]
+        [InlineData("1234", 0x31323334u)]
+        [InlineData("123", null)]
+        [InlineData("12a4", null)]
+        public void Password_is_packed_from_exactly_four_digits(string text, uint? packed)
+        {
+            PeldeLia.Tests.Viewer.XDisplay.Ensure();
+            System.Windows.Forms.TextBox box = new System.Windows.Forms.TextBox();
+            box.Text = text;
+            object[] args = { box };
+            if (packed.HasValue)
+            {
+                Assert.Equal(packed.Value, (uint)CallOnBareForm(typeof(ChangePassword), "ConvertToPassword", args));
+            }
+            else
+            {
+                TargetInvocationException refused = Assert.Throws<TargetInvocationException>(() => CallOnBareForm(typeof(ChangePassword), "ConvertToPassword", args));
+                Assert.Equal("BadPasswordException", refused.InnerException.GetType().Name);
+            }
+        }
+
+        /// <summary>
+        /// Runs a ChangePassword's OK or Remove handler on a dialog for a chassis whose admin
+        /// password is adminCode (its layout resources are not readable by Mono's WinForms, so the
+        /// dialog gets bare text boxes instead).
+        /// </summary>
+        private static (System.Windows.Forms.DialogResult result, uint password) RunChangePassword(string button, string adminCode, string oldCode, string newCode, string confirmCode)
+        {
+            PeldeLia.Tests.Viewer.XDisplay.Ensure();
+            Type type = typeof(ChangePassword);
+            ChangePassword dialog = (ChangePassword)RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(dialog);
+            uint admin = 0;
+            foreach (char digit in adminCode)
+            {
+                admin = (admin << 8) | digit;
+            }
+            type.GetField("_AdminPassword", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, admin);
+            type.GetField("_Password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, admin);
+            foreach (var box in new[] { ("_tbOldPassword", oldCode), ("_tbNewPassword", newCode), ("_tbConfirmNewPassword", confirmCode) })
+            {
+                System.Windows.Forms.TextBox textBox = new System.Windows.Forms.TextBox();
+                textBox.Text = box.Item2;
+                type.GetField(box.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, textBox);
+            }
+            try
+            {
+                type.GetMethod(button, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            }
+            catch (TargetInvocationException e) when (e.InnerException is FileNotFoundException && e.InnerException.Message.Contains("PresentationFramework"))
+            {
+                // The message box the dialog shows last (TalviTro) centres itself on the WPF main
+                // window, and WPF is not on this runtime; the dialog's outcome is set before it.
+            }
+            return (dialog.DialogResult, dialog.Password);
+        }
+
+        [Theory]
+        [InlineData("_btnOK_Click", "1234", "1234", "5678", "5678", System.Windows.Forms.DialogResult.OK, "5678")]
+        [InlineData("_btnOK_Click", "1234", "4321", "5678", "5678", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnOK_Click", "1234", "1234", "5678", "5679", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnRemovePassword_Click", "1234", "4321", "", "", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnRemovePassword_Click", "1234", "1234", "", "", System.Windows.Forms.DialogResult.OK, "")]
+        public void Changing_or_removing_a_set_password_needs_the_old_one(string button, string adminCode, string oldCode, string newCode, string confirmCode,
+            System.Windows.Forms.DialogResult result, string passwordAfter)
+        {
+            var outcome = RunChangePassword(button, adminCode, oldCode, newCode, confirmCode);
+            uint expected = 0;
+            foreach (char digit in passwordAfter)
+            {
+                expected = (expected << 8) | digit;
+            }
+            Assert.Equal(result, outcome.result);
+            Assert.Equal(expected, outcome.password);
         }
 
         [Theory]
