@@ -394,8 +394,8 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			// _groupCalData
 			//
 			this._groupCalData.AutoSize = true;
+			this._groupCalData.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
 			this._groupCalData.Controls.Add( this._tableCalData );
-			this._groupCalData.Dock = System.Windows.Forms.DockStyle.Fill;
 			this._groupCalData.Name = "_groupCalData";
 			this._groupCalData.TabIndex = 3;
 			this._groupCalData.TabStop = false;
@@ -404,12 +404,13 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			// _tableCalData
 			//
 			this._tableCalData.AutoSize = true;
+			this._tableCalData.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+			this._tableCalData.Location = new System.Drawing.Point( 6, 19 );
 			this._tableCalData.ColumnCount = 4;
 			this._tableCalData.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.AutoSize ) );
 			this._tableCalData.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.Absolute, 140F ) );
 			this._tableCalData.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.AutoSize ) );
-			this._tableCalData.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.Percent, 100F ) );
-			this._tableCalData.Dock = System.Windows.Forms.DockStyle.Fill;
+			this._tableCalData.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.AutoSize ) );
 			this._tableCalData.Name = "_tableCalData";
 			this._tableCalData.RowCount = 3;
 			this._tableCalData.Controls.Add( NewLabel( "Calibrated On:" ), 0, 0 );
@@ -428,6 +429,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			// _btnEditCalData
 			//
 			this._btnEditCalData.AutoSize = true;
+			this._btnEditCalData.MinimumSize = new System.Drawing.Size( 150, 23 );
 			this._btnEditCalData.Name = "_btnEditCalData";
 			this._btnEditCalData.TabIndex = 0;
 			this._btnEditCalData.Text = "Edit Calibration Data...";
@@ -437,8 +439,8 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			// _groupUserUnit
 			//
 			this._groupUserUnit.AutoSize = true;
+			this._groupUserUnit.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
 			this._groupUserUnit.Controls.Add( this._tableUserUnit );
-			this._groupUserUnit.Dock = System.Windows.Forms.DockStyle.Fill;
 			this._groupUserUnit.Name = "_groupUserUnit";
 			this._groupUserUnit.TabIndex = 4;
 			this._groupUserUnit.TabStop = false;
@@ -447,11 +449,12 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			// _tableUserUnit
 			//
 			this._tableUserUnit.AutoSize = true;
+			this._tableUserUnit.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+			this._tableUserUnit.Location = new System.Drawing.Point( 6, 19 );
 			this._tableUserUnit.ColumnCount = 3;
 			this._tableUserUnit.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.AutoSize ) );
 			this._tableUserUnit.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.Absolute, 140F ) );
-			this._tableUserUnit.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.Percent, 100F ) );
-			this._tableUserUnit.Dock = System.Windows.Forms.DockStyle.Fill;
+			this._tableUserUnit.ColumnStyles.Add( new System.Windows.Forms.ColumnStyle( System.Windows.Forms.SizeType.AutoSize ) );
 			this._tableUserUnit.Name = "_tableUserUnit";
 			this._tableUserUnit.RowCount = 2;
 			this._tableUserUnit.Controls.Add( NewLabel( "Name:" ), 0, 0 );
