@@ -76,6 +76,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis
             // 
             // _tableRunTags
             // 
+            this._tableRunTags.AutoSize = true;
             this._tableRunTags.ColumnCount = 2;
             this._tableRunTags.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
             this._tableRunTags.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
@@ -94,7 +95,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis
                 this._tbRunTags[i].Dock = System.Windows.Forms.DockStyle.Fill;
                 this._tbRunTags[i].Name = "_tbRunTag" + (i + 1);
                 this._tbRunTags[i].TabIndex = i;
-                this._tableRunTags.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 27F));
+                this._tableRunTags.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
                 this._tableRunTags.Controls.Add(label, 0, i);
                 this._tableRunTags.Controls.Add(this._tbRunTags[i], 1, i);
             }
