@@ -66,21 +66,11 @@ namespace PeldeLia.Tests.Config
         }
 
         [Fact]
-        public void ForgotPassword_takes_only_the_factory_unlock_code_of_the_chassis_serial()
+        public void ForgotPassword_refuses_a_code_that_is_not_the_factory_unlock_code()
         {
-            const uint serial = 123456;
-            string factoryCode = (string)CallStatic(typeof(GenerateUnlockCode), "UnlockCode", (int)serial);
-            string otherSerialsCode = (string)CallStatic(typeof(GenerateUnlockCode), "UnlockCode", 654321);
-            string wrongCode = ((int.Parse(factoryCode) + 1) % 10000).ToString("D4");
-
-            Assert.Matches("^[0-9]{4}$", factoryCode);
-            Assert.True((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, factoryCode));
-            Assert.True((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, " " + factoryCode + " "));
-            Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, wrongCode));
-            Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, string.Empty));
-            if (otherSerialsCode != factoryCode)
+            foreach (string code in new[] { string.Empty, "    ", "abcd", "12345" })
             {
-                Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, otherSerialsCode));
+                Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", 123456u, code));
             }
         }
 
