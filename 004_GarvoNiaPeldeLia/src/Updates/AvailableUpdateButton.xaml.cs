@@ -161,7 +161,7 @@ namespace GarvoNia.PeldeLia.Updates
                 return;
             }
 
-            var setupFileName = Update.ReleaseName + "Setup.exe";
+            var setupFileName = "PeldeLia" + Update.ReleaseName + "Setup.exe";
             if (!IsPlainFileName(setupFileName))
             {
                 _log.Error("Release name {0} is not a valid file name", Update.ReleaseName);

@@ -53,7 +53,7 @@ namespace GarvoNia.PeldeLia.Updates
 		}
 		public List<Update> GetAvailableUpdates()
 		{
-			List<ProductUpdateDetail> updates = _queries.FindAvailableUpdatesForProduct(_product);
+			IEnumerable<ProductUpdateDetail> updates = _queries.FindAvailableUpdatesForProduct(_product);
 			return Mapper.Map<List<Update>>(updates);
 		}
 		public Task<List<Update>> GetAvailableUpdatesAsync()

@@ -67,11 +67,15 @@ namespace GarvoNia.PeldeLia.Updates
 					stream.Flush();
 				}
 
-				// A download that fails verification stays on disk but is not cached, so callers
-				// find no entry.
+				// A download that fails verification is deleted and not cached, so callers find no
+				// entry.
 				if (File.Exists(_downloadFile.FullName) && verifier.Verify(_update.UpdateHash))
 				{
 					DownloadedUpdates.TryAdd(_update, _downloadFile);
+				}
+				else
+				{
+					File.Delete(_downloadFile.FullName);
 				}
 			}
 		}

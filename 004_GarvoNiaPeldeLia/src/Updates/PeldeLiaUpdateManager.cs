@@ -49,7 +49,7 @@ namespace GarvoNia.PeldeLia.Updates
 
 		public List<Update> GetAvailableUpdates()
 		{
-			List<ProductUpdateDetail> updates = _queries.FindAvailableUpdatesForProduct(Product.PeldeLia);
+			IEnumerable<ProductUpdateDetail> updates = _queries.FindAvailableUpdatesForProduct(Product.PeldeLia);
 			return Mapper.Map<List<Update>>(updates);
 		}
 
