@@ -7,7 +7,7 @@ using System.Windows.Input;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.RemoteModules;
-using GarvoNia.Chassis.Common.Util.FirmwareManager;
+using static GarvoNia.Chassis.Common.Util.FirmwareManager;
 using GarvoNia.Updates.Products;
 using NLog;
 
@@ -77,7 +77,7 @@ namespace GarvoNia.PeldeLia.Updates
             if (PackageDownloader.DownloadedUpdates.TryGetValue(Update, out var updateFile) && 
                 updateFile != null)
             {
-                var chassisFirmware = new FirmwareFileInfo(updateFile.FullName, updateFile.LastWriteTime, ProductIDs.ComboDIOFirmwareProduct, 0, 0)
+                var chassisFirmware = new FirmwareFileInfo(updateFile.FullName, updateFile.LastWriteTime, Chassis.ProductID, 0, 0)
                 {
                     ModuleNumber = 0
                 };

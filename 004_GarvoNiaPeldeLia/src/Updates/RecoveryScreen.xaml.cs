@@ -65,7 +65,7 @@ namespace GarvoNia.PeldeLia.Updates
 						samba.Connect();
 						samba.Write(new HpcSambaCommand()
 						{
-							Command = HpcSambaCommandStructure.Samba_Cmd_RecoverFirmware,
+							Command = HpcSambaCommandStructure.UpdateFirmware,
 							Data = stream
 						});
 

@@ -60,9 +60,9 @@ public partial class UpdateScreen
         // indexer.
         _chassisToProductLookup = new Dictionary<ProductIDs, string>()
         {
-            { ProductIDs.HpcUsb, Product.Hpc40SeriesChassis },
-            { ProductIDs.Hpc50UsbPowered, Product.Hpc50SeriesChassis },
-            { ProductIDs.Apm, Product.ApmChassis }
+            { ProductIDs.HPC40Series, Product.Hpc40SeriesChassis },
+            { ProductIDs.HPC50Series, Product.Hpc50SeriesChassis },
+            { ProductIDs.APMFixture, Product.ApmChassis }
         };
 
         // The first nVision chassis ends the loop with a return. Chassis after it are never
