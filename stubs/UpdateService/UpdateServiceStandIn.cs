@@ -1,5 +1,6 @@
 // Stand-in for the update web service that PeldeLia asks for new releases of itself and of gauge firmware
-// (no such service can be reached from here). A plain HttpListener bound to 127.0.0.1 on a given port:
+// (no such service can be reached from here). A plain HttpListener bound to 127.0.0.1 (also answering as
+// localhost) on a given port:
 //   GET /json/reply/ProductUpdate?Product=..&ProductHardwareVersion={..}&CurrentVersion={..}&NewestVersionOnly=..
 //       (the route the JsonServiceClient replacement sends a ProductUpdate to) answers a ProductUpdateResponse
 //       in JSON, computed from the release folder: releases of the product whose hardware version matches (a
@@ -38,6 +39,8 @@ namespace UpdateService
             _folder = new DirectoryInfo(folder);
             BaseUrl = $"http://127.0.0.1:{port}/";
             _listener.Prefixes.Add(BaseUrl);
+            // The same loopback address under the name a config may give it.
+            _listener.Prefixes.Add($"http://localhost:{port}/");
         }
 
         /// <summary>
