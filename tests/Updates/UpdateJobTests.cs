@@ -49,7 +49,7 @@ public class UpdateJobTests
     [InlineData("1.1.0", true, true)]
     [InlineData("1.0.0", true, false)]
     [InlineData("1.1.0", false, false)]
-    public void CheckForUpdateAsync_TellsWhetherTheServiceHasANewerPeldeLia(string release, bool serviceRunning, bool expected)
+    public async Task CheckForUpdateAsync_TellsWhetherTheServiceHasANewerPeldeLia(string release, bool serviceRunning, bool expected)
     {
         using var run = new UpdateServiceRun();
         run.AddRelease($"PeldeLia{release}Setup.exe", new byte[] { 1, 2, 3 }, Product.PeldeLia, release, 1, int.Parse(release.Split('.')[1]), 0);
@@ -58,19 +58,19 @@ public class UpdateJobTests
             run.StopService();
         }
 
-        Assert.Equal(expected, PeldeLiaManager(new Version(1, 0, 0, 0)).CheckForUpdateAsync().Result);
+        Assert.Equal(expected, await PeldeLiaManager(new Version(1, 0, 0, 0)).CheckForUpdateAsync());
     }
 
     [Fact]
-    public void PackageDownloader_LandsTheNewestReleaseAndVerifiesIt()
+    public async Task PackageDownloader_LandsTheNewestReleaseAndVerifiesIt()
     {
         using var run = new UpdateServiceRun();
         var setup = Guid.NewGuid().ToByteArray();
         run.AddRelease("PeldeLia1.2.0Setup.exe", setup, Product.PeldeLia, "1.2.0", 1, 2, 0);
-        var update = PeldeLiaManager(new Version(1, 0, 0, 0)).GetNewestUpdateAsync().Result;
+        var update = await PeldeLiaManager(new Version(1, 0, 0, 0)).GetNewestUpdateAsync();
 
         var path = run.LocalFolder + "PeldeLia" + update.ReleaseName + "Setup.exe";
-        new PackageDownloader(update, new FileInfo(path)).DownloadAsync().Wait();
+        await new PackageDownloader(update, new FileInfo(path)).DownloadAsync();
 
         Assert.True(PackageDownloader.DownloadedUpdates.TryGetValue(update, out var file));
         Assert.Equal(path, file.FullName);
@@ -78,7 +78,7 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public void PackageDownloader_RefusesAndDropsAPackageWhoseBytesDoNotMatchItsHash()
+    public async Task PackageDownloader_RefusesAndDropsAPackageWhoseBytesDoNotMatchItsHash()
     {
         using var run = new UpdateServiceRun();
         run.AddRelease("PeldeLia1.3.0Setup.exe", Guid.NewGuid().ToByteArray(), Product.PeldeLia, "1.3.0", 1, 3, 0);
@@ -87,7 +87,7 @@ public class UpdateJobTests
         File.WriteAllBytes(Path.Combine(run.ReleaseFolder, "PeldeLia1.3.0Setup.exe"), Guid.NewGuid().ToByteArray());
 
         var path = run.LocalFolder + "PeldeLia" + update.ReleaseName + "Setup.exe";
-        new PackageDownloader(update, new FileInfo(path)).DownloadAsync().Wait();
+        await new PackageDownloader(update, new FileInfo(path)).DownloadAsync();
 
         Assert.False(PackageDownloader.DownloadedUpdates.ContainsKey(update));
         Assert.False(File.Exists(path));
