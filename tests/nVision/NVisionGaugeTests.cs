@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common;
+using GarvoNia.Chassis.Common.Util;
 using GarvoNia.Common.Communication;
 using GarvoNia.Modules;
 using GarvoNia.Modules.nVisionModules;
@@ -138,6 +139,9 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(3, l.EnabledUnits.Count);
             Assert.Equal(100f, ((ModulePressure)l).MaxRange);
             Assert.Equal("MOD 1", l.MessageStore);
+            Assert.True(u.GetReading(out double reading, out GarvoNia.Common.Unit.Units unit));
+            Assert.Equal(GarvoNia.Common.Unit.Units.PSI, unit);
+            Assert.InRange(reading, 99, 105);
 
             Assert.True(_gauge.ClockSet);
             Assert.InRange((_gauge.Now - DateTime.Now).TotalSeconds, -5, 5);
@@ -254,6 +258,57 @@ namespace PeldeLia.Tests.nVision
             Assert.False(_gauge.Recording);
         }
 
+        // nVisionFirmwareUpdateForm + CommandUpdateGauge: a module image that FirmwareManager lists,
+        // flashed through the module bootloader.
+        [Fact]
+        public void ModuleFirmwareIsUpdatedFromAListedFile()
+        {
+            byte[] image = new byte[128];
+            for (int i = 0; i < image.Length; i++) image[i] = (byte)(i * 7 + 1);
+            System.Text.Encoding.ASCII.GetBytes("Firmware= R090003.05").CopyTo(image, 0);
+            image[20] = 0;
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nvfw-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            string file = System.IO.Path.Combine(folder, "PM_R090003.05.hex");
+            List<string> lines = new List<string>();
+            for (int offset = 0; offset < image.Length; offset += 16)
+            {
+                int address = 0x1100 + offset;
+                List<byte> record = new List<byte> { 16, (byte)(address >> 8), (byte)address, 0 };
+                record.AddRange(image.Skip(offset).Take(16));
+                record.Add((byte)(-record.Sum(b => b)));
+                lines.Add(":" + string.Concat(record.Select(b => b.ToString("X2"))));
+            }
+            lines.Add(":00000001FF");
+            System.IO.File.WriteAllLines(file, lines);
+
+            ChassisnVision chassis = Connected();
+            chassis.MonitorChassis = false;
+            ModulenVision lower = chassis.GetModule(ModulenVision.ModulePosition.Lower);
+            FirmwareManager firmware = new FirmwareManager();
+            firmware.ScanFile(file);
+            FirmwareManager.FirmwareFileInfo listed = Assert.Single(firmware.GetFirmwareList(lower.ProductID));
+            FirmwareManager.FirmwareFileInfo fwInfo = new FirmwareManager.FirmwareFileInfo(listed);
+            fwInfo.ModuleNumber = lower.SlotNumber;
+            fwInfo.ModuleSerialNumber = lower.SerialNumber;
+            Assert.True(chassis.AddFirmware(fwInfo));
+            Assert.True(chassis.HasFirmwareUpdateChanges());
+            List<GarvoNia.Common.FirmwareUpdateEventArgs> progress = new List<GarvoNia.Common.FirmwareUpdateEventArgs>();
+            chassis.FirmwareUpdateProgress += e => { lock (progress) progress.Add(e); };
+
+            Thread update = chassis.UpdateFirmware();
+            Assert.True(update.Join(TimeSpan.FromSeconds(120)), "update did not end");
+
+            GaugeModule module = _gauge.Module(1);
+            Assert.Equal("R090003.05", module.FirmwareVersion);
+            Assert.Equal(image[40], module.Flash[0x1100 + 40]);
+            Assert.Equal(5, chassis.GetModule(ModulenVision.ModulePosition.Lower).FirmwareVersionMinor);
+            Assert.Equal(ChassisBase.ChassisState.Operational, chassis.State);
+            Assert.False(chassis.HasFirmwareUpdateChanges());
+            Assert.DoesNotContain(progress, e => e.State == GarvoNia.Common.FirmwareUpdateEventArgs.FirmwareUpdateState.Failed);
+            System.IO.Directory.Delete(folder, true);
+        }
+
         [Fact]
         public void DisconnectedGaugeIsFoundAgain()
         {
@@ -314,10 +369,30 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(data, responseData);
         }
 
-        // ReadBinary over CommTCP: "BIN|", 10 10 literal, 10 01 n v run, FF doubled, CR NUL, 10 03 end.
+        // ReadBinary over CommTCP: "BIN|", 10 10 literal, 10 01 n v run, FF doubled, CR NUL, 10 03 end;
+        // the reply is longer than CommTCP's 256-byte receive chunks, with a CR NUL across a boundary.
         [Fact]
         public void BinaryReplyIsUnescapedAndRunLengthDecoded()
         {
+            List<byte> expected = new List<byte>();
+            List<byte> wire = new List<byte>(System.Text.Encoding.ASCII.GetBytes("BIN|"));
+            wire.AddRange(new byte[] { 0x10, 0x01, 0x05, 0x7A, 0x10, 0x10 });
+            expected.AddRange(new byte[] { 0x7A, 0x7A, 0x7A, 0x7A, 0x7A, 0x10 });
+            while (wire.Count < 255) { wire.Add(0x41); expected.Add(0x41); }
+            wire.AddRange(new byte[] { 0x0D, 0x00, 0x00 });           // CR at 255, its NUL at 256, then a 0
+            expected.AddRange(new byte[] { 0x0D, 0x00 });
+            for (int i = 0; i < 600; i++)
+            {
+                byte b = (byte)(i * 37);
+                expected.Add(b);
+                wire.Add(b);
+                if (b == 0xFF) wire.Add(0xFF);
+                else if (b == 0x10) wire.Add(0x10);
+                else if (b == 0x0D) wire.Add(0x00);
+            }
+            wire.AddRange(new byte[] { 0x10, 0x03 });
+            wire.AddRange(System.Text.Encoding.ASCII.GetBytes("|00000000\r\n"));
+
             TcpListener listener = new TcpListener(IPAddress.Loopback, 3210);
             listener.Start();
             Thread server = new Thread(() =>
@@ -326,9 +401,7 @@ namespace PeldeLia.Tests.nVision
                 {
                     byte[] buf = new byte[256];
                     s.Receive(buf);
-                    byte[] reply = new byte[] { (byte)'B', (byte)'I', (byte)'N', (byte)'|', 0x01, 0x10, 0x10, 0x10, 0x01, 0x05, 0x7A, 0xFF, 0xFF, 0x0D, 0x00, 0x00, 0x02, 0x10, 0x03,
-                        (byte)'|', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', (byte)'0', 0x0D, 0x0A };
-                    s.Send(reply);
+                    s.Send(wire.ToArray());
                     Thread.Sleep(500);
                 }
             });
@@ -342,12 +415,49 @@ namespace PeldeLia.Tests.nVision
 
                 byte[] data = chassis.ReadBinary("REC:RUNH? 0 BIN");
 
-                Assert.Equal(new byte[] { 0x01, 0x10, 0x7A, 0x7A, 0x7A, 0x7A, 0x7A, 0xFF, 0x0D, 0x00, 0x02 }, data);
+                Assert.Equal(expected.ToArray(), data);
                 comm.Close();
             }
             finally
             {
                 server.Join(2000);
+                listener.Stop();
+            }
+        }
+
+        // A gauge that stops in the middle of a binary reply: the read ends at the timeout.
+        [Fact]
+        public void BinaryReplyCutOffEndsAtTheTimeout()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 3210);
+            listener.Start();
+            Thread server = new Thread(() =>
+            {
+                using (Socket s = listener.AcceptSocket())
+                {
+                    byte[] buf = new byte[256];
+                    s.Receive(buf);
+                    s.Send(new byte[] { (byte)'B', (byte)'I', (byte)'N', (byte)'|', 0x05, 0x06, 0x07 });
+                    Thread.Sleep(8000);
+                }
+            });
+            server.Start();
+            try
+            {
+                CommBase comm = new CommTCP(3210);
+                comm.NewLine = ChassisnVision.NewLine;
+                Assert.True(comm.Open());
+                ChassisnVision chassis = new ChassisnVision(ref comm, ChassisBase.ChassisState.Operational);
+
+                System.Threading.Tasks.Task<byte[]> read = System.Threading.Tasks.Task.Run(() => chassis.ReadBinary("REC:RUNDATA? 0 0 0 128 BIN"));
+
+                Assert.True(read.Wait(TimeSpan.FromSeconds(6)), "binary read did not end");
+                Assert.Equal(new byte[] { 0x05, 0x06, 0x07 }, read.Result);
+                comm.Close();
+            }
+            finally
+            {
+                server.Join(10000);
                 listener.Stop();
             }
         }
