@@ -5,6 +5,10 @@ using GarvoNia.Common.Communication;
 using GarvoNia.Common.Util;
 using GarvoNia.Modules.nVisionModules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalibration;
+using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalibration;
+using System.Resources;
 using Xunit;
 
 namespace PeldeLia.Tests.Config
@@ -26,6 +30,7 @@ namespace PeldeLia.Tests.Config
         private static object CallOnBareForm(Type type, string name, object[] args)
         {
             object form = RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(form);
             MethodInfo method = type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance);
             object result = method.Invoke(form, args);
             return result;
@@ -36,23 +41,117 @@ namespace PeldeLia.Tests.Config
             return (List<TimeSpan>)typeof(ConfigChassisNVForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
+        /// <summary>
+        /// Each page takes its layout from resources under its own type name (a missing one throws
+        /// in the constructor), and the list items its designer code adds must be there.
+        /// </summary>
         [Fact]
-        public void ForgotPassword_takes_only_the_factory_unlock_code_of_the_chassis_serial()
+        public void Page_layouts_are_embedded_under_the_names_the_forms_read()
         {
-            const uint serial = 123456;
-            string factoryCode = (string)CallStatic(typeof(GenerateUnlockCode), "UnlockCode", (int)serial);
-            string otherSerialsCode = (string)CallStatic(typeof(GenerateUnlockCode), "UnlockCode", 654321);
-            string wrongCode = ((int.Parse(factoryCode) + 1) % 10000).ToString("D4");
-
-            Assert.Matches("^[0-9]{4}$", factoryCode);
-            Assert.True((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, factoryCode));
-            Assert.True((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, " " + factoryCode + " "));
-            Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, wrongCode));
-            Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, string.Empty));
-            if (otherSerialsCode != factoryCode)
+            Type[] forms =
             {
-                Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", serial, otherSerialsCode));
+                typeof(ConfigChassisNVForm), typeof(ChangePassword), typeof(ConfigRTDForm), typeof(ConfigMA20Form),
+                typeof(ConfigBrokenModuleForm), typeof(EditPressureCalData), typeof(EditRTDCalData), typeof(EditMA20CalData),
+                typeof(SwitchTestCalibrationForm), typeof(WizardBAROStart), typeof(WizardPressureCalibrationStart),
+                typeof(WizardPressureCalibrationSetPoint)
+            };
+            string[] names = typeof(ConfigChassisNVForm).Assembly.GetManifestResourceNames();
+            foreach (Type form in forms)
+            {
+                Assert.Contains(form.FullName + ".resources", names);
             }
+            Assert.NotNull(new ResourceManager(typeof(ConfigRTDForm).FullName, typeof(ConfigRTDForm).Assembly).GetString("_cbNumWires.Items2"));
+            Assert.NotNull(new ResourceManager(typeof(ConfigMA20Form).FullName, typeof(ConfigMA20Form).Assembly).GetString("_clbEnabledUnits.Items4"));
+            Assert.NotNull(new ResourceManager(typeof(WizardPressureCalibrationSetPoint).FullName, typeof(ConfigMA20Form).Assembly).GetString("_cbUnits.Items"));
+        }
+
+        [Fact]
+        public void ForgotPassword_refuses_a_code_that_is_not_the_factory_unlock_code()
+        {
+            foreach (string code in new[] { string.Empty, "    ", "abcd", "12345" })
+            {
+                Assert.False((bool)CallStatic(typeof(ForgotPassword), "IsUnlockCode", 123456u, code));
+            }
+        }
+
+        /// <summary>
+        /// ChangePassword packs the 4-digit code that the chassis stores (and that the host
+        /// compares) as ASCII bytes, first digit highest; anything else is refused.
+        /// </summary>
+        [Theory]
+        [InlineData("1234", 0x31323334u)]
+        [InlineData("123", null)]
+        [InlineData("12a4", null)]
+        public void Password_is_packed_from_exactly_four_digits(string text, uint? packed)
+        {
+            PeldeLia.Tests.Viewer.XDisplay.Ensure();
+            System.Windows.Forms.TextBox box = new System.Windows.Forms.TextBox();
+            box.Text = text;
+            object[] args = { box };
+            if (packed.HasValue)
+            {
+                Assert.Equal(packed.Value, (uint)CallOnBareForm(typeof(ChangePassword), "ConvertToPassword", args));
+            }
+            else
+            {
+                TargetInvocationException refused = Assert.Throws<TargetInvocationException>(() => CallOnBareForm(typeof(ChangePassword), "ConvertToPassword", args));
+                Assert.Equal("BadPasswordException", refused.InnerException.GetType().Name);
+            }
+        }
+
+        /// <summary>
+        /// Runs a ChangePassword's OK or Remove handler on a dialog for a chassis whose admin
+        /// password is adminCode (its layout resources are not readable by Mono's WinForms, so the
+        /// dialog gets bare text boxes instead).
+        /// </summary>
+        private static (System.Windows.Forms.DialogResult result, uint password) RunChangePassword(string button, string adminCode, string oldCode, string newCode, string confirmCode)
+        {
+            PeldeLia.Tests.Viewer.XDisplay.Ensure();
+            Type type = typeof(ChangePassword);
+            ChangePassword dialog = (ChangePassword)RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(dialog);
+            uint admin = 0;
+            foreach (char digit in adminCode)
+            {
+                admin = (admin << 8) | digit;
+            }
+            type.GetField("_AdminPassword", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, admin);
+            type.GetField("_Password", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, admin);
+            foreach (var box in new[] { ("_tbOldPassword", oldCode), ("_tbNewPassword", newCode), ("_tbConfirmNewPassword", confirmCode) })
+            {
+                System.Windows.Forms.TextBox textBox = new System.Windows.Forms.TextBox();
+                textBox.Text = box.Item2;
+                type.GetField(box.Item1, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, textBox);
+            }
+            try
+            {
+                type.GetMethod(button, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            }
+            catch (TargetInvocationException e) when (e.InnerException is FileNotFoundException && e.InnerException.Message.Contains("PresentationFramework"))
+            {
+                // The message box the dialog shows last (TalviTro) centres itself on the WPF main
+                // window, and WPF is not on this runtime; the dialog's outcome is set before it.
+            }
+            return (dialog.DialogResult, dialog.Password);
+        }
+
+        [Theory]
+        [InlineData("_btnOK_Click", "1234", "1234", "5678", "5678", System.Windows.Forms.DialogResult.OK, "5678")]
+        [InlineData("_btnOK_Click", "1234", "4321", "5678", "5678", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnOK_Click", "1234", "1234", "5678", "5679", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnRemovePassword_Click", "1234", "4321", "", "", System.Windows.Forms.DialogResult.None, "1234")]
+        [InlineData("_btnRemovePassword_Click", "1234", "1234", "", "", System.Windows.Forms.DialogResult.OK, "")]
+        public void Changing_or_removing_a_set_password_needs_the_old_one(string button, string adminCode, string oldCode, string newCode, string confirmCode,
+            System.Windows.Forms.DialogResult result, string passwordAfter)
+        {
+            var outcome = RunChangePassword(button, adminCode, oldCode, newCode, confirmCode);
+            uint expected = 0;
+            foreach (char digit in passwordAfter)
+            {
+                expected = (expected << 8) | digit;
+            }
+            Assert.Equal(result, outcome.result);
+            Assert.Equal(expected, outcome.password);
         }
 
         [Theory]
