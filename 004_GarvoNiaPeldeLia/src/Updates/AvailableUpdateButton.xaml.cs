@@ -7,7 +7,7 @@ using System.Windows.Input;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common;
 using GarvoNia.Chassis.Common.RemoteModules;
-using GarvoNia.Chassis.Common.Util.FirmwareManager;
+using static GarvoNia.Chassis.Common.Util.FirmwareManager;
 using GarvoNia.Updates.Products;
 using NLog;
 
@@ -77,7 +77,7 @@ namespace GarvoNia.PeldeLia.Updates
             if (PackageDownloader.DownloadedUpdates.TryGetValue(Update, out var updateFile) && 
                 updateFile != null)
             {
-                var chassisFirmware = new FirmwareFileInfo(updateFile.FullName, updateFile.LastWriteTime, ProductIDs.ComboDIOFirmwareProduct, 0, 0)
+                var chassisFirmware = new FirmwareFileInfo(updateFile.FullName, updateFile.LastWriteTime, Chassis.ProductID, 0, 0)
                 {
                     ModuleNumber = 0
                 };
@@ -161,7 +161,7 @@ namespace GarvoNia.PeldeLia.Updates
                 return;
             }
 
-            var setupFileName = Update.ReleaseName + "Setup.exe";
+            var setupFileName = "PeldeLia" + Update.ReleaseName + "Setup.exe";
             if (!IsPlainFileName(setupFileName))
             {
                 _log.Error("Release name {0} is not a valid file name", Update.ReleaseName);
