@@ -2243,7 +2243,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             {
                 _dataTimeFormat = (DataTimeFormat)_cbTimeFormat.SelectedItem;
                 UpdateXAxis();
-                _settings.PropertyValues["DataTimeFormat"].PropertyValue = _dataTimeFormat.Format;
+                _settings.PropertyValues["DataTimeFormat"].PropertyValue = (int)_dataTimeFormat.Format;
                 _settings.Save();
             }
             catch

@@ -214,13 +214,13 @@ namespace GarvoNia.PeldeLia {
                 StringBuilder sbMyDocs = new StringBuilder(260);
                 Common.Win32.SHGetFolderPath(IntPtr.Zero, Common.Win32.SHGetFolder.CSIDL_COMMON_DOCUMENTS, IntPtr.Zero, 0, sbMyDocs);
 
-                string altTemplateFilePath = sbMyDocs.ToString() + @"\GarvoNia\PeldeLia\Templates\nVisionDataView.xlt";
+                string altTemplateFilePath = sbMyDocs.ToString() + @"\GarvoNia\PeldeLia\Templates\nVisionDataView.xltx";
                 if (File.Exists(altTemplateFilePath)) {
                     GarvoNia.PeldeLia.Properties.Settings.Default.nVisionExcelTemplate = altTemplateFilePath;
                 } else {
                     // When neither template exists, the second path is still stored, so this runs
                     // again at the next start.
-                    GarvoNia.PeldeLia.Properties.Settings.Default.nVisionExcelTemplate = sbMyDocs.ToString() + @"\GarvoNia\Templates\nVisionDataView.xlt";
+                    GarvoNia.PeldeLia.Properties.Settings.Default.nVisionExcelTemplate = sbMyDocs.ToString() + @"\GarvoNia\Templates\nVisionDataView.xltx";
                 }
                 GarvoNia.PeldeLia.Properties.Settings.Default.Save();
             }
