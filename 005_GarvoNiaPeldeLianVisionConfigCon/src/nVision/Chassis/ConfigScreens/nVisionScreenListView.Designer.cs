@@ -55,7 +55,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis.ConfigScreens
             this.nVisionScreenListItem1.Location = new System.Drawing.Point(3, 3);
             this.nVisionScreenListItem1.Name = "nVisionScreenListItem1";
             this.nVisionScreenListItem1.Number = 1;
-            this.nVisionScreenListItem1.ScreenID = GarvoNia.Chassis.ChassisnVision.ScreenID.WID_SingleReadingUpper;
+            this.nVisionScreenListItem1.ScreenID = GarvoNia.Chassis.ChassisnVision.ScreenID.PLL;
             this.nVisionScreenListItem1.Selected = false;
             this.nVisionScreenListItem1.Size = new System.Drawing.Size(322, 96);
             this.nVisionScreenListItem1.TabIndex = 0;
