@@ -89,6 +89,23 @@ namespace PeldeLia.Tests.Viewer
         }
 
         /// <summary>
+        /// A template line holding a tag the exporter has no value for is dropped whole, not blanked:
+        /// the user-unit tags for kPa, the BARO tags with no BARO module, and every right-scale tag
+        /// once that scale is unchecked (an unchecked scale gets no tags at all).
+        /// </summary>
+        [Fact]
+        public void Csv_DropsTheLinesOfUnresolvedTags()
+        {
+            ExportCSV csv = Csv("tags.csv", rightChecked: false);
+            csv.Export();
+
+            string[] lines = File.ReadAllLines(csv.DestinationFullPath);
+            Assert.DoesNotContain(lines, l => l.StartsWith("LeftScaleUserFactor") || l.StartsWith("BAROExport") || l.StartsWith("RightScale"));
+            Assert.Contains("LeftScaleUnits,\"" + _run.LeftUnit + "\"", lines);
+            Assert.Contains("Point#,Time,LeftScaleReading", lines);
+        }
+
+        /// <summary>
         /// A reading goes out in the unit chosen for its scale, at the precision the gauge gives for
         /// that unit (3 decimals here): 14.5 psi as psi, kPa (008 holds 6.8948 kPa/psi) and bar.
         /// </summary>
@@ -139,6 +156,37 @@ namespace PeldeLia.Tests.Viewer
                 ChartPart chart = document.WorkbookPart.WorksheetParts.Single(p => p.DrawingsPart != null).DrawingsPart.ChartParts.Single();
                 string[] values = chart.ChartSpace.Descendants<C.YValues>().Select(v => v.Descendants<C.Formula>().Single().Text).ToArray();
                 Assert.Equal(new[] { "'Data'!$C$43:$C$" + (43 + _run.Points), "'Data'!$D$43:$D$" + (43 + _run.Points) }, values);
+            }
+        }
+
+        /// <summary>
+        /// A tag the exporter has no value for: a cell holding one of the module or scale families
+        /// ([LeftScale..., and so on) is emptied whole, text around the tag included, while a tag of
+        /// no such family is left as written.
+        /// </summary>
+        [Fact]
+        public void Xlsx_EmptiesACellWithAnUnresolvedScaleTagAndLeavesAnUnknownTag()
+        {
+            string template = Path.Combine(_dir, "tags.xltx");
+            using (XLWorkbook copy = new XLWorkbook(Template))
+            {
+                copy.Worksheet("Data").Cell("F3").Value = "[NoSuchTag]";
+                copy.Worksheet("Data").Cell("F4").Value = "Note: [LeftScaleNoSuchTag] here";
+                copy.SaveAs(template);
+            }
+            ExportXLS xls = Xls("tags.xlsx", SheetFormat.Xlsx);
+            xls.TemplateFullPath = template;
+            xls.Export();
+
+            using (XLWorkbook book = new XLWorkbook(xls.DestinationFullPath))
+            {
+                IXLWorksheet data = book.Worksheet("Data");
+                Assert.Equal("[NoSuchTag]", data.Cell("F3").GetString());
+                Assert.True(data.Cell("F4").IsEmpty());
+                // [LeftScaleUserFactor] is written only for a user unit, and kPa is none.
+                Assert.Equal("User Factor", data.Cell("A24").GetString());
+                Assert.True(data.Cell("B24").IsEmpty());
+                Assert.Equal(_run.Chassis.SerialNumber, data.Cell("B3").GetString());
             }
         }
 
