@@ -46,7 +46,8 @@ namespace PeldeLia.Tests.Viewer
             WaitFor(() => { lock (_gauge.SyncRoot) { return _gauge.Runs.Count == 1 && _gauge.Runs[0].NumPoints >= 12; } });
             Chassis.StopRecording();
             Chassis.MonitorChassis = true;
-            WaitFor(() => Chassis.NumRuns == 1 && Chassis.RunNumTotalPoints(Run) > 0 && Chassis.RunNumDownloadedPoints(Run) == Chassis.RunNumTotalPoints(Run));
+            // Every module, not module 0 alone (RunNumDownloadedPoints), before the monitor is stopped.
+            WaitFor(() => Chassis.NumRuns == 1 && Chassis.RunDownloadProgress(Run) == 1);
             Chassis.MonitorChassis = false;
 
             // The graph list as InitGraph builds it: a module at position 1 is Lower, at 2 Upper.

@@ -210,8 +210,10 @@ namespace PeldeLia.Tests.nVision
             _gauge.PressStop();
 
             ChassisnVision chassis = Connected();
-            WaitFor(() => chassis.NumRuns == 2 && chassis.RunNumDownloadedPoints(0) == _gauge.Runs[0].NumPoints
-                && chassis.RunNumDownloadedPoints(1) == _gauge.Runs[1].NumPoints, 30, "runs not downloaded");
+            // RunNumDownloadedPoints counts module 0 alone and the monitor reads the other modules
+            // after it, into the lists RunSamples hands out: wait until every module is complete.
+            WaitFor(() => chassis.NumRuns == 2 && chassis.RunDownloadProgress(0) == 1 && chassis.RunDownloadProgress(1) == 1,
+                30, "runs not downloaded");
 
             GaugeRun first = _gauge.Runs[0];
             Assert.True(first.NumPoints > 128, "needs more than one binary request");
