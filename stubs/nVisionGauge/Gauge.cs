@@ -1,5 +1,6 @@
 // Stand-in for one nVision pressure gauge (chassis with a lower and an upper pressure module and a
-// BARO module), reached over TCP the way 002's ChassisManager/CommTCP reach a gauge on 127.0.0.1:3210.
+// BARO module, or an RTD100 and an MA20 with the BARO: Modules.cs), reached over TCP the way 002's
+// ChassisManager/CommTCP reach a gauge on 127.0.0.1:3210.
 // It speaks the protocol written down at the top of 002's ChassisnVision.9.cs: "cmd;cmd...\r\n" in,
 // one "data|XXXXXXXX\r\n" line per command out, "BIN|...\x10\x03|XXXXXXXX\r\n" for binary replies,
 // with CommTCP's telnet framing (0xFF doubled, NUL after a bare CR) both ways. It keeps the gauge's
@@ -19,10 +20,10 @@ using Units = GarvoNia.Common.Unit.Units;
 
 namespace NVisionGauge
 {
-    public sealed class GaugeModule
+    public sealed partial class GaugeModule
     {
         public int Slot;
-        public byte Type;                 // 01 pressure, 04 BARO (ModuleBase.ModuleTypes)
+        public byte Type;                 // 01 pressure, 02 RTD100, 03 MA20, 04 BARO (ModuleBase.ModuleTypes)
         public string SerialNumber;
         public string Model;
         public string FirmwareVersion;
@@ -55,7 +56,7 @@ namespace NVisionGauge
         public int NumPoints { get { return Samples.Count == 0 ? 0 : Samples.Min(s => s.Count); } }
     }
 
-    public sealed class Gauge : IDisposable
+    public sealed partial class Gauge : IDisposable
     {
         public const int NAK = unchecked((int)0x80000000);
         public const int ErrUnknownCommand = 0x10C;
@@ -115,11 +116,18 @@ namespace NVisionGauge
         private volatile bool _running;
         private readonly List<Connection> _connections = new List<Connection>();
 
-        public Gauge(int port = 3210)
+        public Gauge(int port = 3210, ModuleSet moduleSet = ModuleSet.Pressure)
         {
             Port = port;
-            Modules.Add(NewPressureModule(1, "L10001", "PM-100PSIG", 100f, 14.2f, false));
-            Modules.Add(NewPressureModule(2, "U20002", "PM-1000PSIG", 1000f, 250.5f, false));
+            if (moduleSet == ModuleSet.RtdMa20)
+            {
+                AddRtdMa20Modules();   // Modules.cs
+            }
+            else
+            {
+                Modules.Add(NewPressureModule(1, "L10001", "PM-100PSIG", 100f, 14.2f, false));
+                Modules.Add(NewPressureModule(2, "U20002", "PM-1000PSIG", 1000f, 250.5f, false));
+            }
             GaugeModule baro = NewPressureModule(3, "B30003", "BARO", 16f, 14.5f, true);
             baro.Type = 4;
             baro.FirmwareVersion = "R120001.04";
@@ -226,6 +234,7 @@ namespace NVisionGauge
                     {
                         m.Reading = (float)(Math.Round((m.FullRange * 0.1 + m.Slot + Math.Sin(t / 5.0)) * 64) / 64.0);
                     }
+                    SampleModules(t);
                     while (Recording && DateTime.Now >= _nextSample)
                     {
                         GaugeRun run = Runs[Runs.Count - 1];
@@ -571,6 +580,8 @@ namespace NVisionGauge
             }
             if (next < t.Length && t[next].Equals("HEX", StringComparison.OrdinalIgnoreCase)) next++;
             string value = string.Join(" ", t.Skip(next));
+            byte[] typed = TypedModuleCommand(m, name, read, value);   // RTD100 and MA20, Modules.cs
+            if (typed != null) return typed;
 
             switch (name.ToUpperInvariant())
             {

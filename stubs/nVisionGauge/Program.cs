@@ -1,6 +1,8 @@
 // Stand-in for an nVision gauge: starts the Gauge TCP server (see Gauge.cs) on 127.0.0.1, port 3210
-// unless another is given ("nVisionGauge [port]"), and runs until Enter or Ctrl+C.
+// unless another is given ("nVisionGauge [port] [--rtd-ma20]"), and runs until Enter or Ctrl+C.
+// --rtd-ma20 puts an RTD100 and an MA20 in the bays in place of the pressure modules (Modules.cs).
 using System;
+using System.Linq;
 using System.Threading;
 
 namespace NVisionGauge
@@ -9,8 +11,9 @@ namespace NVisionGauge
     {
         public static int Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : 3210;
-            using (Gauge gauge = new Gauge(port))
+            string[] ports = args.Where(a => a != "--rtd-ma20").ToArray();
+            int port = ports.Length > 0 ? int.Parse(ports[0]) : 3210;
+            using (Gauge gauge = new Gauge(port, ports.Length < args.Length ? ModuleSet.RtdMa20 : ModuleSet.Pressure))
             {
                 gauge.Start();
                 Console.WriteLine("nVision gauge stand-in {0} (SN {1}) listening on 127.0.0.1:{2}", gauge.FirmwareVersion, gauge.SerialNumber, gauge.Port);
