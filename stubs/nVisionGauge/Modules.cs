@@ -47,12 +47,13 @@ namespace NVisionGauge
         private const double SensorR0 = 100, SensorA = 3.9083e-3, SensorB = -5.775e-7, SensorC = -4.183e-12;
         private const double ReferenceOhms = 500;
 
-        private static readonly Units[] RtdUnits = { Units.Ohms, Units.Counts, Units.Degrees_C, Units.DegreesC_x1000, Units.TemperatureRaw };
-        private static readonly Units[] Ma20Units = { Units.mA, Units.Volts, Units.Switch, Units.csDigital };
+        // Unit codes as bytes: the stand-in takes only the constants from GarvoNia.Common, not the assembly.
+        private static readonly byte[] RtdUnits = { (byte)Units.Ohms, (byte)Units.Counts, (byte)Units.Degrees_C, (byte)Units.DegreesC_x1000, (byte)Units.TemperatureRaw };
+        private static readonly byte[] Ma20Units = { (byte)Units.mA, (byte)Units.Volts, (byte)Units.Switch, (byte)Units.csDigital };
 
         private void AddRtdMa20Modules()
         {
-            GaugeModule rtd = NewModule(1, TypeRTD100, "R10001", "RTD100", "R100002.01", Units.Degrees_C);
+            GaugeModule rtd = NewModule(1, TypeRTD100, "R10001", "RTD100", "R100002.01", (byte)Units.Degrees_C);
             rtd.Values["AVAILIBLEUNITS"] = "00000005";   // Ohms, °C
             rtd.Values["DEFAULTUNIT"] = "00000004";
             rtd.Values["RTDICEPOINT"] = Hex(100f);
@@ -62,7 +63,7 @@ namespace NVisionGauge
             rtd.Values["RTDCOEFFC"] = Hex((float)SensorC);
             Modules.Add(rtd);
 
-            GaugeModule ma20 = NewModule(2, TypeMA20, "M20002", "MA20", "R110003.01", Units.mA);
+            GaugeModule ma20 = NewModule(2, TypeMA20, "M20002", "MA20", "R110003.01", (byte)Units.mA);
             ma20.Values["AVAILIBLEUNITS"] = "00000007";  // mA, Volts, Switch
             ma20.Values["DEFAULTUNIT"] = "00000001";
             foreach (string pair in new[] { "A", "V", "S" })
@@ -74,11 +75,11 @@ namespace NVisionGauge
             SampleModules(0);
         }
 
-        private static GaugeModule NewModule(int slot, byte type, string sn, string model, string version, Units unit)
+        private static GaugeModule NewModule(int slot, byte type, string sn, string model, string version, byte unit)
         {
             GaugeModule m = new GaugeModule
             {
-                Slot = slot, Type = type, SerialNumber = sn, Model = model, FirmwareVersion = version, ReadingUnit = (byte)unit
+                Slot = slot, Type = type, SerialNumber = sn, Model = model, FirmwareVersion = version, ReadingUnit = unit
             };
             m.Values["CALDATE"] = "2025/03/14";
             m.Values["CALDUE"] = "2026/03/14";
@@ -132,28 +133,27 @@ namespace NVisionGauge
         /// <summary>The module's present value in its reading unit.</summary>
         private static float ReadingOf(GaugeModule m)
         {
-            Units unit = (Units)m.ReadingUnit;
             if (m.Type == TypeRTD100)
             {
                 double raw = SensorOhms(m.Temperature);
                 double ohms = (raw + Setting(m, "UserO")) * Setting(m, "UserS");
                 double celsius = Celsius(ohms, Setting(m, "RTDICEPOINT"), Setting(m, "RTDCOEFFA"), Setting(m, "RTDCOEFFB"), Setting(m, "RTDCOEFFC"));
-                switch (unit)
+                switch (m.ReadingUnit)
                 {
-                    case Units.Ohms: return (float)ohms;
-                    case Units.Counts: return (float)Math.Round(raw / ReferenceOhms * 0x7FFFFF);
-                    case Units.DegreesC_x1000: return (float)(celsius * 1000);
-                    case Units.TemperatureRaw: return (float)Celsius(raw, SensorR0, SensorA, SensorB, SensorC);
+                    case (byte)Units.Ohms: return (float)ohms;
+                    case (byte)Units.Counts: return (float)Math.Round(raw / ReferenceOhms * 0x7FFFFF);
+                    case (byte)Units.DegreesC_x1000: return (float)(celsius * 1000);
+                    case (byte)Units.TemperatureRaw: return (float)Celsius(raw, SensorR0, SensorA, SensorB, SensorC);
                     default: return (float)celsius;
                 }
             }
-            if (unit == Units.mA)
+            if (m.ReadingUnit == (byte)Units.mA)
             {
                 return (m.LoopCurrent + Setting(m, "MA20AOffset")) * Setting(m, "MA20ASlope");
             }
             float volts = (m.InputVolts + Setting(m, "MA20VOffset")) * Setting(m, "MA20VSlope");
             float level = (volts + Setting(m, "MA20SOffset")) * Setting(m, "MA20SSlope");
-            if (unit == Units.Volts) return level;
+            if (m.ReadingUnit == (byte)Units.Volts) return level;
             return level >= 0.5f ? 1f : 0f;
         }
 
@@ -171,7 +171,7 @@ namespace NVisionGauge
                 case "UNIT":
                     if (read) return Ack(m.ReadingUnit.ToString("X2"));
                     byte unit = byte.Parse(value);
-                    if (!(m.Type == TypeRTD100 ? RtdUnits : Ma20Units).Contains((Units)unit)) return Nak(ErrOutOfRange);
+                    if (!(m.Type == TypeRTD100 ? RtdUnits : Ma20Units).Contains(unit)) return Nak(ErrOutOfRange);
                     m.ReadingUnit = unit;
                     return Ack();
             }
