@@ -103,7 +103,7 @@ namespace PeldeLia.Tests.Config
             Field<TextBox>(page, "_tbIcePoint").Text = "100.25";
             Raise(page, "_tbIcePoint_Validated", EventArgs.Empty);
 
-            // The calibration dialog as the page's Edit button fills it, and its OK.
+            // Entries in the calibration dialog; on its OK the page copies them to the module.
             EditRTDCalData dialog = HalfMade<EditRTDCalData>(rtd);
             dialog.CalOn = new DateTime(2026, 5, 2);
             dialog.CalDue = new DateTime(2027, 5, 2);
