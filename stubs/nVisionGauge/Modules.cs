@@ -16,7 +16,6 @@
 //   csDigital 1 (open) or 0 (closed), that value against the 0.5 threshold.
 // UNIT! takes only the units the module offers (ModuleRTD100's and ModuleMA20's lists).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Units = GarvoNia.Common.Unit.Units;
 
