@@ -160,7 +160,7 @@ namespace PeldeLia.Tests.Config
             Raise(dialog, "_timerUpdate_Tick", EventArgs.Empty);
             Assert.True(Field<Button>(dialog, "_btnFinished").Enabled, "calibration refused");
             Assert.Equal(-0.03f, dialog.Offset);
-            Assert.InRange(dialog.Userspan, 0.97f, 0.99f);
+            Assert.InRange(dialog.Userspan, 0.97f, 0.991f);   // 1 / (open 1.05 V ± 0.01 - closed 0.03 V)
 
             // The page on the dialog's OK.
             ma20.SwitchOffset = dialog.Offset;
