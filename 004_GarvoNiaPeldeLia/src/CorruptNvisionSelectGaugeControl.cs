@@ -13,6 +13,7 @@ namespace GarvoNia.PeldeLia
         public CorruptNvisionSelectGaugeControl(ChassisnVision chassis)
         {
             _chassis = chassis;
+            AssociatedChassis = chassis;
 
             ConnectChassisImage.Source = _chassis.ImageSource;
             ChassisSerialNumber.Content = _chassis.SerialNumber;
@@ -29,7 +30,6 @@ namespace GarvoNia.PeldeLia
            MainWindowScreenManager.ChangeScreen(new UpdateScreen(new List<ChassisBase> { _chassis }));
            MainWindowScreenManager.SetNvisionChassisRecoveryState();
     
-           _chassis.UpdateFirmware() ;
         }
     }
 }

@@ -156,6 +156,9 @@ namespace GarvoNia.nVision
                 _ckCheckedChanged(_ckLower, null);
             if (_ckBARO.Visible)
                 _ckCheckedChanged(_ckBARO, null);
+            // A corrupt nVision chosen for recovery is flashed once its firmware is queued.
+            if (_mainWindow.AppMode == AppMode.Recovering)
+                _chassis.UpdateFirmware();
         }
 
         private void UpdateUI()
