@@ -66,7 +66,7 @@ namespace NVisionGauge
         // Identity
         public string SerialNumber = "612345";
         public string Model = "NV";
-        public string FirmwareVersion = "R080012.11";
+        public string FirmwareVersion = "R080014.02.00.00";
         public byte CpldVersion = 0x21;
         public int Baud = 115200;
         public int Protocol = 2;

@@ -113,8 +113,8 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(ChassisBase.ChassisState.Operational, chassis.State);
             Assert.Equal(_gauge.SerialNumber, chassis.SerialNumber);
             Assert.Equal(_gauge.Model, chassis.Model);
-            Assert.Equal(12, chassis.FirmwareVersionMajor);
-            Assert.Equal(11, chassis.FirmwareVersionMinor);
+            Assert.Equal(14, chassis.FirmwareVersionMajor);
+            Assert.Equal(2, chassis.FirmwareVersionMinor);
         }
 
         [Fact]

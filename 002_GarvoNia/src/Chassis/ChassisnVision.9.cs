@@ -25,7 +25,7 @@ namespace GarvoNia.Chassis
     /// * Reply line: "&lt;data&gt;|&lt;code&gt;\r\n", where code is 8 hex digits. Bit 31 clear is an ACK (code &gt;= 0 as
     ///   an int) and data holds the value; bit 31 set is a NAK and the low 20 bits name the error:
     ///   0x10C unknown command, 0x10D missing or bad argument, 0x10E value or index out of range.
-    ///   Example: "VER?" gives "R080012.07|00000000", an unknown "FOO?" gives "|8000010C".
+    ///   Example: "VER?" gives "R080014.02.00.00|00000000", an unknown "FOO?" gives "|8000010C".
     ///   Old firmware answers without the "|code" part; such a reply does not verify, reads as code
     ///   0 with the whole text as data.
     /// * Recording commands (kStartRecording, kStopRecording, kGetRecordingStatus) carry their state
@@ -38,8 +38,9 @@ namespace GarvoNia.Chassis
     ///   REC:RUNH? r BIN returns the run header (SRunHeaderV2 from firmware 8, SRunHeaderV1 before),
     ///   then one SRunHeaderModuleV2 (SRunHeaderModule before firmware 4) per recorded module.
     ///   kReadRunDataFormatBIN returns one count byte n, then n little-endian floats.
-    /// * Identity: VER? gives "R08MMMM.mm" (product 08, major, minor), SN? the 6-character serial
-    ///   number, MOD? the model ("NV..." or "NL..."), PING? gives "P".
+    /// * Identity: VER? gives "R08MMMM.mm.bb.bb" (product 08, major, minor, two build parts; the
+    ///   version getters each drop one last part, so ChassisBase.FirmwareVersion reads "R08MMMM.mm"),
+    ///   SN? the 6-character serial number, MOD? the model ("NV..." or "NL..."), PING? gives "P".
     /// * "PROTOCOL! n" selects the reply protocol the host speaks; from 4 on binary replies may use
     ///   the run-length escape. "BAUD! n" / "BAUD?" set and read the serial rate.
     /// * Module commands ("MOD:" subsystem, slot n = 1 lower, 2 upper, 3 BARO) are listed in
