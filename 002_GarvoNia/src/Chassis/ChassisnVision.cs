@@ -136,13 +136,6 @@ namespace GarvoNia.Chassis
                 if (now - lastUISettingsSync > uiSettingsSyncPeriod)
                 {
                     lastUISettingsSync = now;
-                    bool _oldIsRecording = IsRecording;
-                    bool _isRecording = Convert.ToBoolean(ReadByte(kReadIsRecordingHEX, (byte)(_oldIsRecording ? 1 : 0)));
-                    if (_isRecording != _oldIsRecording)
-                    {
-                        IsRecording = _isRecording;
-                    }
-
                     bool _oldIsScreenLocked = IsScreenLocked;
                     bool _isScreenLocked = Convert.ToBoolean(ReadByte(kReadIsScreenLockedHEX, (byte)(_oldIsScreenLocked ? 1 : 0)));
                     if (_isScreenLocked != _oldIsScreenLocked)
@@ -256,6 +249,15 @@ namespace GarvoNia.Chassis
                             {
                             }
                         }
+                    }
+
+                    // Read after the run count: a run started between the two reads is then seen
+                    // recording, so its count is followed until it stops.
+                    bool _oldIsRecording = IsRecording;
+                    bool _isRecording = Convert.ToBoolean(ReadByte(kReadIsRecordingHEX, (byte)(_oldIsRecording ? 1 : 0)));
+                    if (_isRecording != _oldIsRecording)
+                    {
+                        IsRecording = _isRecording;
                     }
                 }
                 abort = _monitorChassisExitEvent.WaitOne(0, false);
