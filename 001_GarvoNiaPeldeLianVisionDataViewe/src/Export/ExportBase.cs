@@ -172,10 +172,10 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 				_dictTags.Add("[ChassisVersion]", new TagData(_chassis.FirmwareVersion));
 				_dictTags.Add("[ChassisMessageStore]", new TagData(_chassis.MessageStore));
 				_dictTags.Add("[ChassisFirmwareVersion]", new TagData(_chassis.FirmwareVersion));
-				_dictTags.Add("[Run]", new TagData(_runNumber.ToString()));
+				_dictTags.Add("[Run]", new TagData((_runNumber + 1).ToString()));
 				// TagData receives two date patterns, one in the d-mmm-yy style and one as a .NET
 				// custom format. The chosen pattern is left to TagData.
-				_dictTags.Add("[RunStartTime]", new TagData(_chassis.RunStartTime(_runNumber), "d-mmm-yy/hh:mm:ss", "dd-MMM-yy hh:mm:ss"));
+				_dictTags.Add("[RunStartTime]", new TagData(_chassis.RunStartTime(_runNumber), "d-mmm-yy/hh:mm:ss", "dd-MMM-yy HH:mm:ss"));
 				// The run's sample frequency is divided by 1000 and shown with one decimal in the
 				// current culture. For example, 2500 becomes "2.5", or "2,5" where the decimal
 				// separator is a comma.
