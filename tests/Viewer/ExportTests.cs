@@ -78,6 +78,9 @@ namespace PeldeLia.Tests.Viewer
 
             string[] lines = File.ReadAllLines(csv.DestinationFullPath);
             Assert.Equal("ChassisSerialNumber," + _run.Chassis.SerialNumber, lines[0]);
+            // The first run, one-based; its afternoon start on the 24-hour clock.
+            Assert.Contains("Run,1", lines);
+            Assert.Contains("RunStartTime," + _run.Start.ToString("dd-MMM-yy HH:mm:ss"), lines);
             Assert.Contains("LeftScaleUnits,\"" + _run.LeftUnit + "\"", lines);
             Assert.Contains("RightScaleSerialNumber," + _run.Chassis.RunModuleSerialNumber(_run.Run, 1), lines);
             Assert.DoesNotContain(lines, l => l.Contains('['));

@@ -3,6 +3,7 @@ using System.Net;
 using GarvoNia.Chassis;
 using GarvoNia.Common;
 using GarvoNia.Common.Communication;
+using GarvoNia.PeldeLia.nVisionDataViewer;
 using NVisionGauge;
 using ZedGraph;
 using static GarvoNia.PeldeLia.nVisionDataViewer.DownloadChassisRunsForm;
@@ -26,10 +27,13 @@ namespace PeldeLia.Tests.Viewer
         public GraphModule Right { get; }
         public Unit LeftUnit { get; }
         public Unit RightUnit { get; }
-        public int Points => Chassis.RunNumDownloadedPoints(Run);
+        /// <summary>The points the gauge recorded, and when (19:37:37 on its clock, an afternoon hour).</summary>
+        public int Points { get; }
+        public DateTime Start { get; }
 
         public ViewerRun()
         {
+            _gauge.ClockOffset = DateTime.Today.AddHours(19).AddMinutes(37).AddSeconds(37) - DateTime.Now;
             _gauge.Start();
             CommBase comm = new CommTCP(IPAddress.Loopback, _gauge.Port);
             comm.NewLine = ChassisnVision.NewLine;
@@ -41,13 +45,26 @@ namespace PeldeLia.Tests.Viewer
             }
             Chassis = new ChassisnVision(ref comm, state);
             Chassis.Connect(true, false);
-
-            Chassis.StartRecording("VIEWER");
-            WaitFor(() => { lock (_gauge.SyncRoot) { return _gauge.Runs.Count == 1 && _gauge.Runs[0].NumPoints >= 12; } });
-            Chassis.StopRecording();
             Chassis.MonitorChassis = true;
-            // Every module, not module 0 alone (RunNumDownloadedPoints), before the monitor is stopped.
-            WaitFor(() => Chassis.NumRuns == 1 && Chassis.RunDownloadProgress(Run) == 1);
+
+            // DownloadChassisRunsForm's Record button, enabled from firmware 14 on (its constructor
+            // cannot run here: it makes a WPF dialog), as _btnToggleRecord_Click presses it.
+            if (Chassis.FirmwareVersionMajor < 14)
+            {
+                throw new InvalidOperationException("Record is disabled for firmware " + Chassis.FirmwareVersion);
+            }
+            Chassis.GetRecordingStatus();
+            Chassis.StartRecording(null);
+            WaitFor(() => { lock (_gauge.SyncRoot) { return _gauge.Runs.Count == 1 && _gauge.Runs[0].NumPoints >= 12; } });
+            Chassis.GetRecordingStatus();
+            Chassis.StopRecording();
+            lock (_gauge.SyncRoot) { Points = _gauge.Runs[0].NumPoints; Start = _gauge.Runs[0].Start; }
+            // The viewer's row for the run tells when it is downloaded (the monitor reads the last
+            // count once it sees the recording stopped); then every module, not module 0 alone.
+            WaitFor(() => Chassis.NumRuns == 1);
+            XDisplay.Ensure();
+            DataViewerRunProgress row = new DataViewerRunProgress(Chassis, Run);
+            WaitFor(() => row.Complete && Chassis.RunDownloadProgress(Run) == 1);
             Chassis.MonitorChassis = false;
 
             // The graph list as InitGraph builds it: a module at position 1 is Lower, at 2 Upper.
