@@ -6,7 +6,8 @@ namespace PeldeLia.Tests.Viewer
     /// <summary>
     /// Mono's System.Windows.Forms creates no control without an X display. When DISPLAY is unset,
     /// an Xvfb (installed by .ci/run) is started for the test process and named in the native
-    /// environment, where Mono's XOpenDisplay reads it.
+    /// environment, where Mono's XOpenDisplay reads it. It ends when its last client (this test
+    /// process) is gone, since ProcessExit is not raised when the test host is killed.
     /// </summary>
     internal static class XDisplay
     {
@@ -30,7 +31,7 @@ namespace PeldeLia.Tests.Viewer
                     return;
                 }
                 string display = ":" + (100 + Environment.ProcessId % 800);
-                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1280x1024x24 -nolisten tcp")
+                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1280x1024x24 -nolisten tcp -terminate")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
