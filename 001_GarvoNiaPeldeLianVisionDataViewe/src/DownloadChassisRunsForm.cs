@@ -1060,11 +1060,12 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                     // the unit, which draws the curve.
                     _cbLeftModule.Items.Add(module1);
                     _cbLeftModule.SelectedIndex = 0;
-                    // The previous unit is reapplied only if this run's module offers it.
-                    // Otherwise the default unit chosen during the selection stays.
-                    if (u1 != null && _cbLeftModuleUnit.Items.IndexOf(u1) != -1)//if the item in the combo is contained then it's valid
+                    // The previous unit is reapplied only if this run's module offers it (a user
+                    // unit by its code and bit, through a plain Unit, as its factor and name may
+                    // differ here). Otherwise the default unit chosen during the selection stays.
+                    if (u1 != null && _cbLeftModuleUnit.Items.IndexOf(new Unit(u1)) != -1)//if the item in the combo is contained then it's valid
                     {
-                        _cbLeftModuleUnit.SelectedItem = u1;
+                        _cbLeftModuleUnit.SelectedItem = new Unit(u1);
                     }
                     _ckLeftModule.Checked = true;
                 }
@@ -1078,9 +1079,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 {
                     _cbRightModule.Items.Add(module2);
                     _cbRightModule.SelectedIndex = 0;
-                    if (u2 != null && _cbRightModuleUnit.Items.IndexOf(u2) != -1)//if the item in the combo is contained then it's valid
+                    if (u2 != null && _cbRightModuleUnit.Items.IndexOf(new Unit(u2)) != -1)//if the item in the combo is contained then it's valid
                     {
-                        _cbRightModuleUnit.SelectedItem = u2;
+                        _cbRightModuleUnit.SelectedItem = new Unit(u2);
                     }
                     _ckRightModule.Checked = true;
                 }
@@ -2485,8 +2486,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                                             {
                                                 u1 = _chassis.RunDefaultUnit((int)_zedGraph.Tag, module.ModuleNumber);
                                             }
-                                            _cbLeftModuleUnit.SelectedItem = u1;
-                                            _cbRightModuleUnit.SelectedItem = u;
+                                            _cbLeftModuleUnit.SelectedItem = new Unit(u1);
+                                            _cbRightModuleUnit.SelectedItem = new Unit(u);
                                         }
                                         else
                                         {
@@ -2544,8 +2545,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                                             {
                                                 u1 = _chassis.RunDefaultUnit(runNumber, module.ModuleNumber);
                                             }
-                                            _cbLeftModuleUnit.SelectedItem = u1;
-                                            _cbRightModuleUnit.SelectedItem = u;
+                                            _cbLeftModuleUnit.SelectedItem = new Unit(u1);
+                                            _cbRightModuleUnit.SelectedItem = new Unit(u);
                                         }
                                         else
                                         {
@@ -2575,7 +2576,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                     {
                         u = _chassis.RunDefaultUnit(runNumber, module.ModuleNumber);
                     }
-                    cbUnit.SelectedItem = u;
+                    cbUnit.SelectedItem = new Unit(u);
                 }
 
 
@@ -2602,7 +2603,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                     GraphModule m = _ckExportBARO.Tag as GraphModule;
                     _cbBaroUnits.Enabled = true;
                     _cbBaroUnits.DataSource = _chassis.RunAvailableUnits((int)_zedGraph.Tag, m.ModuleNumber);
-                    _cbBaroUnits.SelectedItem = _chassis.RunDefaultUnit((int)_zedGraph.Tag, m.ModuleNumber);
+                    _cbBaroUnits.SelectedItem = new Unit(_chassis.RunDefaultUnit((int)_zedGraph.Tag, m.ModuleNumber));
                 }
                 else
                 {

@@ -569,5 +569,27 @@ namespace GarvoNia.Common
         {
             get { return BaseUnit; }
         }
+
+        /// <summary>
+        /// Two user units are equal when, beyond the code and mask bit, their name, base unit,
+        /// slope, offset, resolution and absolute flag match, so an edit to any of them is a
+        /// change. Against a plain Unit only the code and bit count, as in Unit.Equals.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            UserUnit other = obj as UserUnit;
+            if (other == null)
+            {
+                return base.Equals(obj);
+            }
+            return base.Equals(other) && other.Name == Name && other.BaseUnit == BaseUnit && other.Slope == Slope
+                && other.Offset == Offset && other.Resolution == Resolution && other.Absolute == Absolute;
+        }
+
+        // A user unit may equal a plain Unit of its code, so it keeps the code's hash.
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
     }
 }

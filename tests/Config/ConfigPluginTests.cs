@@ -8,7 +8,12 @@ using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalibration;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalibration;
+using System.Net;
 using System.Resources;
+using System.Windows.Forms;
+using GarvoNia.Chassis.Common.Util;
+using NVisionGauge;
+using PeldeLia.Tests.Viewer;
 using Xunit;
 
 namespace PeldeLia.Tests.Config
@@ -211,6 +216,59 @@ namespace PeldeLia.Tests.Config
             chassis.Modules.Add(baro);
             chassis.LoggingInterval = TimeSpan.FromSeconds(1);
             Assert.Equal(string.Format(format, 11, "days"), chassis.CalculateRecordingTime(screens, format, notAvailable));
+        }
+
+        private static ChassisnVision Connect(Gauge gauge)
+        {
+            CommBase comm = new CommTCP(IPAddress.Loopback, gauge.Port);
+            comm.NewLine = ChassisnVision.NewLine;
+            comm.Open();
+            Assert.True(ChassisnVision.Identify(ref comm, out ChassisBase.ChassisState state));
+            ChassisnVision chassis = new ChassisnVision(ref comm, state);
+            Assert.True(chassis.Connect(true, true));
+            return chassis;
+        }
+
+        /// <summary>
+        /// The pressure page's user-unit name and factor edits, on a module with its user unit
+        /// enabled: a pending change that Update Gauge writes, still the enabled user unit when the
+        /// page is shown again, and read back after reconnecting.
+        /// </summary>
+        [Fact]
+        public void Pressure_page_user_unit_edit_is_written_and_stays_enabled()
+        {
+            XDisplay.Ensure();
+            using (Gauge gauge = new Gauge(0))
+            {
+                gauge.Module(1).Values["AVAILIBLEUNITS"] = "80000221";
+                gauge.Start();
+                ChassisnVision chassis = Connect(gauge);
+                ModulePressure lower = (ModulePressure)chassis.GetModule(ModulenVision.ModulePosition.Lower);
+                using (FirmwareManager firmware = new FirmwareManager())
+                using (ConfigPressureForm page = new ConfigPressureForm())
+                {
+                    object Field(string name) => typeof(ConfigPressureForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+                    void Edit(string box, string text)
+                    {
+                        ((TextBox)Field(box)).Text = text;
+                        typeof(ConfigPressureForm).GetMethod(box + "_Validated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
+                    }
+
+                    Assert.True(page.Init(lower, firmware));
+                    Edit("_tbUserUnitName", "inHgX");
+                    Edit("_tbUserUnitSlope", "2.036");
+                    Assert.True(chassis.HasChanges);
+
+                    Assert.True(page.Init(lower, firmware));
+                    Assert.Contains(lower.UserUnit, ((CheckedListBox)Field("_clbEnabledUnits")).CheckedItems.Cast<object>());
+                }
+                Assert.True(chassis.WriteChanges());
+                Assert.False(chassis.HasChanges);
+                chassis.Disconnect();
+
+                lower = (ModulePressure)Connect(gauge).GetModule(ModulenVision.ModulePosition.Lower);
+                Assert.Equal(new object[] { "inHgX", 2.036f }, new object[] { lower.UserUnitName, lower.UserUnitSlope });
+            }
         }
 
         [Theory]

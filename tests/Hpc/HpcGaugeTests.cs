@@ -111,6 +111,7 @@ namespace PeldeLia.Tests.Hpc
                 p1.ZeroLimit = 5;
                 p1.MaximumDisplayResolution = 4;
                 p1.EnabledUnits = p1.AvailableUnits.Where(u => u.Value == Unit.Units.PSIG || u.Value == Unit.Units.MILLIBAR).ToList();
+                p1.UserUnitSlope = 3.25f;
                 p1.UserSpan = 1.005f;
                 p1.CalibrationDate = new DateTime(2026, 12, 1);
                 p1.CalibrationDueDate = new DateTime(2027, 12, 1);
@@ -128,7 +129,7 @@ namespace PeldeLia.Tests.Hpc
                 Assert.Equal(TimeSpan.FromMinutes(45), fresh.AutoshutoffTimeout);
                 Assert.Equal("Checked by T. Lind", fresh.MessageStore);
                 p1 = Module(fresh, "P1");
-                Assert.Equal(new object[] { 1.5, 5.0, 4, 1.005f }, new object[] { p1.FilterTime, p1.ZeroLimit, p1.MaximumDisplayResolution, p1.UserSpan });
+                Assert.Equal(new object[] { 1.5, 5.0, 4, 1.005f, "ftHd", 3.25f }, new object[] { p1.FilterTime, p1.ZeroLimit, p1.MaximumDisplayResolution, p1.UserSpan, p1.UserUnitName, p1.UserUnitSlope });
                 Assert.Equal(new[] { Unit.Units.PSIG, Unit.Units.MILLIBAR }, p1.EnabledUnits.Select(u => u.Value));
                 Assert.Equal(new[] { new DateTime(2026, 12, 1), new DateTime(2027, 12, 1) }, new[] { p1.CalibrationDate, p1.CalibrationDueDate });
                 Assert.Equal(new[] { 0.998f, 0.01f }, new[] { Module(fresh, "VoltSense").UserSpan, Module(fresh, "VoltSense").UserOffset });

@@ -172,29 +172,9 @@ namespace GarvoNia.Modules.nVisionModules
                         nextUnit.Name = AsciiHex.ToString(strResult);
                     }
 
-                    // Assigning through the property stores the unit in the property bag; the two
-                    // loops then swap the new instance into the unit lists, which hold UserUnit
-                    // objects by reference and would otherwise still show the old factor and name.
+                    // Assigning through the property stores the unit in the property bag and swaps
+                    // it into the unit lists (see the UserUnit setter).
                     UserUnit = nextUnit;
-                    // Only the first User1 entry is replaced; a list is expected to hold at most
-                    // one.
-                    for (int j = 0; j < _enabledUnits.Count; j++)
-                    {
-                        if (_enabledUnits[j].Value == Unit.Units.User1)
-                        {
-                            _enabledUnits[j] = UserUnit;
-                            break;
-                        }
-                    }
-
-                    for (int p = 0; p < _availableUnits.Count; p++)
-                    {
-                        if (_availableUnits[p].Value == Unit.Units.User1)
-                        {
-                            _availableUnits[p] = UserUnit;
-                            break;
-                        }
-                    }
                 }
 			}
 			catch ( Exception ex)
@@ -453,6 +433,32 @@ namespace GarvoNia.Modules.nVisionModules
 			set
 			{
                 PropBag.CreatePropertyOrSetValue(typeof(PropUserUnit), PROPKEY_USER_UNIT, false, value);
+                // The unit lists and the default unit hold UserUnit objects by reference and would
+                // otherwise still show the old factor and name, and no longer find the new unit,
+                // which equals only a user unit with the same values. Only the first User1 entry
+                // is replaced; a list is expected to hold at most one.
+                for (int j = 0; j < _enabledUnits.Count; j++)
+                {
+                    if (_enabledUnits[j].Value == Unit.Units.User1)
+                    {
+                        _enabledUnits[j] = value;
+                        break;
+                    }
+                }
+
+                for (int p = 0; p < _availableUnits.Count; p++)
+                {
+                    if (_availableUnits[p].Value == Unit.Units.User1)
+                    {
+                        _availableUnits[p] = value;
+                        break;
+                    }
+                }
+
+                if (_defaultUnit.Value == Unit.Units.User1)
+                {
+                    _defaultUnit = value;
+                }
 			}
 		}
 
