@@ -231,8 +231,8 @@ namespace PeldeLia.Tests.Config
 
         /// <summary>
         /// The pressure page's user-unit name and factor edits, on a module with its user unit
-        /// enabled: a pending change that Update Gauge writes, still the enabled user unit when the
-        /// page is shown again, and read back after reconnecting.
+        /// enabled: a pending change, still the enabled user unit when another unit is unchecked
+        /// afterwards, written by Update Gauge and read back after reconnecting.
         /// </summary>
         [Fact]
         public void Pressure_page_user_unit_edit_is_written_and_stays_enabled()
@@ -259,8 +259,10 @@ namespace PeldeLia.Tests.Config
                     Edit("_tbUserUnitSlope", "2.036");
                     Assert.True(chassis.HasChanges);
 
-                    Assert.True(page.Init(lower, firmware));
-                    Assert.Contains(lower.UserUnit, ((CheckedListBox)Field("_clbEnabledUnits")).CheckedItems.Cast<object>());
+                    CheckedListBox units = (CheckedListBox)Field("_clbEnabledUnits");
+                    units.SetItemChecked(units.Items.Cast<GarvoNia.Common.Unit>().ToList().FindIndex(u => u.Value == GarvoNia.Common.Unit.Units.kPa), false);
+                    Assert.Equal(new[] { "psi", "bar", "inHgX" }, lower.EnabledUnits.Select(u => u.ShortName));
+                    Assert.Contains(lower.UserUnit, lower.EnabledUnits);
                 }
                 Assert.True(chassis.WriteChanges());
                 Assert.False(chassis.HasChanges);

@@ -433,10 +433,10 @@ namespace GarvoNia.Modules.nVisionModules
 			set
 			{
                 PropBag.CreatePropertyOrSetValue(typeof(PropUserUnit), PROPKEY_USER_UNIT, false, value);
-                // The unit lists and the default unit hold UserUnit objects by reference and would
-                // otherwise still show the old factor and name, and no longer find the new unit,
-                // which equals only a user unit with the same values. Only the first User1 entry
-                // is replaced; a list is expected to hold at most one.
+                // The unit lists hold UserUnit objects by reference and would otherwise still show
+                // the old factor and name, and no longer find the new unit, which equals only a
+                // user unit with the same values. Only the first User1 entry is replaced; a list is
+                // expected to hold at most one.
                 for (int j = 0; j < _enabledUnits.Count; j++)
                 {
                     if (_enabledUnits[j].Value == Unit.Units.User1)
@@ -453,11 +453,6 @@ namespace GarvoNia.Modules.nVisionModules
                         _availableUnits[p] = value;
                         break;
                     }
-                }
-
-                if (_defaultUnit.Value == Unit.Units.User1)
-                {
-                    _defaultUnit = value;
                 }
 			}
 		}

@@ -204,7 +204,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 				{
 					if ( ( i != e.Index && _clbEnabledUnits.GetItemChecked( i ) ) || ( i == e.Index && e.NewValue == CheckState.Checked ) )
 					{
-						enabledUnits.Add( (Unit)_clbEnabledUnits.Items[i] );
+						enabledUnits.Add( _module.AvailableUnits[i] );		// the module's own: an edited user unit no longer equals the copy listed at Init
 					}
 				}
 				_module.EnabledUnits = enabledUnits;

@@ -421,7 +421,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 
 			List<Unit> enabledUnits = new List<Unit>( this._module.EnabledUnits );
 			this._cbOffsetUnits.DataSource = enabledUnits;
-			this._cbOffsetUnits.SelectedItem = this._offsetDisplayUnit;
+			// By code and bit, through a plain Unit: a user-unit default unit still holds the values
+			// read at connect, which the module's edited user unit no longer equals.
+			this._cbOffsetUnits.SelectedItem = new Unit( this._offsetDisplayUnit );
 		}
 
 		private void OnDtCalDateValueChanged(object sender, EventArgs args)
