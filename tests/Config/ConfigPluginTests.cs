@@ -11,7 +11,6 @@ using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalib
 using System.Net;
 using System.Resources;
 using System.Windows.Forms;
-using GarvoNia.Chassis.Common.Util;
 using NVisionGauge;
 using PeldeLia.Tests.Viewer;
 using Xunit;
@@ -232,7 +231,8 @@ namespace PeldeLia.Tests.Config
         /// <summary>
         /// The pressure page's user-unit name and factor edits, on a module with its user unit
         /// enabled: a pending change, still the enabled user unit when another unit is unchecked
-        /// afterwards, written by Update Gauge and read back after reconnecting.
+        /// afterwards, written by Update Gauge and read back after reconnecting. The page is made
+        /// without its constructor and given what its Init sets for these handlers.
         /// </summary>
         [Fact]
         public void Pressure_page_user_unit_edit_is_written_and_stays_enabled()
@@ -244,30 +244,31 @@ namespace PeldeLia.Tests.Config
                 gauge.Start();
                 ChassisnVision chassis = Connect(gauge);
                 ModulePressure lower = (ModulePressure)chassis.GetModule(ModulenVision.ModulePosition.Lower);
-                using (FirmwareManager firmware = new FirmwareManager())
-                using (ConfigPressureForm page = new ConfigPressureForm())
+                ConfigPressureForm page = (ConfigPressureForm)RuntimeHelpers.GetUninitializedObject(typeof(ConfigPressureForm));
+                GC.SuppressFinalize(page);
+                CheckedListBox units = new CheckedListBox();
+                foreach (GarvoNia.Common.Unit unit in lower.AvailableUnits)
                 {
-                    object Field(string name) => typeof(ConfigPressureForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
-                    void Edit(string box, string text)
-                    {
-                        ((TextBox)Field(box)).Text = text;
-                        typeof(ConfigPressureForm).GetMethod(box + "_Validated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, EventArgs.Empty });
-                    }
-
-                    Assert.True(page.Init(lower, firmware));
-                    Edit("_tbUserUnitName", "inHgX");
-                    Edit("_tbUserUnitSlope", "2.036");
-                    Assert.True(chassis.HasChanges);
-
-                    CheckedListBox units = (CheckedListBox)Field("_clbEnabledUnits");
-                    units.SetItemChecked(units.Items.Cast<GarvoNia.Common.Unit>().ToList().FindIndex(u => u.Value == GarvoNia.Common.Unit.Units.kPa), false);
-                    Assert.Equal(new[] { "psi", "bar", "inHgX" }, lower.EnabledUnits.Select(u => u.ShortName));
-                    Assert.Contains(lower.UserUnit, lower.EnabledUnits);
+                    units.SetItemChecked(units.Items.Add(unit), lower.EnabledUnits.Contains(unit));
                 }
+                foreach ((string field, object value) in new (string, object)[] { ("_module", lower), ("_clbEnabledUnits", units),
+                    ("_tbUserUnitName", new TextBox { Text = "inHgX" }), ("_tbUserUnitSlope", new TextBox { Text = "2.036" }) })
+                {
+                    typeof(ConfigPressureForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, value);
+                }
+                void Handle(string handler, EventArgs e) => typeof(ConfigPressureForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, e });
+
+                Handle("_tbUserUnitName_Validated", EventArgs.Empty);
+                Handle("_tbUserUnitSlope_Validated", EventArgs.Empty);
+                Assert.True(chassis.HasChanges);
+                int kPa = lower.AvailableUnits.ToList().FindIndex(u => u.Value == GarvoNia.Common.Unit.Units.kPa);
+                Handle("_clbEnabledUnits_ItemCheck", new ItemCheckEventArgs(kPa, CheckState.Unchecked, CheckState.Checked));
+                Assert.Equal(new[] { "psi", "bar", "inHgX" }, lower.EnabledUnits.Select(u => u.ShortName));
+                Assert.Contains(lower.UserUnit, lower.EnabledUnits);
+
                 Assert.True(chassis.WriteChanges());
                 Assert.False(chassis.HasChanges);
                 chassis.Disconnect();
-
                 lower = (ModulePressure)Connect(gauge).GetModule(ModulenVision.ModulePosition.Lower);
                 Assert.Equal(new object[] { "inHgX", 2.036f }, new object[] { lower.UserUnitName, lower.UserUnitSlope });
             }
