@@ -8,7 +8,11 @@ using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardBAROCalibration;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules.WizardPressureCalibration;
+using System.Net;
 using System.Resources;
+using System.Windows.Forms;
+using NVisionGauge;
+using PeldeLia.Tests.Viewer;
 using Xunit;
 
 namespace PeldeLia.Tests.Config
@@ -16,8 +20,10 @@ namespace PeldeLia.Tests.Config
     /// <summary>
     /// Rules of the nVision configuration pages (005). The pages are WinForms forms, which cannot
     /// be shown here, so their non-UI methods are called by reflection; a method that reads no
-    /// instance state runs on an instance made without its constructor.
+    /// instance state runs on an instance made without its constructor. One test connects to a
+    /// stand-in gauge, so the class runs in that gauge's collection, as the viewer's tests do.
     /// </summary>
+    [Collection(ViewerRun.Collection)]
     public class ConfigPluginTests
     {
         private static object CallStatic(Type type, string name, params object[] args)
@@ -211,6 +217,63 @@ namespace PeldeLia.Tests.Config
             chassis.Modules.Add(baro);
             chassis.LoggingInterval = TimeSpan.FromSeconds(1);
             Assert.Equal(string.Format(format, 11, "days"), chassis.CalculateRecordingTime(screens, format, notAvailable));
+        }
+
+        private static ChassisnVision Connect(Gauge gauge)
+        {
+            CommBase comm = new CommTCP(IPAddress.Loopback, gauge.Port);
+            comm.NewLine = ChassisnVision.NewLine;
+            comm.Open();
+            Assert.True(ChassisnVision.Identify(ref comm, out ChassisBase.ChassisState state));
+            ChassisnVision chassis = new ChassisnVision(ref comm, state);
+            Assert.True(chassis.Connect(true, true));
+            return chassis;
+        }
+
+        /// <summary>
+        /// The pressure page's user-unit name and factor edits, on a module with its user unit
+        /// enabled: a pending change, still the enabled user unit when another unit is unchecked
+        /// afterwards, written by Update Gauge and read back after reconnecting. The page is made
+        /// without its constructor and given what its Init sets for these handlers.
+        /// </summary>
+        [Fact]
+        public void Pressure_page_user_unit_edit_is_written_and_stays_enabled()
+        {
+            XDisplay.Ensure();
+            using (Gauge gauge = new Gauge(0))
+            {
+                gauge.Module(1).Values["AVAILIBLEUNITS"] = "80000221";
+                gauge.Start();
+                ChassisnVision chassis = Connect(gauge);
+                ModulePressure lower = (ModulePressure)chassis.GetModule(ModulenVision.ModulePosition.Lower);
+                ConfigPressureForm page = (ConfigPressureForm)RuntimeHelpers.GetUninitializedObject(typeof(ConfigPressureForm));
+                GC.SuppressFinalize(page);
+                CheckedListBox units = new CheckedListBox();
+                foreach (GarvoNia.Common.Unit unit in lower.AvailableUnits)
+                {
+                    units.SetItemChecked(units.Items.Add(unit), lower.EnabledUnits.Contains(unit));
+                }
+                foreach ((string field, object value) in new (string, object)[] { ("_module", lower), ("_clbEnabledUnits", units),
+                    ("_tbUserUnitName", new TextBox { Text = "inHgX" }), ("_tbUserUnitSlope", new TextBox { Text = "2.036" }) })
+                {
+                    typeof(ConfigPressureForm).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, value);
+                }
+                void Handle(string handler, EventArgs e) => typeof(ConfigPressureForm).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null, e });
+
+                Handle("_tbUserUnitName_Validated", EventArgs.Empty);
+                Handle("_tbUserUnitSlope_Validated", EventArgs.Empty);
+                Assert.True(chassis.HasChanges);
+                int kPa = lower.AvailableUnits.ToList().FindIndex(u => u.Value == GarvoNia.Common.Unit.Units.kPa);
+                Handle("_clbEnabledUnits_ItemCheck", new ItemCheckEventArgs(kPa, CheckState.Unchecked, CheckState.Checked));
+                Assert.Equal(new[] { "psi", "bar", "inHgX" }, lower.EnabledUnits.Select(u => u.ShortName));
+                Assert.Contains(lower.UserUnit, lower.EnabledUnits);
+
+                Assert.True(chassis.WriteChanges());
+                Assert.False(chassis.HasChanges);
+                chassis.Disconnect();
+                lower = (ModulePressure)Connect(gauge).GetModule(ModulenVision.ModulePosition.Lower);
+                Assert.Equal(new object[] { "inHgX", 2.036f }, new object[] { lower.UserUnitName, lower.UserUnitSlope });
+            }
         }
 
         [Theory]
