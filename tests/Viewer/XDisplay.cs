@@ -14,6 +14,9 @@ namespace PeldeLia.Tests.Viewer
         [DllImport("libc", SetLastError = true)]
         private static extern int setenv(string name, string value, int overwrite);
 
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
+
         private static readonly object Sync = new object();
         private static bool _ready;
 
@@ -43,6 +46,7 @@ namespace PeldeLia.Tests.Viewer
                 {
                     Thread.Sleep(100);
                 }
+                XOpenDisplay(display);   // held until this process ends, so -terminate waits for it
                 setenv("DISPLAY", display, 1);
                 Environment.SetEnvironmentVariable("DISPLAY", display);
             }
