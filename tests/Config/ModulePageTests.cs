@@ -18,8 +18,10 @@ namespace PeldeLia.Tests.Config
     /// The RTD100 and MA20 pages (005) on the modules 002 reads from the gauge stand-in's RTD100 and
     /// MA20 set. The pages take their layout from resources Mono's WinForms cannot read: their
     /// constructors stop in InitializeComponent after the controls are made and before their events
-    /// are wired, so the tests call the pages' handlers as those events would.
+    /// are wired, so the tests call the pages' handlers as those events would. They connect to a
+    /// stand-in gauge, so the class runs in that gauge's collection, as the viewer's tests do.
     /// </summary>
+    [Collection(ViewerRun.Collection)]
     public class ModulePageTests : IDisposable
     {
         private const BindingFlags Instance = BindingFlags.NonPublic | BindingFlags.Instance;
