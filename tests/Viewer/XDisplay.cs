@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
+// Mono's System.Windows.Forms is not safe to start from several threads at once (the test host crashed
+// now and then), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PeldeLia.Tests.Viewer
 {
     /// <summary>
