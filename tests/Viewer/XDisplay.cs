@@ -37,20 +37,15 @@ namespace PeldeLia.Tests.Viewer
                 {
                     return;
                 }
-                string display = ":" + (100 + Environment.ProcessId % 800);
-                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -screen 0 1280x1024x24 -nolisten tcp -terminate")
+                Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp -terminate")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 });
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { xvfb.Kill(); } catch { } };
-                string socket = "/tmp/.X11-unix/X" + display.Substring(1);
-                for (int i = 0; i < 50 && !File.Exists(socket); i++)
-                {
-                    Thread.Sleep(100);
-                }
-                XOpenDisplay(display);   // held until this process ends, so -terminate waits for it
+                // Xvfb picks a free display and writes its number once it takes connections.
+                string display = ":" + xvfb.StandardOutput.ReadLine();
+                XOpenDisplay(display);   // held until this process ends, so -terminate ends the server with it
                 setenv("DISPLAY", display, 1);
                 Environment.SetEnvironmentVariable("DISPLAY", display);
             }
