@@ -139,19 +139,12 @@ namespace NVisionGauge
 
         private static GaugeModule NewPressureModule(int slot, string sn, string model, float range, float reading, bool absolute)
         {
-            GaugeModule m = new GaugeModule
-            {
-                Slot = slot, Type = 1, SerialNumber = sn, Model = model, FirmwareVersion = "R090003.02",
-                FullRange = range, Reading = reading, Absolute = absolute
-            };
+            GaugeModule m = NewModule(slot, 1, sn, model, "R090003.02", (byte)Units.PSI);   // Modules.cs
+            m.FullRange = range;
+            m.Reading = reading;
+            m.Absolute = absolute;
             m.Values["AVAILIBLEUNITS"] = "00000221";   // PSIA, bar, kPa bits
             m.Values["DEFAULTUNIT"] = "00000001";
-            m.Values["CALDATE"] = "2025/03/14";
-            m.Values["CALDUE"] = "2026/03/14";
-            m.Values["CALCERTNUMBER"] = "C-" + sn;
-            m.Values["UserS"] = Hex(1.0f);
-            m.Values["UserO"] = Hex(0.0f);
-            m.Values["MESG"] = ToHexText("MOD " + slot);
             m.Values["ZEROLIMIT"] = Hex(0.5f);
             m.Values["WATERREF"] = "00";
             m.Values["UserUnitFactor1"] = Hex(1.0f);
@@ -159,7 +152,6 @@ namespace NVisionGauge
             m.Values["UserUnitResolution1"] = "01";
             m.Values["UserUnitAbsolute1"] = "00";
             m.Values["UserUnitName1"] = ToHexText("User unit 1");
-            m.Values["E"] = "1";
             return m;
         }
 

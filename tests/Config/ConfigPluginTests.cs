@@ -219,7 +219,7 @@ namespace PeldeLia.Tests.Config
             Assert.Equal(string.Format(format, 11, "days"), chassis.CalculateRecordingTime(screens, format, notAvailable));
         }
 
-        private static ChassisnVision Connect(Gauge gauge)
+        internal static ChassisnVision Connect(Gauge gauge)
         {
             CommBase comm = new CommTCP(IPAddress.Loopback, gauge.Port);
             comm.NewLine = ChassisnVision.NewLine;

@@ -1,11 +1,9 @@
-using System.Net;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common.Util;
 using GarvoNia.Common;
-using GarvoNia.Common.Communication;
 using GarvoNia.Modules.nVisionModules;
 using GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules;
 using NVisionGauge;
@@ -44,14 +42,8 @@ namespace PeldeLia.Tests.Config
 
         private ChassisnVision Connect()
         {
-            CommBase comm = new CommTCP(IPAddress.Loopback, _gauge.Port);
-            comm.NewLine = ChassisnVision.NewLine;
-            comm.Open();
-            ChassisBase.ChassisState state;
-            Assert.True(ChassisnVision.Identify(ref comm, out state));
-            ChassisnVision chassis = new ChassisnVision(ref comm, state);
+            ChassisnVision chassis = ConfigPluginTests.Connect(_gauge);
             _chassis.Add(chassis);
-            Assert.True(chassis.Connect(true, true));
             return chassis;
         }
 
