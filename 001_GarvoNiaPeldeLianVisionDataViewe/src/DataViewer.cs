@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media;
 
@@ -23,6 +24,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
     private ChassisBase _chassis;
     private UserControl _control;
+
+    [DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr hObject);
 
     #endregion
 
@@ -77,14 +81,24 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
     {
       get
       {
-        Bitmap image = new Bitmap(GarvoNia.PeldeLia.nVisionDataViewer.Properties.Resources.CC_GUI_dataviewer);
-        ImageSource imgSrc = Imaging.CreateBitmapSourceFromHBitmap(
-            image.GetHbitmap(), 
-            IntPtr.Zero, 
-            System.Windows.Int32Rect.Empty, 
-            BitmapSizeOptions.FromEmptyOptions());
+        using (Bitmap image = new Bitmap(GarvoNia.PeldeLia.nVisionDataViewer.Properties.Resources.CC_GUI_dataviewer))
+        {
+          IntPtr hBitmap = image.GetHbitmap();
+          try
+          {
+            ImageSource imgSrc = Imaging.CreateBitmapSourceFromHBitmap(
+                hBitmap, 
+                IntPtr.Zero, 
+                System.Windows.Int32Rect.Empty, 
+                BitmapSizeOptions.FromEmptyOptions());
 
-        return imgSrc;
+            return imgSrc;
+          }
+          finally
+          {
+            DeleteObject(hBitmap);
+          }
+        }
       }
     }
 

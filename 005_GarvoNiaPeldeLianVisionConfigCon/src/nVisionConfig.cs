@@ -14,6 +14,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
         ChassisBase _chassis;
         UserControl _control;
 
+        [System.Runtime.InteropServices.DllImport( "gdi32.dll" )]
+        private static extern bool DeleteObject( System.IntPtr hObject );
+
         #region IPluginWPF Members
 
         public ChassisBase Chassis
@@ -76,9 +79,19 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
             get
             {
                 // A new bitmap is built from the resource on every read of this property. The
-                // HBITMAP from GetHbitmap is not released here.
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap( Resources.CC_GUI_configure );
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap( bitmap.GetHbitmap(), System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions() );
+                // HBITMAP from GetHbitmap is released once the image source has copied it.
+                using ( System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap( Resources.CC_GUI_configure ) )
+                {
+                    System.IntPtr hBitmap = bitmap.GetHbitmap();
+                    try
+                    {
+                        return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap( hBitmap, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions() );
+                    }
+                    finally
+                    {
+                        DeleteObject( hBitmap );
+                    }
+                }
             } // get
         }
 
