@@ -70,8 +70,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 _controls = new List<DataViewerRunProgress>();
                 
             }
-            // Instances are never removed from this list, so a row that has been taken off its
-            // parent is still visited by the timer.
+            // Instances are taken out of this list again when they are disposed or their
+            // connection closes.
             _controls.Add(this);
         }
 
@@ -130,8 +130,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             }
             finally
             {
-                // This restarts the shared timer for all rows, including after Dispose or a
-                // disconnect has stopped it.
+                // This restarts the shared timer for all rows.
                 _timer.Change(333, 333);
             }
         }
@@ -420,15 +419,15 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         }
 
         /// <summary>
-        /// Only stops the shared timer and unhooks the chassis; it does not take the row out of the
-        /// static list.
+        /// Unhooks the chassis and takes the row out of the static list; the shared timer keeps
+        /// running for the other rows.
         /// </summary>
         void IDisposable.Dispose()
         {
             if (_chassis != null)
             {
                 _chassis.ConnectionChanged -= this._chassis_ConnectionChanged;
-                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+                ThreadPool.QueueUserWorkItem(RemoveControl, this);
             }
             _chassis = null;
             _runNumber = -1;
@@ -459,9 +458,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
                     _chassis = null;
                     _runNumber = -1;
-                    // Stops the timer shared by every row, not just this one; it restarts at the
-                    // end of the next tick already in flight.
-                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
+                    // Takes only this row out of the list walked by the shared timer.
+                    ThreadPool.QueueUserWorkItem(RemoveControl, this);
                     if (this.InvokeRequired)
                         this.Invoke(new RemoveRunDelegate(RemoveRun),this.Parent, this);
                     else
@@ -479,7 +477,21 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                if (_chassis != null)
+                    _chassis.ConnectionChanged -= this._chassis_ConnectionChanged;
+                _chassis = null;
+                _runNumber = -1;
+                ThreadPool.QueueUserWorkItem(RemoveControl, this);
+            }
             base.Dispose(disposing);
+        }
+
+        private static void RemoveControl(object row)
+        {
+            lock (_controls)
+                _controls.Remove((DataViewerRunProgress)row);
         }
 
         #region Component Designer generated code

@@ -355,6 +355,24 @@ namespace PeldeLia.Tests.Viewer
                 left.AddRange(saved);
             }
         }
+
+        /// <summary>
+        /// The run list's rows share one poll timer (the rows that tell when a run is downloaded for
+        /// export): a row taken away leaves the others polling until their run is complete.
+        /// </summary>
+        [Fact]
+        public void RunRows_KeepPollingWhenAnotherRowIsDisposed()
+        {
+            DataViewerRunProgress gone = new DataViewerRunProgress(_run.Chassis, _run.Run);
+            DataViewerRunProgress row = new DataViewerRunProgress(_run.Chassis, _run.Run);
+            ((IDisposable)gone).Dispose();
+            for (int i = 0; i < 50 && !row.Complete; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(row.Complete);
+            row.Dispose();
+        }
     }
 
     /// <summary>The time column of the CSV export (DownloadChassisRunsForm.FormatRunDataTime).</summary>
