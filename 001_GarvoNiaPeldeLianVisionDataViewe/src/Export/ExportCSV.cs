@@ -28,8 +28,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
         }
 
         /// <summary>
-        /// Writes every header line in code instead of from a template. Any exception is swallowed,
-        /// so a failed write can leave a partial file with no message.
+        /// Writes every header line in code instead of from a template. Any exception is shown in a
+        /// message box, and a failed write can leave a partial file.
         /// </summary>
         public void OldExport()
         {
@@ -45,7 +45,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                     // Runs are stored zero-based but shown one-based, so run index 0 is written as
                     // "Run,1".
                     sw.WriteLine($"Run,{_runNumber + 1}");
-                    sw.WriteLine($"RunStartTime,{_chassis.RunStartTime(_runNumber).ToString("dd-MMM-yy hh:mm:ss")}");
+                    sw.WriteLine($"RunStartTime,{_chassis.RunStartTime(_runNumber).ToString("dd-MMM-yy HH:mm:ss")}");
                     sw.WriteLine($"RunDuration,{_chassis.RunDuration(_runNumber)}");
                     sw.WriteLine($"RunTag,\"{_chassis.RunTag(_runNumber)}\"");
                     // The sample frequency is in milliseconds. 500 is written as "0.5" with the
@@ -268,15 +268,16 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                TalviTro.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, _parentSize);
             }
         }
 
         /// <summary>
         /// Fills the embedded CSV template by replacing tags, removes any tag lines still left,
-        /// then appends the sample table. Exceptions are swallowed here too.
+        /// then appends the sample table. Tag replacement errors are swallowed; other exceptions are
+        /// shown in a message box.
         /// </summary>
         public override void Export()
         {
@@ -402,9 +403,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                TalviTro.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error, _parentSize);
             }
         }
 
