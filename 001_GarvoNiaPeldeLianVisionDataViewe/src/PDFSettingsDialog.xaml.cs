@@ -189,7 +189,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 			// accepted.
 			if (DialogResult ?? true)
 			{
-				if (_settings.PropertyValues["PDFKey"].PropertyValue as string == string.Empty)
+				if (_PDFKey != null)
 				{
 					_settings.PropertyValues["PDFKey"].PropertyValue = _PDFKey;
 					_settings.PropertyValues["PDFReason"].PropertyValue = _PDFReason;
