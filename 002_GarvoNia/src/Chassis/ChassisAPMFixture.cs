@@ -93,12 +93,12 @@ namespace GarvoNia.Chassis
             bool bConnected = false;
             state = ChassisState.Unknown;
 
+            bool weOpened = false;
             if (comm.BeginTransaction())
             {
                 try
                 {
                     
-                    bool weOpened = false;
                     if (!comm.IsOpen)
                     {
                         comm.Open();
@@ -165,6 +165,10 @@ namespace GarvoNia.Chassis
                 finally
                 {
                     comm.ReadTimeout = kdefaultReadTimout;
+                    if (weOpened && comm.IsOpen)
+                    {
+                        comm.Close();
+                    }
                     comm.EndTransaction();
                 }
             }
@@ -210,11 +214,13 @@ namespace GarvoNia.Chassis
         {
             bool bConnected = false;
 
+            bool bInTransaction = false;
             try
             {
                 Connected = true;
                 if (BeginTransaction(2000))
                 {
+                    bInTransaction = true;
                     _comm.BaudRate = kdefaultBaudRate;
                     _comm.ReadTimeout = kdefaultReadTimout;
                     _comm.WriteTimeout = kdefaultWriteTimeout;
@@ -233,12 +239,22 @@ namespace GarvoNia.Chassis
 
                     EndTransaction();
                 }
+                else
+                {
+                    Connected = false;
+                }
             }
             catch (NullReferenceException ex)
             {
+                Trace.TraceError(ex.Message);
+                Connected = bConnected = false;
+                if (bInTransaction) { EndTransaction(); }
             }
             catch (Exception ex)
             {
+                Trace.TraceError(ex.Message);
+                Connected = bConnected = false;
+                if (bInTransaction) { EndTransaction(); }
             }
             return bConnected;
         }
@@ -289,7 +305,7 @@ namespace GarvoNia.Chassis
                                         case ModuleBase.ModuleTypes.Pressure:
                                             {
                                                 
-                                                if (Modules.Count > 0)
+                                                if (Modules.Count > 0 && Modules[0] is ModulePressure)
                                                 {
                                                     var gp = (Modules[0] as ModulePressure);
                                                     if (gp.ReadSummary())
@@ -302,6 +318,7 @@ namespace GarvoNia.Chassis
                                                     ModulePressure gp = new ModulePressure(1, this);
                                                     if (gp.ReadSummary())
                                                     {
+                                                        Modules.Clear();
                                                         Modules.Add(gp);
                                                     }
                                                 }
@@ -495,18 +512,24 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    // Memory read: "md" + 4-hex-digit offset + 4-hex-digit byte count. Example: a
-                    // byte at 0x0010 sends "md00100001". A reply starting with 'r' carries the hex
-                    // value.
-                    string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
-                    _comm.Write(strCommand);
-                    String strResponse = _comm.Read().Trim();
-                    if (strResponse.StartsWith("r"))
+                    try
                     {
-                        val = AsciiHex.ToByte(strResponse.Substring(1).TrimEnd());
-                        bSuccess = true;
+                        // Memory read: "md" + 4-hex-digit offset + 4-hex-digit byte count. Example: a
+                        // byte at 0x0010 sends "md00100001". A reply starting with 'r' carries the hex
+                        // value.
+                        string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
+                        _comm.Write(strCommand);
+                        String strResponse = _comm.Read().Trim();
+                        if (strResponse.StartsWith("r"))
+                        {
+                            val = AsciiHex.ToByte(strResponse.Substring(1).TrimEnd());
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -523,15 +546,21 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
-                    _comm.Write(strCommand);
-                    String strResponse = _comm.Read().Trim();
-                    if (strResponse.StartsWith("r"))
+                    try
                     {
-                        val = AsciiHex.ToUInt16(strResponse.Substring(1).TrimEnd());
-                        bSuccess = true;
+                        string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
+                        _comm.Write(strCommand);
+                        String strResponse = _comm.Read().Trim();
+                        if (strResponse.StartsWith("r"))
+                        {
+                            val = AsciiHex.ToUInt16(strResponse.Substring(1).TrimEnd());
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -555,16 +584,21 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
-                    _comm.Write(strCommand);
-                    String strResponse = _comm.Read().Trim();
-                    if (strResponse.StartsWith("r"))
+                    try
                     {
-                        val = (Int32)AsciiHex.ToUInt32(strResponse.Substring(1).TrimEnd());
-                        bSuccess = true;
+                        string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
+                        _comm.Write(strCommand);
+                        String strResponse = _comm.Read().Trim();
+                        if (strResponse.StartsWith("r"))
+                        {
+                            val = (Int32)AsciiHex.ToUInt32(strResponse.Substring(1).TrimEnd());
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
-
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -581,17 +615,23 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
-                    _comm.Write(strCommand);
-
-                    String strResponse = _comm.Read().Trim();
-
-                    if (strResponse.StartsWith("r"))
+                    try
                     {
-                        val = AsciiHex.ToFloat(strResponse.Substring(1).TrimEnd());
-                        bSuccess = true;
+                        string strCommand = String.Format("md{0:X4}{1:X4}", offset, (UInt16)Marshal.SizeOf(val)) + kTerminator;
+                        _comm.Write(strCommand);
+
+                        String strResponse = _comm.Read().Trim();
+
+                        if (strResponse.StartsWith("r"))
+                        {
+                            val = AsciiHex.ToFloat(strResponse.Substring(1).TrimEnd());
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -620,6 +660,7 @@ namespace GarvoNia.Chassis
                             bSuccess = true;
                         }
                     }
+                    _comm.EndTransaction();
                 }
             }
             else
@@ -719,13 +760,19 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                    _comm.Write(strCommand);
-                    if ((_comm.Read().Trim().Trim() == "A,0"))
+                    try
                     {
-                        bSuccess = true;
+                        string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                        _comm.Write(strCommand);
+                        if ((_comm.Read().Trim().Trim() == "A,0"))
+                        {
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -741,13 +788,19 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                    _comm.Write(strCommand);
-                    if ((_comm.Read().Trim().Trim() == "A,0"))
+                    try
                     {
-                        bSuccess = true;
+                        string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                        _comm.Write(strCommand);
+                        if ((_comm.Read().Trim().Trim() == "A,0"))
+                        {
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -763,13 +816,19 @@ namespace GarvoNia.Chassis
             {
                 if (_comm != null && _comm.IsOpen && _comm.BeginTransaction())
                 {
-                    string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                    _comm.Write(strCommand);
-                    if ((_comm.Read().Trim().Trim() == "A,0"))
+                    try
                     {
-                        bSuccess = true;
+                        string strCommand = String.Format("MW{0:X4}{1:X4}{2}", offset, Marshal.SizeOf(val), AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                        _comm.Write(strCommand);
+                        if ((_comm.Read().Trim().Trim() == "A,0"))
+                        {
+                            bSuccess = true;
+                        }
                     }
-                    _comm.EndTransaction();
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -2212,6 +2271,7 @@ namespace GarvoNia.Chassis
                 }
                 catch (InvalidOperationException ex)
                 {
+                    result = false;
                     System.Diagnostics.Trace.TraceError(ex.Message);
                 }
                 catch (ResetBSLException ex)
@@ -2226,6 +2286,7 @@ namespace GarvoNia.Chassis
                 }
                 catch (Exception ex)
                 {
+                    result = false;
                     System.Diagnostics.Trace.TraceError(ex.StackTrace);
                 }
                 finally
@@ -2817,9 +2878,7 @@ namespace GarvoNia.Chassis
         internal override bool RxDataBlock(int moduleNumber, int address, byte[] aBytes)
         {
             bool retVal = false;
-            // Two tries in total. Only NAK and InvalidOperationException use up a try. A timeout
-            // or any other exception repeats the loop without counting, so a module that never
-            // answers keeps it looping.
+            // Two tries in total. NAK, a timeout and any other exception each use up a try.
             int retries = 2;
             while (!retVal && retries > 0)
             {
@@ -2876,6 +2935,7 @@ namespace GarvoNia.Chassis
                 }
                 catch (TimeoutException ex)
                 {
+                    retries--;
                 }
             }
             catch (InvalidOperationException ex)
@@ -2885,6 +2945,7 @@ namespace GarvoNia.Chassis
             }
             catch (Exception ex)
             {
+                retries--;
             }
             }
             return retVal;
@@ -3013,6 +3074,7 @@ namespace GarvoNia.Chassis
                 {
                     throw new InvalidOperationException();
                 }
+                bool acked = false;
                 for (int i = 0; i < 10; i++)
                 {
                     try
@@ -3022,10 +3084,11 @@ namespace GarvoNia.Chassis
                         {
                             res = _comm.ReadByte();
                         }
-                        // ACK and NAK both end the wait and count as success. Any other byte fails
-                        // the erase.
-                        if (res == (byte)0x90 /*ACK*/ || res == (byte)0xA0 /*NAK*/)
+                        // Only ACK ends the wait with success. NAK or any other byte fails the
+                        // erase.
+                        if (res == (byte)0x90 /*ACK*/)
                         {
+                            acked = true;
                             break;
                         }
                         throw new InvalidOperationException();
@@ -3035,6 +3098,10 @@ namespace GarvoNia.Chassis
                     {
                         Trace.TraceError(String.Format("EraseSegment timeout {0}", i));
                     }
+                }
+                if (!acked)
+                {
+                    throw new InvalidOperationException();
                 }
                 
                
