@@ -1153,6 +1153,10 @@ namespace GarvoNia.Chassis
                 {
                     offset = 2;
                 }
+                catch (ArgumentOutOfRangeException)
+                {
+                    offset = responseText.Length;
+                }
 
                 responseData = AsciiHex.ToString(responseText.Substring(offset));
                 responseCode = 0;

@@ -34,9 +34,9 @@ namespace GarvoNia.Chassis
             state = ChassisState.Unknown;
             if (comm.BeginTransaction())
             {
+                var NoPortWasYetOpen = false;
                 try
                 {
-                    var NoPortWasYetOpen = false;
                     if (!comm.IsOpen)
                     {
                         comm.Open();
@@ -83,10 +83,6 @@ namespace GarvoNia.Chassis
                         else
                             valid = false;
                     }
-                    // The port is closed again only if this method opened it, so a caller's open
-                    // port is left as it was.
-                    if (NoPortWasYetOpen)
-                        comm.Close();
                 }
                 catch (IOException e)
                 {
@@ -100,6 +96,10 @@ namespace GarvoNia.Chassis
                 }   
                 finally
                 {
+                    // The port is closed again only if this method opened it, so a caller's open
+                    // port is left as it was.
+                    if (NoPortWasYetOpen)
+                        comm.Close();
                     // The transaction is ended in every path, including after an exception, so the
                     // port is never left locked by the probe.
                     comm.EndTransaction();
@@ -153,7 +153,7 @@ namespace GarvoNia.Chassis
             try
             {
                 // Connected is set before the transaction begins and then overwritten with the
-                // result of Open, so it stays true only if the transaction could not be started.
+                // result of Open; it is set false again below if the connect fails.
                 Connected = true;
 
                 // If the transaction cannot be taken within 2000 ms the port is not opened and
@@ -167,29 +167,38 @@ namespace GarvoNia.Chassis
                     _comm.Parity = System.IO.Ports.Parity.None;
                     _comm.StopBits = System.IO.Ports.StopBits.One;
                     _comm.NewLine = kTerminator;
-                    Connected = bConnected = _comm.Open();
-                    if (bConnected)
+                    try
                     {
-                        // Details build on the summary, so the summary is also read whenever only
-                        // details are requested.
-                        if (bReadSummary || bReadDetails)
+                        Connected = bConnected = _comm.Open();
+                        if (bConnected)
                         {
-                            ReadSummary();
-                        }
-                        if (bReadDetails)
-                        {
-                            ReadDetails();
+                            // Details build on the summary, so the summary is also read whenever only
+                            // details are requested.
+                            if (bReadSummary || bReadDetails)
+                            {
+                                ReadSummary();
+                            }
+                            if (bReadDetails)
+                            {
+                                ReadDetails();
+                            }
                         }
                     }
-                    EndTransaction();
+                    finally
+                    {
+                        EndTransaction();
+                    }
                 }
             }
             catch (NullReferenceException)
             {
+                bConnected = false;
             }
             catch (Exception)
             {
+                bConnected = false;
             }
+            Connected = bConnected;
             return bConnected;
         }
 
@@ -382,23 +391,29 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        if (eType == ModuleBase.ModuleTypes.Empty)
+                        try
                         {
-                            var query = "?VEX";
-                            _comm.Write(query + kTerminator);
-                            string response;
-                            response = _comm.Read().Trim();
-                            if (response.Length > 0)
+                            if (eType == ModuleBase.ModuleTypes.Empty)
                             {
-                                // A reply containing "RTD" or starting with "R10" is taken as an
-                                // RTD100 module; any other reply leaves the type Empty.
-                                if (response.Contains("RTD")||response.StartsWith("R10"))
+                                var query = "?VEX";
+                                _comm.Write(query + kTerminator);
+                                string response;
+                                response = _comm.Read().Trim();
+                                if (response.Length > 0)
                                 {
-                                    eType = ModuleBase.ModuleTypes.RTD100;
+                                    // A reply containing "RTD" or starting with "R10" is taken as an
+                                    // RTD100 module; any other reply leaves the type Empty.
+                                    if (response.Contains("RTD")||response.StartsWith("R10"))
+                                    {
+                                        eType = ModuleBase.ModuleTypes.RTD100;
+                                    }
                                 }
                             }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -427,20 +442,26 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        // The size field is the byte count of the requested type, here 1; for
-                        // example offset 0x0010 gives the command "md00100001".
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"md{offset:X4}{size:X4}"+kTerminator;
-                        _comm.Write(strWrite);
-                        string strResponse = _comm.Read().Trim();
-                        // A successful reply starts with "r" followed by the hex data; any other
-                        // reply leaves the default value and returns false.
-                        if (strResponse.StartsWith("r"))
+                        try
                         {
-                            val = AsciiHex.ToByte(strResponse.Substring(1).TrimEnd());
-                            bRslt = true;
+                            // The size field is the byte count of the requested type, here 1; for
+                            // example offset 0x0010 gives the command "md00100001".
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"md{offset:X4}{size:X4}"+kTerminator;
+                            _comm.Write(strWrite);
+                            string strResponse = _comm.Read().Trim();
+                            // A successful reply starts with "r" followed by the hex data; any other
+                            // reply leaves the default value and returns false.
+                            if (strResponse.StartsWith("r"))
+                            {
+                                val = AsciiHex.ToByte(strResponse.Substring(1).TrimEnd());
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
                 
@@ -468,17 +489,23 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        // The size is 2 for a ushort, so offset 0x0020 sends "md00200002".
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
-                        _comm.Write(strWrite);
-                        string strResponse = _comm.Read().Trim();
-                        if (strResponse.StartsWith("r"))
+                        try
                         {
-                            val = AsciiHex.ToUInt16(strResponse.Substring(1).TrimEnd());
-                            bRslt = true;
+                            // The size is 2 for a ushort, so offset 0x0020 sends "md00200002".
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
+                            _comm.Write(strWrite);
+                            string strResponse = _comm.Read().Trim();
+                            if (strResponse.StartsWith("r"))
+                            {
+                                val = AsciiHex.ToUInt16(strResponse.Substring(1).TrimEnd());
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -520,18 +547,24 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        // The size is 4 for an int; the reply is decoded as unsigned and cast, so
-                        // values above 0x7FFFFFFF come back negative.
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
-                        _comm.Write(strWrite);
-                        string strResponse = _comm.Read().Trim();
-                        if (strResponse.StartsWith("r"))
+                        try
                         {
-                            val = (int)AsciiHex.ToUInt32(strResponse.Substring(1).TrimEnd());
-                            bRslt = true;
+                            // The size is 4 for an int; the reply is decoded as unsigned and cast, so
+                            // values above 0x7FFFFFFF come back negative.
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
+                            _comm.Write(strWrite);
+                            string strResponse = _comm.Read().Trim();
+                            if (strResponse.StartsWith("r"))
+                            {
+                                val = (int)AsciiHex.ToUInt32(strResponse.Substring(1).TrimEnd());
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -558,18 +591,24 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        // The size is 4 for a float, giving for example "md00400004" at offset
-                        // 0x0040.
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"md{offset:X4}{(ushort)size:X4}" + kTerminator;
-                        _comm.Write(strWrite);
-                        string strResponse = _comm.Read().Trim();
-                        if (strResponse.StartsWith("r"))
+                        try
                         {
-                            val = AsciiHex.ToFloat(strResponse.Substring(1).TrimEnd());
-                            bRslt = true;
+                            // The size is 4 for a float, giving for example "md00400004" at offset
+                            // 0x0040.
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"md{offset:X4}{(ushort)size:X4}" + kTerminator;
+                            _comm.Write(strWrite);
+                            string strResponse = _comm.Read().Trim();
+                            if (strResponse.StartsWith("r"))
+                            {
+                                val = AsciiHex.ToFloat(strResponse.Substring(1).TrimEnd());
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -599,11 +638,10 @@ namespace GarvoNia.Chassis
                         // The size is 8 for a double, so offset 0x0080 sends "md00800008".
                         var size = (ushort)Marshal.SizeOf(val);
                         var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
-                        if (_comm.BeginTransaction())
+                        try
                         {
                             _comm.Write(strWrite);
                             string strResponse = _comm.Read().Trim();
-                            _comm.EndTransaction();
                             if (strResponse.StartsWith("r"))
                             {
                                 // The second argument false selects the same byte-order option
@@ -611,6 +649,10 @@ namespace GarvoNia.Chassis
                                 val = AsciiHex.ToDouble(strResponse.Substring(1).TrimEnd(), false);
                                 bRslt = true;
                             }
+                        }
+                        finally
+                        {
+                            _comm.EndTransaction();
                         }
                     }
                 }
@@ -737,16 +779,22 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        var size = (ushort)Marshal.SizeOf(val);
-                        // The false argument picks the byte order for the hex text; reads of these
-                        // types decode with the matching setting.
-                        var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val,false)}" + kTerminator;
-                        _comm.Write(strWrite);
-                        if (_comm.Read().Trim().Trim() == "A,0")
+                        try
                         {
-                            bRslt = true;
+                            var size = (ushort)Marshal.SizeOf(val);
+                            // The false argument picks the byte order for the hex text; reads of these
+                            // types decode with the matching setting.
+                            var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val,false)}" + kTerminator;
+                            _comm.Write(strWrite);
+                            if (_comm.Read().Trim().Trim() == "A,0")
+                            {
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -773,14 +821,20 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val, false)}" + kTerminator;
-                        _comm.Write(strWrite);
-                        if (_comm.Read().Trim().Trim() == "A,0")
+                        try
                         {
-                            bRslt = true;
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val, false)}" + kTerminator;
+                            _comm.Write(strWrite);
+                            if (_comm.Read().Trim().Trim() == "A,0")
+                            {
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -807,14 +861,20 @@ namespace GarvoNia.Chassis
                 {
                     if (_comm.BeginTransaction())
                     {
-                        var size = (ushort)Marshal.SizeOf(val);
-                        var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val, false)}" + kTerminator;
-                        _comm.Write(strWrite);
-                        if (_comm.Read().Trim().Trim() == "A,0")
+                        try
                         {
-                            bRslt = true;
+                            var size = (ushort)Marshal.SizeOf(val);
+                            var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val, false)}" + kTerminator;
+                            _comm.Write(strWrite);
+                            if (_comm.Read().Trim().Trim() == "A,0")
+                            {
+                                bRslt = true;
+                            }
                         }
-                        _comm.EndTransaction();
+                        finally
+                        {
+                            _comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -842,12 +902,21 @@ namespace GarvoNia.Chassis
                 // The size field is maxLength, and the string is encoded to that length, so the
                 // command always declares the full field width.
                 var strWrite = $"MW{offset:X4}{size:X4}{AsciiHex.AsASCIIHex(val, maxLength)}" + kTerminator;
-                _comm.Write(strWrite);
-                // Here the port state is not checked and no transaction is taken, unlike the other
-                // write overloads.
-                if (_comm.Read().Trim() == "A,0")
+                if (_comm.BeginTransaction())
                 {
-                    bRslt = true;
+                    try
+                    {
+                        _comm.Write(strWrite);
+                        // Here the port state is not checked, unlike the other write overloads.
+                        if (_comm.Read().Trim() == "A,0")
+                        {
+                            bRslt = true;
+                        }
+                    }
+                    finally
+                    {
+                        _comm.EndTransaction();
+                    }
                 }
             }
             else
@@ -1195,6 +1264,10 @@ namespace GarvoNia.Chassis
                 catch (FormatException)
                 {
                     nOffsetToData = 2;
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    nOffsetToData = responseText.Length;
                 }
                 // responseCode is always 0 for a "+" reply, and -1 with false for any other reply.
                 responseData = AsciiHex.ToString(responseText.Substring(nOffsetToData));

@@ -1276,8 +1276,8 @@ namespace GarvoNia.Chassis
             responseData = string.Empty;
 
             // Only replies starting with '+' are accepted. If the two characters after '+' are not
-            // hex, one extra leading character is skipped before the payload is decoded. The text
-            // needs at least three characters for the probe.
+            // hex, one extra leading character is skipped before the payload is decoded. A reply
+            // too short for the probe gives empty data.
             if (responseText.StartsWith("+")) // Entire thing is returned
             {
                 int toSkip = 1;
@@ -1288,6 +1288,10 @@ namespace GarvoNia.Chassis
                 catch (FormatException)
                 {
                     toSkip = 2;
+                }
+                catch (ArgumentOutOfRangeException)
+                {
+                    toSkip = responseText.Length;
                 }
                 responseData = GarvoNia.Common.Util.AsciiHex.ToString(responseText.Substring(toSkip));
                 responseCode = 0;
