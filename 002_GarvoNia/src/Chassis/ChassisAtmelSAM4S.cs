@@ -777,6 +777,11 @@ namespace GarvoNia.Chassis
 						// http://msdn.microsoft.com/en-us/library/9kstw824.aspx
 						int numBytesRead = streamToSend.Read(bytesToWrite, 0, bytesToWrite.Length);
 
+						if (numBytesRead < bytesToWrite.Length)
+						{
+							Array.Resize<byte>(ref bytesToWrite, numBytesRead);
+						}
+
 						SAMBASendFile(cursor, bytesToWrite);
 
 						cursor = cursor + (uint)numBytesRead;
@@ -1114,6 +1119,7 @@ namespace GarvoNia.Chassis
 					SAMBAVerifyFlash();
 
 					FirmwareStream.Close();
+					FirmwareStream = null;
 				}
 			}
 			catch (IOException ex)
@@ -1131,8 +1137,7 @@ namespace GarvoNia.Chassis
 				Trace.TraceError(ex.StackTrace);
 				Trace.TraceError(ex.Message);
 
-				// Only I/O failures raise an error progress event. Other exceptions are traced
-				// without notifying listeners.
+				// I/O failures and other exceptions both raise an error progress event.
 				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, ex.Message));
 			}
 			catch (Exception ex)
@@ -1147,6 +1152,8 @@ namespace GarvoNia.Chassis
 
 				Trace.TraceError(ex.StackTrace);
 				Trace.TraceError(ex.Message);
+
+				FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100, 0, FirmwareUpdateEventArgs.FirmwareUpdateState.Failed, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, string.Empty, ex.Message));
 			}
 		}
 
