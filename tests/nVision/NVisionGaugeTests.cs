@@ -294,6 +294,9 @@ namespace PeldeLia.Tests.nVision
             fwInfo.ModuleNumber = lower.SlotNumber;
             fwInfo.ModuleSerialNumber = lower.SerialNumber;
             Assert.True(chassis.AddFirmware(fwInfo));
+            chassis.ClearChanges();
+            Assert.False(chassis.HasFirmwareUpdateChanges());
+            Assert.True(chassis.AddFirmware(fwInfo));
             Assert.True(chassis.HasFirmwareUpdateChanges());
             List<GarvoNia.Common.FirmwareUpdateEventArgs> progress = new List<GarvoNia.Common.FirmwareUpdateEventArgs>();
             chassis.FirmwareUpdateProgress += e => { lock (progress) progress.Add(e); };

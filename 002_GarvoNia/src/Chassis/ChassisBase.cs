@@ -229,11 +229,14 @@ namespace GarvoNia.Chassis
         /// </summary>
         public virtual void ClearChanges()
         {
-            // Empties the queued firmware and module changes. The PropBag update flag is left
-            // untouched.
+            // Empties the queued firmware and module changes and drops the PropBag update flag.
             if (null != _firmwareList)
             {
                 _firmwareList.Clear();
+            }
+            if (PropBag.Contains(PROPKEY_HAS_FIRMWARE_UPDATE))
+            {
+                PropBag.RemoveProperty(PROPKEY_HAS_FIRMWARE_UPDATE);
             }
 
             foreach (ModuleBase module in Modules)
@@ -347,6 +350,10 @@ namespace GarvoNia.Chassis
             {
                 // Drops the last dot-separated part, so "1.2.3" becomes "1.2" and "1.2" becomes
                 // "1". A version with no dot is returned unchanged.
+                if (!PropBag.Contains(PROPKEY_FIRMWARE_VERSION))
+                {
+                    return string.Empty;
+                }
                 string version = ((Firmware)(PropBag.GetProperty(PROPKEY_FIRMWARE_VERSION) as PropFirmware).CurrentValue).FirmwareVersion;
                 int index = version.LastIndexOf('.');
                 if (-1 != index)
@@ -632,8 +639,8 @@ namespace GarvoNia.Chassis
         }
 
         /// <summary>
-        /// Reads the flag, not the list. The flag is set by AddFirmware and removed only by
-        /// RemoveFirmware(int) when the list becomes empty.
+        /// Reads the flag, not the list. The flag is set by AddFirmware and removed by ClearChanges
+        /// or by RemoveFirmware(int) when the list becomes empty.
         /// </summary>
         public virtual bool HasFirmwareUpdateChanges()
         {
