@@ -149,7 +149,7 @@ namespace GarvoNia.Chassis
             }
             if (this._comm.IsOpen)
             {
-                this._comm.Write(kModQuery);
+                this._comm.Write(kModQuery + NewLine);
                 String s = this._comm.Read();
                 if (s.Trim().Length > 0)
                 {
@@ -179,36 +179,47 @@ namespace GarvoNia.Chassis
                 // and false is returned.
                 if (this.BeginTransaction(2000))
                 {
-                    this._comm.BaudRate = kdefaultBaudRate;
-                    this._comm.ReadTimeout = kdefaultReadTimout;
-                    this._comm.WriteTimeout = kdefaultWriteTimeout;
-                    this._comm.DataBits = 8;
-                    this._comm.Parity = Parity.None;
-                    this._comm.StopBits = StopBits.One;
-                    this._comm.NewLine = kTerminator;
-
-                    // Connected follows the actual result of Open.
-                    this.Connected = bRetVal = this._comm.Open();
-                    if (bRetVal)
+                    try
                     {
-                        if (bReadSummary || bReadDetails)
+                        this._comm.BaudRate = kdefaultBaudRate;
+                        this._comm.ReadTimeout = kdefaultReadTimout;
+                        this._comm.WriteTimeout = kdefaultWriteTimeout;
+                        this._comm.DataBits = 8;
+                        this._comm.Parity = Parity.None;
+                        this._comm.StopBits = StopBits.One;
+                        this._comm.NewLine = kTerminator;
+
+                        // Connected follows the actual result of Open.
+                        this.Connected = bRetVal = this._comm.Open();
+                        if (bRetVal)
                         {
-                            this.ReadSummary();
-                        }
-                        if (bReadDetails)
-                        {
-                            this.ReadDetails();
+                            if (bReadSummary || bReadDetails)
+                            {
+                                this.ReadSummary();
+                            }
+                            if (bReadDetails)
+                            {
+                                this.ReadDetails();
+                            }
                         }
                     }
-                    this.EndTransaction();
+                    finally
+                    {
+                        this.EndTransaction();
+                    }
                 }
             }
-            catch (NullReferenceException)
+            catch (NullReferenceException ex)
             {
+                s_logger.ErrorException(ex.Message, ex);
+                bRetVal = false;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                s_logger.ErrorException(ex.Message, ex);
+                bRetVal = false;
             }
+            this.Connected = bRetVal;
             return bRetVal;
         }
 
@@ -296,6 +307,7 @@ namespace GarvoNia.Chassis
                                     {
                                         retVal = true;
 
+                                        this.Modules.Clear();
                                         GarvoNia.Modules.ModuleBase.ModuleTypes mtype;
                                         // The module is always probed as slot 1. A type not listed
                                         // in the switch is left out of Modules without error. A
@@ -641,17 +653,23 @@ namespace GarvoNia.Chassis
                         // digits + CR. The count comes from the out type: byte 1, ushort/short 2,
                         // int/float 4, double 8. For example, reading a byte at offset 0x0010
                         // sends "md00100001\r".
-                        string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
-                        this._comm.Write(test);
-                        String str = this._comm.Read().Trim();
-                        // A good reply starts with 'r', followed by the value as ASCII hex. Any
-                        // other reply leaves the sentinel and returns false.
-                        if (str.StartsWith("r"))
+                        try
                         {
-                            val = GarvoNia.Common.Util.AsciiHex.ToByte(str.Substring(1).TrimEnd());
-                            retVal = true;
+                            string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
+                            this._comm.Write(test);
+                            String str = this._comm.Read().Trim();
+                            // A good reply starts with 'r', followed by the value as ASCII hex. Any
+                            // other reply leaves the sentinel and returns false.
+                            if (str.StartsWith("r"))
+                            {
+                                val = GarvoNia.Common.Util.AsciiHex.ToByte(str.Substring(1).TrimEnd());
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -673,15 +691,21 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
-                        this._comm.Write(test);
-                        String str = this._comm.Read().Trim();
-                        if (str.StartsWith("r"))
+                        try
                         {
-                            val = GarvoNia.Common.Util.AsciiHex.ToUInt16(str.Substring(1).TrimEnd());
-                            retVal = true;
+                            string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
+                            this._comm.Write(test);
+                            String str = this._comm.Read().Trim();
+                            if (str.StartsWith("r"))
+                            {
+                                val = GarvoNia.Common.Util.AsciiHex.ToUInt16(str.Substring(1).TrimEnd());
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -713,16 +737,22 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
-                        this._comm.Write(test);
-                        String str = this._comm.Read().Trim();
-                        if (str.StartsWith("r"))
+                        try
                         {
-                            // The 32-bit unsigned value is cast to int, so 0xFFFFFFFF becomes -1.
-                            val = (int)GarvoNia.Common.Util.AsciiHex.ToUInt32(str.Substring(1).TrimEnd());
-                            retVal = true;
+                            string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
+                            this._comm.Write(test);
+                            String str = this._comm.Read().Trim();
+                            if (str.StartsWith("r"))
+                            {
+                                // The 32-bit unsigned value is cast to int, so 0xFFFFFFFF becomes -1.
+                                val = (int)GarvoNia.Common.Util.AsciiHex.ToUInt32(str.Substring(1).TrimEnd());
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -744,15 +774,21 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
-                        this._comm.Write(test);
-                        String str = this._comm.Read().Trim();
-                        if (str.StartsWith("r"))
+                        try
                         {
-                            val = GarvoNia.Common.Util.AsciiHex.ToFloat(str.Substring(1).TrimEnd());
-                            retVal = true;
+                            string test = String.Format("md{0:X4}{1:X4}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val)) + kTerminator;
+                            this._comm.Write(test);
+                            String str = this._comm.Read().Trim();
+                            if (str.StartsWith("r"))
+                            {
+                                val = GarvoNia.Common.Util.AsciiHex.ToFloat(str.Substring(1).TrimEnd());
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -786,6 +822,7 @@ namespace GarvoNia.Chassis
                                 retVal = true;
                             }
                         }
+                        this._comm.EndTransaction();
                     }
                 }
             }
@@ -887,14 +924,19 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                        this._comm.Write(test);
-                        if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                        try
                         {
-                            retVal = true;
+                            string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                            this._comm.Write(test);
+                            if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                            {
+                                retVal = true;
+                            }
                         }
-
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -915,13 +957,19 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                        this._comm.Write(test);
-                        if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                        try
                         {
-                            retVal = true;
+                            string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                            this._comm.Write(test);
+                            if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                            {
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
@@ -942,13 +990,19 @@ namespace GarvoNia.Chassis
                 {
                     if (this._comm.BeginTransaction())
                     {
-                        string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
-                        this._comm.Write(test);
-                        if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                        try
                         {
-                            retVal = true;
+                            string test = String.Format("MW{0:X4}{1:X4}{2}", offset, (ushort)System.Runtime.InteropServices.Marshal.SizeOf(val), GarvoNia.Common.Util.AsciiHex.AsASCIIHex(val, false)) + kTerminator;
+                            this._comm.Write(test);
+                            if (this._comm.Read().Trim().Trim().Equals("A,0"))
+                            {
+                                retVal = true;
+                            }
                         }
-                        this._comm.EndTransaction();
+                        finally
+                        {
+                            this._comm.EndTransaction();
+                        }
                     }
                 }
             }
