@@ -172,7 +172,7 @@ namespace GarvoNia.Chassis
         }
 
         /// <summary>
-        /// Sends "?" with no terminator and expects exactly "N,0" back after trimming. The port is
+        /// Sends "?" with the terminator and expects exactly "N,0" back after trimming. The port is
         /// closed again only if this call opened it and no exception occurred.
         /// </summary>
         public override bool Ping()
@@ -192,7 +192,7 @@ namespace GarvoNia.Chassis
             {
                 try
                 {
-                    _comm.Write(kInvalidQuery);
+                    _comm.Write(kInvalidQuery + kTerminator);
 
                     if (_comm.Read().Trim().Equals(kInvalidResponse))
                     {
@@ -229,41 +229,49 @@ namespace GarvoNia.Chassis
 
                 if (BeginTransaction(2000))
                 {
-                    _comm.BaudRate = kdefaultBaudRate;
-                    _comm.ReadTimeout = kdefaultReadTimout;
-                    _comm.WriteTimeout = kdefaultWriteTimeout;
-                    _comm.DataBits = 8;
-                    _comm.Parity = Parity.None;
-                    _comm.StopBits = StopBits.One;
-                    _comm.NewLine = kTerminator;
-
-                    // Reads only happen after a successful Open. A detail read alone still forces
-                    // a summary read first, so that Modules is filled before ReadDetails walks it.
-                    Connected = bSuccess = _comm.Open();
-
-                    if (bSuccess)
+                    try
                     {
-                        if (bReadSummary || bReadDetails)// update chassis serial and modules identification and serial number
-                            ReadSummary();
+                        _comm.BaudRate = kdefaultBaudRate;
+                        _comm.ReadTimeout = kdefaultReadTimout;
+                        _comm.WriteTimeout = kdefaultWriteTimeout;
+                        _comm.DataBits = 8;
+                        _comm.Parity = Parity.None;
+                        _comm.StopBits = StopBits.One;
+                        _comm.NewLine = kTerminator;
 
-                        if (bReadDetails)
-                            ReadDetails();
+                        // Reads only happen after a successful Open. A detail read alone still forces
+                        // a summary read first, so that Modules is filled before ReadDetails walks it.
+                        Connected = bSuccess = _comm.Open();
+
+                        if (bSuccess)
+                        {
+                            if (bReadSummary || bReadDetails)// update chassis serial and modules identification and serial number
+                                ReadSummary();
+
+                            if (bReadDetails)
+                                ReadDetails();
+                        }
                     }
-
-                    // EndTransaction is skipped if an exception is thrown after BeginTransaction.
-                    EndTransaction();
+                    finally
+                    {
+                        // EndTransaction runs even if an exception is thrown after BeginTransaction.
+                        EndTransaction();
+                    }
                 }
                 else
                 {
+                    Connected = false;
                     Debug.WriteLine("failed to begin a transaction");
                 }
             }
             catch (NullReferenceException nrEx)
             {
+                Connected = bSuccess = false;
                 Debug.WriteLine(nrEx.Message);
             }
             catch (Exception ex)
             {
+                Connected = bSuccess = false;
                 Debug.WriteLine(ex.Message);
             }
 
@@ -362,9 +370,8 @@ namespace GarvoNia.Chassis
                                     // Slot 1 is probed and the module class is picked from the
                                     // type it reports, without assuming any single module type.
                                     // Only MSA and analog modules are added, and only if their own
-                                    // summary read succeeds. Modules is never cleared in this
-                                    // method, so every non-cached successful pass that identifies
-                                    // a module appends another entry.
+                                    // summary read succeeds. Modules is cleared just before the
+                                    // identified module is added, so it holds at most one entry.
                                     if (ModuleAssembly.Identify(1, this, out type))
                                     {
                                         switch (type)
@@ -372,12 +379,18 @@ namespace GarvoNia.Chassis
                                             case ModuleBase.ModuleTypes.MSA:
                                                 ModuleMSA moduleMSA = new ModuleMSA(1, this);
                                                 if (moduleMSA.ReadSummary())
+                                                {
+                                                    Modules.Clear();
                                                     Modules.Add(moduleMSA);
+                                                }
                                                 break;
                                             case ModuleBase.ModuleTypes.AnalogModule:
                                                 ModuleAnalogModule moduleAnalog = new ModuleAnalogModule(1, this);
                                                 if (moduleAnalog.ReadSummary())
+                                                {
+                                                    Modules.Clear();
                                                     Modules.Add(moduleAnalog);
+                                                }
                                                 break;
                                             default:
                                                 break;
