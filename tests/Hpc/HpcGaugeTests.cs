@@ -83,6 +83,10 @@ namespace PeldeLia.Tests.Hpc
                 Assert.Equal(new DateTime(2026, 2, 1), apmi.CalDueDate);
                 RemoteModuleATMi atmi = Assert.IsType<RemoteModuleATMi>(hpc50.ConnectedRemoteModules.Single(m => m.Position == 2));
                 Assert.Equal(new object[] { "520077", 0.9998, 4 }, new object[] { atmi.SerialNumber, atmi.Span, atmi.MaxDisplayResolution });
+
+                // A drive whose GUID no HID device reports is not connected.
+                HpcGaugeDrive.Plug(drive50);
+                Assert.False(ChassisHPC.GetBaseChassis(drive40.Connection).Connect(true, true));
             }
         }
 

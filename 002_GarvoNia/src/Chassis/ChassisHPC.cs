@@ -255,8 +255,9 @@ namespace GarvoNia.Chassis
                     {
                         HidDeviceScanner hidDeviceScanner = new HidDeviceScanner();
                         // Every HID device is asked for its id, and the one reporting the GUID
-                        // from Device.xml becomes HpcHidChassis. Connected is set true even when
-                        // none matches, leaving HpcHidChassis null.
+                        // from Device.xml becomes HpcHidChassis. Connected is set true only when
+                        // one matches.
+                        HpcHidChassis = null;
                         foreach (var connection in hidDeviceScanner.Scan())
                         {
                             HpcHidChassis chassis = new HpcHidChassis(connection);
@@ -267,7 +268,7 @@ namespace GarvoNia.Chassis
                             }
                         }
                         DeviceId = guid;
-                        Connected = true;
+                        Connected = HpcHidChassis != null;
                     }
                 }
                 else
