@@ -54,8 +54,9 @@ namespace GarvoNia.Chassis
             ushort offset = GetPrecisionEEOffset(unit);
 
             WriteModuleEE(0, offset, precision);
+            result = true;
 
-            // Always returns false, even when the value was stored.
+            // Returns true once the value was stored.
             return result;
         }
 
