@@ -204,11 +204,11 @@ namespace GarvoNia.Chassis
             }
             catch (NullReferenceException)
             {
-
+                result = false;
             }
             catch (Exception)
             {
-
+                result = false;
             }
             return result;
         }
@@ -358,33 +358,37 @@ namespace GarvoNia.Chassis
 
                 if (comm.BeginTransaction())
                 {
-                    // Start by testing for correct response type (XP2i responds with "N,0" to a "\r\n" request)
-                    comm.Flush();
-
-                    comm.Write(kTerminator);       // echo by sending response termination sequence //
-                    string strResponse = comm.Read();//if matched //
-                    if (strResponse.Trim().Equals("N,0"))
+                    try
                     {
-                        // Make sure it reports a valid four-digit Rev ID
-                        comm.Write(kVerQuery);      // "?Ver\r\n"
-                        strResponse = comm.Read();
-                        if (Regex.Match(strResponse, @"R\d\d\d\d").Success)
-                        {
-                            // Must be either a XP2i or DD2i
-                            comm.Write(kModQuery);  //"?MOD\r\n"
-                            strResponse = comm.Read();
+                        // Start by testing for correct response type (XP2i responds with "N,0" to a "\r\n" request)
+                        comm.Flush();
 
-                            // If it does match "-DD" then it is a DD2i, otherwise is a XP2i
-                            if (Regex.Match(strResponse, @".*-DD").Success)
+                        comm.Write(kTerminator);       // echo by sending response termination sequence //
+                        string strResponse = comm.Read();//if matched //
+                        if (strResponse.Trim().Equals("N,0"))
+                        {
+                            // Make sure it reports a valid four-digit Rev ID
+                            comm.Write(kVerQuery);      // "?Ver\r\n"
+                            strResponse = comm.Read();
+                            if (Regex.Match(strResponse, @"R\d\d\d\d").Success)
                             {
-                                bIsDD2i = true; // connection established
+                                // Must be either a XP2i or DD2i
+                                comm.Write(kModQuery);  //"?MOD\r\n"
+                                strResponse = comm.Read();
+
+                                // If it does match "-DD" then it is a DD2i, otherwise is a XP2i
+                                if (Regex.Match(strResponse, @".*-DD").Success)
+                                {
+                                    bIsDD2i = true; // connection established
+                                }
                             }
                         }
                     }
-
-                    // This is skipped when an exception is thrown inside the transaction, unlike
-                    // ChassisXP2i.Identify, which ends it in a finally block.
-                    comm.EndTransaction();
+                    finally
+                    {
+                        // Ended in a finally block, as in ChassisXP2i.Identify.
+                        comm.EndTransaction();
+                    }
                 }
             }
             catch (IOException ex)
