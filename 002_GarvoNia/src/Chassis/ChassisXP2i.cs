@@ -217,8 +217,7 @@ namespace GarvoNia.Chassis
             string strCommand = string.Format("!W/E:{0}@{1}\r", strValToWrite, strEELocation);
 
             int tries = 3;
-            // Timeouts use up a try silently, so three timeouts in a row end the loop with no
-            // exception.
+            // Timeouts use up a try silently; a timeout on the last try is rethrown.
             while (tries-- > 0)
             {
                 try
@@ -236,7 +235,11 @@ namespace GarvoNia.Chassis
                 }
                 catch (System.TimeoutException)
                 {
-                    // timeouts are ignored and the write is retried
+                    // timeouts are retried until no tries remain
+                    if (tries == 0)
+                    {
+                        throw;
+                    }
                 }
                 catch (System.Exception ex)
                 {
