@@ -177,6 +177,10 @@ namespace PeldeLia.Tests.nVision
             Assert.True(chassis.WriteChanges());
             Assert.False(chassis.HasChanges);
             Assert.Equal(4321u, _gauge.AdminPassword);
+            // The screens are enabled before they are ordered.
+            List<string> log;
+            lock (_gauge.SyncRoot) log = _gauge.Log.ToList();
+            Assert.True(log.FindIndex(l => l.Contains("SCREENS!")) < log.FindIndex(l => l.Contains("SCREENORDER!")));
             DisconnectAsHost(chassis);
             _chassis = null;
 

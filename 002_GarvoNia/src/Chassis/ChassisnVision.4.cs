@@ -533,11 +533,10 @@ namespace GarvoNia.Chassis
 
                 if (nPreKeyIndex != -1 && nPostKeyIndex != -1)
                 {
-                    // The swap happens only when the order entry comes after the enabled entry.
-                    // The comment here disagrees with the condition.
-                    if (nPostKeyIndex > nPreKeyIndex)
+                    // The swap happens only when the order entry comes before the enabled entry.
+                    if (nPostKeyIndex < nPreKeyIndex)
                     {
-                        // if nPostKeyIndex > nPreKeyIndex, swap positions, otherwise order in array is correct
+                        // if nPostKeyIndex < nPreKeyIndex, swap positions, otherwise order in array is correct
                         PropBase temp = changedObjList[nPostKeyIndex];
                         changedObjList[nPostKeyIndex] = changedObjList[nPreKeyIndex];
                         changedObjList[nPreKeyIndex] = temp;
