@@ -249,6 +249,7 @@ namespace GarvoNia.Chassis
                     }
                     catch (TimeoutException)
                     {
+                        retries--;
                     }
                 }
                 catch (InvalidOperationException e)
@@ -382,9 +383,9 @@ namespace GarvoNia.Chassis
 
                         switch (responseByte0)
                         {
-                            // A reply of either 0x90 or 0xA0 ends the wait, and ok stays true.
+                            // A reply of 0x90 ends the wait, and ok stays true. Any other, the
+                            // NAK 0xA0 included, fails the erase.
                             case 0x90:
-                            case 0xA0:
                                 responded = true;
                                 break;
                             default:
@@ -396,6 +397,9 @@ namespace GarvoNia.Chassis
                         Trace.TraceError(string.Format("EraseSegment timeout {0}", trys));
                     }
                 }
+
+                if (!responded)
+                    throw new InvalidOperationException();
             }
             catch (Exception)
             {
