@@ -311,6 +311,8 @@ namespace GarvoNia.Chassis
                     {
                         if (WriteString(cmd))
                             break;
+                        else if (retryCount == 9)
+                            throw new InvalidOperationException();
                         else
                         {
                             Thread.Sleep(500);
@@ -421,14 +423,13 @@ namespace GarvoNia.Chassis
                             this.Connect(false, false);
                         }
                     }
+                    if (!success)
+                        throw new InvalidOperationException();
 
                     nib += (UInt32)nbytes;
                     totalbytes += (UInt32)nbytes;
                 }
 
-            }
-            catch
-            {
             }
             finally
             {
@@ -564,9 +565,8 @@ namespace GarvoNia.Chassis
                         finally
                         {
                             this.SensorToChassis(deviceid);
+                            this._comm.EndTransaction();
                         }
-
-                        this._comm.EndTransaction();
                     }
                 }
             }
@@ -630,9 +630,8 @@ namespace GarvoNia.Chassis
                         finally
                         {
                             this.SensorToChassis(deviceid);
+                            this._comm.EndTransaction();
                         }
-
-                        this._comm.EndTransaction();
                     }
                 }
             }
@@ -681,7 +680,7 @@ namespace GarvoNia.Chassis
             string cmd = kStartRecording;
 
             //send runtags for new run
-            if (RunTagsEnabled)
+            if ((FirmwareVersionMajor > 8 || (FirmwareVersionMajor == 8 && FirmwareVersionMinor >= 1)) && RunTagsEnabled)
             {
                 // Blank or null tags become a single space, so the HEX payload is never empty.
                 if (string.IsNullOrEmpty(runtags) || string.IsNullOrWhiteSpace(runtags))
