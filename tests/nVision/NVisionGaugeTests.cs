@@ -318,6 +318,19 @@ namespace PeldeLia.Tests.nVision
             System.IO.Directory.Delete(folder, true);
         }
 
+        // Firmware 6.1: no protocol 3 (that needs 6.2), and recording starts without the run tags
+        // that need 8.1.
+        [Fact]
+        public void OlderFirmwareKeepsItsProtocolAndRecords()
+        {
+            _gauge.FirmwareVersion = "R080006.01.00.00";
+            ChassisnVision chassis = Connected();
+
+            Assert.Equal(2, _gauge.Protocol);
+            Assert.Equal(ChassisnVision.RecordRequestResult.ok | ChassisnVision.RecordRequestResult.recording, chassis.StartRecording("ignored"));
+            Assert.True(_gauge.Recording);
+        }
+
         [Fact]
         public void DisconnectedGaugeIsFoundAgain()
         {

@@ -30,12 +30,15 @@ namespace GarvoNia.Chassis
             get { return _monitorChassisThread != null; }
             set
             {
-                // Stopping signals the exit event and waits up to a second; the thread reference
-                // is cleared even if the thread has not ended.
+                // Stopping signals the exit event and waits for the thread to end, unless called
+                // from the monitor thread itself.
                 if (_monitorChassisThread != null && value == false)
                 {
                     _monitorChassisExitEvent.Set();
-                    _monitorChassisThread.Join(1000);
+                    if (_monitorChassisThread != Thread.CurrentThread)
+                    {
+                        _monitorChassisThread.Join();
+                    }
                     _monitorChassisThread = null;
                 }
                 else if (_monitorChassisThread == null)
@@ -782,7 +785,7 @@ namespace GarvoNia.Chassis
                         {
                             WriteString(kSetProtocolVersion4);
                         }
-                        else if (((FirmwareVersionMajor >= 6) || ((FirmwareVersionMajor == 6) && (FirmwareVersionMinor >= 2))))
+                        else if (((FirmwareVersionMajor > 6) || ((FirmwareVersionMajor == 6) && (FirmwareVersionMinor >= 2))))
                         {
                             WriteString(kSetProtocolVersion3);
                             _comm.RLESupported = false;
