@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using GarvoNia.Chassis;
 using GarvoNia.Chassis.Common.RemoteModules;
 using GarvoNia.Common;
@@ -83,6 +84,13 @@ namespace PeldeLia.Tests.Hpc
                 Assert.Equal(new DateTime(2026, 2, 1), apmi.CalDueDate);
                 RemoteModuleATMi atmi = Assert.IsType<RemoteModuleATMi>(hpc50.ConnectedRemoteModules.Single(m => m.Position == 2));
                 Assert.Equal(new object[] { "520077", 0.9998, 4 }, new object[] { atmi.SerialNumber, atmi.Span, atmi.MaxDisplayResolution });
+
+                // A calibration file with no entry for the voltage module: it gets the defaults.
+                string cal = Path.Combine(drive40.Folder("User Calibration"), "UserCalibration.xml");
+                XElement calRoot = XElement.Load(cal);
+                calRoot.Elements("Module").Where(m => (string)m.Element("Type") == "VoltSense").Remove();
+                calRoot.Save(cal);
+                Assert.Equal(0f, Module(Connect(drive40), "VoltSense").UserOffset);
 
                 // A drive whose GUID no HID device reports is not connected.
                 HpcGaugeDrive.Plug(drive50);

@@ -203,9 +203,9 @@ namespace GarvoNia.Chassis.Common.Chassis.Configuration
                 if (userCal == null && moduleType.Equals("VoltSense"))
                 {
                     // Older calibration files may record the voltage module as "Voltage" in any
-                    // case. First throws when no module matches either name.
+                    // case. No match under either name leaves userCal null, so defaults apply.
                     userCal = _userCalibrationRoot.Elements("Module")
-                        .First(type => type.Element("Type").Value.Equals("Voltage", StringComparison.InvariantCultureIgnoreCase));
+                        .FirstOrDefault(type => type.Element("Type")?.Value.Equals("Voltage", StringComparison.InvariantCultureIgnoreCase) ?? false);
                 }
 
                 // Only the HPC40 keeps calibration dates per module in the user calibration file.
