@@ -334,6 +334,8 @@ namespace GarvoNia.Chassis.Common
                     }
                 }
             }
+            // All scan threads have ended, so the exit event is cleared for later scans.
+            _exitThreadEvent.Reset();
         }
 
 
@@ -360,7 +362,7 @@ namespace GarvoNia.Chassis.Common
                     //Determine if there is an HPC and fire appropriate events
                     foreach (var connection in connections)
                     {
-                        using (var chassisHpc = ChassisHPC.GetBaseChassis(connection))
+                        var chassisHpc = ChassisHPC.GetBaseChassis(connection);
                         {
                             chassisHpc.Connect();
 
@@ -369,6 +371,8 @@ namespace GarvoNia.Chassis.Common
                                 chassisHpc.Read();
                                 addedChassis.Add(chassisHpc);
                             }
+                            else
+                                chassisHpc.Dispose();
                         }
                     }
 
@@ -400,9 +404,9 @@ namespace GarvoNia.Chassis.Common
                     }
                 }
 
-                // This holds the port last seen in the added-ports loop. At most one identifier
-                // thread is started per device change.
-                CommBase commAdd = null;
+                // This holds every port seen in the added-ports loop. One identifier thread is
+                // started for each of them.
+                var commAdds = new List<CommBase>();
                 //Scan serial ports
                 lock (_serialPorts)
                 {
@@ -442,10 +446,10 @@ namespace GarvoNia.Chassis.Common
                     foreach (var port in _serialPorts.Except(currentSerialPorts))
                     {
                         FireScanEvent(ScanStatus.ComPortAdded, port);
-                        commAdd = new CommSerial(port);
+                        commAdds.Add(new CommSerial(port));
                     }
                 }
-                if (commAdd != null)
+                foreach (var commAdd in commAdds)
                 {
                     var portIdentifierThread = new Thread(ScanSerialPort)
                     {
@@ -477,7 +481,7 @@ namespace GarvoNia.Chassis.Common
                 var connections = s.Scan();
                 foreach (var connection in connections)
                 {
-                    using (var chassisHpc = ChassisHPC.GetBaseChassis(connection))
+                    var chassisHpc = ChassisHPC.GetBaseChassis(connection);
                     {
                         chassisHpc.Connect();
 
@@ -494,6 +498,8 @@ namespace GarvoNia.Chassis.Common
                             _log.Debug("Firing ChassisAdded event for " + chassisHpc.HpcModel() + " at " + chassisHpc.PortName);
                             FireChassisEvent(ChassisEventArgs.ChassisEvent.ChassisAdded, chassisHpc);
                         }
+                        else
+                            chassisHpc.Dispose();
                     }
                 }
             }
