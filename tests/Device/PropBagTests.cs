@@ -17,8 +17,12 @@ namespace PeldeLia.Tests.Device
             PropBag bag = new PropBag("chassis");
             bag.CreatePropertyOrSetValue(typeof(PropUInt32), "PROPKEY_ADMIN_PASSWORD", false, 1234u);
             Assert.Empty(bag.ChangedPropObjFromLastWritten);
+            // A binding listens through INotifyPropertyChanged.
+            string notified = null;
+            ((System.ComponentModel.INotifyPropertyChanged)bag.GetProperty("PROPKEY_ADMIN_PASSWORD")).PropertyChanged += (s, e) => notified = e.PropertyName;
 
             bag.SetCurrentValue("PROPKEY_ADMIN_PASSWORD", 4321u);
+            Assert.Equal("PROPKEY_ADMIN_PASSWORD", notified);
             Assert.Single(bag.ChangedPropObjFromLastWritten);
             Assert.True(bag.IsChanged);
             Assert.Equal(1234u, bag.GetLastWrittenValue("PROPKEY_ADMIN_PASSWORD"));

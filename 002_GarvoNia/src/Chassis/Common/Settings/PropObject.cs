@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 
 namespace GarvoNia.Chassis.Common.Settings
 {
-    public class PropObject : PropBase
+    public class PropObject : PropBase, System.ComponentModel.INotifyPropertyChanged
     {
         #region Definitions
         /// <summary>
