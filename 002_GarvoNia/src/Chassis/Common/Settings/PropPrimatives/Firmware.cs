@@ -36,8 +36,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
                         // Three arbitrary characters come first, then the digits before the first
                         // dot become major and the digits after it become minor.
                         Match match = Regex.Match(value, @"...(\d*)\.(\d*)");
-                        // If the string does not match, it is not stored but the change
-                        // notification is still raised.
+                        // If the string does not match, it is not stored and the set fails.
                         if (match.Success && match.Groups.Count >= 3)
                         {
                             // An empty digit group makes Convert.ToInt32 throw, which sends
@@ -45,6 +44,10 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
                             FirmwareVersionMajor = Convert.ToInt32(match.Groups[1].Value);
                             FirmwareVersionMinor = Convert.ToInt32(match.Groups[2].Value);
                             _firmwareVersion = value;
+                        }
+                        else
+                        {
+                            throw new FormatException();
                         }
 
                         OnPropertyChanged("FirmwareVersion");
