@@ -78,12 +78,12 @@ namespace GarvoNia.Chassis.Common.Settings
             }
         }
         // Compare changed value
-        public override bool IsChanged { get { return (InitialValue == CurrentValue) ? false : true; } }
+        public override bool IsChanged { get { if (!IsInitialized) { return false; } return (InitialValue == CurrentValue) ? false : true; } }
         /// <summary>
         /// The base comparison uses reference equality on boxed objects; subclasses override it
         /// with value comparison.
         /// </summary>
-        public virtual bool IsChangedFromLastWritten { get { return (LastWrittenValue == CurrentValue) ? false : true; } }
+        public virtual bool IsChangedFromLastWritten { get { if (!IsInitialized) { return false; } return (LastWrittenValue == CurrentValue) ? false : true; } }
         [XmlIgnore]
         public bool IsReadOnly
         {

@@ -23,6 +23,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 // Unboxing requires the stored value to be exactly a float, which the validator
                 // guarantees for assigned values.
                 float value = (float)InitialValue;
@@ -34,6 +35,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 float value = (float)LastWrittenValue;
                 return value != (float)CurrentValue;
             }

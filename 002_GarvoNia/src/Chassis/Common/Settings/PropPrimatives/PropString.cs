@@ -28,6 +28,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 string value = (string)InitialValue;
                 return value != (string)CurrentValue;
             }
@@ -37,6 +38,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 string value = (string)LastWrittenValue;
                 return value != (string)CurrentValue;
             }

@@ -27,6 +27,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 string[] value1 = (string[])InitialValue;
                 string[] value2 = (string[])CurrentValue;
                 return AreChanged(value1, value2);
@@ -37,6 +38,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 string[] value1 = (string[])LastWrittenValue;
                 string[] value2 = (string[])CurrentValue;
                 return AreChanged(value1, value2);

@@ -26,6 +26,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 return ((System.TimeSpan)InitialValue) != ((System.TimeSpan)CurrentValue);
             }
         }
@@ -34,6 +35,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 return ((System.TimeSpan)LastWrittenValue) != ((System.TimeSpan)CurrentValue);
             }
         }

@@ -26,6 +26,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 return !(InitialValue.Equals(CurrentValue));
             }
         }
@@ -34,6 +35,7 @@ namespace GarvoNia.Chassis.Common.Settings.PropPrimatives
         {
             get
             {
+                if (!IsInitialized) { return false; }
                 return !(LastWrittenValue.Equals(CurrentValue));
             }
         }
