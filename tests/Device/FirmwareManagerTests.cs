@@ -76,6 +76,7 @@ namespace PeldeLia.Tests.Device
             using (FirmwareManager manager = new FirmwareManager())
             {
                 Assert.Null(manager.GetInfo(WriteHex("plain.hex", "no version here")));
+                Assert.Null(manager.GetInfo(WriteHex("letters.hex", "Firmware= R08ABC.DE")));
             }
         }
 

@@ -194,13 +194,17 @@ namespace GarvoNia.Chassis.Common.Util
 			}
             else if (BINFileReader.IsBINFile(strFirmware))
             {
-                // Every filter type is tried, and the last one wins, even when it returns null.
+                // Filter types are tried in order, and the first non-null result wins.
                 foreach (Type pt in _scanFilter)
                 {
                     ChassisBase cb = Activator.CreateInstance(pt, new object[] { null }) as ChassisBase;
                     if (null != cb)
                     {
                         info = cb.GetFirmwareInfo(strFirmware);
+                        if (null != info)
+                        {
+                            break;
+                        }
                     }
 
                 }
@@ -576,8 +580,10 @@ namespace GarvoNia.Chassis.Common.Util
 			    Trace.TraceInformation(m.Groups[4].Value);
 				// Any two-digit number is cast to ProductIDs, even one that has no named member.
 				productID = (ProductIDs)Convert.ToInt32(m.Groups[1].Value);
-				major = Convert.ToInt32(m.Groups[2].Value);
-				minor = Convert.ToInt32(m.Groups[3].Value);
+				if (!int.TryParse(m.Groups[2].Value, out major) || !int.TryParse(m.Groups[3].Value, out minor))
+				{
+					return (false);
+				}
 
 			    if (m.Groups[4].Value == "D")
 			    {
@@ -653,21 +659,23 @@ namespace GarvoNia.Chassis.Common.Util
 		    lock (_htFirmware)
 			{
 				bool found = false;
-				// The match is against the new path, so entries stored under the old name are not
-				// found by this loop.
+				// The match is against the old path, so an entry stored under the old name moves
+				// to the new name.
 				foreach (FirmwareFileInfo fwInfo in _htFirmware.Values)
 				{
-					if (fwInfo.FileName == e.FullPath)
+					if (fwInfo.FileName == e.OldFullPath)
 					{
 						removed = true;
 						_htFirmware.Remove(e.OldFullPath);
 						fwInfo.FileName = e.FullPath;
-						_htFirmware.Add(e.FullPath, fwInfo);
+						_htFirmware[e.FullPath] = fwInfo;
 						added = true;
+						found = true;
+						break;
 					}
 				}
 
-				// found is never set, so every rename also triggers a rescan of the new path.
+				// A rename of a file that was not indexed triggers a scan of the new path.
 				if (false == found)
 				{
 					strNewFile = e.FullPath;
