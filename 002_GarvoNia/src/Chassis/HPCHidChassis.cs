@@ -39,7 +39,7 @@ namespace GarvoNia.Chassis
             private set { }
         }
 
-        public string Id => ((string)Read(new HpcChassisCommand {Command = HpcHidCommandStructure.GetDeviceId})
+        public string Id => Convert.ToString(Read(new HpcChassisCommand {Command = HpcHidCommandStructure.GetDeviceId})
             .Response);
 
         public void Connect()
@@ -126,12 +126,14 @@ namespace GarvoNia.Chassis
 			        // reported as Response = false.
 			        tokenSource.Cancel();
                     result = new HpcChassisResponse {Response = false};
+                    task.ContinueWith(t => Marshal.FreeHGlobal(unManagedBuffer));
 			        return result;
 			    }
 
 			    response = ParseResponse(task.Result);
                 
 			} while (!response.Command.Equals(command.Command));
+            Marshal.FreeHGlobal(unManagedBuffer);
 
             var hpcResult = HandleDataResponse(command, response);
 			hpcResult.ErrorCode = response.Error;
