@@ -180,8 +180,8 @@ namespace GarvoNia.Modules
 			{
 				// The first response character must equal the lower-cased first command character;
 				// this compare is case sensitive even though the prefix check below is not.
-				result = char.ToLower(commandText[0]) == responseText[0];
-				if (result && responseText.StartsWith(commandText.Trim(), StringComparison.InvariantCultureIgnoreCase))
+				var firstCharMatches = char.ToLower(commandText[0]) == responseText[0];
+				if (firstCharMatches && responseText.StartsWith(commandText.Trim(), StringComparison.InvariantCultureIgnoreCase))
 				{
 					// Expects the command echo, a two-digit hex code, the data, then exactly two
 					// whitespace characters at the end; e.g. command "r", response "r 0A abc\r\n"
@@ -189,6 +189,7 @@ namespace GarvoNia.Modules
 					var srch = commandText.Trim() + "\\s*([0-9a-fA-F]{2})\\s*(.*)\\s\\s$";
 
 					var m = Regex.Match(responseText, srch, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+					result = m.Success;
 					if (m.Success)
 					{
 						if (m.Groups.Count > 1)

@@ -194,10 +194,10 @@ namespace GarvoNia.Modules.nVisionModules
                 if (responseValid && responseText.StartsWith(commandText.Trim(), StringComparison.InvariantCultureIgnoreCase)) {
                     // The regex expects the echoed command, optional spaces, a two-hex-digit
                     // response code, then the data, and the text must end in two whitespace
-                    // characters; a response without that trailing pair still counts as valid but
-                    // leaves responseCode and responseData unchanged.
+                    // characters; a response without that trailing pair is not valid.
                     string strRegex = commandText.Trim() + "\\s*([0-9a-fA-F]{2})\\s*(.*)\\s\\s$";
                     Match matched = Regex.Match(responseText, strRegex, RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                    responseValid = matched.Success;
                     if (matched.Success && (matched.Groups.Count > 1)) {
                         // Convert.ToSByte with base 16 reads "80" to "FF" as negative values,
                         // which is how callers can test icode >= 0 to tell success codes from
