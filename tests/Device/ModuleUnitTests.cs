@@ -22,6 +22,7 @@ namespace PeldeLia.Tests.Device
         [InlineData("P1", "PSIA,inH2O68F,nonsense", new[] { Unit.Units.PSIA, Unit.Units.INCHES_H2O_68_DEGF })]
         [InlineData("RTD", "DEGREES_C, KELVIN", new[] { Unit.Units.Degrees_C, Unit.Units.TemperatureInKelvin })]
         [InlineData("CurrentSense", "mA", new[] { Unit.Units.mA })]
+        [InlineData("APMi1", "PSIG,BAR", new[] { Unit.Units.PSIG, Unit.Units.BAR })]
         public void EnabledUnits_AreParsedFromTheSettingsList(string moduleType, string enabled, Unit.Units[] expected)
         {
             ModuleHPC module = Module(moduleType);

@@ -280,9 +280,12 @@ namespace GarvoNia.Modules
                 // These module types offer temperature units, the same as RTD.
                 case "ATMi1":
                 case "ATMi2":
+                    _availableUnits = Unit.GetAllUnitsOfTypeForHPC40(Unit.TYPE.TEMP);
+                    break;
+                // These module types offer pressure units, the same as P1, P2 and BARO.
                 case "APMi1":
                 case "APMi2":
-                    _availableUnits = Unit.GetAllUnitsOfTypeForHPC40(Unit.TYPE.TEMP);
+                    _availableUnits = Unit.GetAllUnitsOfTypeForHPC40(Unit.TYPE.PRESSURE);
                     break;
                 case "CurrentSense":
                 case "CurrentSource":
