@@ -46,7 +46,7 @@ namespace GarvoNia.Modules
         public GarvoNia.Common.XMODEMComm.XMLDefs.MSAModuleInfo ModuleInfo = null;
 
         public ModuleMSA(byte slotNumber, ChassisBase chassis)
-            : base(slotNumber, ModuleTypes.Pressure, chassis)
+            : base(slotNumber, ModuleTypes.MSA, chassis)
         {
             _chassis = chassis;
         }
