@@ -21,8 +21,8 @@ namespace GarvoNia.Modules.nVisionModules
             bool retVal = false;
             if (ModulenVision.Identify(slotNumber, chassis, out modType))
             {
-                // True only when the slot reports the MA20 module type.
-                if (ModuleTypes.MA20 == modType) retVal = true;
+                // True only when the slot reports the MA20 plus module type.
+                if (ModuleTypes.MA20Plus == modType) retVal = true;
             }
  
             return retVal;
