@@ -172,6 +172,7 @@ namespace PeldeLia.Tests.nVision
             ModulenVision lower = chassis.GetModule(ModulenVision.ModulePosition.Lower);
             lower.UserSpan = 1.25f;
             lower.MessageStore = "Tank 7";
+            ((ModulePressure)lower).UserUnitAbsolute = true;
             Assert.True(chassis.HasChanges);
 
             Assert.True(chassis.WriteChanges());
@@ -200,6 +201,7 @@ namespace PeldeLia.Tests.nVision
             Assert.True(again.ShowCustomStartupScreen);
             Assert.Equal(1.25f, again.GetModule(ModulenVision.ModulePosition.Lower).UserSpan);
             Assert.Equal("Tank 7", again.GetModule(ModulenVision.ModulePosition.Lower).MessageStore);
+            Assert.True(((ModulePressure)again.GetModule(ModulenVision.ModulePosition.Lower)).UserUnitAbsolute);
         }
 
         [Fact]

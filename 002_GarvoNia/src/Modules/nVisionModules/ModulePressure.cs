@@ -319,7 +319,8 @@ namespace GarvoNia.Modules.nVisionModules
                             }
                             if (lastWrittenUserUnit.Absolute != userUnit.Absolute)
                             {
-                                bSetUserUnit = bSetUserUnit && WriteString(String.Format(kstrWriteEnabledFormat, SlotNumber, (Enabled ? 1 : 0)));
+                                bSetUserUnit = bSetUserUnit && WriteString(String.Format(kstrWriteUserUnitAbsoluteFormatHEX,
+                                        SlotNumber, 1, AsciiHex.AsASCIIHex((byte)(UserUnitAbsolute ? 1 : 0), true)));
                             }
 
                             if (bSetUserUnit)
