@@ -360,9 +360,12 @@ namespace GarvoNia.Modules.nVisionModules
                     // Nothing is decoded unless exactly five replies come back, one per command
                     // sent.
                     if (responses.Length == 5) {
-                        // The maximum-pressure match is overwritten by the minimum match on the
-                        // next line, so MaxPressure is never set by this read.
+                        // The same match variable is reused for each reply in turn, starting with
+                        // the maximum pressure.
                         Match matchMax = sRegexMaxPressure.Match( responses[0]);
+                        if (matchMax.Success && (matchMax.Groups.Count == 2)) {
+                            MaxPressure =  Double.Parse(matchMax.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        }
                         matchMax = sRegexMinPressure.Match(responses[1]);
                         if (matchMax.Success && (matchMax.Groups.Count == 2)) {
                             MinPressure =  Double.Parse(matchMax.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
