@@ -12,6 +12,7 @@ namespace GarvoNia.Modules.nVisionModules.Settings
     public class PMSettings : ModuleSettings
     {
         public PMSettings(ModuleSettings mSettings) : base(mSettings) { }
+        public PMSettings() { }
         [XmlElement(IsNullable = true)]
         public double? ZeroLimit { get;  set; }
 
@@ -40,6 +41,7 @@ namespace GarvoNia.Modules.nVisionModules.Settings
     public class MA20Settings : ModuleSettings
     {
         public MA20Settings(ModuleSettings mSettings) : base(mSettings) { }
+        public MA20Settings() { }
     }
 
 
@@ -49,6 +51,7 @@ namespace GarvoNia.Modules.nVisionModules.Settings
         [XmlElement("EnableAbsoluteMode")]
         public bool EnableAbsoluteMode { get; set; }
         public BAROSettings(ModuleSettings mSettings) : base(mSettings) { }
+        public BAROSettings() { }
     }
 
     /// <summary>
