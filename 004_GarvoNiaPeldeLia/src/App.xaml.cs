@@ -151,10 +151,10 @@ namespace GarvoNia.PeldeLia
                         try
                         {
                             string version = vf.Split(Path.DirectorySeparatorChar).Last();
-                            // Picks the highest version folder by ordinal string comparison. The
-                            // first folder seen is always taken, even when it is the current
-                            // version, so the current version can end up being the source.
-                            if (string.IsNullOrWhiteSpace(previousVersion) || (string.CompareOrdinal(currentVersion, version) != 0 && string.CompareOrdinal(version, previousVersion) > 0))
+                            // Picks the highest version folder by numeric version comparison,
+                            // skipping the current version folder itself.
+                            Version parsedVersion = Version.Parse(version);
+                            if (string.CompareOrdinal(currentVersion, version) != 0 && (string.IsNullOrWhiteSpace(previousVersion) || parsedVersion > Version.Parse(previousVersion)))
                             {
                                 previousVersion = version;
                                 previousVersionPath = vf;
