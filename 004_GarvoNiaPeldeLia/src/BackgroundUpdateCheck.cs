@@ -136,6 +136,8 @@ namespace GarvoNia.PeldeLia
         /// </summary>
         public void CheckForUpdates()
         {
+            if (_cancelUpdateCheck == null)
+                _cancelUpdateCheck = new CancellationTokenSource();
             DoUpdateCheck(null);
         }
 
@@ -256,7 +258,7 @@ namespace GarvoNia.PeldeLia
                                                 // search through that list and see if we have a higher product version
                                                 for (int i = 0; i < listFirmwareFileInfo.Count; i++)
                                                 {
-                                                    if (listFirmwareFileInfo[i].MajorVersion >= major && listFirmwareFileInfo[i].MinorVersion >= minor)
+                                                    if (listFirmwareFileInfo[i].MajorVersion > major || (listFirmwareFileInfo[i].MajorVersion == major && listFirmwareFileInfo[i].MinorVersion >= minor))
                                                     {
                                                         foundNoneOrLower = false;
                                                         break;
@@ -437,6 +439,8 @@ namespace GarvoNia.PeldeLia
                                 {
                                     cancelToken.Token.ThrowIfCancellationRequested();
                                     int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), (long)data.Length));
+                                    if (wrote == 0)
+                                        break;
                                     cancelToken.Token.ThrowIfCancellationRequested();
                                     file.Write(data, 0, wrote);
                                     file.Flush();
@@ -456,7 +460,7 @@ namespace GarvoNia.PeldeLia
 
                                 }
                                 httpWebStream.Close();
-                                bDownloadComplete = (httpWebResponse.ContentLength == file.Length);
+                                bDownloadComplete = (previousTotal + httpWebResponse.ContentLength == file.Length);
                                 file.Close();
                             }
                         }
@@ -645,6 +649,7 @@ namespace GarvoNia.PeldeLia
 
                         // setup our progress variables
                         long totalWrote = 0;
+                        long previousTotal = 0;
 
                         // deal with an existing file
                         FileStream file = null;
@@ -654,7 +659,7 @@ namespace GarvoNia.PeldeLia
                             // open it, setup the resume and progress variables
                             file = File.Open(tempFile, FileMode.Append);
                             httpWebRequest.AddRange((int)file.Length);
-                            totalWrote = file.Length;
+                            previousTotal = totalWrote = file.Length;
                         }
                         else
                         {
@@ -663,10 +668,11 @@ namespace GarvoNia.PeldeLia
                         }
                         bool bDownloadComplete = false;
 
+                        WebResponse httpWebResponse = null;
                         try
                         {
                             // make the request
-                            WebResponse httpWebResponse = httpWebRequest.GetResponse();
+                            httpWebResponse = httpWebRequest.GetResponse();
 
                             // open a stream to the result
                             Stream httpWebStream = httpWebResponse.GetResponseStream();
@@ -676,10 +682,12 @@ namespace GarvoNia.PeldeLia
                             FireProgress(progress);
 
                             byte[] data = new byte[512];
-                            while (totalWrote < httpWebResponse.ContentLength)
+                            while (totalWrote - previousTotal < httpWebResponse.ContentLength)
                             {
                                 cancelToken.Token.ThrowIfCancellationRequested();
-                                int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - totalWrote, (long)data.Length));
+                                int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), (long)data.Length));
+                                if (wrote == 0)
+                                    break;
                                 file.Write(data, 0, wrote);
                                 file.Flush();
                                 totalWrote += wrote;
@@ -698,7 +706,7 @@ namespace GarvoNia.PeldeLia
 
                             }
                             httpWebStream.Close();
-                            bDownloadComplete = (httpWebResponse.ContentLength == file.Length);
+                            bDownloadComplete = (previousTotal + httpWebResponse.ContentLength == file.Length);
                             file.Close();
                         }
                         catch (WebException err)
@@ -718,6 +726,13 @@ namespace GarvoNia.PeldeLia
                                     File.Delete(tempFile);
                                 }
                             }
+                        }
+                        finally
+                        {
+                            if (httpWebResponse != null)
+                                httpWebResponse.Close();
+                            if (file != null)
+                                file.Close();
                         }
                         if (bDownloadComplete)
                         {
