@@ -134,6 +134,12 @@ namespace GarvoNia.PeldeLia
 
         private void _backgroundUpdateCheck_UpdatesCheckComplete(BackgroundUpdateCheck sender)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(DispatcherPriority.Normal,
+                new Action(() => _backgroundUpdateCheck_UpdatesCheckComplete(sender)));
+                return;
+            }
             if (_backgroundUpdateCheck == null)
             {
                 return;
@@ -150,12 +156,6 @@ namespace GarvoNia.PeldeLia
             {
                 CommandManager.InvalidateRequerySuggested();
                 _timer.Stop();
-                if (!Dispatcher.CheckAccess())
-                {
-                    Dispatcher.Invoke(DispatcherPriority.Normal,
-                    new Action(() => _backgroundUpdateCheck_UpdatesCheckComplete(sender)));
-                    return;
-                }
 
                 _pbDownload.Value = _pbDownload.Maximum;
                 _image.Image = SystemIcons.Information.ToBitmap();
@@ -231,7 +231,9 @@ namespace GarvoNia.PeldeLia
                     {
                         int i = _lbUpdatesAvailable.Items.Add(strTemp);
                         _htUpdateList.Add(i, info);
-                        _rtbReleaseNotes.AppendText(info.ReleaseNotesRTF);
+                        if (!string.IsNullOrEmpty(info.ReleaseNotesRTF))
+                            new TextRange(_rtbReleaseNotes.Document.ContentEnd, _rtbReleaseNotes.Document.ContentEnd).Load(
+                                new MemoryStream(Encoding.Default.GetBytes(info.ReleaseNotesRTF)), System.Windows.DataFormats.Rtf);
                     }
                 }
 
