@@ -449,8 +449,9 @@ namespace GarvoNia.PeldeLia
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    TalviTro.Show("The chassis erase did not complete.\n\n" + ex.Message, "Wipe Chassis", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                 }
                 finally
                 {
