@@ -12,6 +12,7 @@ using GarvoNia.Chassis.Common.Settings;
 using GarvoNia.Common;
 using GarvoNia.Chassis.Common.Settings.PropPrimatives;
 using System.Security.Cryptography;
+using System.Security;
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraPrinting;
 using Humanizer;
@@ -213,8 +214,8 @@ namespace GarvoNia.PeldeLia
                             break;
                         case "PROPKEY_MESSAGESTORE":
                             Description = Resources.ar_al_report.DescMessageStore;
-                            arValue = (string)p.InitialValue;
-                            alValue = (string)p.LastWrittenValue;
+                            arValue = SecurityElement.Escape((string)p.InitialValue);
+                            alValue = SecurityElement.Escape((string)p.LastWrittenValue);
                             break;
                         case "PROPKEY_SHOWCUSTOM_STARTUPSCREEN":
                             if (Description is null) Description = Resources.ar_al_report.DescMessageStoreStartup;
@@ -275,9 +276,9 @@ namespace GarvoNia.PeldeLia
                             for (int j = 0; j < numRunTagLines; j++)
                             {
                                 if (j < arValueArray.Length)
-                                    arValue += $"{j + 1}. {arValueArray[j]}<{HTML_BREAK}/>";
+                                    arValue += $"{j + 1}. {SecurityElement.Escape(arValueArray[j])}<{HTML_BREAK}/>";
                                 if (j < alValueArray.Length)
-                                    alValue += $"{j + 1}. {alValueArray[j]}<{HTML_BREAK}/>";
+                                    alValue += $"{j + 1}. {SecurityElement.Escape(alValueArray[j])}<{HTML_BREAK}/>";
                             }
                             break;
                         default:
@@ -321,7 +322,7 @@ namespace GarvoNia.PeldeLia
             string model = (string)propBag.GetCurrentValue("PROPKEY_MODEL");
             string firmware = ((Firmware)propBag.GetCurrentValue("PROPKEY_FIRMWARE_VERSION")).FirmwareVersion;
             FillIdentityTable(identityTable, true, sn, model, firmware);
-            FillDetailsTableHeader(detailsTable, false);
+            FillDetailsTableHeader(detailsTable, true);
 
             List<string> moduleProps = new List<string>() { "PROPKEY_CALDATE", "PROPKEY_CALDUEDATE", "PROPKEY_MESSAGESTORE", "PROPKEY_USERSPAN", "PROPKEY_ZEROLIMIT", "PROPKEY_ENABLEDUNITS", "PROPKEY_USER_UNIT", "PROPKEY_MA_USERSPAN", "PROPKEY_MA_OFFSET", "PROPKEY_VDCU_USERSPAN", "PROPKEY_VDC_OFFSET", "PROPKEY_MODULE_ENABLED", "PROPKEY_USEROFFSET", "PROPKEY_RTDCOEFF_A", "PROPKEY_RTDICEPOINT", "PROPKEY_RTDLEADTYPE" };
             for (int i = 0; i < moduleProps.Count; i++)
@@ -345,8 +346,8 @@ namespace GarvoNia.PeldeLia
                             goto case "PROPKEY_CALDATE";
                         case "PROPKEY_MESSAGESTORE":
                             Description = Resources.ar_al_report.DescMessageStore;
-                            arValue = (string)p.InitialValue;
-                            alValue = (string)p.LastWrittenValue;
+                            arValue = SecurityElement.Escape((string)p.InitialValue);
+                            alValue = SecurityElement.Escape((string)p.LastWrittenValue);
                             break;
                         case "PROPKEY_USERSPAN":
                             Description = Resources.ar_al_report.DescUserspan;
@@ -360,11 +361,11 @@ namespace GarvoNia.PeldeLia
                             // long name; every unit ends with a line break.
                             foreach (Unit unit in (List<Unit>)p.InitialValue)
                             {
-                                arValue += $"{((unit.Value == Unit.Units.UserUnit) ? Resources.ar_al_report.UserUnit : unit.LongName)}<{HTML_BREAK}/>";
+                                arValue += $"{((unit.Value == Unit.Units.UserUnit) ? Resources.ar_al_report.UserUnit : SecurityElement.Escape(unit.LongName))}<{HTML_BREAK}/>";
                             }
                             foreach (Unit unit in (List<Unit>)p.LastWrittenValue)
                             {
-                                alValue += $"{((unit.Value == Unit.Units.UserUnit) ? Resources.ar_al_report.UserUnit : unit.LongName)}<{HTML_BREAK}/>";
+                                alValue += $"{((unit.Value == Unit.Units.UserUnit) ? Resources.ar_al_report.UserUnit : SecurityElement.Escape(unit.LongName))}<{HTML_BREAK}/>";
                             }
                             break;
                         case "PROPKEY_USER_UNIT":
@@ -373,9 +374,9 @@ namespace GarvoNia.PeldeLia
                             // The resolution is shown as a step size with as many decimals as the
                             // resolution. For example, 3 gives 10^-3 formatted with F3, which is
                             // "0.001".
-                            arValue = String.Format(Resources.ar_al_report.UserUnitFormat, arUserUnit.Name, arUserUnit.Slope, arUserUnit.Offset, Math.Pow(10, arUserUnit.Resolution * -1).ToString(string.Format("F{0}", arUserUnit.Resolution)), ((Unit)arUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
+                            arValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(arUserUnit.Name), arUserUnit.Slope, arUserUnit.Offset, Math.Pow(10, arUserUnit.Resolution * -1).ToString(string.Format("F{0}", arUserUnit.Resolution)), ((Unit)arUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
                             UserUnit alUserUnit = (UserUnit)p.LastWrittenValue;
-                            alValue = String.Format(Resources.ar_al_report.UserUnitFormat, alUserUnit.Name, alUserUnit.Slope, alUserUnit.Offset, Math.Pow(10, alUserUnit.Resolution * -1).ToString(string.Format("F{0}", alUserUnit.Resolution)), ((Unit)alUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
+                            alValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(alUserUnit.Name), alUserUnit.Slope, alUserUnit.Offset, Math.Pow(10, alUserUnit.Resolution * -1).ToString(string.Format("F{0}", alUserUnit.Resolution)), ((Unit)alUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
                             break;
                         case "PROPKEY_ZEROLIMIT":
                             Description = Resources.ar_al_report.DescZeroLimit;
@@ -453,7 +454,7 @@ namespace GarvoNia.PeldeLia
             // have it.
             identityTable.Descendants(HTML_COL_HEADER).SelectMany(x => x.Attributes(HTML_CLASS), (x, y) => new { x, y })
                              .Where(a => a.y.Value == COL_HEADER_DESCRIPTION)
-                             .Select(a => a.x).First().Add(String.Format(Resources.ar_al_report.SpecificationFormat, isModule ? Resources.ar_al_report.Chassis : Resources.ar_al_report.Module));
+                             .Select(a => a.x).First().Add(String.Format(Resources.ar_al_report.SpecificationFormat, isModule ? Resources.ar_al_report.Module : Resources.ar_al_report.Chassis));
             identityTable.Descendants(HTML_COL_HEADER).SelectMany(x => x.Attributes(HTML_CLASS), (x, y) => new { x, y })
                              .Where(a => a.y.Value == COL_HEADER_VALUE)
                              .Select(a => a.x).First().Add(Resources.ar_al_report.IdentityValue);
@@ -470,7 +471,7 @@ namespace GarvoNia.PeldeLia
         {
             detailsTable.Descendants(HTML_COL_HEADER).SelectMany(x => x.Attributes(HTML_CLASS), (x, y) => new { x, y })
                             .Where(a => a.y.Value == COL_HEADER_DESCRIPTION)
-                            .Select(a => a.x).First().Add(String.Format(Resources.ar_al_report.ConditionFormat, isModule ? Resources.ar_al_report.Chassis : Resources.ar_al_report.Module));
+                            .Select(a => a.x).First().Add(String.Format(Resources.ar_al_report.ConditionFormat, isModule ? Resources.ar_al_report.Module : Resources.ar_al_report.Chassis));
             detailsTable.Descendants(HTML_COL_HEADER).SelectMany(x => x.Attributes(HTML_CLASS), (x, y) => new { x, y })
                             .Where(a => a.y.Value == COL_HEADER_AR)
                             .Select(a => a.x).First().Add(String.Format(Resources.ar_al_report.ConditionFormat, Resources.ar_al_report.AsReceivedHeader));
@@ -496,9 +497,8 @@ namespace GarvoNia.PeldeLia
         private static void AddRow(XElement xdoc, string description, string arValue, string alValue, bool isEvenRow)
         {
             // Both value cells are parsed as XML so that the embedded <br/> fragments from the
-            // list settings become real line breaks. A value containing a bare '&' or '<' cannot
-            // be parsed and throws here. The description cell is added as plain text and is
-            // escaped instead.
+            // list settings become real line breaks, so user text in a value must come escaped.
+            // The description cell is added as plain text and is escaped instead.
             xdoc.Add(new XElement(HTML_ROW, new XAttribute(HTML_CLASS, ((isEvenRow) ? ROW_EVEN : ROW_ODD)),
                                             new XElement(HTML_COL, description),
                                             XElement.Parse(String.Format("<{0}>{1}</{0}>", HTML_COL, arValue)),
