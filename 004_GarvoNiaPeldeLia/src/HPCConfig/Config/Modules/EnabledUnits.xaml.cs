@@ -58,7 +58,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
                 foreach (var orderedPressureUnit in _orderedPressureUnits)
                 {
                     // FirstOrDefault gives null when the module lacks an ordered unit. The USER
-                    // check a few lines down then dereferences it without a null guard.
+                    // check a few lines down uses a null-conditional to skip such units.
                     var availableUnit = _module.AvailableUnits.FirstOrDefault(f => f.Value == orderedPressureUnit);
 
                     var unit = new CheckBoxUnit
@@ -72,7 +72,7 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
 
                     AvailableUnits.Add(unit);
 
-                    if (availableUnit.Value == Units.USER)
+                    if (availableUnit?.Value == Units.USER)
                     {
                         _tbUserFactor.Text = module.UserUnitSlope.ToString();
                         _tbUserUnitOffset.Text = module.UserUnitOffset.ToString();
@@ -151,8 +151,8 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
                 // USER unit fills the factor, offset and resolution fields.
                 if (availableUnit?.Value == Units.USER)
                 {
-                    _tbUserFactor.Text = _apmiModule.UserUnitSlope.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    _tbUserUnitOffset.Text = _apmiModule.UserUnitOffset.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    _tbUserFactor.Text = _apmiModule.UserUnitSlope.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                    _tbUserUnitOffset.Text = _apmiModule.UserUnitOffset.ToString(System.Globalization.CultureInfo.CurrentCulture);
                     _cbResolution.SelectedIndex = _apmiModule.UserUnitResolution;
                 }
 
@@ -242,8 +242,8 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
                 {
                     try
                     {
-                        // Convert.ToSingle parses with the current culture, while the error path
-                        // writes the stored value back with the invariant culture.
+                        // Convert.ToSingle parses with the current culture, and the error path
+                        // writes the stored value back with the current culture too.
                         var userUnitSlope = Convert.ToSingle(_tbUserFactor.Text);
                         // Out-of-range values reuse the FormatException path, so unparsable text
                         // and out-of-range numbers both restore the stored value and show the same
@@ -270,8 +270,8 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
                     {
                         // Writing the stored value back raises TextChanged, which starts one more
                         // delayed validation of that restored text.
-                        _tbUserFactor.Text = _module?.UserUnitSlope.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                                             ?? _apmiModule.UserUnitSlope.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        _tbUserFactor.Text = _module?.UserUnitSlope.ToString(System.Globalization.CultureInfo.CurrentCulture)
+                                             ?? _apmiModule.UserUnitSlope.ToString(System.Globalization.CultureInfo.CurrentCulture);
                         TalviTro.Show("Please enter a user factor between -99999 and 99999.");
                         _tbUserFactor.SelectAll();
                         _tbUserFactor.Focus();
@@ -333,8 +333,8 @@ namespace GarvoNia.PeldeLia.HPCConfig.Config.Modules
                     }
                     catch (FormatException)
                     {
-                        _tbUserUnitOffset.Text = _module?.UserUnitOffset.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                                             ?? _apmiModule.UserUnitOffset.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        _tbUserUnitOffset.Text = _module?.UserUnitOffset.ToString(System.Globalization.CultureInfo.CurrentCulture)
+                                             ?? _apmiModule.UserUnitOffset.ToString(System.Globalization.CultureInfo.CurrentCulture);
                         TalviTro.Show("Please enter a user offset between -99999 and 99999.");
                         _tbUserUnitOffset.SelectAll();
                         _tbUserUnitOffset.Focus();
