@@ -163,7 +163,7 @@ namespace GarvoNia.PeldeLia
             Microsoft.Win32.OpenFileDialog ofd = new Microsoft.Win32.OpenFileDialog();
             // The folder of the current template is used as the start folder only if it still
             // exists; otherwise the user's documents folder is used.
-            ofd.InitialDirectory = Path.GetDirectoryName(ExcelTemplate);
+            ofd.InitialDirectory = string.IsNullOrEmpty(ExcelTemplate) ? string.Empty : Path.GetDirectoryName(ExcelTemplate);
             if (!System.IO.Directory.Exists(ofd.InitialDirectory))
             {
                 ofd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
