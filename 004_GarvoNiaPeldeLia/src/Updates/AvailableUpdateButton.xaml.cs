@@ -173,10 +173,13 @@ namespace GarvoNia.PeldeLia.Updates
             var download = new PackageDownloader(Update, new FileInfo(downloadedZipFile));
             download.DownloadAsync().ContinueWith(t =>
             {
-                if (t.IsCompleted)
+                if (t.IsFaulted || t.IsCanceled)
                 {
-                    InstallPeldeLia();
+                    _log.Error(t.Exception, "Download of {0} did not complete", Update.ProductName);
+                    return;
                 }
+
+                InstallPeldeLia();
             });
         }
 
@@ -206,7 +209,12 @@ namespace GarvoNia.PeldeLia.Updates
                 var download = new PackageDownloader(Update, new FileInfo(downloadedBin));
                 download.DownloadAsync().ContinueWith(t =>
                 {
-                    if (t.IsCompleted)
+                    if (t.IsFaulted || t.IsCanceled)
+                    {
+                        _log.Error(t.Exception, "Download of {0} did not complete", Update.ProductName);
+                        return;
+                    }
+
                     {
                         FirmwareUpdate();
                         Thread.Sleep(1000);
@@ -216,7 +224,7 @@ namespace GarvoNia.PeldeLia.Updates
             }
         }
 
-        private void UpdateRemoteModule()
+        private async void UpdateRemoteModule()
         {
             if (RemoteMod != null)
             {
@@ -238,7 +246,16 @@ namespace GarvoNia.PeldeLia.Updates
                     var downloadedBin = App.FirmwarePath + binFileName;
 
                     var download = new PackageDownloader(Update, new FileInfo(downloadedBin));
-                    download.DownloadAsync().Wait();
+                    try
+                    {
+                        await download.DownloadAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        _log.Error(ex, "Download of {0} did not complete", Update.ProductName);
+                        PublishUpdateFinishedEvent(RemoteMod, false);
+                        return;
+                    }
                 }
 
                 if (PackageDownloader.DownloadedUpdates.TryGetValue(Update, out var updateFile) && 
