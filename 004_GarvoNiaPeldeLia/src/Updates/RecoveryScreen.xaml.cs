@@ -151,7 +151,15 @@ namespace GarvoNia.PeldeLia.Updates
 			// If no update is newer, an empty Update reaches LoadFirmware, and a null ReleaseName
 			// makes it fail there.
 			manager.GetNewestUpdateAsync()//lets just assume that we have one here
-				.ContinueWith( t => LoadFirmware( t.Result ) )
+				.ContinueWith( t =>
+				{
+					if( t.IsFaulted || t.IsCanceled )
+					{
+						_log.Error( $"Unable to find newest update for gauge recovery. Ex message : {t.Exception?.Message}" );
+						return false;
+					}
+					return LoadFirmware( t.Result );
+				} )
 				.ContinueWith( t =>
 				{
 					// Any exception in LoadFirmware is caught, so this result reflects success
