@@ -170,9 +170,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis
 
         private void ChangePassword_Load(object sender, EventArgs e)
         {
-            // If either the admin password or the current password is 0, there is nothing old to
-            // verify, so the old-password fields are disabled.
-            if (_AdminPassword == 0 || Password == 0)
+            // If the admin password is 0, there is nothing old to verify, so the old-password
+            // fields are disabled.
+            if (_AdminPassword == 0)
             { 
                 _lblOldPassword.Enabled = false;
                 _tbOldPassword.Enabled = false;
