@@ -108,7 +108,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Chassis.ConfigScreens
                 _ckChecked_ArrowKeyDown(sender, e);
                 e.Handled = true;
             } else if( e.KeyCode == Keys.Space ) {
-                if( _ckCheck.Enabled ) {
+                if( _ckCheck.Enabled && sender != _ckCheck ) {
                     _ckCheck.Checked = !_ckCheck.Checked;
                     e.Handled = true;
                 }
