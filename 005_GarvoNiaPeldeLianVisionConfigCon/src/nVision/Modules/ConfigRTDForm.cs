@@ -49,7 +49,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
      */
     public override bool Init(ModulenVision module, FirmwareManager firmwareManager)
     {
-      // retVal starts as the base result and becomes true only if every step below succeeds. On an
+      // retVal is the base result, so a failed base initialisation is reported to the caller. On an
       // exception the error is logged and the base result is returned.
       bool retVal = base.Init(module, firmwareManager);
       try
@@ -144,9 +144,6 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
         
         // Update firmware availability label
         AvailableFirmwareChanged();
-
-        // everything checks out OK
-        retVal = true;
 
       }
       catch (Exception ex)
