@@ -80,6 +80,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 		{
 			set
 			{
+				this._dtMinCalDate = value;
 				this._dtCalDue.MinDate = value;
 				this._dtCalOn.MinDate = value;
 			}

@@ -85,10 +85,9 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 
 		public DateTime MinCalDate
 		{
-			// Only the pickers' lower bounds change here. The getter and the validation messages
-			// still use _dtMinCalDate.
 			set
 			{
+				this._dtMinCalDate = value;
 				this._dtCalDue.MinDate = value;
 				this._dtCalOn.MinDate = value;
 			}
