@@ -387,7 +387,10 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 						this._userOffset = Unit.Convert( offsetInDisplayUnit, this._offsetDisplayUnit.Value, Unit.Units.PSIG );
 				}
 			}
-			catch {}
+			catch
+			{
+				this._cbOffsetUnits.SelectedItem = this._offsetDisplayUnit;
+			}
 		}
 
 		public Unit OffsetDisplayUnit
