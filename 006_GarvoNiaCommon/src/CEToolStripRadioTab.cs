@@ -186,7 +186,7 @@ namespace GarvoNia.Common
 
             // Places the image left-aligned after margin and padding and centred vertically; a
             // 24-pixel item with a 16-pixel image starts at y = 4.
-            PointF ptOrigin = new PointF(rect.Left + this.Margin.Left + this.Padding.Left, rect.Top + rect.Height / 2 - this.Image.Height / 2);
+            PointF ptOrigin = new PointF(rect.Left + this.Margin.Left + this.Padding.Left, rect.Top + rect.Height / 2 - (this.Image != null ? this.Image.Height : 0) / 2);
 
             // A checked tab moves its content 1 pixel left and 2 pixels down.
             if (Checked)
@@ -213,15 +213,16 @@ namespace GarvoNia.Common
 
             // 4-pixel inset from the tab edge before the image.
             ptOrigin.X += 4;
-            e.Graphics.DrawImage(this.Image, (int)ptOrigin.X, (int)ptOrigin.Y, this.Image.Width, this.Image.Height);
+            if (this.Image != null)
+                e.Graphics.DrawImage(this.Image, (int)ptOrigin.X, (int)ptOrigin.Y, this.Image.Width, this.Image.Height);
 
             // The text starts after the image plus Padding.Left once more.
-            ptOrigin.X = ptOrigin.X + this.Image.Width + this.Padding.Left;
+            ptOrigin.X = ptOrigin.X + (this.Image != null ? this.Image.Width : 0) + this.Padding.Left;
 
             SizeF szText = e.Graphics.MeasureString(this.Text, this.Font);
 
             // Centres the text on the image's vertical midpoint.
-            ptOrigin.Y += (this.Image.Height / 2) - szText.Height / 2;
+            ptOrigin.Y += ((this.Image != null ? this.Image.Height : 0) / 2) - szText.Height / 2;
             e.Graphics.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), ptOrigin);
 
 
