@@ -155,9 +155,9 @@ namespace GarvoNia.Common.Communication
                 catch { }
                 finally
                 {
-                    // The worker is stopped only when no byte handlers are left. Setting it to
-                    // null lets a later subscriber start a new one.
-                    if ((null == _bytesReceived) && (_notifyWorker != null))
+                    // The worker is stopped only when no handlers of either kind are left. Setting
+                    // it to null lets a later subscriber start a new one.
+                    if ((null == _bytesReceived) && (null == _messageReceived) && (_notifyWorker != null))
                     {
                         try
                         {
@@ -205,9 +205,9 @@ namespace GarvoNia.Common.Communication
                 catch{}
                 finally
                 {
-                    // The worker is stopped only when no message handlers are left. Setting it to
-                    // null lets a later subscriber start a new one.
-                    if((null == _messageReceived) && (_notifyWorker != null))
+                    // The worker is stopped only when no handlers of either kind are left. Setting
+                    // it to null lets a later subscriber start a new one.
+                    if((null == _messageReceived) && (null == _bytesReceived) && (_notifyWorker != null))
                     {
                         try
                         {
