@@ -814,6 +814,10 @@ namespace GarvoNia.Common.Communication
                             _port = null;
                             Open();
                         }
+                        else
+                        {
+                            _port.BaudRate = value;
+                        }
                     }
                     catch (ArgumentOutOfRangeException)
                     {
