@@ -199,13 +199,21 @@ namespace GarvoNia.Common.Communication
                     {
                         Client client = new Client();
                         client.client = socket;
-                        // Receive starts before the client is added to _clients. Early data can
-                        // therefore raise events for a client not yet in the list.
-                        client.client.Client.BeginReceive(client.receiveBuf, 0, client.receiveBuf.Length, SocketFlags.None, ReceiveCallback, client);
                         lock (_clients)
                         {
                             RaiseConnectedEvent(client);
                             _clients.Add(client);
+                        }
+                        // Receive starts after the client is added to _clients, so events are only
+                        // raised for a client already in the list. A client whose receive cannot
+                        // start is removed again.
+                        try
+                        {
+                            client.client.Client.BeginReceive(client.receiveBuf, 0, client.receiveBuf.Length, SocketFlags.None, ReceiveCallback, client);
+                        }
+                        catch
+                        {
+                            RemoveClient(client);
                         }
                     }
                 }
@@ -390,6 +398,7 @@ namespace GarvoNia.Common.Communication
                     {
                         this.RaiseDisconnectedEvent(client);
                         _clients.Remove(client);
+                        client.client.Close();
                         Console.WriteLine("Removing client");
                     }
                 }
