@@ -26,6 +26,11 @@ namespace GarvoNia.Common.Communication
         private bool _streaming = false;
 
         /// <summary>
+        /// 1 while a streaming read loop is running, so only one loop uses the receive buffer.
+        /// </summary>
+        private int _readLoopActive = 0;
+
+        /// <summary>
         /// Receive buffer for streaming mode. EndRead swaps in a new 1024-byte array after each
         /// delivery.
         /// </summary>
@@ -50,9 +55,17 @@ namespace GarvoNia.Common.Communication
             set
             {
                 _streaming = value;
-                if (_streaming)
+                if (_streaming && Interlocked.CompareExchange(ref _readLoopActive, 1, 0) == 0)
                 {
-                    _stream.BeginRead(_toProccessBuffer, 0, _toProccessBuffer.Length, EndRead, _stream);
+                    try
+                    {
+                        _stream.BeginRead(_toProccessBuffer, 0, _toProccessBuffer.Length, EndRead, _stream);
+                    }
+                    catch
+                    {
+                        Interlocked.Exchange(ref _readLoopActive, 0);
+                        throw;
+                    }
                 }
             }
         }
@@ -68,6 +81,11 @@ namespace GarvoNia.Common.Communication
             {
                 var ns = (NetworkStream)iar.AsyncState;
                 var bytesReceived = ns.EndRead(iar);
+                if (bytesReceived == 0)
+                {
+                    Interlocked.Exchange(ref _readLoopActive, 0);
+                    return;
+                }
                 if (bytesReceived > 0)
                 {
                     // Subscribers get their own array holding exactly bytesReceived bytes, not the
@@ -89,7 +107,11 @@ namespace GarvoNia.Common.Communication
                     Thread.Sleep(50);
                     if (!Streaming)
                     {
-                        return;
+                        Interlocked.Exchange(ref _readLoopActive, 0);
+                        if (!Streaming || Interlocked.CompareExchange(ref _readLoopActive, 1, 0) != 0)
+                        {
+                            return;
+                        }
                     }
                 }
 
@@ -99,6 +121,7 @@ namespace GarvoNia.Common.Communication
             }
             catch (Exception)
             {
+                Interlocked.Exchange(ref _readLoopActive, 0);
             }
         }
 
