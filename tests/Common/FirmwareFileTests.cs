@@ -89,6 +89,15 @@ namespace PeldeLia.Tests.Common
         }
 
         [Fact]
+        public void FirmwareCheck_LeavesAZipUnlocked()
+        {
+            string path = Zip("fw.zip", "image.bin", new byte[] { 0x7F, 0xFF, 0x00 });
+
+            Assert.True(HEXFileReader.IsHEXFile(path) || BINFileReader.IsBINFile(path));
+            using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        [Fact]
         public void HexReader_RefusesAFileCutShortBeforeItsEndRecord()
         {
             HEXFileReader reader = new HEXFileReader();

@@ -57,7 +57,7 @@ namespace GarvoNia.Common.Util
             {
                 try
                 {
-                    ICSharpCode.SharpZipLib.Zip.ZipFile zFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(strFirmwareFile);
+                    using (ICSharpCode.SharpZipLib.Zip.ZipFile zFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(strFirmwareFile))
                     for (int ii = 0; ii < zFile.Count; ii++)
                     {
                         ZipEntry item = zFile[ii];

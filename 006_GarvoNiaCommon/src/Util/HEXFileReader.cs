@@ -190,20 +190,25 @@ namespace GarvoNia.Common.Util
 		private static Stream OpenFirstHEXEntry(string strFileName, out long decompressedSize)
 		{
 			// Returns a stream for the first entry whose name ends in ".hex" (case-sensitive).
-			// Returns null if there is none or on any error. The caller closes the stream.
+			// Returns null if there is none or on any error. The caller closes the stream. The
+			// entry is copied to memory so the archive is closed before returning.
 			decompressedSize = 0;
 			Stream ret = null;
 
 			try
 			{
-				ZipFile zFile = new ZipFile(strFileName);
+				using (ZipFile zFile = new ZipFile(strFileName))
 				for (int zEntryIndex = 0; zEntryIndex < zFile.Count; zEntryIndex++)
 				{
 					ZipEntry entry = zFile[zEntryIndex];
 					if (entry.IsFile && entry.CanDecompress && entry.Name.EndsWith(".hex"))
 					{
 						decompressedSize = entry.Size;
-						ret = zFile.GetInputStream(zEntryIndex);
+						MemoryStream copy = new MemoryStream();
+						using (Stream entryStream = zFile.GetInputStream(zEntryIndex))
+							entryStream.CopyTo(copy);
+						copy.Position = 0;
+						ret = copy;
 						break;
 					}
 				}
