@@ -416,7 +416,9 @@ namespace GarvoNia.Common.Util
                     finally
                     {
                         _mutex.ReleaseMutex();
-                        _mutex.ReleaseMutex();
+                        // Connect keeps the mutex only when it fully succeeded; after a failed
+                        // version read it was already released there.
+                        try { _mutex.ReleaseMutex(); } catch (ApplicationException) { }
                         _connected = false;
                     }
                 }
