@@ -89,6 +89,15 @@ namespace PeldeLia.Tests.Common
         }
 
         [Fact]
+        public void HexReader_FillsARangeWhollyBelowItsBase()
+        {
+            HEXFileReader reader = new HEXFileReader();
+            Assert.True(reader.Read(Write("fw.hex", s_hex)));
+
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, reader.GetBytes(0x1100, 4));
+        }
+
+        [Fact]
         public void FirmwareCheck_LeavesAZipUnlocked()
         {
             string path = Zip("fw.zip", "image.bin", new byte[] { 0x7F, 0xFF, 0x00 });

@@ -270,6 +270,8 @@ namespace GarvoNia.Common.Util
 			_baseAddress = 0;
 			_currentAddress = 0;
 			_segmentAddress = 0;
+			_maxAddress = 0;
+			_loadedBytes = 0;
 
 			try
 			{
@@ -419,6 +421,8 @@ namespace GarvoNia.Common.Util
 			_baseAddress = 0;
 			_currentAddress = 0;
 			_segmentAddress = 0;
+			_maxAddress = 0;
+			_loadedBytes = 0;
 
 			try
 			{
@@ -610,7 +614,7 @@ namespace GarvoNia.Common.Util
 			ret = new byte[numBytes];
 
 			int destIndex = 0;
-			while ( startAddress < _baseAddress )
+			while ( startAddress < _baseAddress && numBytes > 0 )
 			{
 				ret[destIndex] = FillByte;
 				startAddress++;
