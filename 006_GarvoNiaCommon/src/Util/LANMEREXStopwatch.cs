@@ -28,9 +28,10 @@ namespace GarvoNia.Common.Util
             else if (_dtStart != DateTime.MinValue && _dtStop != DateTime.MinValue)
             {
                 // Moves the start time back by the elapsed span so Elapsed keeps counting. The
-                // stop time stays set, though, so IsRunning remains false and Elapsed stays
-                // frozen.
+                // stop time is then cleared, so IsRunning becomes true and Elapsed runs live
+                // again.
                 _dtStart = DateTime.UtcNow - (_dtStop - _dtStart);
+                _dtStop = DateTime.MinValue;
             }
         }
 
