@@ -26,7 +26,7 @@ namespace GarvoNia.Common.Util
 			get { return _current; }
 			set 
 			{ 
-				if (_current > _total) 
+				if (value > _total) 
 					throw new ArgumentOutOfRangeException();
 				else
 					_current = value;
