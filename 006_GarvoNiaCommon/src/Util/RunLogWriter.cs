@@ -18,9 +18,9 @@ namespace GarvoNia.Common.Util
         public RunLogWriter(string strPath)
         {
             _dtStartRun = DateTime.Now;
-            // The file name comes from the start time and lands in the working directory. Passing
+            // The file name comes from the start time and lands in the given directory. Passing
             // false overwrites an existing file.
-            _runLog = new StreamWriter("Run_" + _dtStartRun.ToString("yyyy-MM-dd-HH-mm-ss") + ".rl1", false);
+            _runLog = new StreamWriter(Path.Combine(strPath, "Run_" + _dtStartRun.ToString("yyyy-MM-dd-HH-mm-ss") + ".rl1"), false);
             // Each write goes straight to the file, so lines survive if the process dies before
             // Close.
             _runLog.AutoFlush = true;
