@@ -48,8 +48,10 @@ namespace GarvoNia.Common.Util
                 SetupEventHandlers(ser);
                 if (isFileName)
                 {
-                    TextReader tr = new StreamReader(xmlData);
-                    obj = (T)ser.Deserialize(tr);
+                    using (TextReader tr = new StreamReader(xmlData))
+                    {
+                        obj = (T)ser.Deserialize(tr);
+                    }
                 }
                 else
                 {
