@@ -105,6 +105,7 @@ namespace GarvoNia.Common.XMODEMComm
         {
             byte[] foundData = null;
             int i = 0;
+            int offset = 0;
             while (i < _memoryInfo.NumberOfBlocks)
             {
                 try
@@ -112,7 +113,7 @@ namespace GarvoNia.Common.XMODEMComm
                     MemoryStream stream;
                     if (this.GetBlock(i, out stream))
                     {
-                        byte[] remainingData = stream.ToArray();
+                        byte[] remainingData = stream.ToArray().Skip(offset).ToArray();
                         int remainingDataLength = remainingData.Count();
                         int blocksize = _memoryInfo.BlockSize;
                         TypeLengthValueCRC tlv = null;
@@ -158,7 +159,7 @@ namespace GarvoNia.Common.XMODEMComm
                         }
                         while (!isValid && i < _memoryInfo.NumberOfBlocks);
 
-                        if (tlv != null && tlv.DType == type)
+                        if (tlv != null && tlv.DType == type && tlv.IsValid)
                         {
                             foundData = tlv.Value;
                             break;
@@ -166,9 +167,11 @@ namespace GarvoNia.Common.XMODEMComm
                         else if (tlv != null && tlv.DType != type && tlv.IsValid)
                         {
                             // Jumps to the block holding the next record. Example: next index 9000
-                            // with 4096-byte blocks gives block 2, which is read again from its
-                            // start.
-                            i = Convert.ToInt32(tlv.IndexOfNextTLVCRC) / _memoryInfo.BlockSize;
+                            // with 4096-byte blocks gives block 2, which is read again and parsed
+                            // from offset 808 within it.
+                            int nextIndex = Convert.ToInt32(tlv.IndexOfNextTLVCRC);
+                            i = nextIndex / _memoryInfo.BlockSize;
+                            offset = nextIndex % _memoryInfo.BlockSize;
                             continue;
                         }
                         else if (tlv != null && tlv.IsValid)
@@ -306,6 +309,7 @@ namespace GarvoNia.Common.XMODEMComm
                         for (int i = 0; i < retries && !success; ++i)
                         {
                             bool reset = false;
+                            stream.SetLength(0);
 
                             _comm.Flush();
                             // The command carries a byte offset and a length. Example: block 3 of
