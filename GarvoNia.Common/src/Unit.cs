@@ -170,7 +170,7 @@ namespace GarvoNia.Common
             public bool FixedReference;
         }
 
-        // Water columns: 008 gives them at 4 °C; warmer water is lighter, so more of it makes one psi.
+        // Water columns: GarvoNia.UnitConversions gives them at 4 °C; warmer water is lighter, so more of it makes one psi.
         private const double kWater4C = 999.972;
         private const double kWater60F = 999.0127;
         private const double kWater68F = 998.2071;

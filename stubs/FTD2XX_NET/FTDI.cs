@@ -1,4 +1,4 @@
-// Replacement for FTDI's FTD2XX_NET.FTDI (the D2XX driver wrapper), with only the members 002 calls:
+// Replacement for FTDI's FTD2XX_NET.FTDI (the D2XX driver wrapper), with only the members GarvoNia calls:
 // it lists FTDI USB serial adapters from /dev/serial/by-id (Linux), gives each one's port name (its
 // by-id path, which opens as a serial port) and USB serial number. Without D2XX there is no device handle; opening an index just selects it.
 using System;

@@ -1,7 +1,7 @@
 // Stand-in for one nVision pressure gauge (chassis with a lower and an upper pressure module and a
-// BARO module, or an RTD100 and an MA20 with the BARO: Modules.cs), reached over TCP the way 002's
+// BARO module, or an RTD100 and an MA20 with the BARO: Modules.cs), reached over TCP the way GarvoNia's
 // ChassisManager/CommTCP reach a gauge on 127.0.0.1:3210.
-// It speaks the protocol written down at the top of 002's ChassisnVision.Protocol.cs: "cmd;cmd...\r\n" in,
+// It speaks the protocol written down at the top of GarvoNia's ChassisnVision.Protocol.cs: "cmd;cmd...\r\n" in,
 // one "data|XXXXXXXX\r\n" line per command out, "BIN|...\x10\x03|XXXXXXXX\r\n" for binary replies,
 // with CommTCP's telnet framing (0xFF doubled, NUL after a bare CR) both ways. It keeps the gauge's
 // state (identity, modules, settings, clock, recording, runs) and answers from it; the module

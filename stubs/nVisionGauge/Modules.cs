@@ -1,7 +1,7 @@
 // The stand-in's second module set, chosen when it starts (Gauge(port, ModuleSet.RtdMa20), or
 // "--rtd-ma20" on the command line): an RTD100 in the lower bay (slot 1) and an MA20 in the upper
-// (slot 2), with the BARO. Each answers the module commands ("MOD:" subsystem) that 002's
-// ModuleRTD100 and ModuleMA20 send and that 005's ConfigRTDForm, ConfigMA20Form and
+// (slot 2), with the BARO. Each answers the module commands ("MOD:" subsystem) that GarvoNia's
+// ModuleRTD100 and ModuleMA20 send and that nVisionConfig's ConfigRTDForm, ConfigMA20Form and
 // SwitchTestCalibrationForm reach through them, from its own state:
 // * RTD100: RTDICEPOINT, RTDCOEFFA/B/C (floats, HEX), RTDLEADTYPE (written as 2, 3 or 4, read as
 //   two hex digits). Its sensor is a Pt100 (385) whose temperature the sampler moves; the module

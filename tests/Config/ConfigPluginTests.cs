@@ -18,7 +18,7 @@ using Xunit;
 namespace PeldeLia.Tests.Config
 {
     /// <summary>
-    /// Rules of the nVision configuration pages (005). The pages are WinForms forms, which cannot
+    /// Rules of the nVision configuration pages (nVisionConfig). The pages are WinForms forms, which cannot
     /// be shown here, so their non-UI methods are called by reflection; a method that reads no
     /// instance state runs on an instance made without its constructor. One test connects to a
     /// stand-in gauge, so the class runs in that gauge's collection, as the viewer's tests do.

@@ -13,7 +13,7 @@ using Xunit;
 namespace PeldeLia.Tests.Config
 {
     /// <summary>
-    /// The RTD100 and MA20 pages (005) on the modules 002 reads from the gauge stand-in's RTD100 and
+    /// The RTD100 and MA20 pages (nVisionConfig) on the modules GarvoNia reads from the gauge stand-in's RTD100 and
     /// MA20 set. The pages take their layout from resources Mono's WinForms cannot read: their
     /// constructors stop in InitializeComponent after the controls are made and before their events
     /// are wired, so the tests call the pages' handlers as those events would. They connect to a

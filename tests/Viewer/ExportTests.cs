@@ -20,7 +20,7 @@ using SheetFormat = DevExpress.Spreadsheet.DocumentFormat;
 namespace PeldeLia.Tests.Viewer
 {
     /// <summary>
-    /// 001's export jobs, each through ExportCSV/ExportXLS/ExportPDF built and called the way
+    /// nVisionDataViewer's export jobs, each through ExportCSV/ExportXLS/ExportPDF built and called the way
     /// DownloadChassisRunsForm.btnExport_Click and DoExport build and call them, on a recorded run.
     /// </summary>
     [Collection(ViewerRun.Collection)]
@@ -110,7 +110,7 @@ namespace PeldeLia.Tests.Viewer
 
         /// <summary>
         /// A reading goes out in the unit chosen for its scale, at the precision the gauge gives for
-        /// that unit (3 decimals here): 14.5 psi as psi, kPa (008 holds 6.8948 kPa/psi) and bar.
+        /// that unit (3 decimals here): 14.5 psi as psi, kPa (GarvoNia.UnitConversions holds 6.8948 kPa/psi) and bar.
         /// </summary>
         [Theory]
         [InlineData(Unit.Units.PSIA, "14.500")]

@@ -11,7 +11,7 @@ using static GarvoNia.PeldeLia.nVisionDataViewer.DownloadChassisRunsForm;
 namespace PeldeLia.Tests.Viewer
 {
     /// <summary>
-    /// A run recorded by the nVision stand-in and downloaded by 002's ChassisnVision over TCP, as
+    /// A run recorded by the nVision stand-in and downloaded by GarvoNia's ChassisnVision over TCP, as
     /// the data viewer receives it, with the modules and units DownloadChassisRunsForm would graph:
     /// Lower on the left in kPa, Upper on the right in its default unit.
     /// </summary>

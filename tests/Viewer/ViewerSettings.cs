@@ -3,7 +3,7 @@ using System.Configuration;
 namespace PeldeLia.Tests.Viewer
 {
     /// <summary>
-    /// The host settings 001 reads by name (PropertyValues[...]), as 004's Settings holds them.
+    /// The host settings nVisionDataViewer reads by name (PropertyValues[...]), as PeldeLia's Settings holds them.
     /// </summary>
     public class ViewerSettings : ApplicationSettingsBase
     {

@@ -21,7 +21,7 @@ namespace PeldeLia.Tests.nVision
     }
 
     /// <summary>
-    /// The nVision jobs through 002's own code, joined as the host (004 MainWindow) joins it, against
+    /// The nVision jobs through GarvoNia's own code, joined as the host (PeldeLia MainWindow) joins it, against
     /// the gauge stand-in on 127.0.0.1:3210.
     /// </summary>
     [Collection("nVision gauge")]
