@@ -1621,9 +1621,9 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                             return;
                         }
 
-                        DocumentFormat gginFileFormat = saveFileDialog.FilterIndex == 1 ? DocumentFormat.Xlsx : DocumentFormat.Xls;
+                        DocumentFormat fileFormat = saveFileDialog.FilterIndex == 1 ? DocumentFormat.Xlsx : DocumentFormat.Xls;
                         ExportXLS xls = new ExportXLS((int)_zedGraph.Tag, _chassis, _leftModule, _rightModule, baroModule, _leftUnit, _rightUnit, baroUnit, 
-                                                _ckLeftModule.Checked, _ckRightModule.Checked, (_ckExportBARO.Enabled && _ckExportBARO.Checked), _dataTimeFormat, _dtStartGraph, this, parentWindowLocation, gginFileFormat);
+                                                _ckLeftModule.Checked, _ckRightModule.Checked, (_ckExportBARO.Enabled && _ckExportBARO.Checked), _dataTimeFormat, _dtStartGraph, this, parentWindowLocation, fileFormat);
                         xls.DestinationFullPath = saveFileDialog.FileName;
                         xls.TemplateFullPath = _nVisionExcelTemplate;
                         if(_leftModuleLine != null)

@@ -90,7 +90,7 @@ namespace GarvoNia.PeldeLia
         /// <summary>
         /// Genertes an as-recieved/as-left report based on the given propbag.
         /// </summary>
-        private static string GenerateReport(PropBag propBag, string crystaLogoUri)
+        private static string GenerateReport(PropBag propBag, string crystalLogoUri)
         {
             XDocument xdoc;
             using (Stream stream = Assembly.GetExecutingAssembly().
@@ -122,7 +122,7 @@ namespace GarvoNia.PeldeLia
             xdoc?.Descendants(HTML_DIV)?.Select(x => new { x, xAttribute = x.Attribute(HTML_ID) })?.Where(a => a.xAttribute != null && a.xAttribute.Value == ID_TITLE)?.Select(a => a.x)?.First()?.Add(title);
             // This expects every img in the template to carry an id attribute;
             // Attribute(HTML_ID).Value throws on one that has none.
-            xdoc?.Descendants(HTML_IMG)?.Where(x => x.Attribute(HTML_ID).Value == ID_CRYSTAL_IMG)?.First()?.SetAttributeValue(HTML_SRC, crystaLogoUri);
+            xdoc?.Descendants(HTML_IMG)?.Where(x => x.Attribute(HTML_ID).Value == ID_CRYSTAL_IMG)?.First()?.SetAttributeValue(HTML_SRC, crystalLogoUri);
 
             // The chassis section always comes first; modules follow in the order they appear in
             // propBag.Props.

@@ -10,9 +10,9 @@ namespace GarvoNia.Common.Util
     {
         static public LANMEREXStopwatch StartNew()
         {
-            LANMEREXStopwatch LANMEREXStopWatch = new LANMEREXStopwatch();
-            LANMEREXStopWatch.Start();
-            return LANMEREXStopWatch;
+            LANMEREXStopwatch stopwatch = new LANMEREXStopwatch();
+            stopwatch.Start();
+            return stopwatch;
         }
 
         private DateTime _dtStart = DateTime.MinValue;
