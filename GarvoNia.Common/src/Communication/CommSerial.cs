@@ -72,8 +72,8 @@ namespace GarvoNia.Common.Communication
             {
                 // These hard-coded values are defaults only, because the property setters below
                 // overwrite them straight away with the arguments passed in.
-                _baudRate = 9600;
-                _databits = 8;
+                _baudRate = kdefaultBaud;
+                _databits = kdefaultDataBits;
                 _stopBits = StopBits.One;
                 _portName = string.Empty;
                 _logger = LogManager.GetCurrentClassLogger();

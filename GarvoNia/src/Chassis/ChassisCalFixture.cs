@@ -1062,9 +1062,9 @@ namespace GarvoNia.Chassis
                             this._comm.Write(command);
                             // A carriage return is appended when the command lacks one, so callers
                             // may pass bare commands.
-                            if (!command.EndsWith("\r"))
+                            if (!command.EndsWith(kTerminator))
                             {
-                                this._comm.Write("\r");
+                                this._comm.Write(kTerminator);
                             }
 
                             response = this._comm.Read().Trim();

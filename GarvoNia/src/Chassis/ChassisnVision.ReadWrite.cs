@@ -258,8 +258,8 @@ namespace GarvoNia.Chassis
                 try
                 {
                     _comm.Flush();
-                    if (!strMessage.EndsWith("\r\n"))
-                        _comm.Write(strMessage + "\r\n");
+                    if (!strMessage.EndsWith(kTerminator))
+                        _comm.Write(strMessage + kTerminator);
                     else
                         _comm.Write(strMessage);
 
