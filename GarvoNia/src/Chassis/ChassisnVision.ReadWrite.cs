@@ -412,8 +412,7 @@ namespace GarvoNia.Chassis
         #region Write commands
         public override bool WriteString(string strWrite)
         {
-            bool ret = WriteString(strWrite, true);
-            return ret;
+            return WriteString(strWrite, true);
         }
 
         private static bool s_WriteString(CommBase comm, string strWrite, bool waitForResponse)
@@ -795,34 +794,28 @@ namespace GarvoNia.Chassis
 #region Serial Functions
         private string WriteStringAsHEX(string strCommand, string value, byte length)
         {
-            string 
-            ret = ReadStrings(new string[] { strCommand + " " + AsciiHex.AsASCIIHex(value, length) })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + AsciiHex.AsASCIIHex(value, length) })[0];
         }
 
         private string WriteUInt32(string strCommand, UInt32 value)
         {
             // Integer writes send the value in decimal after a space, for example "CMD 300". Only
             // the first reply is returned.
-            string ret = ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
         }
 
         private string WriteInt32(string strCommand, Int32 value)
         {
-            string ret = ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
         }
 
         private string WriteUInt16(string strCommand, UInt16 value)
         {
-            string ret = ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
         }
         private string WriteInt16(string strCommand, Int16 value)
         {
-            string ret = ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + value.ToString() })[0];
         }
 
         private String WriteByteArray(string strCommand, byte[] aBytes)
@@ -837,8 +830,7 @@ namespace GarvoNia.Chassis
                 value += b.ToString("X2");
             }
 
-            string ret = ReadStrings(new string[] { strCommand + " " + value })[0];
-            return ret;
+            return ReadStrings(new string[] { strCommand + " " + value })[0];
         }
 #endregion Serial Functions
 

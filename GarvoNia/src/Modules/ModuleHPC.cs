@@ -148,8 +148,7 @@ namespace GarvoNia.Modules
         {
             get
             {
-                System.Drawing.Bitmap b = Chassis.Common.Properties.Resources.EmptyModule_48;
-                return b;
+                return Chassis.Common.Properties.Resources.EmptyModule_48;
             }
 
         }

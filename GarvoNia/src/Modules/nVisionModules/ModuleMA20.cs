@@ -87,8 +87,7 @@ namespace GarvoNia.Modules.nVisionModules
         {
             // The lowest set bit decides the unit, so mask 0xA gives Volts. A mask with none of
             // the four bits set leaves an empty list, and indexing [0] throws.
-            Unit unit = GetUnitList(dwUnitBitmask)[0];
-            return unit;
+            return GetUnitList(dwUnitBitmask)[0];
         }
         #endregion
 
@@ -648,8 +647,7 @@ namespace GarvoNia.Modules.nVisionModules
 
         public override ModuleSettings GetModuleSettings()
         {
-            MA20Settings settings = new MA20Settings(base.GetModuleSettings());
-            return settings;
+            return new MA20Settings(base.GetModuleSettings());
         }
     }
 }
