@@ -365,7 +365,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 		{
 			Rectangle parentRect = _panelProgress.ClientRectangle;
 
-			RectangleF topThird = new RectangleF(0.0f, 0.0f, (float)parentRect.Width, (float)parentRect.Height / 3f);
+			RectangleF topThird = new RectangleF(0.0f, 0.0f, parentRect.Width, parentRect.Height / 3f);
 			_topThirdRect = new Rectangle((int)topThird.Location.X, (int)topThird.Location.Y, (int)topThird.Size.Width, (int)topThird.Size.Height);
 			_topBrushFilled = new LinearGradientBrush(topThird, Color.FromArgb(205, 255, 205), Color.FromArgb(0, 200, 40), 90f);
 

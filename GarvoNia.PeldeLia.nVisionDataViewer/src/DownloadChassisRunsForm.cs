@@ -2317,7 +2317,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                 {
                     minMax.Reset();
                 }
-                minMax.Update((double)min / magOfPrecision, (double)max / magOfPrecision);
+                minMax.Update(min / magOfPrecision, max / magOfPrecision);
             }
         }
         
