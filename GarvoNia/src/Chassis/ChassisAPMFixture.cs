@@ -2919,11 +2919,11 @@ namespace GarvoNia.Chassis
                 try
                 {
                     byte res = _comm.ReadByte();
-                    if (res == (byte)0x90 /*ACK*/)
+                    if (res == 0x90 /*ACK*/)
                     {
                         retVal = true;
                     }
-                    else if (res == (byte)0xA0 /*NAK*/)
+                    else if (res == 0xA0 /*NAK*/)
                     {
                         throw new NAKException("RxDataBlock - NAK");
                     }
@@ -3084,13 +3084,13 @@ namespace GarvoNia.Chassis
                     try
                     {
                         byte res = _comm.ReadByte();
-                        if (res == (byte)0x0a)
+                        if (res == 0x0a)
                         {
                             res = _comm.ReadByte();
                         }
                         // Only ACK ends the wait with success. NAK or any other byte fails the
                         // erase.
-                        if (res == (byte)0x90 /*ACK*/)
+                        if (res == 0x90 /*ACK*/)
                         {
                             acked = true;
                             break;
@@ -3148,7 +3148,7 @@ namespace GarvoNia.Chassis
                 {
                     throw new InvalidOperationException();
                 }
-                if (_comm.ReadByte() != (byte)0x90 /*ACK*/)
+                if (_comm.ReadByte() != 0x90 /*ACK*/)
                 {
                     throw new InvalidOperationException();
                 }
@@ -3188,7 +3188,7 @@ namespace GarvoNia.Chassis
                     bool allFF = true;
                     foreach (byte b in bytes)
                     {
-                        if (b != (byte)0xff)
+                        if (b != 0xff)
                         {
                             allFF = false;
                             break;

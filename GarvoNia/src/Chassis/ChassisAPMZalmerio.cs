@@ -596,7 +596,7 @@ namespace GarvoNia.Chassis
                             // The size is 4 for a float, giving for example "md00400004" at offset
                             // 0x0040.
                             var size = (ushort)Marshal.SizeOf(val);
-                            var strWrite = $"md{offset:X4}{(ushort)size:X4}" + kTerminator;
+                            var strWrite = $"md{offset:X4}{size:X4}" + kTerminator;
                             _comm.Write(strWrite);
                             string strResponse = _comm.Read().Trim();
                             if (strResponse.StartsWith("r"))

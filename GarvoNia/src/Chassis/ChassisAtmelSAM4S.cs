@@ -598,7 +598,7 @@ namespace GarvoNia.Chassis
 
 						for (int j = 0; j < parameters.Length; j++)
 						{
-							SAMBAWriteWord((uint)kParamAddresses[j], parameters[j]);
+							SAMBAWriteWord(kParamAddresses[j], parameters[j]);
 						}
 
 						Comm.Write(String.Format("G{0:X8}#", APPLET_EXECUTE_ADDRESS));
@@ -736,7 +736,7 @@ namespace GarvoNia.Chassis
 						// sends 65536 bytes to address and then 4464 bytes to address + 65536.
 						int send = (int)Math.Min(kSendBlockSize, count - index);
 
-						Array.Copy(bytesToSend, (long)index, bytesToWrite, 0, send);
+						Array.Copy(bytesToSend, index, bytesToWrite, 0, send);
 						// Make this command so that it also checks acknowledgment/buffer overflow (SAM-BA 2.8)
 						Comm.Write(String.Format("S{0:X8},{1:X8}#", cursor, send));
 
@@ -968,7 +968,7 @@ namespace GarvoNia.Chassis
 				}
 
 				// Read back the page that was written using SAM-BA
-				status = SAMBAAppletExecuteCommand(AppletCommands.APPLET_CMD_READ, new[] { padAddress, (uint)numBytesRead, (uint)writeAddress });
+				status = SAMBAAppletExecuteCommand(AppletCommands.APPLET_CMD_READ, new[] { padAddress, numBytesRead, (uint)writeAddress });
 				if (status != AppletStatus.APPLET_SUCCESS)
 				{
 					throw new Exception("Verify failed");

@@ -84,7 +84,7 @@ namespace GarvoNia.Chassis
                 throw new InvalidOperationException(string.Format("offset must be less than {0}",  this._eeChanged.Length));
             }
 
-            _eeChanged[(int)offset] = val;
+            _eeChanged[offset] = val;
 
             return true;
         }

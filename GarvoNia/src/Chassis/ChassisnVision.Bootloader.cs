@@ -468,7 +468,7 @@ namespace GarvoNia.Chassis
                 // 16-byte request reads 22 bytes.
                 byte[] returnBytes = _comm.ReadBytes(receiveBuf.Length + 6);
 
-                if (returnBytes[0] != (byte)kMaxBINPoints)
+                if (returnBytes[0] != kMaxBINPoints)
                     throw new InvalidOperationException();
                 if (!VerifyChecksum(returnBytes))
                     throw new InvalidOperationException();
@@ -796,7 +796,7 @@ namespace GarvoNia.Chassis
             }
             set 
             {
-                PropBag.CreatePropertyOrSetValue(typeof(PropEnumList), PROPKEY_SCREENORDER, false, (List<ScreenID>)value);
+                PropBag.CreatePropertyOrSetValue(typeof(PropEnumList), PROPKEY_SCREENORDER, false, value);
                 this.OnPropertyChanged("HasChanges");
             }
         }
@@ -848,7 +848,7 @@ namespace GarvoNia.Chassis
             }
             set
             {
-                PropBag.CreatePropertyOrSetValue(typeof(PropEnumList), PROPKEY_SCREENS_ENABLED, false, (List<ScreenID>)value);
+                PropBag.CreatePropertyOrSetValue(typeof(PropEnumList), PROPKEY_SCREENS_ENABLED, false, value);
                 this.OnPropertyChanged("HasChanges");
             }
         }

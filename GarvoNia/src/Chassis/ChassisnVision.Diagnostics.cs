@@ -388,7 +388,7 @@ namespace GarvoNia.Chassis
                 // Writes stop at this byte count. Firmware 12.6 and older get one byte fewer. For
                 // example, if the stream runs past the limit, the last chunk is cut to maxnibs -
                 // nib bytes.
-                var maxnibs = (UInt32)REC_REPLY_RECORDING;
+                var maxnibs = REC_REPLY_RECORDING;
                 if (FirmwareVersionMajor < 12 || (FirmwareVersionMajor == 12 && FirmwareVersionMinor <= 6))
                     maxnibs--;    // this is hack to account for modifications made to original EE contents that became part of firmware
 

@@ -44,7 +44,7 @@ namespace GarvoNia.Chassis
                     // their slot numbers and handled further down.
                     if (_firmwareList.ContainsKey(0))
                     {
-                        FirmwareManager.FirmwareFileInfo fwInfo = _firmwareList[0] as FirmwareManager.FirmwareFileInfo;
+                        FirmwareManager.FirmwareFileInfo fwInfo = _firmwareList[0];
                         if (fwInfo.ProductID == ProductIDs.nVChassis)
                         {
                             string tmpHexFileName = string.Empty;
@@ -197,7 +197,7 @@ namespace GarvoNia.Chassis
                     {
                         if (_firmwareList.ContainsKey(moduleFWOrder[moduleOrderIndex]))
                         {
-                            FirmwareManager.FirmwareFileInfo fwInfo = _firmwareList[moduleFWOrder[moduleOrderIndex]] as FirmwareManager.FirmwareFileInfo;
+                            FirmwareManager.FirmwareFileInfo fwInfo = _firmwareList[moduleFWOrder[moduleOrderIndex]];
                             switch (fwInfo.ProductID)
                             {
                                 case ProductIDs.RTDModule:
@@ -696,10 +696,10 @@ namespace GarvoNia.Chassis
                             // First checksum covers bytes 2 to 511, of which only the first 384
                             // are taken from the image; the rest are fed in as 0xFF. It is stored
                             // high byte first at offsets 0 and 1.
-                            CalcCRC16(fixedModuleEEPROM, (ushort)newLength, 2, 512, out lowByte, out highByte);
+                            CalcCRC16(fixedModuleEEPROM, newLength, 2, 512, out lowByte, out highByte);
                             // Second checksum covers offsets 512 to 765 and is stored at 766 and
                             // 767, so it never includes its own bytes.
-                            CalcCRC16(fixedModuleEEPROM, (ushort)kMaxBINPointsV7_11, 512, 766, out lowByteOrg, out highByteOrg);
+                            CalcCRC16(fixedModuleEEPROM, kMaxBINPointsV7_11, 512, 766, out lowByteOrg, out highByteOrg);
                             fixedModuleEEPROM[0] = highByte;
                             fixedModuleEEPROM[1] = lowByte;
                             fixedModuleEEPROM[766] = highByteOrg;
@@ -760,7 +760,7 @@ namespace GarvoNia.Chassis
         {
             crcLow = 0xFF;
             crcHigh = 0xFF;
-            for (ushort i = (ushort)crcStart; i < crcEnd; i++)
+            for (ushort i = crcStart; i < crcEnd; i++)
             {
                 byte data;
                 // The index is relative to crcStart, so eeSize counts bytes from the start of the

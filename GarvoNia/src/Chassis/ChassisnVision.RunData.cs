@@ -99,8 +99,8 @@ namespace GarvoNia.Chassis
 						handle.Free();
 						runHeader.startTime = Helpers.ToDateTime(header.startTime);
 						runHeader.runTag = header.runTag;
-						runHeader.modules = new List<ChassisnVision.Module>((int)header.numModules);
-						for (int k = 0; k < (int)header.numModules; k++)
+						runHeader.modules = new List<ChassisnVision.Module>(header.numModules);
+						for (int k = 0; k < header.numModules; k++)
 						{
 							runHeader.modules.Add(new ChassisnVision.Module());
 						}
@@ -109,7 +109,7 @@ namespace GarvoNia.Chassis
 						// With a V1 header and 3 modules, the records start at sizeof(V1), then
 						// sizeof(V1) plus one record size, and so on.
 						byte[] moduleData = new byte[Marshal.SizeOf(typeof(ChassisnVision.SRunHeaderModuleV2))];
-						for (int l = 0; l < (int)header.numModules; l++)
+						for (int l = 0; l < header.numModules; l++)
 						{
 							Array.Copy(data, offset, moduleData, 0, moduleData.Length);
 							handle = GCHandle.Alloc(moduleData, GCHandleType.Pinned);
@@ -120,7 +120,7 @@ namespace GarvoNia.Chassis
 							// loop body. Edits made only to the local would not otherwise be
 							// certain to reach the list.
 							ChassisnVision.Module value = runHeader.modules[l];
-							value.numPoints = (int)header.numPoints;
+							value.numPoints = header.numPoints;
 							value.sampleInterval = header.sampleInterval;
 							value.serialNumber = moduleHeader.szSN;
 							value.messageStore = moduleHeader.szMessageStore;
@@ -178,7 +178,7 @@ namespace GarvoNia.Chassis
 									break;
 								}
 							}
-							value.sensor.SensorPosition = (int)moduleHeader.sensorPosition;
+							value.sensor.SensorPosition = moduleHeader.sensorPosition;
 							value.precision = moduleHeader.precision;
 							// The five user-unit slots are copied in order. Slot n here matches
 							// the mask bit (31 - n) used in RunGetUserUnit.
@@ -230,9 +230,9 @@ namespace GarvoNia.Chassis
 						runHeader.startTime = Helpers.ToDateTime(header.startTime);
 						// Unlike the newer branch, modules are appended to an empty list rather
 						// than filling slots that were made beforehand.
-						runHeader.modules = new List<ChassisnVision.Module>((int)header.numModules);
+						runHeader.modules = new List<ChassisnVision.Module>(header.numModules);
 						byte[] moduleData = new byte[Marshal.SizeOf(typeof(ChassisnVision.SRunHeaderModule))];
-						for (int m = 0; m < (int)header.numModules; m++)
+						for (int m = 0; m < header.numModules; m++)
 						{
 							Array.Copy(data, offset, moduleData, 0, moduleData.Length);
 							handle = GCHandle.Alloc(moduleData, GCHandleType.Pinned);
@@ -240,7 +240,7 @@ namespace GarvoNia.Chassis
 							offset += Marshal.SizeOf(typeof(ChassisnVision.SRunHeaderModule));
 							handle.Free();
 							ChassisnVision.Module item = new ChassisnVision.Module();
-							item.numPoints = (int)header.numPoints;
+							item.numPoints = header.numPoints;
 							item.sampleInterval = header.sampleInterval;
 							item.serialNumber = moduleHeader.szSN;
 							item.messageStore = moduleHeader.szMessageStore;
@@ -256,7 +256,7 @@ namespace GarvoNia.Chassis
 							item.sensor.Points = new List<float>();
 							item.sensor.AllowedUnits = moduleHeader.dwAllowedUnits;
 							item.sensor.DefaultUnit = (Unit.Units)moduleHeader.dwDefaultUnit;
-							item.sensor.SensorPosition = (int)moduleHeader.sensorPosition;
+							item.sensor.SensorPosition = moduleHeader.sensorPosition;
 							item.precision = moduleHeader.precision;
 							if (item.sensor.SensorPosition > 2)
 							{
@@ -313,7 +313,7 @@ namespace GarvoNia.Chassis
 				}
 				if (bit < 32)
 				{
-					result = (int)this._runs[runNumber].modules[moduleNumber].precision[bit];
+					result = this._runs[runNumber].modules[moduleNumber].precision[bit];
 				}
 			}
 			catch (Exception ex)

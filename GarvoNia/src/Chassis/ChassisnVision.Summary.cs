@@ -243,7 +243,7 @@ namespace GarvoNia.Chassis
                 }
                 
                 // When the total is 0, the floating-point division gives NaN instead of throwing.
-                ret = (double)read / (double)totalPoints;
+                ret = read / (double)totalPoints;
             }
             catch (ArgumentOutOfRangeException)
             {
@@ -393,7 +393,7 @@ namespace GarvoNia.Chassis
 
 		public override bool Ping()
 		{
-			return Ping((byte)0);
+			return Ping(0);
 		}
 
 		public bool Ping(byte slotNumber)

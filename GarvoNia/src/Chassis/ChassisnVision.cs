@@ -455,7 +455,7 @@ namespace GarvoNia.Chassis
                 // The first byte holds the point count the device claims to have sent, so a single
                 // reply reports at most 255 points; the floats follow in 4-byte slots from offset
                 // 1.
-                actualPoints = (int)responseBINBytes[0];
+                actualPoints = responseBINBytes[0];
                 // The reply is used only when the claimed count equals the requested count and the
                 // payload length agrees, e.g. 50 points need 1 + 50*4 = 201 bytes; any mismatch
                 // discards the whole reply and returns 0.
@@ -850,7 +850,7 @@ namespace GarvoNia.Chassis
             {
                 if (s_WriteString(comm, string.Format("BAUD! {0}", newBaud), false))
                 {
-                    int realBaud = (int)comm.BaudRate;
+                    int realBaud = comm.BaudRate;
                     comm.Close();
                     comm.BaudRate = newBaud;
                     comm.Open();

@@ -96,7 +96,7 @@ namespace GarvoNia.Chassis
             Write(command);
 
             // One unmanaged buffer is reused for every read in the loop.
-            var unManagedBuffer = Marshal.AllocHGlobal((int)_capabilities.InputReportByteLength);
+            var unManagedBuffer = Marshal.AllocHGlobal(_capabilities.InputReportByteLength);
             IChassisResponse result = null;
             var tokenSource = new CancellationTokenSource();
 
@@ -109,7 +109,7 @@ namespace GarvoNia.Chassis
 			        int bytesRead = 0;
 			        HID.ReadFile(_hidHandle,
 			            unManagedBuffer,
-			            (int)_capabilities.InputReportByteLength,
+			            _capabilities.InputReportByteLength,
 			            ref bytesRead,
 			            IntPtr.Zero);
 			        Marshal.Copy(unManagedBuffer, managedBuffer, 0, managedBuffer.Length);

@@ -64,19 +64,19 @@ namespace GarvoNia.Modules.nVisionModules
         internal new static List<Unit> GetUnitList(uint dwUnitBitmask)
         {
             List<Unit> unitList = new List<Unit>();
-            if ((dwUnitBitmask & (uint)0x00001) != (uint)0x00000)
+            if ((dwUnitBitmask & 0x00001) != 0x00000)
             {
                 unitList.Add(new Unit(Unit.Units.mA, 0x00001));
             }
-            if ((dwUnitBitmask & (uint)0x00002) != (uint)0x00000)
+            if ((dwUnitBitmask & 0x00002) != 0x00000)
             {
                 unitList.Add(new Unit(Unit.Units.Volts, 0x00002));
             }
-            if ((dwUnitBitmask & (uint)0x00004) != (uint)0x00000)
+            if ((dwUnitBitmask & 0x00004) != 0x00000)
             {
                 unitList.Add(new Unit(Unit.Units.Switch, 0x00004));
             }
-            if ((dwUnitBitmask & (uint)0x00008) != (uint)0x00000)
+            if ((dwUnitBitmask & 0x00008) != 0x00000)
             {
                 unitList.Add(new Unit(Unit.Units.csDigital, 0x00008));
             }

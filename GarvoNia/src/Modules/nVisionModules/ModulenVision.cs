@@ -124,7 +124,7 @@ namespace GarvoNia.Modules.nVisionModules
             if (chassisType == typeof(ChassisnVision) ) {
                 // ModuleTypeCommand "TYPE? 0" 
                 // returns an int representing the ModuleType;
-               moduleType = (ModuleBase.ModuleTypes) chassis.ReadByte(kstrModuleCommand + string.Format( kstrReadModuleTypeFormat, slotNumber),(byte) 0x00);
+               moduleType = (ModuleBase.ModuleTypes) chassis.ReadByte(kstrModuleCommand + string.Format( kstrReadModuleTypeFormat, slotNumber),0x00);
             } else if (chassisType == typeof(ChassisCalFixture)) {
                switch( chassis.ReadString(  kstrCalFixtureReadModuleType, "").Trim()) {
                     case "$a@":
@@ -686,7 +686,7 @@ namespace GarvoNia.Modules.nVisionModules
                         case PROPKEY_MESSAGESTORE:
                             // The message store is hex-encoded with byte 32 passed as the extra
                             // argument to AsASCIIHex.
-                            if (WriteString(String.Format( kstrWriteMessageStoreFormatHEX, SlotNumber, Common.Util.AsciiHex.AsASCIIHex(MessageStore, (byte)32)))) {
+                            if (WriteString(String.Format( kstrWriteMessageStoreFormatHEX, SlotNumber, Common.Util.AsciiHex.AsASCIIHex(MessageStore, 32)))) {
                                 PropBag.SetLastWrittenToCurrent(PROPKEY_MESSAGESTORE);
                             }
                             break;
