@@ -438,7 +438,7 @@ namespace GarvoNia.PeldeLia
                                 while (totalWrote - previousTotal < httpWebResponse.ContentLength)
                                 {
                                     cancelToken.Token.ThrowIfCancellationRequested();
-                                    int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), (long)data.Length));
+                                    int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), data.Length));
                                     if (wrote == 0)
                                         break;
                                     cancelToken.Token.ThrowIfCancellationRequested();
@@ -685,7 +685,7 @@ namespace GarvoNia.PeldeLia
                             while (totalWrote - previousTotal < httpWebResponse.ContentLength)
                             {
                                 cancelToken.Token.ThrowIfCancellationRequested();
-                                int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), (long)data.Length));
+                                int wrote = httpWebStream.Read(data, 0, (int)Math.Min(httpWebResponse.ContentLength - (totalWrote - previousTotal), data.Length));
                                 if (wrote == 0)
                                     break;
                                 file.Write(data, 0, wrote);

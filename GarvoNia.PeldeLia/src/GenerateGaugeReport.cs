@@ -374,9 +374,9 @@ namespace GarvoNia.PeldeLia
                             // The resolution is shown as a step size with as many decimals as the
                             // resolution. For example, 3 gives 10^-3 formatted with F3, which is
                             // "0.001".
-                            arValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(arUserUnit.Name), arUserUnit.Slope, arUserUnit.Offset, Math.Pow(10, arUserUnit.Resolution * -1).ToString(string.Format("F{0}", arUserUnit.Resolution)), ((Unit)arUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
+                            arValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(arUserUnit.Name), arUserUnit.Slope, arUserUnit.Offset, Math.Pow(10, arUserUnit.Resolution * -1).ToString(string.Format("F{0}", arUserUnit.Resolution)), arUserUnit.Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
                             UserUnit alUserUnit = (UserUnit)p.LastWrittenValue;
-                            alValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(alUserUnit.Name), alUserUnit.Slope, alUserUnit.Offset, Math.Pow(10, alUserUnit.Resolution * -1).ToString(string.Format("F{0}", alUserUnit.Resolution)), ((Unit)alUserUnit).Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
+                            alValue = String.Format(Resources.ar_al_report.UserUnitFormat, SecurityElement.Escape(alUserUnit.Name), alUserUnit.Slope, alUserUnit.Offset, Math.Pow(10, alUserUnit.Resolution * -1).ToString(string.Format("F{0}", alUserUnit.Resolution)), alUserUnit.Absolute ? Resources.ar_al_report.Absolute : Resources.ar_al_report.Gauge);
                             break;
                         case "PROPKEY_ZEROLIMIT":
                             Description = Resources.ar_al_report.DescZeroLimit;

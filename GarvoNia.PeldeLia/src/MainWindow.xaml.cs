@@ -683,7 +683,7 @@ namespace GarvoNia.PeldeLia {
                                 element.Visibility = Visibility.Visible;
 
                                 if ((element as RadioButton).IsChecked != false) {
-                                    userControl = ((element as RadioButton).Tag as PluginInfoWPF).Control as UserControl;
+                                    userControl = ((element as RadioButton).Tag as PluginInfoWPF).Control;
                                 }
                             }
                         }

@@ -295,7 +295,7 @@ namespace GarvoNia.nVision
                             // Each entry carries this module's slot number and serial number so
                             // AddFirmware and RemoveFirmware can target the module.
                             var fwInfo = new FirmwareFileInfo(list[i]);
-                            fwInfo.ModuleNumber       = (int)module.SlotNumber;
+                            fwInfo.ModuleNumber       = module.SlotNumber;
                             fwInfo.ModuleSerialNumber = module.SerialNumber;
                             cbFirmware.Items.Add(fwInfo);
 
