@@ -235,8 +235,8 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 				// rounded to that unit's precision. The entered value is rounded the same way, so
 				// a value typed exactly at a shown limit is accepted.
 				int precision = _module.GetPrecision( this._offsetDisplayUnit.Value );
-				double minVal = Math.Round( Unit.Convert( (double)MinOffset, Unit.Units.PSIG, this._offsetDisplayUnit.Value ), precision );
-				double maxVal = Math.Round( Unit.Convert( (double)MaxOffset, Unit.Units.PSIG, this._offsetDisplayUnit.Value ), precision );
+				double minVal = Math.Round( Unit.Convert( MinOffset, Unit.Units.PSIG, this._offsetDisplayUnit.Value ), precision );
+				double maxVal = Math.Round( Unit.Convert( MaxOffset, Unit.Units.PSIG, this._offsetDisplayUnit.Value ), precision );
 				string error = string.Empty;
 				try
 				{

@@ -145,10 +145,10 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 					// dropping the 1 and a 3 leaves 23, and 23 / 8 gives 2.88.
 					double num4 = num1 - num2;
 					double num5 = num4 - num3;
-					this._openReading = Math.Round(num5 / (double)(this._openReadings.Length - 2), 2);
+					this._openReading = Math.Round(num5 / (this._openReadings.Length - 2), 2);
 					this._state = SwitchTestCalibrationForm.State.ReadingSwitchClosed;
 					this._lblInstructions.Text = Resources.SwitchCalibrationShortSwitchInstructions;
-					this._pbVisualInstructions.Image = (Image)Resources.Switch_Wiz_Connect_Animation;
+					this._pbVisualInstructions.Image = Resources.Switch_Wiz_Connect_Animation;
 					this._lblStatus.Text = Resources.WaitingForSwitchToClose;
 					this._lblStatus.Font = new Font(this._lblStatus.Font, FontStyle.Bold);
 					this._progress.Value = 0;
@@ -164,7 +164,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 						break;
 					if (this._lblStatus.Font.Bold)
 						this._lblStatus.Font = new Font(this._lblStatus.Font, FontStyle.Regular);
-					this._pbVisualInstructions.Image = (Image)Resources.Switch_Wiz_Connect;
+					this._pbVisualInstructions.Image = Resources.Switch_Wiz_Connect;
 					this._lblInstructions.Text = string.Empty;
 					this._lblStatus.Text = Resources.TakingReadings;
 					this._timerWaitingForSwitchClose.Enabled = false;
@@ -188,7 +188,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 					}
 					double num9 = num6 - num7;
 					double num10 = num9 - num8;
-					this._closedReading = Math.Round(num10 / (double)(this._closedReadings.Length - 2), 2);
+					this._closedReading = Math.Round(num10 / (this._closedReadings.Length - 2), 2);
 					this._state = SwitchTestCalibrationForm.State.Finished;
 					break;
 				// This case runs one tick after the closed average is stored, and it runs only
@@ -210,7 +210,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 					// Results outside 0.5 to 2 for the userspan, or above 10 for the absolute
 					// offset, are discarded. The module's existing values are then restored, so
 					// Offset and Userspan do not change.
-					if ((double)this._userspan > 2.0 || (double)this._userspan < 0.5 || ((double)Math.Abs(this._offset) > 10.0))
+					if (this._userspan > 2.0 || this._userspan < 0.5 || ((double)Math.Abs(this._offset) > 10.0))
 					{
 						this._offset = this._module.SwitchOffset;
 						this._userspan = this._module.SwitchUserspan;
@@ -227,7 +227,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 
 		private void _btnStart_Click(object sender, EventArgs e)
 		{
-			this._pbVisualInstructions.Image = (Image)Resources.Switch_Wiz_Disconnect;
+			this._pbVisualInstructions.Image = Resources.Switch_Wiz_Disconnect;
 			this._lblInstructions.Text = string.Empty;
 			this._nIndex = 0;
 			this._openReading = double.MinValue;
@@ -248,7 +248,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			this._btnStart.Focus();
 			this._numClosedWarnings = 1;
 			this._lblInstructions.Text = Resources.SwitchCalibrationStartInstructions;
-			this._pbVisualInstructions.Image = (Image)Resources.Switch_Wiz_Disconnect_Animation;
+			this._pbVisualInstructions.Image = Resources.Switch_Wiz_Disconnect_Animation;
 			this._lblStatus.Text = string.Empty;
 			this._lblUserspan.Text = this._module.SwitchUserspan.ToString("f5");
 			this._lblOffset.Text = this._module.SwitchOffset.ToString("f5");
@@ -258,7 +258,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config.nVision.Modules
 			this._btnFinished.Enabled = false;
 			// This button is removed from the form at load, so its handler cannot be reached from
 			// this dialog.
-			this.Controls.Remove((Control)this._btnResetToFactoryDefaults);
+			this.Controls.Remove(this._btnResetToFactoryDefaults);
 			this._lblStatus.Width = this._btnCancel.Left - this._btnStart.Right - 2 * (this._lblStatus.Left - this._btnStart.Right);
 			this._pnlFactoryData.Visible = false;
 			// The form is shrunk to end at the top of the hidden factory panel. The border and
