@@ -68,7 +68,7 @@ namespace GarvoNia.Common
                     {
                         if (!t.Equals(this))
                         {
-                            ((CEToolStripRadioTab)t).Checked = false;
+                            t.Checked = false;
                         }
                     }
                 }

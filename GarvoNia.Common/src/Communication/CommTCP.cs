@@ -371,7 +371,7 @@ namespace GarvoNia.Common.Communication
                 // DO TRANSMIT_BINARY (option 0) is accepted with WILL. Every other DO is refused
                 // with WONT.
                 case TELNET_VERB.DO:
-                    if ((byte)option == 0)
+                    if (option == 0)
                     {
                         telnetRequest[1] = (byte)TELNET_VERB.WILL;
                     }

@@ -229,7 +229,7 @@ namespace GarvoNia.Common.Communication
         /// </summary>
         public override byte ReadByteEx()
         {
-            byte theByte = (byte)0;
+            byte theByte = 0;
             try
             {
                 LANMEREXStopwatch sw = LANMEREXStopwatch.StartNew();

@@ -48,7 +48,7 @@ namespace GarvoNia.Common.Util
                 // we need to be a little lenient, since we could get already kicked by a port change
 				if (m.WParam == (IntPtr)DBT_DEVICEARRIVAL
 					|| m.WParam == (IntPtr)DBT_DEVICEREMOVECOMPLETE
-					|| (IntPtr)m.WParam == (IntPtr)DBT_DEVNODES_CHANGED)
+					|| m.WParam == (IntPtr)DBT_DEVNODES_CHANGED)
 				{
 					if (DeviceChanged != null)
 					{

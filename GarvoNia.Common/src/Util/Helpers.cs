@@ -349,7 +349,7 @@ namespace GarvoNia.Common.Util
                     if (bIntegerOnly)
                         e.Handled = true;
                 }
-                else if (e.KeyChar != ((char)'\b')) // allow backspace
+                else if (e.KeyChar != '\b') // allow backspace
                 {
                     // special +/- checking
                     if (keyInput.Equals(negativeSign))

@@ -80,7 +80,7 @@ namespace GarvoNia.Common.Util
                                                     ts.Hours.ToString("00"),
                                                     ts.Minutes.ToString("00"),
                                                     ts.Seconds.ToString("00"),
-                                                    ((double)ts.Milliseconds/(double)1000).ToString(".000")
+                                                    (ts.Milliseconds/(double)1000).ToString(".000")
                                                     );
                 _runLog.Write(str); ;
                 if (addNewline)
