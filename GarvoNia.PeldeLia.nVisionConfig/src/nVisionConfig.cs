@@ -14,9 +14,6 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
         ChassisBase _chassis;
         UserControl _control;
 
-        [System.Runtime.InteropServices.DllImport( "gdi32.dll" )]
-        private static extern bool DeleteObject( System.IntPtr hObject );
-
         #region IPluginWPF Members
 
         public ChassisBase Chassis
@@ -80,18 +77,7 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
             {
                 // A new bitmap is built from the resource on every read of this property. The
                 // HBITMAP from GetHbitmap is released once the image source has copied it.
-                using ( System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap( Resources.CC_GUI_configure ) )
-                {
-                    System.IntPtr hBitmap = bitmap.GetHbitmap();
-                    try
-                    {
-                        return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap( hBitmap, System.IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions() );
-                    }
-                    finally
-                    {
-                        DeleteObject( hBitmap );
-                    }
-                }
+                return ChassisBase.ToImageSource( Resources.CC_GUI_configure );
             } // get
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Media;
 
@@ -24,9 +23,6 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
     private ChassisBase _chassis;
     private UserControl _control;
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(IntPtr hObject);
 
     #endregion
 
@@ -81,24 +77,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
     {
       get
       {
-        using (Bitmap image = new Bitmap(GarvoNia.PeldeLia.nVisionDataViewer.Properties.Resources.CC_GUI_dataviewer))
-        {
-          IntPtr hBitmap = image.GetHbitmap();
-          try
-          {
-            ImageSource imgSrc = Imaging.CreateBitmapSourceFromHBitmap(
-                hBitmap, 
-                IntPtr.Zero, 
-                System.Windows.Int32Rect.Empty, 
-                BitmapSizeOptions.FromEmptyOptions());
-
-            return imgSrc;
-          }
-          finally
-          {
-            DeleteObject(hBitmap);
-          }
-        }
+        return ChassisBase.ToImageSource(GarvoNia.PeldeLia.nVisionDataViewer.Properties.Resources.CC_GUI_dataviewer);
       }
     }
 

@@ -269,19 +269,27 @@ namespace GarvoNia.Chassis
         {
             get
             {
-                // GetHbitmap creates a GDI handle that the garbage collector does not free. The
-                // finally block deletes it even if the conversion throws.
-                Bitmap bitmap = new Bitmap(Image);
-                IntPtr hBitmap = bitmap.GetHbitmap();
-                try
-                {
-                    return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
-                }
-                finally
-                {
-                    DeleteObject(hBitmap);
-                    bitmap.Dispose();
-                }
+                return ToImageSource(Image);
+            }
+        }
+
+        /// <summary>
+        /// Copies an image into a WPF image source; also used for the modules' and plug-ins' images.
+        /// </summary>
+        public static System.Windows.Media.ImageSource ToImageSource(Image image)
+        {
+            // GetHbitmap creates a GDI handle that the garbage collector does not free. The
+            // finally block deletes it even if the conversion throws.
+            Bitmap bitmap = new Bitmap(image);
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+                bitmap.Dispose();
             }
         }
 

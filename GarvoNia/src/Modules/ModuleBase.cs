@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace GarvoNia.Modules
 {
@@ -694,30 +693,13 @@ namespace GarvoNia.Modules
             }
         }
 
-        [DllImport("gdi32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool DeleteObject(IntPtr hObject);
-
         public virtual System.Windows.Media.ImageSource ImageSource
         {
             get
             {
                 // Builds a new GDI bitmap and HBITMAP on every read, and releases both before
                 // returning.
-                using (Bitmap b = new Bitmap(this.Image))
-                {
-                    IntPtr hBitmap = b.GetHbitmap();
-                    try
-                    {
-                        return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
-                            IntPtr.Zero, System.Windows.Int32Rect.Empty,
-                            System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
-                    }
-                    finally
-                    {
-                        DeleteObject(hBitmap);
-                    }
-                }
+                return GarvoNia.Chassis.ChassisBase.ToImageSource(this.Image);
             }
         }
         public ModuleFirmwareState FirmwareState
