@@ -509,6 +509,9 @@ namespace GarvoNia.PeldeLia {
                 canClose = true;
             } else if (AppMode == AppMode.FirmwareUpdate) {
                 canClose = false;
+                // Firmware being written counts as an update in progress, so no save prompt can
+                // lead to leaving mid-update.
+                firmwareUpdateInProgress = (_chassis != null && _chassis.State == ChassisBase.ChassisState.UpdatingFirmware);
             } else if (_chassis != null) {
                 _log.Debug("Chassis " + _chassis.Model + " is connected.");
                 // Unsaved edits block a close or disconnect; the caller then asks the user whether
@@ -520,6 +523,7 @@ namespace GarvoNia.PeldeLia {
                 if (_chassis.HasFirmwareUpdateChanges() && _chassis.State == ChassisBase.ChassisState.ProgramCorrupt) {
                     _log.Debug("Chassis has firmware changes, but the firmware is corrupt. Don't allow disconnect or close.");
                     canClose = false;
+                    firmwareUpdateInProgress = true;
                 }
 
                 // The Error state is treated as an interrupted firmware update, so callers refuse
