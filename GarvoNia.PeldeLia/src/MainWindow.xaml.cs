@@ -412,12 +412,12 @@ namespace GarvoNia.PeldeLia {
                         System.Windows.Forms.MessageBoxButtons.YesNoCancel,
                         System.Windows.Forms.MessageBoxIcon.Question);
 
-                    // On Yes, e.Cancel stays true and this close is cancelled. The gauge is
-                    // written and disconnected, but the window stays open and the user has to
-                    // close it again.
+                    // On Yes, the gauge is written and disconnected and the window closes. If the
+                    // write left the gauge connected, this close is cancelled.
                     if (exitResult == System.Windows.Forms.DialogResult.Yes) {
                         _log.Debug("Connected chassis had changes. Updating chassis before close.");
                         ExecuteCommandAndDisconnectChassis(PeldeLiaCommands.UpdateGauge, true);
+                        e.Cancel = (_chassis != null);
                     }
 
                     // On No, the pending changes are discarded and the window closes.
