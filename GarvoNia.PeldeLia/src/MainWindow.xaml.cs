@@ -696,10 +696,8 @@ namespace GarvoNia.PeldeLia {
                     if (userControl != null) {
                         _chassis.ClearChanges();
                         this.AppMode = AppMode.ConfigChassis;
-                        // The plugin controls are removed and deinitialised here, but userControl
-                        // is then shown anyway. That screen was taken from the buttons before they
-                        // were removed.
-                        CleanupNvisionUiControlPlugins();
+                        // The plugins stay initialised and their buttons stay, so the checked
+                        // plugin's screen is shown again as it was left.
                         MainWindowScreenManager.ChangeScreen(userControl);
                         (_chassis as ChassisnVision).MonitorChassis = true;
                     } else {
