@@ -765,9 +765,10 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 							{
 								float tare = _chassis.RunTare(_runNumber, rmi.iModuleNumber);
 								int precision = _chassis.RunModulePrecision(_runNumber, rmi.iModuleNumber, rmi.toUnit);
-								// Here the tare is rounded as stored. The formatting uses the
-								// companion's precision, which was computed for its default unit.
-								double dTare = Math.Round(tare, precision);
+								// As in the first pass, the tare is converted to the companion's
+								// default unit and rounded to its precision for that unit.
+								double dTare = Unit.Convert(tare, rmi.fromUnit, rmi.toUnit);
+								dTare = Math.Round(dTare, precision);
 								_dictTags.Add(string.Format("[{0}Tare]", rmi.strModulePosition), (bday ? new TagData(dTare.ToString(rmi.strPrecision)) : new TagData()));
 							}
 							catch
