@@ -781,7 +781,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 							{
 								float fAverage = _chassis.RunAverage(_runNumber, rmi.iModuleNumber);
 								int precision = _chassis.RunModulePrecision(_runNumber, rmi.iModuleNumber, rmi.toUnit);
-								double dAverage = Math.Round(fAverage, precision);
+								double dAverage = Unit.Convert(fAverage, rmi.fromUnit, rmi.toUnit);
+								dAverage = Math.Round(dAverage, precision);
 								_dictTags.Add(string.Format("[{0}Average]", rmi.strModulePosition), (bday ? new TagData(dAverage.ToString(rmi.strPrecision)) : new TagData()));
 							}
 							catch
