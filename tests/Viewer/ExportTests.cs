@@ -106,6 +106,17 @@ namespace PeldeLia.Tests.Viewer
             Assert.DoesNotContain(lines, l => l.StartsWith("LeftScaleUserFactor") || l.StartsWith("BAROExport") || l.StartsWith("RightScale"));
             Assert.Contains("LeftScaleUnits,\"" + _run.LeftUnit + "\"", lines);
             Assert.Contains("Point#,Time,LeftScaleReading", lines);
+
+            // The BARO export's Average line too: only an average measurement has an average, so
+            // a BARO module's is dropped, not written as NaN.
+            int baroModule = Enumerable.Range(0, _run.Chassis.RunNumModules(_run.Run)).Single(m => _run.Chassis.RunModuleType(_run.Run, m) == GarvoNia.Chassis.ChassisnVision.SensorType.Barometric);
+            ExportCSV baro = new ExportCSV(_run.Run, _run.Chassis, _run.Left, null, new GraphModule(GraphModule.Module.BARO, "", 3, baroModule), _run.LeftUnit, null, _run.Chassis.RunDefaultUnit(_run.Run, baroModule),
+                true, false, true, new DataTimeFormat(DataFormat.secondsElapsed), _run.Chassis.RunStartTime(_run.Run), null, null);
+            baro.DestinationFullPath = Path.Combine(_dir, "baro.csv");
+            baro.Export();
+            lines = File.ReadAllLines(baro.DestinationFullPath);
+            Assert.Contains("BAROExportSerialNumber," + _run.Chassis.RunModuleSerialNumber(_run.Run, baroModule), lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("BAROExportModuleAverage"));
         }
 
         /// <summary>

@@ -615,7 +615,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 							{
 							}
 						}
-						else if (type == ChassisnVision.SensorType.Barometric)
+						else if (type == ChassisnVision.SensorType.AverageMeasurement)
 						{
 							try
 							{
@@ -775,7 +775,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
 							{
 							}
 						}
-						else if (type == ChassisnVision.SensorType.Barometric)
+						else if (type == ChassisnVision.SensorType.AverageMeasurement)
 						{
 							try
 							{
