@@ -114,11 +114,11 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer.Export
                 PdfContact = pdfSettingsDialog.PDFContact;
 
                 var certificate = new X509Certificate2(PdfKey, pdfSettingsDialog.PDFPassword);
-                // Takes the CN part of the subject and drops the "CN=" and the character after it.
-                // More than one CN entry makes SingleOrDefault throw.
+                // Takes the CN part of the subject, trimmed of the space after a comma, and drops
+                // the "CN=". More than one CN entry makes SingleOrDefault throw.
                 var name = certificate.Subject.Split(',')
                                         .SingleOrDefault(s => s.Trim().StartsWith("CN"))
-                                        ?.Substring(4);
+                                        ?.Trim().Substring(3);
 
                 _signature = new PdfSignature(certificate)
                 {
