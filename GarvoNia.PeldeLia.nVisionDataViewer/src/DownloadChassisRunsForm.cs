@@ -1986,11 +1986,12 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
         }
 
         /// <summary>
-        /// Stops polling and closes the child dialogs so that no timer callback or dialog outlives
-        /// the form.
+        /// Stops polling, leaves the chassis's recording-state events and closes the child dialogs
+        /// so that no timer callback, chassis event or dialog outlives the form.
         /// </summary>
         private void DownloadChassisRunsForm_FormClosing(object sender, FormClosingEventArgs e)
         {
+            _chassis.PropertyChanged -= ChassisPropertyChangeHandler;
             if (_recordDialog != null)
             {
                 _recordDialog.Close();
