@@ -198,8 +198,8 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
 
         /// <summary>
         /// Worker thread body for exports. An ExportHolder writes CSV, xlsx and PDF in that order.
-        /// Afterwards the attachment files next to the PDF are deleted whether or not the export
-        /// succeeded.
+        /// Afterwards the attachment files and their temporary folder are deleted whether or not
+        /// the export succeeded.
         /// </summary>
         private void DoExport(Object e)
         {
@@ -249,6 +249,12 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                             {
                                 File.Delete(eh._csv.DestinationFullPath);
                             }
+                        }
+                        catch { }
+
+                        try
+                        {
+                            Directory.Delete(Path.GetDirectoryName(eh._csv.DestinationFullPath));
                         }
                         catch { }
                     }
@@ -1667,8 +1673,13 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                         }
 
 
+                        //the attachments are written to a temporary folder of their own, so that no file of the
+                        //same name beside the PDF is overwritten and then deleted with them
+                        string attachmentDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                        Directory.CreateDirectory(attachmentDir);
+
                         //get the csv attachment path and make sure there are no spaces in the name
-                        string csvFileName = Path.GetDirectoryName(saveFileDialog.FileName) + "\\" + Path.GetFileNameWithoutExtension(saveFileDialog.FileName) + ".csv";
+                        string csvFileName = attachmentDir + "\\" + Path.GetFileNameWithoutExtension(saveFileDialog.FileName) + ".csv";
                         string csvName = Path.GetFileName(csvFileName);
                         string csvDir = Path.GetDirectoryName(csvFileName);
                         if (csvName.Contains(" "))
@@ -1682,7 +1693,7 @@ namespace GarvoNia.PeldeLia.nVisionDataViewer
                         }
 
                         //get the excel attachment path and make sure there are no spaces in the name
-                        string excelFileName = Path.GetDirectoryName(saveFileDialog.FileName) + "\\" + Path.GetFileNameWithoutExtension(saveFileDialog.FileName) + ".xlsx";
+                        string excelFileName = attachmentDir + "\\" + Path.GetFileNameWithoutExtension(saveFileDialog.FileName) + ".xlsx";
                         string excelName = Path.GetFileName(excelFileName);
                         string excelDir = Path.GetDirectoryName(excelFileName);
                         if (excelName.Contains(" "))
