@@ -146,6 +146,16 @@ namespace PeldeLia.Tests.nVision
             Assert.True(_gauge.ClockSet);
             Assert.InRange((_gauge.Now - DateTime.Now).TotalSeconds, -5, 5);
             Assert.Equal((short)-TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes, _gauge.TimeZoneMinutes);
+
+            // A ping on the closed port opens it, pings, sets protocol 6 and closes it again.
+            chassis.MonitorChassis = false;
+            chassis.Comm.Close();
+            Thread.Sleep(2100);
+            lock (_gauge.SyncRoot) _gauge.Log.Clear();
+            Assert.True(chassis.Ping());
+            lock (_gauge.SyncRoot) Assert.Contains(_gauge.Log, l => l.Contains("PING?"));
+            lock (_gauge.SyncRoot) Assert.Contains(_gauge.Log, l => l.Contains("PROTOCOL! 6"));
+            Assert.False(chassis.Comm.IsOpen);
         }
 
         [Fact]

@@ -463,10 +463,6 @@ namespace GarvoNia.Chassis
 								}
 							}
 							_comm.ReadTimeout = readtimeout;
-							if (close)
-							{
-								_comm.Close();
-							}
 						}
 						catch (System.IO.IOException ex)
 						{
@@ -484,8 +480,13 @@ namespace GarvoNia.Chassis
 						{
 							// This runs after every ping attempt past the open-port check, whether
 							// it succeeded, timed out or threw, so the unit is always left on
-							// protocol version 6 for the commands that follow.
+							// protocol version 6 for the commands that follow; a port this ping opened
+							// is closed after it.
 							ReadString(kSetProtocolVersion6);
+							if (close)
+							{
+								_comm.Close();
+							}
 						}
 					}
 				}
