@@ -23,6 +23,11 @@ namespace PeldeLia.Tests.Device
 
             bag.SetCurrentValue("PROPKEY_ADMIN_PASSWORD", 4321u);
             Assert.Equal("PROPKEY_ADMIN_PASSWORD", notified);
+            // The bag itself raises its notification to listeners on the interface too.
+            string bagNotified = null;
+            ((System.ComponentModel.INotifyPropertyChanged)bag).PropertyChanged += (s, e) => bagNotified = e.PropertyName;
+            bag.OnPropertyChanged("HasChanges");
+            Assert.Equal("HasChanges", bagNotified);
             Assert.Single(bag.ChangedPropObjFromLastWritten);
             Assert.True(bag.IsChanged);
             Assert.Equal(1234u, bag.GetLastWrittenValue("PROPKEY_ADMIN_PASSWORD"));

@@ -8,7 +8,7 @@ using System.Xml.Serialization;
 namespace GarvoNia.Chassis.Common.Settings
 {
     [Serializable]
-    public class PropBag : PropBase
+    public class PropBag : PropBase, System.ComponentModel.INotifyPropertyChanged
     {
         #region Definitions
         #endregion
@@ -269,7 +269,8 @@ namespace GarvoNia.Chassis.Common.Settings
         {
         }
         /// <summary>
-        /// This declaration hides the PropertyChanged event inherited from PropBase.
+        /// This declaration hides the PropertyChanged event inherited from PropBase; the class
+        /// re-implements INotifyPropertyChanged so listeners through the interface get this one.
         /// </summary>
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
