@@ -458,7 +458,8 @@ namespace GarvoNia.Chassis.Common.Util
             string [] extList = new string[] { "*.hex", "*.cef", "*.zip", "*.bin" };
             string strFolder = objFolder as string;
         
-            if (Thread.CurrentThread.IsThreadPoolThread)
+            // A pool thread keeps its name between work items, and a name can be set only once.
+            if (Thread.CurrentThread.IsThreadPoolThread && Thread.CurrentThread.Name == null)
 			{
 				Thread.CurrentThread.Name = string.Format("FirmwareManager.BackgroundScan({0})", strFolder);
 			}
