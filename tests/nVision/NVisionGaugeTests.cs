@@ -327,6 +327,15 @@ namespace PeldeLia.Tests.nVision
             Assert.Equal(ChassisBase.ChassisState.Operational, chassis.State);
             Assert.False(chassis.HasFirmwareUpdateChanges());
             Assert.DoesNotContain(progress, e => e.State == GarvoNia.Common.FirmwareUpdateEventArgs.FirmwareUpdateState.Failed);
+
+            // A module left in its bootloader does not answer its version query: that update fails.
+            progress.Clear();
+            module.InBootloader = true;
+            Assert.True(chassis.AddFirmware(fwInfo));
+            update = chassis.UpdateFirmware();
+            Assert.True(update.Join(TimeSpan.FromSeconds(120)), "update did not end");
+            Assert.Contains(progress, e => e.State == GarvoNia.Common.FirmwareUpdateEventArgs.FirmwareUpdateState.Failed);
+            Assert.DoesNotContain(progress, e => e.State == GarvoNia.Common.FirmwareUpdateEventArgs.FirmwareUpdateState.Success);
             System.IO.Directory.Delete(folder, true);
         }
 

@@ -190,6 +190,7 @@ namespace GarvoNia.Chassis
 
                     // Update the firmware in the physical modules
                     bool updatedModules = false;
+                    bool failedModules = false;
                     // Module slots are flashed in this fixed order, 2 then 1 then 3; slots without
                     // an entry in the list are skipped.
                     int[] moduleFWOrder = { 2, 1, 3 };
@@ -216,8 +217,14 @@ namespace GarvoNia.Chassis
                                             break;
                                         }
                                     }
-                                    UpdateModuleFirmware(module, fwInfo);
-                                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), string.Empty));
+                                    if (UpdateModuleFirmware(module, fwInfo))
+                                    {
+                                        FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, fwInfo.ToString(), string.Empty));
+                                    }
+                                    else
+                                    {
+                                        failedModules = true;
+                                    }
                                     updatedModules = true;
                                     break;
                                 default:
@@ -261,7 +268,8 @@ namespace GarvoNia.Chassis
                         _dtSummaryRead = DateTime.MinValue;
                         ReadSummary();
                     }
-                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0,  FirmwareUpdateEventArgs.FirmwareUpdateState.Success , FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, String.Empty, string.Empty));
+                    // A module that failed to flash ends the update as Failed, after the same reset.
+                    FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, 0, failedModules ? FirmwareUpdateEventArgs.FirmwareUpdateState.Failed : FirmwareUpdateEventArgs.FirmwareUpdateState.Success , FirmwareUpdateEventArgs.FirmwareUpdateOperation.Update, String.Empty, string.Empty));
                 }
                 _firmwareList.Clear();
                 OnPropertyChanged(new LANMEREX_PropChangedEventArgs(this, Prop.Firmware, false));
@@ -430,7 +438,8 @@ namespace GarvoNia.Chassis
 
         /// <summary>
         /// Flashes one module through its MSP430-style bootstrap loader: direct link, password, BSL
-        /// entry, erase, program, EEPROM fix-up, reset. Failures inside are traced, not thrown.
+        /// entry, erase, program, EEPROM fix-up, reset. Failures inside are traced, not thrown, and
+        /// return false.
         /// </summary>
         private bool UpdateModuleFirmware(ModuleBase module, FirmwareManager.FirmwareFileInfo fwInfo)
         {
@@ -588,13 +597,16 @@ namespace GarvoNia.Chassis
                         throw new InvalidOperationException("ResetBSL failed");
                     }
                     FireFirmwareUpdateProgress(new FirmwareUpdateEventArgs(this, 100.0F, fwInfo.ModuleNumber, FirmwareUpdateEventArgs.FirmwareUpdateState.InProcess, FirmwareUpdateEventArgs.FirmwareUpdateOperation.Reset, fwInfo.ToString(), string.Empty));
+                    success = true;
                 }
                 catch (System.InvalidOperationException ex)
                 {
+                    success = false;
                     Trace.TraceError(ex.Message);
                 }
                 catch (Exception ex)
                 {
+                    success = false;
                     Trace.TraceError(ex.StackTrace);
                 }
                 finally
