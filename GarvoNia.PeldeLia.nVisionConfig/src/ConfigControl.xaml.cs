@@ -66,15 +66,17 @@ namespace GarvoNia.PeldeLia.nVisionConfig.Config
                 _formsToDeinit.Add( chassisForm );
             }
 
+            // clear any existing controls
+            _spUpper.Children.Clear();
+            _spLower.Children.Clear();
+            _spBARO.Children.Clear();
+
             // add the modules
             if ( 0 == chassis.Modules.Count )
                 _lblModulesHeader.Content = "No Modules";
             else
             {
-                // clear any existing controls
-                _spUpper.Children.Clear();
-                _spLower.Children.Clear();
-                _spBARO.Children.Clear();
+                _lblModulesHeader.Content = "Modules";
 
                 // create the new UI elements
                 foreach ( ModuleBase module in chassis.Modules )
