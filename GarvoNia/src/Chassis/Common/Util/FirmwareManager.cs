@@ -530,9 +530,12 @@ namespace GarvoNia.Chassis.Common.Util
                     watcher.Deleted += new FileSystemEventHandler(watchChanged);
                     watcher.Renamed += new RenamedEventHandler(watchRenamed);
                     watcher.EnableRaisingEvents = true;
-                    // _aWatchers is a plain List added to from several pool threads without a
-                    // lock.
-                    _aWatchers.Add(watcher);
+                    // _aWatchers is a plain List added to from several pool threads, so the add
+                    // is locked.
+                    lock (_aWatchers)
+                    {
+                        _aWatchers.Add(watcher);
+                    }
                 }
             }
 
