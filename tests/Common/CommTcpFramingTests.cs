@@ -42,5 +42,38 @@ namespace PeldeLia.Tests.Common
                 listener.Stop();
             }
         }
+
+        /// <summary>
+        /// Open called again after the link dropped must go on watching the link, so a second drop
+        /// is reconnected as the first would have been.
+        /// </summary>
+        [Fact]
+        public async Task ALinkOpenedAgainIsStillReconnected()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            CommTCP comm = new CommTCP(IPAddress.Loopback, port);
+            try
+            {
+                Task<Socket> accepted = listener.AcceptSocketAsync();
+                Assert.True(comm.Open());
+                comm.Reconnect = false;
+                (await accepted).Close();
+                SpinWait.SpinUntil(() => !comm.IsOpen, 3000);
+
+                accepted = listener.AcceptSocketAsync();
+                Assert.True(comm.Open());
+                comm.ReconnectDelay = TimeSpan.Zero;
+                (await accepted).Close();
+
+                (await listener.AcceptSocketAsync().WaitAsync(TimeSpan.FromSeconds(3))).Close();
+            }
+            finally
+            {
+                comm.Close();
+                listener.Stop();
+            }
+        }
     }
 }

@@ -252,6 +252,11 @@ namespace GarvoNia.Common.Communication
                             // re-arms it itself.
                             _timerCheckConnection = new System.Threading.Timer(CheckConnection, this, 500, -1);
                         }
+                        else
+                        {
+                            // A later Open re-arms the timer it paused above.
+                            _timerCheckConnection.Change(500, -1);
+                        }
 
                         _retriesLeft = ReconnectTries;
 
