@@ -75,5 +75,33 @@ namespace PeldeLia.Tests.Common
                 listener.Stop();
             }
         }
+
+        /// <summary>
+        /// Reconnect attempts to a link that stays down are spaced ReconnectDelay apart.
+        /// </summary>
+        [Fact]
+        public async Task ReconnectAttemptsWaitReconnectDelayEachTime()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            CommTCP comm = new CommTCP(IPAddress.Loopback, port);
+            try
+            {
+                Task<Socket> accepted = listener.AcceptSocketAsync();
+                Assert.True(comm.Open());
+                comm.ReconnectDelay = TimeSpan.FromSeconds(1.5);
+                Socket server = await accepted;
+                listener.Stop();
+                server.Close();
+                Thread.Sleep(4000);
+
+                Assert.InRange(comm.ReconnectTries - comm.RetriesLeft, 1, 2);
+            }
+            finally
+            {
+                comm.Close();
+            }
+        }
     }
 }

@@ -510,10 +510,12 @@ namespace GarvoNia.Common.Communication
                         }
                         else if (this.Reconnect && this._swTimeSinceLastRetry.Elapsed >= this.ReconnectDelay)
                         {
-                            // Each attempt uses up one retry. A success restores the full budget,
-                            // clears stale queued bytes and restarts the receive loop.
+                            // Each attempt uses up one retry and restarts the delay. A success
+                            // restores the full budget, clears stale queued bytes and restarts the
+                            // receive loop.
                             if (--this._retriesLeft >= 0)
                             {
+                                this._swTimeSinceLastRetry.Restart();
                                 this.Logger.Info(string.Format("Attempting to reconnect to {0}:{1} retriesLeft={2}", _ipAddress.ToString(), _portNumber, _retriesLeft));
                                 _tcpClient = new TcpClient();
                                 _tcpClient.ReceiveTimeout = this.ReadTimeout;
