@@ -34,6 +34,14 @@ namespace PeldeLia.Tests.Common
                     Thread.Sleep(300);
 
                     Assert.Equal(new byte[] { 0x41, 0xFF, 0xC7 }, new[] { comm.ReadByteEx(), comm.ReadByteEx(), comm.ReadByteEx() });
+
+                    // With telnet masking off the doubled 0xFF is still one data byte.
+                    comm.Flush();
+                    ((CommTCP)comm).MaskTelnet = false;
+                    server.Send(new byte[] { 0x42, 0xFF, 0xFF, 0x43 });
+                    Thread.Sleep(300);
+
+                    Assert.Equal(new byte[] { 0x42, 0xFF, 0x43 }, new[] { comm.ReadByteEx(), comm.ReadByteEx(), comm.ReadByteEx() });
                 }
             }
             finally

@@ -646,6 +646,12 @@ namespace GarvoNia.Common.Communication
                                     {
                                         indexIAC += 2;
                                     }
+                                    else if (action == kIAC)
+                                    {
+                                        // Without masking StripTelnetBytes does not run, so the
+                                        // escaped 0xFF is kept here as one data byte.
+                                        _readQ.RemoveAt(indexIAC++);
+                                    }
                                     else
                                     {
                                         // Any other two-byte IAC command is dropped from the data.
