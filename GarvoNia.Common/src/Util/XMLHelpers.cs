@@ -11,8 +11,8 @@ namespace GarvoNia.Common.Util
         private static Logger s_Logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Creates or overwrites the file. Any failure is only logged, so callers get no signal
-        /// that nothing was written.
+        /// Creates or overwrites the file. A failure is logged and thrown on to the caller; the
+        /// file may then be left empty or cut short.
         /// </summary>
         public static void SerializeToXml<T>(T obj, string fileName)
         {
@@ -31,6 +31,7 @@ namespace GarvoNia.Common.Util
             catch (Exception ex)
             {
                 s_Logger.ErrorException(ex.Message, ex);
+                throw;
             }
         }
 
