@@ -8,6 +8,16 @@ namespace PeldeLia.Tests.Common
     public class CommTcpFramingTests
     {
         /// <summary>
+        /// A started listener on a free loopback port, and a CommTCP (not yet open) pointed at it.
+        /// </summary>
+        private static CommTCP Listen(out TcpListener listener)
+        {
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            return new CommTCP(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        }
+
+        /// <summary>
         /// A data byte 0xFF comes doubled on the wire. Once unframed it waits in the queue for the
         /// reader, and the chunks that arrive after it (a reply longer than one 256-byte receive,
         /// such as an nVision run header) must not frame it again.
@@ -15,11 +25,8 @@ namespace PeldeLia.Tests.Common
         [Fact]
         public void A0xFFByteSurvivesTheChunksThatFollowIt()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            CommBase comm = Listen(out TcpListener listener);
             Task<Socket> accepted = listener.AcceptSocketAsync();
-            CommBase comm = new CommTCP(IPAddress.Loopback, port);
             try
             {
                 Assert.True(comm.Open());
@@ -58,10 +65,7 @@ namespace PeldeLia.Tests.Common
         [Fact]
         public async Task ALinkOpenedAgainIsStillReconnected()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            CommTCP comm = new CommTCP(IPAddress.Loopback, port);
+            CommTCP comm = Listen(out TcpListener listener);
             try
             {
                 Task<Socket> accepted = listener.AcceptSocketAsync();
@@ -90,10 +94,7 @@ namespace PeldeLia.Tests.Common
         [Fact]
         public async Task ReconnectAttemptsWaitReconnectDelayEachTime()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            CommTCP comm = new CommTCP(IPAddress.Loopback, port);
+            CommTCP comm = Listen(out TcpListener listener);
             try
             {
                 Task<Socket> accepted = listener.AcceptSocketAsync();
